@@ -1,0 +1,10 @@
+namespace Syvora
+{
+    [System.CodeDom.Compiler.GeneratedCode("module-tools", "1.1.0")]
+    static class VersionSupplier
+    {
+        public const string TWO_NUMBERS_VERSION = "1.3";
+        public const string THREE_NUMBERS_VERSION = "1.3.0";
+        public const string FOUR_NUMBERS_VERSION = "1.3.0.4";
+    }
+}

@@ -1,0 +1,12 @@
+using System.CodeDom.Compiler;
+
+namespace Syvora
+{
+	[GeneratedCode("module-tools", "1.1.0")]
+	static class VersionSupplier
+	{
+		public const string TWO_NUMBERS_VERSION = "4.4";
+		public const string THREE_NUMBERS_VERSION = "4.4.12";
+		public const string FOUR_NUMBERS_VERSION = "4.4.12.1";
+	}
+}

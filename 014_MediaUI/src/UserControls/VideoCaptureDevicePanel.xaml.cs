@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using MediaUI.ViewModels;
+using SolbeVex.Common.UI.WindowControl;
+
+namespace MediaUI.UserControls
+{
+    /// <summary>
+    /// Non-generic base so a XAML panel can bind to a typed VideoCaptureDeviceViewModel.
+    /// </summary>
+    public class InnerVideoCaptureDevicePanel : UserControlWithTypedViewModel<VideoCaptureDeviceViewModel>
+    {
+    }
+}

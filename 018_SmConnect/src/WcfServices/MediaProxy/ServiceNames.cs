@@ -1,0 +1,10 @@
+namespace SmConnect.WcfServices.MediaProxy
+{
+    public class ServiceNames
+    {
+        /// <summary>
+        /// Same value as the encoder's StationService constant.
+        /// </summary>
+        public const string StationService = "StationService";
+    }
+}

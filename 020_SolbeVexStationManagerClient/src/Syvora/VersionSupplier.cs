@@ -1,0 +1,11 @@
+using System.CodeDom.Compiler;
+
+namespace Syvora {
+    [GeneratedCode("module-tools", "1.1.0")]
+    static class VersionSupplier
+    {
+        public const string TWO_NUMBERS_VERSION = "4.1";
+        public const string THREE_NUMBERS_VERSION = "4.1.9";
+        public const string FOUR_NUMBERS_VERSION = "4.1.9.1";
+    }
+}
