@@ -71,7 +71,7 @@ namespace SolbeVex.StationManager.WinService
             this.args = args;
             // Passing "noqos" in the arguments or config turns the watchdog off, so the service is
             // never restarted for being idle.
-            var argsDictionary = StationManager.Config.GetArgumentMap(DirectoryHelper.GetCurrentDirectory() + "\\StationManagerConfig.xml", this.args);
+            var argsDictionary = Config.GetArgumentMap(DirectoryHelper.GetCurrentDirectory() + "\\StationManagerConfig.xml", this.args);
             if (!argsDictionary.ContainsKey("noqos"))
             {
                 // The watchdog fires once after 1200 * 1000 = 1,200,000 ms (20 minutes); a period
