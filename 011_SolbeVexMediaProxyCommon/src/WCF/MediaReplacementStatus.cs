@@ -1,7 +1,9 @@
 namespace SolbeVex.MediaProxy.Common.WCF
 {
     /// <summary>
-    /// Availability state of replacement media reported by the multiplexer.
+    /// Availability state of replacement media reported by the multiplexer. It crosses WCF by
+    /// name, so the one enum holds both the names first given here and those the Media Proxy's
+    /// multiplexers report.
     /// </summary>
     public enum MediaReplacementStatus
     {
@@ -10,6 +12,12 @@ namespace SolbeVex.MediaProxy.Common.WCF
         Available,
         MediaFormatNotSet,
         NotSupported,
-        Disabled
+        Disabled,
+        MediaReplacementDisabled,
+        ReplacementFileReady,
+        ReplacementFileUnavailable,
+        Error,
+        Stopped,
+        Exception
     }
 }

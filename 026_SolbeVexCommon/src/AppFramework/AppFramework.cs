@@ -1,5 +1,4 @@
 using SolbeVex.Common.Logging;
-using SolbeVex.Common.WeakDelegates;
 using System;
 
 namespace SolbeVex.Common.AppFramework

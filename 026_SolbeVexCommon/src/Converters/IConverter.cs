@@ -1,5 +1,4 @@
 using System;
-using SolbeVex.Common.Entities;
 
 namespace SolbeVex.Common.Converters
 {

@@ -16,6 +16,25 @@ namespace SolbeVex.Common.Logging
         Information,
         Warning,
         Error,
-        Fatal
+        Fatal,
+
+        // Other names callers use for the levels above.
+        Verbose = Debug,
+        FlowTrace = Debug,
+        FINE = Debug,
+        DEBUG = Debug,
+        Info = Information,
+        Informational = Information,
+        Success = Information,
+        INFO = Information,
+        Warn = Warning,
+        Important = Warning,
+        WARNING = Warning,
+        Exception = Error,
+        Failed = Error,
+        ERROR = Error,
+        EXCEPTION = Error,
+        Critical = Fatal,
+        FATAL = Fatal
     }
 }

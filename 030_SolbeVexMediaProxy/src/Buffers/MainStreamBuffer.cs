@@ -5,9 +5,7 @@ using System.Linq;
 using SolbeVex.Common;
 using SolbeVex.MediaProxy.Config;
 using SolbeVex.MediaProxy.Config.Provisioning;
-using SolbeVex.MediaProxy.Cuepoint;
 using SolbeVex.MediaProxy.Format;
-using SolbeVex.MediaProxy.Replicator.MediaRelay;
 
 namespace SolbeVex.MediaProxy.Buffers
 {
@@ -17,7 +15,7 @@ namespace SolbeVex.MediaProxy.Buffers
     /// </summary>
     public class StreamEvent
     {
-        public StreamEvent(string theCuePointType, System.Collections.Hashtable theAmfMixedArray, bool isLogged, bool insertAtKeyframe, int streamId = 0)
+        public StreamEvent(string theCuePointType, System.Collections.Hashtable theAmfMixedArray, bool isLogged = true, bool insertAtKeyframe = false, int streamId = 0)
 		{
             CuePointTypeText = theCuePointType;
             AmfMixedArray = theAmfMixedArray;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using SolbeVex.Common.Threading;
 using SolbeVex.MediaProxy.Buffers;
-using SolbeVex.MediaProxy.Common.Exceptions;
 using SolbeVex.MediaProxy.Config.Provisioning;
 using SolbeVex.MediaProxy.Format;
 using SolbeVex.MediaProxy.Listeners;
@@ -13,8 +12,6 @@ using SolbeVex.MediaProxy.Streamers;
 
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Logger;
-using SolbeVex.MediaProxy.Common.StreamingStatistics;
-using SolbeVex.MediaProxy.Processors.Processing;
 using System.IO;
 
 namespace SolbeVex.MediaProxy.Core

@@ -46,7 +46,7 @@ namespace SolbeVex.MediaProxy.Format
 
          // Get the the start buffer id, fail if the header is missing or the value is invalid
          string bufferStartId = responseHeaders["bufferstartid"];
-         if (Common.Utilities.IsUInt32(bufferStartId))
+         if (SolbeVex.Common.Utilities.IsUInt32(bufferStartId))
          {
             UInt32 id = Convert.ToUInt32(bufferStartId);
             CurrentPacketID = id;
@@ -58,7 +58,7 @@ namespace SolbeVex.MediaProxy.Format
             return GetConnectedStatus();
 
          string maxPacketSize = responseHeaders["maxpacketsize"];
-         if (Common.Utilities.IsUInt32(maxPacketSize))
+         if (SolbeVex.Common.Utilities.IsUInt32(maxPacketSize))
             MaxPacketLength = Convert.ToUInt32(maxPacketSize);
 
          return GetConnectedStatus();

@@ -35,7 +35,7 @@ namespace SolbeVex.MediaProxy.Listeners
             private set { isRunning = value; }
         }
 
-        public Common.Logging.Logger.ILogger Logger { get; set; }
+        public SolbeVex.Common.Logging.Logger.ILogger Logger { get; set; }
 
         public TimeSpan StopTimeout { get; set; }
 
@@ -157,12 +157,12 @@ namespace SolbeVex.MediaProxy.Listeners
                     try
                     {
                         // Convert the message into a AlredorCue object and process it
-                        Common.CuePoints.AlredorCue.stwcue stwcue = new AlredorCueXmlToAlredorCueConverter() { Logger = Logger.GetLogger() }.Convert(message, false);
+                        SolbeVex.Common.CuePoints.AlredorCue.stwcue stwcue = new AlredorCueXmlToAlredorCueConverter() { Logger = Logger.GetLogger() }.Convert(message, false);
 
                         if (stwcue.cuepoint.type != "audio")
                         {
                             Logger.LogMessage("AlredorCue Format Received.", LogMessageType.FlowTrace);
-                            Logger.LogMessage(SolbeVex.Common.Utilities.GetIndentedXml(message, true), Common.Logging.LogMessageType.Informational);
+                            Logger.LogMessage(SolbeVex.Common.Utilities.GetIndentedXml(message, true), SolbeVex.Common.Logging.LogMessageType.Informational);
                         }
 
                         // Save the original type into the cuepoint's attributes
@@ -179,7 +179,7 @@ namespace SolbeVex.MediaProxy.Listeners
                 }
                 else
                 {
-                    Logger.LogMessage("No client data was sent with the request.", Common.Logging.LogMessageType.Error);
+                    Logger.LogMessage("No client data was sent with the request.", SolbeVex.Common.Logging.LogMessageType.Error);
                 }
             }
             catch (Exception ex)

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using SolbeVex.Common;
 using SolbeVex.Common.Collections;
-using SolbeVex.Common.CuePoints;
+using AlredorCue = SolbeVex.Common.CuePoints.AlredorCue;
 using SolbeVex.Common.IO.Streams;
 using SolbeVex.Common.Logging;
 using SolbeVex.MediaProxy.CuepointConverters;
@@ -324,7 +324,7 @@ namespace SolbeVex.MediaProxy.Listeners
                     stream.Write(StreamServer.HttpReply200OK);
                     stream.Close();
 
-                    AlredorCue stwcue = new IcyMetaDataToAlredorCueConverter { Logger = Logger.GetLogger() }
+                    AlredorCue.stwcue stwcue = new IcyMetaDataToAlredorCueConverter { Logger = Logger.GetLogger() }
                         .Convert(
                         artist,
                         title,

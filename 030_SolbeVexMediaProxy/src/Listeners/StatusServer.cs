@@ -8,7 +8,6 @@ using SolbeVex.Common;
 using SolbeVex.Common.Logging;
 using SolbeVex.MediaProxy.Core;
 using SolbeVex.MediaProxy.Format;
-using SolbeVex.MediaProxy.Server;
 
 using Logger =
     SolbeVex.Common.Logging.Logger;

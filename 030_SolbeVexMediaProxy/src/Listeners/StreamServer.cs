@@ -9,7 +9,6 @@ using System.Threading;
 
 using SolbeVex.Common;
 using SolbeVex.Common.Collections;
-using SolbeVex.Common.CuePoints.Stations;
 using SolbeVex.Common.CuePoints.AlredorCue;
 using SolbeVex.Common.IO.Streams;
 using SolbeVex.Common.Logging;
@@ -17,7 +16,6 @@ using SolbeVex.MediaProxy.Core;
 using SolbeVex.MediaProxy.CuepointConverters;
 using SolbeVex.MediaProxy.Format;
 using SolbeVex.MediaProxy.Processors;
-using SolbeVex.MediaProxy.Server;
 
 using Logger =
     SolbeVex.Common.Logging.Logger;
@@ -72,7 +70,7 @@ namespace SolbeVex.MediaProxy.Listeners
             }
         }
 
-        public Common.Logging.Logger.ILogger Logger { get; set; }
+        public SolbeVex.Common.Logging.Logger.ILogger Logger { get; set; }
         public TimeSpan StopTimeout { get; set; }
 
         /// <summary>
@@ -98,7 +96,7 @@ namespace SolbeVex.MediaProxy.Listeners
         /// </summary>
         public void Stop()
         {
-            Logger.LogMessage("Stopping all threads...", Common.Logging.LogMessageType.Informational);
+            Logger.LogMessage("Stopping all threads...", SolbeVex.Common.Logging.LogMessageType.Informational);
             lock (SyncRoot)
             {
                 if (isRunning)
@@ -154,7 +152,7 @@ namespace SolbeVex.MediaProxy.Listeners
                             if (se.SocketErrorCode !=
                                 SocketError.Interrupted)
                             {
-                                Logger.LogMessage("StreamServer: {0}", Common.Logging.LogMessageType.Error, se,
+                                Logger.LogMessage("StreamServer: {0}", SolbeVex.Common.Logging.LogMessageType.Error, se,
                                                   se.GetExceptionMessage());
                             }
                         }
@@ -164,7 +162,7 @@ namespace SolbeVex.MediaProxy.Listeners
                             {
                                 clientSocket.Close();
                             }
-                            Logger.LogMessage("StreamServer: {0}", Common.Logging.LogMessageType.Error,
+                            Logger.LogMessage("StreamServer: {0}", SolbeVex.Common.Logging.LogMessageType.Error,
                                                 ex,
                                                 ex.GetExceptionMessage());
                         }
@@ -186,12 +184,12 @@ namespace SolbeVex.MediaProxy.Listeners
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogMessage("StreamServer: {0}", Common.Logging.LogMessageType.Error, ex,
+                    Logger.LogMessage("StreamServer: {0}", SolbeVex.Common.Logging.LogMessageType.Error, ex,
                                         ex.GetExceptionMessage());
                 }
 
                 Logger.LogMessage("StreamServer: Listening on TCP Port {0} has ended.",
-                                    Common.Logging.LogMessageType.FlowTrace, internalPort);
+                                    SolbeVex.Common.Logging.LogMessageType.FlowTrace, internalPort);
             }
             catch
             {
@@ -266,7 +264,7 @@ namespace SolbeVex.MediaProxy.Listeners
                     {
                         tcpClient.Close();
                     }
-                    Logger.LogMessage("StreamServer: {0}", Common.Logging.LogMessageType.Error,
+                    Logger.LogMessage("StreamServer: {0}", SolbeVex.Common.Logging.LogMessageType.Error,
                                         ex,
                                         ex.GetExceptionMessage());
                 }

@@ -6,7 +6,6 @@ using System.Text;
 using SolbeVex.MediaProxy.Buffers;
 using SolbeVex.MediaProxy.Core;
 using SolbeVex.MediaProxy.Config.Provisioning;
-using SolbeVex.MediaProxy.Extensions;
 using SolbeVex.Common;
 
 namespace SolbeVex.MediaProxy.Processors
@@ -22,7 +21,7 @@ namespace SolbeVex.MediaProxy.Processors
         /// Audio cues never trigger recordings. Every other type checks for recording start or stop
         /// before the cue event is sent.
         /// </summary>
-        public void Process(Common.CuePoints.AlredorCue.stwcue cuepoint)
+        public void Process(SolbeVex.Common.CuePoints.AlredorCue.stwcue cuepoint)
         {
             if (cuepoint == null)
             {
@@ -163,7 +162,7 @@ namespace SolbeVex.MediaProxy.Processors
 
         private void ProcessAd(
                     NpeEngine npeEngine,
-                    Common.CuePoints.AlredorCue.stwcue origCuepoint, string mount)
+                    SolbeVex.Common.CuePoints.AlredorCue.stwcue origCuepoint, string mount)
         {
             Logger.LogMessage("Ad cuepoint Received.");
 
@@ -180,7 +179,7 @@ namespace SolbeVex.MediaProxy.Processors
 
             foreach (var mountpoint in mps)
             {
-                Common.CuePoints.AlredorCue.stwcue cuepoint = null;
+                SolbeVex.Common.CuePoints.AlredorCue.stwcue cuepoint = null;
                 if (mountpoint.NpeVersion == NpeVersion.V3)
                 {
                     cuepoint = npeEngine.EnhanceV3(mountpoint.Name, mountpoint.NowPlayingUrl);
@@ -204,7 +203,7 @@ namespace SolbeVex.MediaProxy.Processors
                     Logger.LogMessage(string.Format(
                         "Cuepoint is empty. Mount: {0} Npe version: {1}",
                                     mountpoint.Name, mountpoint.NpeVersion),
-                                      Common.Logging.LogMessageType.Error);
+                                      SolbeVex.Common.Logging.LogMessageType.Error);
                     continue;
                 }
 
@@ -221,7 +220,7 @@ namespace SolbeVex.MediaProxy.Processors
             }
         }
 
-        private void EnhanceCuepointWithAdLookup(Station station, Common.CuePoints.AlredorCue.stwcue cuepoint)
+        private void EnhanceCuepointWithAdLookup(Station station, SolbeVex.Common.CuePoints.AlredorCue.stwcue cuepoint)
         {
             // Lookup is only done for break ads that carry a program id and whose ad_replace is
             // not the string "false".
@@ -253,7 +252,7 @@ namespace SolbeVex.MediaProxy.Processors
                     + $"&stn={System.Web.HttpUtility.UrlEncode(station.Name)}"
                     + $"&cid={System.Web.HttpUtility.UrlEncode(cuepoint.cuepoint.attributes["program_id"])}";
 
-                Common.CuePoints.AlredorCue.stwcue alredorCue;
+                SolbeVex.Common.CuePoints.AlredorCue.stwcue alredorCue;
 
                 // Lookup results are cached per URL, meaning per station and program id, with a
                 // five minute sliding expiry. Repeated breaks for the same program then skip the
@@ -266,16 +265,16 @@ namespace SolbeVex.MediaProxy.Processors
                     Logger.LogMessage("Calling Ad Lookup service: {0}", url);
                     // The service gets five seconds to answer. Any failure from here on is caught
                     // below and logged as a warning, so the cue goes out unenriched.
-                    var response = Common.IO.DownloadHelper.DownloadString(url, UTF8Encoding.UTF8, TimeSpan.FromSeconds(5.0));
+                    var response = SolbeVex.Common.IO.DownloadHelper.DownloadString(url, UTF8Encoding.UTF8, TimeSpan.FromSeconds(5.0));
 
                     if (string.IsNullOrEmpty(response))
                     {
-                        Logger.LogMessage("No Ad Lookup data found", Common.Logging.LogMessageType.Warning);
+                        Logger.LogMessage("No Ad Lookup data found", SolbeVex.Common.Logging.LogMessageType.Warning);
                         return;
                     }
                     else
                     {
-                        Logger.LogMessage("Ad Lookup Data:{0}{1}", Common.Logging.LogMessageType.Debug,
+                        Logger.LogMessage("Ad Lookup Data:{0}{1}", SolbeVex.Common.Logging.LogMessageType.Debug,
                             Environment.NewLine, response);
                     }
 
@@ -283,7 +282,7 @@ namespace SolbeVex.MediaProxy.Processors
                     {
                         Logger = Logger.GetLogger()
                     };
-                    alredorCue = converter.Convert(response, validate: true);
+                    alredorCue = converter.Convert(response, log: true);
                     System.Web.HttpRuntime.Cache.Insert(url, alredorCue, null,
                                                         System.Web.Caching.Cache.NoAbsoluteExpiration, TimeSpan.FromMinutes(5));
                 }
@@ -291,12 +290,12 @@ namespace SolbeVex.MediaProxy.Processors
                 {
                     Logger.LogMessage("Mount: {0} - Retrieving Ad Lookup information from cache",
                         station.Name);
-                    alredorCue = (Common.CuePoints.AlredorCue.stwcue)System.Web.HttpRuntime.Cache[url];
+                    alredorCue = (SolbeVex.Common.CuePoints.AlredorCue.stwcue)System.Web.HttpRuntime.Cache[url];
                 }
 
 
                 // Replace cuepoint attributes
-                foreach (Common.CuePoints.AlredorCue.attribute attr in alredorCue.cuepoint.attributes)
+                foreach (SolbeVex.Common.CuePoints.AlredorCue.attribute attr in alredorCue.cuepoint.attributes)
                 {
                     if (attr.Value != null)
                     {
@@ -310,13 +309,13 @@ namespace SolbeVex.MediaProxy.Processors
             catch (Exception ex)
             {
                 Logger.LogMessage("Error retrieving ad information - {0}", 
-                    Common.Logging.LogMessageType.Warning, ex, 
-                    Common.Utilities.GetExceptionMessage(ex));
+                    SolbeVex.Common.Logging.LogMessageType.Warning, ex, 
+                    SolbeVex.Common.Utilities.GetExceptionMessage(ex));
             }
         }
 
         private StreamEvent CreateAdCuePoint(
-            Common.CuePoints.AlredorCue.stwcue cuepoint, bool isAndoFormat)
+            SolbeVex.Common.CuePoints.AlredorCue.stwcue cuepoint, bool isAndoFormat)
         {
             var cueType = string.Empty;
             var atts = new Hashtable();
@@ -369,7 +368,7 @@ namespace SolbeVex.MediaProxy.Processors
             {
                 cueType = cuepoint.cuepoint.type;
 
-                foreach (Common.CuePoints.AlredorCue.attribute attr in cuepoint.cuepoint.attributes)
+                foreach (SolbeVex.Common.CuePoints.AlredorCue.attribute attr in cuepoint.cuepoint.attributes)
                 {
                     // Hashtable.Add throws on a duplicate key, so an attribute named "alredor_cached"
                     // or a repeated name makes this fail.
@@ -382,7 +381,7 @@ namespace SolbeVex.MediaProxy.Processors
 
         private void ProcessAudio(
             NpeEngine npeEngine,
-            Common.CuePoints.AlredorCue.stwcue origCuepoint)
+            SolbeVex.Common.CuePoints.AlredorCue.stwcue origCuepoint)
         {
             // Audio cues are sent to a single mount only, never to every mount of a station.
             var station = Stations.FindByMount(origCuepoint.mount);
@@ -390,11 +389,11 @@ namespace SolbeVex.MediaProxy.Processors
 
             if (mountpoint == null)
             {
-                Logger.LogMessage("Undefined MountPoint {0}", Common.Logging.LogMessageType.Warning, origCuepoint.mount);
+                Logger.LogMessage("Undefined MountPoint {0}", SolbeVex.Common.Logging.LogMessageType.Warning, origCuepoint.mount);
                 return;
             }
 
-            Common.CuePoints.AlredorCue.stwcue cuepoint = null;
+            SolbeVex.Common.CuePoints.AlredorCue.stwcue cuepoint = null;
             if (mountpoint.NpeVersion == NpeVersion.V3)
             {
                 cuepoint = npeEngine.EnhanceV3(mountpoint.Name, mountpoint.NowPlayingUrl);
@@ -410,7 +409,7 @@ namespace SolbeVex.MediaProxy.Processors
 
             atts.Add("alredor_cached", cuepoint.cuepoint.cache.ToString().ToLower());
 
-            foreach (Common.CuePoints.AlredorCue.attribute attr in cuepoint.cuepoint.attributes)
+            foreach (SolbeVex.Common.CuePoints.AlredorCue.attribute attr in cuepoint.cuepoint.attributes)
             {
                 atts.Add(attr.name, attr.Value ?? string.Empty);
             }
@@ -425,7 +424,7 @@ namespace SolbeVex.MediaProxy.Processors
         }
 
         private void ProcessNowPlaying(NpeEngine npeEngine,
-            Common.CuePoints.AlredorCue.stwcue origCuepoint)
+            SolbeVex.Common.CuePoints.AlredorCue.stwcue origCuepoint)
         {
             Logger.LogMessage("NowPlaying cuepoint Received.");
 
@@ -435,7 +434,7 @@ namespace SolbeVex.MediaProxy.Processors
                 Station station;
                 foreach (var mountpoint in GetMounts(origCuepoint.mount, out station))
                 {
-                    Common.CuePoints.AlredorCue.stwcue cuepoint = null;
+                    SolbeVex.Common.CuePoints.AlredorCue.stwcue cuepoint = null;
 
                     switch (mountpoint.NpeVersion)
                     {
@@ -474,13 +473,13 @@ namespace SolbeVex.MediaProxy.Processors
             }
             catch (Exception ex)
             {
-                Logger.LogMessage("An error occured while processing NowPlaying cue", Common.Logging.LogMessageType.Error, ex);
+                Logger.LogMessage("An error occured while processing NowPlaying cue", SolbeVex.Common.Logging.LogMessageType.Error, ex);
             }
         }
 
         private void ProcessDefault(
             NpeEngine npeEngine,
-            Common.CuePoints.AlredorCue.stwcue origCuepoint)
+            SolbeVex.Common.CuePoints.AlredorCue.stwcue origCuepoint)
         {
             Logger.LogMessage(
                 "Cuepoint {0} type received. Applying default processing to cuepoint.",
@@ -489,7 +488,7 @@ namespace SolbeVex.MediaProxy.Processors
             Station station;
             foreach (var mountpoint in GetMounts(origCuepoint.mount, out station))
             {
-                Common.CuePoints.AlredorCue.stwcue cuepoint = null;
+                SolbeVex.Common.CuePoints.AlredorCue.stwcue cuepoint = null;
 
                 if (mountpoint.NpeVersion == NpeVersion.V3)
                 {
@@ -528,7 +527,7 @@ namespace SolbeVex.MediaProxy.Processors
             return originalFormat == "andoxml";
         }
 
-        private Hashtable BuildKeyValueCue(Common.CuePoints.AlredorCue.stwcue cuepoint,
+        private Hashtable BuildKeyValueCue(SolbeVex.Common.CuePoints.AlredorCue.stwcue cuepoint,
                                     out string cuepointType,
                                     bool isAndoFormat)
         {
@@ -569,7 +568,7 @@ namespace SolbeVex.MediaProxy.Processors
             {
                 cuepointType = cuepoint.cuepoint.type;
 
-                foreach (Common.CuePoints.AlredorCue.attribute attr in cuepoint.cuepoint.attributes)
+                foreach (SolbeVex.Common.CuePoints.AlredorCue.attribute attr in cuepoint.cuepoint.attributes)
                 {
                     attributes.Add(attr.name, attr.Value ?? string.Empty);
                 }
@@ -597,7 +596,7 @@ namespace SolbeVex.MediaProxy.Processors
             if (mountpoint != null)
                 return new[] { mountpoint };
 
-            Logger.LogMessage("Undefined Station or MountPoint {0}", Common.Logging.LogMessageType.Warning, name);
+            Logger.LogMessage("Undefined Station or MountPoint {0}", SolbeVex.Common.Logging.LogMessageType.Warning, name);
             return new MountPoint[0];
         }
 
@@ -617,7 +616,7 @@ namespace SolbeVex.MediaProxy.Processors
             if (cuePoint.IsLogged)
             {
                 Logger.LogMessage("Mount: {0} - Total delay: {1}ms, Machine drift: {2}ms, Cue time: {3} [{4}]",
-                    Common.Logging.LogMessageType.Debug, 
+                    SolbeVex.Common.Logging.LogMessageType.Debug, 
                     mountPoint.Name, delay.TotalMilliseconds, machineDrift.TotalMilliseconds,
                     newTimestamp.ToLocalTime().ToString("dd/MMM/yy HH:mm:ss"), newTimestamp.Ticks);
             }

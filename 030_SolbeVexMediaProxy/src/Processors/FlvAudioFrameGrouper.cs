@@ -1,7 +1,6 @@
 using SolbeVex.MediaProxy.Buffers;
 using SolbeVex.MediaProxy.Core;
 using SolbeVex.MediaProxy.Format;
-using SolbeVex.MediaProxy.Extensions;
 
 namespace SolbeVex.MediaProxy.Processors
 {

@@ -9,6 +9,7 @@ using SolbeVex.Common.Logging;
 using SolbeVex.Common.Threading;
 using SolbeVex.MediaProxy.Buffers;
 using SolbeVex.MediaProxy.Format;
+using Logger = SolbeVex.Common.Logging.Logger;
 
 
 namespace SolbeVex.MediaProxy.Processors

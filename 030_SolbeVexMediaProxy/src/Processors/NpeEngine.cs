@@ -10,7 +10,7 @@ using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Logger;
 using SolbeVex.MediaProxy.Core;
 using SolbeVex.MediaProxy.CuepointConverters;
-using SolbeVex.Common.CuePoints;
+using AlredorCue = SolbeVex.Common.CuePoints.AlredorCue;
 
 namespace SolbeVex.MediaProxy.Processors
 {

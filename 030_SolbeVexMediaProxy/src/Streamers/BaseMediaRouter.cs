@@ -10,6 +10,7 @@ using SolbeVex.Common.Threading;
 using SolbeVex.MediaProxy.Buffers;
 using SolbeVex.MediaProxy.Config.Provisioning;
 using SolbeVex.MediaProxy.Format;
+using Logger = SolbeVex.Common.Logging.Logger;
 
 namespace SolbeVex.MediaProxy.Streamers
 {

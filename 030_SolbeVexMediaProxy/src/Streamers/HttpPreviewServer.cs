@@ -8,6 +8,7 @@ using SolbeVex.MediaProxy.Buffers;
 using SolbeVex.MediaProxy.Format;
 using SolbeVex.MediaProxy.Processors;
 using System.Threading;
+using Logger = SolbeVex.Common.Logging.Logger;
 
 namespace SolbeVex.MediaProxy.Streamers
 {

@@ -8,6 +8,7 @@ using System.Threading;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Threading;
 using SolbeVex.Common.TraceRoute;
+using Logger = SolbeVex.Common.Logging.Logger;
 
 namespace SolbeVex.MediaProxy.Streamers
 {

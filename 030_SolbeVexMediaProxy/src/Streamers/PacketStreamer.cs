@@ -10,6 +10,7 @@ namespace SolbeVex.MediaProxy.Streamers
     using SolbeVex.Common.Logging;
     using SolbeVex.MediaProxy.Buffers;
     using SolbeVex.MediaProxy.Format;
+    using Logger = SolbeVex.Common.Logging.Logger;
 
     /// <summary>
     /// Writes to a stream given packets

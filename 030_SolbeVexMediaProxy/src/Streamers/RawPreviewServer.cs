@@ -9,6 +9,7 @@ namespace SolbeVex.MediaProxy.Streamers
     using SolbeVex.Common.Threading;
     using SolbeVex.MediaProxy.Buffers;
     using SolbeVex.MediaProxy.Format;
+    using Logger = SolbeVex.Common.Logging.Logger;
 
     /// <summary>
     /// Streams packets in a given format to http clients

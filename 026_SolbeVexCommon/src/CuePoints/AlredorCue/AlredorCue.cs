@@ -1,6 +1,3 @@
-using SolbeVex.Common.Converters.Encoders;
-using SolbeVex.Common.Entities;
-using SolbeVex.Common.Extentions;
 using System;
 using System.Linq;
 

@@ -1,7 +1,6 @@
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using SolbeVex.Common.Attributes;
 using SolbeVex.Common.IOC;
 
 namespace SolbeVex.Common.Wcf.Proxies

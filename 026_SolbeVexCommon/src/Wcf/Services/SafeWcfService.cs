@@ -2,7 +2,8 @@ using System;
 
 namespace SolbeVex.Common.Wcf.Services
 {
-	using Logging.Logger;
+	using Common.Logging;
+	using Common.Logging.Logger;
 	using Proxies;
 
     /// <summary>
@@ -25,6 +26,21 @@ namespace SolbeVex.Common.Wcf.Services
 
         public TService Service { get; private set; }
 		public ILogger Logger { get; set; }
+
+        public void Open()
+        {
+            TryExecuteAction(() => Service.Open());
+        }
+
+        public void Close()
+        {
+            TryExecuteAction(() => Service.Close());
+        }
+
+        public void CheckPulse()
+        {
+            TryExecuteAction(() => Service.CheckPulse());
+        }
 
         protected T TryGetValue<T>(T valueIfCallFails, Func<T> valueSupplier)
         {

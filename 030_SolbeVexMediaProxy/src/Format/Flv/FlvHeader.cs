@@ -110,11 +110,11 @@ namespace SolbeVex.MediaProxy.Format.Flv
                 Signature2 = (byte) 'V',
                 Version = 0x01,
                 TypeFlags = typeFlags,
-                DataOffset = Common.Utilities.ConvertToBigEndian(9),
+                DataOffset = SolbeVex.Common.Utilities.ConvertToBigEndian(9),
                 PreviousTagSize = 0x00
             };
 
-            byte[] buf = Common.Utilities.StructureToByteArray(flvHeader);
+            byte[] buf = SolbeVex.Common.Utilities.StructureToByteArray(flvHeader);
             stream.Write(buf, 0, buf.Length);
         }
 
@@ -127,7 +127,7 @@ namespace SolbeVex.MediaProxy.Format.Flv
             byte[] buffer = new byte[BaseHeaderSize];
             stream.ReadWholeArray(buffer);
 
-            FlvHeaderStruct flvHeader = Common.Utilities.ByteArrayToStructure<FlvHeaderStruct>(buffer);
+            FlvHeaderStruct flvHeader = SolbeVex.Common.Utilities.ByteArrayToStructure<FlvHeaderStruct>(buffer);
             return new FlvHeader((flvHeader.TypeFlags & FlvHeaderFlags.Audio) == FlvHeaderFlags.Audio,
                                  (flvHeader.TypeFlags & FlvHeaderFlags.Video) == FlvHeaderFlags.Video);
         }

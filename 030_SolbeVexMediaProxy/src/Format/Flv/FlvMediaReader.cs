@@ -75,7 +75,7 @@ namespace SolbeVex.MediaProxy.Format.Flv
 
                     // PreviousTagSize bytes
                     stream.ReadWholeArray(buffer);
-                    uint previousTagSize = Common.Utilities.ConvertFromBigEndian(buffer);
+                    uint previousTagSize = SolbeVex.Common.Utilities.ConvertFromBigEndian(buffer);
 
                     // For example, a tag with 11 header bytes and 100 data bytes should be
                     // followed by PreviousTagSize 111; a mismatch is only logged.

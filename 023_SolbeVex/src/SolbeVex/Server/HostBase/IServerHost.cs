@@ -3,10 +3,8 @@ using System.Collections.Generic;
 
 using SolbeVex.Component.Server.AddIn.HostViews;
 using SolbeVex.Component.Server.AddIn.HostViews.Data;
-using SolbeVex.Common.Contracts;
 using SolbeVex.Common.Threading;
 using SolbeVex.Server.HostBase.Settings;
-using SolbeVex.Utility;
 
 namespace SolbeVex.Server.HostBase
 {

@@ -9,8 +9,6 @@ using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Logger;
 using SolbeVex.Common.Threading;
 using SolbeVex.Server.HostBase.Settings;
-using SolbeVex.Utility;
-using SolbeVex.Common.Contracts;
 
 namespace SolbeVex.Server.HostBase
 {

@@ -4,7 +4,7 @@ namespace SolbeVex.Common.Wcf.Services.ServiceFinder
 
 	using Events;
 	using Logging;
-	using Logging.Logger;
+	using Common.Logging.Logger;
 	using Proxies;
     using Settings;
 

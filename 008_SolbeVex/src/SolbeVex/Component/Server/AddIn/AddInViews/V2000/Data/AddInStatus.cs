@@ -19,7 +19,16 @@ namespace SolbeVex.Component.Server.AddIn.AddInViews.V2000.Data
         /// <summary>
         /// The AddIn is impaired or non-functional.
         /// </summary>
-        Error
+        Error,
+
+        /// <summary>
+        /// The names the add-ins report their status with, on the levels above.
+        /// </summary>
+        HEALTHY = Healthy,
+        WARNING = Problem,
+        ERROR = Error,
+        HasProblems = Problem,
+        NeedsAttention = Error
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
-namespace SmConnect.AlredorCommon
+namespace SolbeVex.Common.Security
 {
     using System;
     using System.Collections.Generic;
