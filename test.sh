@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 missing=""
-for package in mono-complete; do
+for package in mono-complete libebur128-1; do
     dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then

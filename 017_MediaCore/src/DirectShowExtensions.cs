@@ -86,7 +86,7 @@ namespace MediaCore
             finally
             {
                 // Releases the bag on every path, including when Read or the cast throws.
-                if (objPropBagCam != null) Marshal.ReleaseComObject(objPropBagCam);
+                if (objPropBagCam != null && Marshal.IsComObject(objPropBagCam)) Marshal.ReleaseComObject(objPropBagCam);
             }
         }
 
@@ -109,7 +109,7 @@ namespace MediaCore
             catch { return false; }
             finally
             {
-                if (objPropBagCam != null) Marshal.ReleaseComObject(objPropBagCam);
+                if (objPropBagCam != null && Marshal.IsComObject(objPropBagCam)) Marshal.ReleaseComObject(objPropBagCam);
             }
         }
         #endregion
@@ -166,7 +166,7 @@ namespace MediaCore
             }
             finally
             {
-                Marshal.ReleaseComObject(ppEnum);
+                if (Marshal.IsComObject(ppEnum)) Marshal.ReleaseComObject(ppEnum);
             }
         }
         
@@ -286,7 +286,18 @@ namespace MediaCore
             Exception temp;
             // Fixed at 256 characters, which matches the maximum passed to AMGetErrorText.
             var builder = new System.Text.StringBuilder(256, 256);
-            if (AMGetErrorText(hr, builder, 256) > 0)
+            int length;
+            try
+            {
+                length = AMGetErrorText(hr, builder, 256);
+            }
+            catch (DllNotFoundException)
+            {
+                // No quartz on this system: the runtime's mapping below gives the text.
+                length = 0;
+            }
+
+            if (length > 0)
             {
                 temp = new COMException(builder.ToString(), hr);
             }

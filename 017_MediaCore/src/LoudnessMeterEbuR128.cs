@@ -128,7 +128,8 @@ namespace MediaCore
                 // Copies only the bytes of this block; any values in the buffer beyond them are
                 // left over from earlier calls.
                 Buffer.BlockCopy(samples.Data, 0, sampleBuffer, 0, samples.DataLength);
-                ebur128_add_frames_short(handle, sampleBuffer, count);
+                // libebur128 counts frames: one sample of every channel.
+                ebur128_add_frames_short(handle, sampleBuffer, count / channels);
             }
         }
 

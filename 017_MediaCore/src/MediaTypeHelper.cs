@@ -96,22 +96,20 @@ namespace MediaCore
 
             if (size > 0)
             {
-                // ToInt32 truncates the pointer in a 64-bit process; this offset arithmetic
-                // assumes a 32-bit process.
-                Marshal.Copy(new IntPtr(mediaType.formatPtr.ToInt32() + Marshal.SizeOf(typeof(WaveFormatEx))), extra, 0, size);
+                Marshal.Copy(new IntPtr(mediaType.formatPtr.ToInt64() + Marshal.SizeOf(typeof(WaveFormatEx))), extra, 0, size);
             }
 
             var format = string.Empty;
 
-            switch ((WAVE_FORMAT)waveFormat.wFormatTag)
+            switch ((WaveFormatTag)waveFormat.wFormatTag)
             {
-                case WAVE_FORMAT.PCM:
+                case WaveFormatTag.PCM:
                     format = "PCM";
                     break;
-                case WAVE_FORMAT.AAC:
+                case WaveFormatTag.RAW_AAC1:
                     format = "AAC";
                     break;
-                case WAVE_FORMAT.MP3:
+                case WaveFormatTag.MPEGLAYER3:
                     format = "MP3";
                     break;
                 default:
@@ -186,7 +184,7 @@ namespace MediaCore
             var extra = new byte[dwExtra];
             if (dwExtra > 0)
             {
-                Marshal.Copy(new IntPtr(mediaType.formatPtr.ToInt32() + dwFormatOffset), extra, 0, dwExtra);
+                Marshal.Copy(new IntPtr(mediaType.formatPtr.ToInt64() + dwFormatOffset), extra, 0, dwExtra);
             }
 
             return new VideoFormat(minFrameRate, maxFrameRate) { Format = format, Width = width, Height = height, FrameRate = fps, Bitrate = bitrate, ExtraData = extra };

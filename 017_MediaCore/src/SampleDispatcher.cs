@@ -45,7 +45,7 @@ namespace MediaCore
             SampleReceived(this, sampleEventArgs);
 
             // Drops the runtime wrapper's reference; pSample must not be used after this call.
-            return Marshal.ReleaseComObject(pSample);
+            return Marshal.IsComObject(pSample) ? Marshal.ReleaseComObject(pSample) : 0;
         }
 
         int ISampleGrabberCB.BufferCB(double sampleTime, IntPtr pBuffer, int bufferLen)

@@ -14,7 +14,7 @@ namespace MediaCore
         public int SampleCB(double SampleTime, IMediaSample pSample)
         {
             SampleRecieved(this, new EventArgs<IMediaSample>(pSample));
-            return Marshal.ReleaseComObject(pSample);
+            return Marshal.IsComObject(pSample) ? Marshal.ReleaseComObject(pSample) : 0;
         }
         /// <summary>
         /// Only the SampleCB callback path is used, so this does nothing.

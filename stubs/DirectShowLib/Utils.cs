@@ -56,7 +56,7 @@ namespace DirectShowLib
             }
 
             var bytes = guid.ToByteArray();
-            if (guid == MediaTypes.FourCC(bytes[0], bytes[1], bytes[2], bytes[3]) &&
+            if (guid == MediaTypeBuilder.FourCC(bytes[0], bytes[1], bytes[2], bytes[3]) &&
                 bytes.Take(4).All(b => b >= 0x20 && b < 0x7f))
             {
                 return Encoding.ASCII.GetString(bytes, 0, 4);

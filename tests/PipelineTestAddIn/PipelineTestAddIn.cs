@@ -10,7 +10,8 @@ namespace PipelineTestAddIn
     /// <summary>
     /// A server add-in for the pipeline tests: it logs what it reads from its host, announces a
     /// client add-in and its mounts, reports Healthy once, and leaves a file named "unloaded" in its
-    /// storage directory when its AppDomain is unloaded.
+    /// storage directory when its AppDomain is unloaded. A package source ending in "?fail" makes
+    /// Initialize fail.
     /// </summary>
     [AddIn("PipelineTestAddIn", Version = "1.0.0", Publisher = "SolbeVex", Description = "Pipeline test add-in")]
     public class PipelineTestAddIn : ServerAddInBase
@@ -34,15 +35,17 @@ namespace PipelineTestAddIn
                 if (Directory.Exists(storageDirectory))
                     File.WriteAllText(Path.Combine(storageDirectory, "unloaded"), AppDomain.CurrentDomain.FriendlyName);
             };
-            host.StationsChanged += (s, e) => Log("Stations: " + string.Join(",", host.GetStations().Select(station => station.Name + ";" + station.Password)));
 
-            Log("Initialized in " + AppDomain.CurrentDomain.FriendlyName + " for host " + host.HostId);
+            if (packageSource.Query == "?fail")
+                throw new InvalidOperationException("Initialize fails as the package source asks");
+
+            host.StationsChanged += (s, e) => Log("Stations: " + string.Join(",", host.GetStations().Select(station => station.Name + ";" + station.Password)));
         }
 
         public override void Start()
         {
             host.SaveSetting("state", "started");
-            Log("Started: endpoint " + host.GetServiceEndpoint("stationmanager") + ", port " + host.GetSetting("MediaProxy", "port"));
+            Log("Started in " + AppDomain.CurrentDomain.FriendlyName + " for host " + host.HostId + ": endpoint " + host.GetServiceEndpoint("stationmanager") + ", port " + host.GetSetting("MediaProxy", "port"));
 
             RaiseClientAddInAdded(new ClientAddInInfoEventArgs(new ClientAddInInfo(InstanceId, "PipelineTestAddInUI", new Version(1, 0, 0), packageSource, new[] { "Users" })));
             IsSupplierOfMountsState = true;

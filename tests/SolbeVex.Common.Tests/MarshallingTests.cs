@@ -57,7 +57,7 @@ namespace SolbeVex.Common.Tests
         }
 
         [Fact]
-        public void UInt32MarshalerStoresBigEndianAndRejectsOtherTypes()
+        public void UIntMarshalersStoreBigEndianAndRejectOtherTypes()
         {
             var marshaler = new BigEndianUInt32Marshaler();
             var native = marshaler.MarshalManagedToNative(0x80345678u);
@@ -73,6 +73,21 @@ namespace SolbeVex.Common.Tests
                 marshaler.CleanUpNativeData(native);
             }
             Assert.Throws<ArgumentException>(() => marshaler.MarshalManagedToNative(5));
+
+            var marshaler24 = new BigEndianUInt24Marshaler();
+            native = marshaler24.MarshalManagedToNative(UInt24.FromUInt32(0x123456));
+            try
+            {
+                var raw = new byte[3];
+                Marshal.Copy(native, raw, 0, 3);
+                Assert.Equal(new byte[] { 0x12, 0x34, 0x56 }, raw);
+                Assert.Equal(new byte[] { 0x12, 0x34, 0x56 }, ((UInt24) marshaler24.MarshalNativeToManaged(native)).Bytes);
+            }
+            finally
+            {
+                marshaler24.CleanUpNativeData(native);
+            }
+            Assert.Throws<ArgumentException>(() => marshaler24.MarshalManagedToNative(0x123456u));
         }
 
         [Fact]

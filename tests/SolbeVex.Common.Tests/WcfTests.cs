@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Common.Logging.Logger;
+using SolbeVex.Common.Wcf;
+using SolbeVex.Common.Wcf.Attributes;
+using SolbeVex.Common.Wcf.Helpers;
 using SolbeVex.Common.Wcf.Services;
 using SolbeVex.Common.Wcf.Services.Logging;
 using SolbeVex.Common.Wcf.Services.ServiceFinder;
@@ -50,6 +55,23 @@ namespace SolbeVex.Common.Tests
             }
         }
 
+        [ServiceContract]
+        public interface IFailing
+        {
+            [OperationContract]
+            void Fail();
+        }
+
+        [ErrorHandlerBehavior]
+        [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+        private class FailingService : IFailing
+        {
+            public void Fail()
+            {
+                throw new InvalidOperationException("no station");
+            }
+        }
+
         private static WcfClientSettings Settings(Guid instanceId)
         {
             return new WcfClientSettings { Host = "127.0.0.1", InstanceId = instanceId };
@@ -59,6 +81,39 @@ namespace SolbeVex.Common.Tests
         {
             for (var i = 0; i < 200 && !condition(); i++)
                 Thread.Sleep(50);
+        }
+
+        [Fact]
+        public void ServiceErrorsReachErrorHandlerHelperAndTheClientGetsTheirDetail()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var address = "net.tcp://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/Failing";
+            probe.Stop();
+
+            var errors = new BlockingCollection<string>();
+            EventHandler<Events.EventArgs<Exception>> onError = (s, e) => errors.Add(s + ": " + e.EventData.Message);
+            ErrorHandlerHelper.OnError += onError;
+            var host = new ServiceHost<FailingService>(new FailingService());
+            host.AddServiceEndpoint(typeof(IFailing), WcfCommonSettings.NetTcpBinding(), address);
+            host.IncludeExceptionDetailInFaults = true;
+            host.Open();
+            var factory = new ChannelFactory<IFailing>(WcfCommonSettings.NetTcpBinding(), address);
+            try
+            {
+                var fault = Assert.Throws<FaultException<ExceptionDetail>>(() => factory.CreateChannel().Fail());
+                Assert.Equal("no station", fault.Detail.Message);
+
+                string error;
+                Assert.True(errors.TryTake(out error, TimeSpan.FromSeconds(10)));
+                Assert.Equal(typeof(FailingService) + ": no station", error);
+            }
+            finally
+            {
+                ErrorHandlerHelper.OnError -= onError;
+                factory.Abort();
+                host.Abort();
+            }
         }
 
         [Fact]

@@ -57,8 +57,7 @@ namespace SolbeVex.Server.HostBase.Tests
 
             Assert.NotNull(proxy);
             Assert.Same(proxy, Assert.Single(manager.ServerAddIns));
-            Assert.Contains("Initialized in AddIn PipelineTestAddIn 1.0.0 for host " + hostId, log.Messages);
-            Assert.Contains("Started: endpoint net.tcp://127.0.0.1:31312/StationService, port 8000", log.Messages);
+            Assert.Contains("Started in AddIn PipelineTestAddIn 1.0.0 for host " + hostId + ": endpoint net.tcp://127.0.0.1:31312/StationService, port 8000", log.Messages);
             Assert.Equal("started", manager.GetSetting(AddInName, "state"));
             var clientAddIn = Assert.Single(added);
             Assert.Equal("PipelineTestAddInUI", clientAddIn.Name);
@@ -107,7 +106,7 @@ namespace SolbeVex.Server.HostBase.Tests
                 Assert.NotNull(manager.AddServerAddIn(AddInName, AddInVersion, uri));
                 Assert.True(File.Exists(Path.Combine(temp, "cache", AddInName + ".alredor.gz")));
                 Assert.True(File.Exists(Path.Combine(root, "AddIns", "PipelineTestAddIn-1.0.0", "PipelineTestAddIn.dll")));
-                Assert.Contains(log.Messages, m => m.StartsWith("Initialized in "));
+                Assert.Contains(log.Messages, m => m.StartsWith("Started in "));
 
                 // The package holds version 1.0.0 only: the running 1.0.0 is stopped for 2.0.0,
                 // which is then not found after its download.
@@ -123,17 +122,28 @@ namespace SolbeVex.Server.HostBase.Tests
         }
 
         [Fact]
+        public void AddInFailingToInitializeIsUnloaded()
+        {
+            var manager = new ServerAddInsManager(LoaderSettings(PipelineRoot, true, Timeout.InfiniteTimeSpan), host, logger);
+
+            Assert.Null(manager.AddServerAddIn(AddInName, AddInVersion, new Uri("http://127.0.0.1:9/distfiles/PipelineTestAddIn.alredor.gz?fail")));
+
+            Assert.Empty(manager.ServerAddIns);
+            Assert.True(File.Exists(Path.Combine(temp, "AddInsData", AddInName, "unloaded")));
+        }
+
+        [Fact]
         public void AddInSilentPastTheErrorTimeoutIsReloaded()
         {
             var manager = new ServerAddInsManager(LoaderSettings(PipelineRoot, true, TimeSpan.FromSeconds(1)), host, logger);
             Assert.NotNull(manager.AddServerAddIn(AddInName, AddInVersion, new Uri("http://127.0.0.1:9/distfiles/PipelineTestAddIn.alredor.gz")));
 
-            for (var i = 0; i < 300 && log.Messages.Count(m => m.StartsWith("Initialized in ")) < 2; i++)
+            for (var i = 0; i < 300 && log.Messages.Count(m => m.StartsWith("Started in ")) < 2; i++)
                 Thread.Sleep(100);
             manager.RemoveServerAddIn(AddInName);
 
             Assert.Contains(log.Messages, m => m.StartsWith("Reloading PipelineTestAddIn"));
-            Assert.True(log.Messages.Count(m => m.StartsWith("Initialized in AddIn PipelineTestAddIn")) >= 2);
+            Assert.True(log.Messages.Count(m => m.StartsWith("Started in AddIn PipelineTestAddIn")) >= 2);
         }
 
         private ServerAddInLoaderSettings LoaderSettings(string pipelineRoot, bool loadAsProcess, TimeSpan errorTimeout)

@@ -137,10 +137,15 @@ namespace MediaCore.Graphs
 
             mediaControl.Stop();
 
-            Marshal.ReleaseComObject(mediaEvent);
-            Marshal.ReleaseComObject(mediaControl);
-            Marshal.ReleaseComObject(graphBuilder);
-            Marshal.ReleaseComObject(captureGraphBuilder);
+            // Only the runtime's wrappers of COM objects are released; the DirectShow stand-in's
+            // objects are managed.
+            if (Marshal.IsComObject(graphBuilder))
+            {
+                Marshal.ReleaseComObject(mediaEvent);
+                Marshal.ReleaseComObject(mediaControl);
+                Marshal.ReleaseComObject(graphBuilder);
+                Marshal.ReleaseComObject(captureGraphBuilder);
+            }
 
             mediaControl = null;
             graphBuilder = null;

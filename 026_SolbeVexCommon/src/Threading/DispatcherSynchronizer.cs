@@ -69,19 +69,28 @@ namespace SolbeVex.Common.Threading {
         public void DispatcherThread() {
             Dispatcher = Dispatcher.CurrentDispatcher;
 
-            if (apartmentState == ApartmentState.STA) {
+            if (apartmentState == ApartmentState.STA && Environment.OSVersion.Platform == PlatformID.Win32NT) {
                 // HwndSource needs an STA thread, so the window exists only in that mode; Handle
-                // stays zero otherwise.
-                var messageSpy = new HwndSource(default(HwndSourceParameters));
-                messageSpy.AddHook(WndProc);
-                Handle = messageSpy.Handle;
-                dispatcherReady.Set();
-                Dispatcher.Run();
-                messageSpy.Dispose();
+                // stays zero otherwise. Without Windows (Mono) there is no HwndSource: the
+                // dispatcher runs without the window and OnMessage is never raised.
+                RunWithMessageWindow();
             } else {
                 dispatcherReady.Set();
                 Dispatcher.Run();
             }
+        }
+
+        /// <summary>
+        /// Kept apart from DispatcherThread so that only Windows loads PresentationCore's HwndSource.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private void RunWithMessageWindow() {
+            var messageSpy = new HwndSource(default(HwndSourceParameters));
+            messageSpy.AddHook(WndProc);
+            Handle = messageSpy.Handle;
+            dispatcherReady.Set();
+            Dispatcher.Run();
+            messageSpy.Dispose();
         }
 
         protected IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) {

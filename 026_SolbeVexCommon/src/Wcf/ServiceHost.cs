@@ -12,6 +12,13 @@ namespace SolbeVex.Common.Wcf
         public ServiceHost(T singleton, params Uri[] baseAddresses)
             : base(singleton, baseAddresses)
         {
+            // Mono's ServiceHost leaves out the behavior attributes of the service class (such as
+            // ErrorHandlerBehavior), which .NET adds itself.
+            foreach (IServiceBehavior behavior in Description.ServiceType.GetCustomAttributes(typeof(IServiceBehavior), true))
+            {
+                if (!Description.Behaviors.Contains(behavior.GetType()))
+                    Description.Behaviors.Add(behavior);
+            }
         }
 
         /// <summary>

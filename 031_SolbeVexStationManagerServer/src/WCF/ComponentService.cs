@@ -5,22 +5,20 @@ using System.Security.Permissions;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.Threading;
-using StationManager.Server.HostBase;
-using StationManager.Server.HostBase.WCF;
-using StationManagerCommonLibs.ClientServerChannels.Common;
-using StationManagerCommonLibs.WcfServices.DataContracts;
 using SolbeVex.Component.Server.AddIn.HostViews.Data;
 using SolbeVex.Common.Collections;
 using SolbeVex.Common.Threading;
 using SolbeVex.Common.Wcf.Attributes;
 using SolbeVex.Server.HostBase;
 using SolbeVex.StationManagerServer.Config;
+using WindowsSignIn;
 
 namespace SolbeVex.StationManagerServer.WCF
 {
     using StationManagerCommonLibs.WcfServices;
 
     [ErrorHandlerBehavior]
+    [EnforcePrincipalPermissions]
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class ComponentService : IComponentService
     {
@@ -70,7 +68,7 @@ namespace SolbeVex.StationManagerServer.WCF
                 }
 
                 // Register callback.
-                this.callbacks.Add(callback, ServiceSecurityContext.Current.WindowsIdentity);
+                this.callbacks.Add(callback, SignIn.CallerIdentity);
 
                 // Send inital stream info.
                 callback.OnStreamStatusChanged(this.currentTotalNumberOfMounts, this.currentNumberOfStreamingMounts);
@@ -270,7 +268,7 @@ namespace SolbeVex.StationManagerServer.WCF
 
         private bool CheckClientAddInUsePermitted(IComponentServiceCallback callback, IEnumerable<string> componentPermittedGroups)
         {
-            WindowsPrincipal clientPrinicpal = new WindowsPrincipal(callbacks[callback]);
+            IPrincipal clientPrinicpal = SignIn.GetPrincipal(callbacks[callback]);
 
             return componentPermittedGroups.Any(clientPrinicpal.IsInRole);
         }

@@ -12,6 +12,7 @@ using SolbeVex.Common.Threading;
 using SolbeVex.Common.WCF.StationManager;
 using SolbeVex.StationManagerServer.Config;
 using SolbeVex.StationManagerServer.Services;
+using WindowsSignIn;
 
 namespace SolbeVex.StationManagerServer.WCF
 {
@@ -20,6 +21,7 @@ namespace SolbeVex.StationManagerServer.WCF
     // ConcurrencyMode is set to multiple so duplex communication with heartbeat detection can happen on a separate thread.
     // UseSynchronizationContext is set to false to avoid dead-locks when client and server make reciprocal calls simultaneously.
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+    [EnforcePrincipalPermissions]
     public class StationService : DuplexWcfServerProxy<IStationService, IStationServiceCallback>, IStationService
     {
         private const string ADMINISTRATORS_GROUP = "ALREDOR-Client-Administrators";

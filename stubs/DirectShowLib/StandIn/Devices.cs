@@ -141,7 +141,9 @@ namespace DirectShowLib.StandIn
 
         public void GetDisplayName(IBindCtx pbc, IMoniker pmkToLeft, out string ppszDisplayName)
         {
-            ppszDisplayName = string.Format(@"@device:sw:{0:B}\{1:B}", device.Category, device.Id);
+            // Just the device's GUID: MediaCore uses a display name as device id and puts audio
+            // device ids into service addresses unescaped (on Windows they are DirectSound GUIDs).
+            ppszDisplayName = device.Id.ToString();
         }
 
         public void GetClassID(out Guid pClassID)
@@ -288,7 +290,7 @@ namespace DirectShowLib.StandIn
 
         protected internal override AMMediaType GetMediaType(Pin pin)
         {
-            return MediaTypes.Copy(output.Format);
+            return MediaTypeBuilder.Copy(output.Format);
         }
 
         protected internal override bool CheckInput(Pin input, AMMediaType mediaType)
@@ -298,7 +300,7 @@ namespace DirectShowLib.StandIn
 
         protected override MediaSample CreateSample(long start)
         {
-            var format = MediaTypes.ReadFormat<WaveFormatEx>(output.Format);
+            var format = MediaTypeBuilder.ReadFormat<WaveFormatEx>(output.Format);
             var frames = output.BufferSize / format.nBlockAlign;
             var buffer = new byte[frames * format.nBlockAlign];
             var master = device.Master;
@@ -388,7 +390,7 @@ namespace DirectShowLib.StandIn
         public AudioCapturePin(Filter filter)
             : base(filter, PinDirection.Output, "Capture")
         {
-            Format = MediaTypes.Pcm(44100, 2, 16);
+            Format = MediaTypeBuilder.Pcm(44100, 2, 16);
         }
 
         public AMMediaType Format { get; private set; }
@@ -397,7 +399,7 @@ namespace DirectShowLib.StandIn
         {
             get
             {
-                var format = MediaTypes.ReadFormat<WaveFormatEx>(Format);
+                var format = MediaTypeBuilder.ReadFormat<WaveFormatEx>(Format);
                 return bufferSize >= format.nBlockAlign ? bufferSize : format.nAvgBytesPerSec / 10 / format.nBlockAlign * format.nBlockAlign;
             }
         }
@@ -414,14 +416,14 @@ namespace DirectShowLib.StandIn
                 return HResults.VFW_E_NO_ACCEPTABLE_TYPES;
             }
 
-            var format = MediaTypes.ReadFormat<WaveFormatEx>(pmt);
+            var format = MediaTypeBuilder.ReadFormat<WaveFormatEx>(pmt);
             if (format.wFormatTag != 1 || format.wBitsPerSample != 16 || format.nChannels < 1 || format.nChannels > 2 || !rates.Contains(format.nSamplesPerSec))
             {
                 return HResults.VFW_E_NO_ACCEPTABLE_TYPES;
             }
 
             DsUtils.FreeAMMediaType(Format);
-            Format = MediaTypes.Pcm(format.nSamplesPerSec, format.nChannels, 16);
+            Format = MediaTypeBuilder.Pcm(format.nSamplesPerSec, format.nChannels, 16);
             return HResults.S_OK;
         }
 
@@ -441,7 +443,7 @@ namespace DirectShowLib.StandIn
                 return HResults.S_FALSE;
             }
 
-            ppmt = MediaTypes.Pcm(rates[iIndex / 2], 2 - iIndex % 2, 16);
+            ppmt = MediaTypeBuilder.Pcm(rates[iIndex / 2], 2 - iIndex % 2, 16);
             return HResults.S_OK;
         }
 
@@ -486,12 +488,12 @@ namespace DirectShowLib.StandIn
 
         protected internal override AMMediaType GetMediaType(Pin pin)
         {
-            return MediaTypes.Copy(output.Format);
+            return MediaTypeBuilder.Copy(output.Format);
         }
 
         protected override MediaSample CreateSample(long start)
         {
-            var format = MediaTypes.ReadFormat<VideoInfoHeader>(output.Format);
+            var format = MediaTypeBuilder.ReadFormat<VideoInfoHeader>(output.Format);
             var buffer = new byte[format.BmiHeader.ImageSize];
             var grey = (byte)device.ProcAmp[VideoProcAmpProperty.Brightness];
             for (var i = 0; i < buffer.Length; i++)
@@ -542,7 +544,7 @@ namespace DirectShowLib.StandIn
         public VideoCapturePin(Filter filter)
             : base(filter, PinDirection.Output, "Capture")
         {
-            Format = MediaTypes.Video(MediaSubType.RGB24, 320, 240, 24, MinFrameInterval);
+            Format = MediaTypeBuilder.Video(MediaSubType.RGB24, 320, 240, 24, MinFrameInterval);
         }
 
         public AMMediaType Format { get; private set; }
@@ -559,7 +561,7 @@ namespace DirectShowLib.StandIn
                 return HResults.VFW_E_NO_ACCEPTABLE_TYPES;
             }
 
-            var format = MediaTypes.ReadFormat<VideoInfoHeader>(pmt);
+            var format = MediaTypeBuilder.ReadFormat<VideoInfoHeader>(pmt);
             if (!sizes.Any(s => s[0] == format.BmiHeader.Width && s[1] == Math.Abs(format.BmiHeader.Height)) ||
                 format.AvgTimePerFrame < MinFrameInterval || format.AvgTimePerFrame > MaxFrameInterval)
             {
@@ -567,7 +569,7 @@ namespace DirectShowLib.StandIn
             }
 
             DsUtils.FreeAMMediaType(Format);
-            Format = MediaTypes.Video(MediaSubType.RGB24, format.BmiHeader.Width, Math.Abs(format.BmiHeader.Height), 24, format.AvgTimePerFrame);
+            Format = MediaTypeBuilder.Video(MediaSubType.RGB24, format.BmiHeader.Width, Math.Abs(format.BmiHeader.Height), 24, format.AvgTimePerFrame);
             return HResults.S_OK;
         }
 
@@ -587,7 +589,7 @@ namespace DirectShowLib.StandIn
             }
 
             var size = sizes[iIndex];
-            ppmt = MediaTypes.Video(MediaSubType.RGB24, size[0], size[1], 24, MinFrameInterval);
+            ppmt = MediaTypeBuilder.Video(MediaSubType.RGB24, size[0], size[1], 24, MinFrameInterval);
             var caps = new VideoStreamConfigCaps
             {
                 guid = FormatType.VideoInfo,

@@ -166,7 +166,7 @@ namespace DirectShowLib.StandIn
             Peer = input;
             MediaType = mediaType;
             input.Peer = this;
-            input.MediaType = MediaTypes.Copy(mediaType);
+            input.MediaType = MediaTypeBuilder.Copy(mediaType);
             Filter.OnConnected(this);
             input.Filter.OnConnected(input);
             return HResults.S_OK;
@@ -288,7 +288,7 @@ namespace DirectShowLib.StandIn
 
         protected virtual AMMediaType GetOutputType(AMMediaType input)
         {
-            return MediaTypes.Copy(input);
+            return MediaTypeBuilder.Copy(input);
         }
 
         protected internal override void Receive(Pin input, MediaSample sample)
@@ -354,6 +354,9 @@ namespace DirectShowLib.StandIn
         /// <summary>The sample that starts at the given stream time (100 ns units).</summary>
         protected abstract MediaSample CreateSample(long start);
 
+        /// <summary>The error that ended streaming, as a DirectShow filter aborts its stream on one.</summary>
+        public Exception StreamError { get; private set; }
+
         private void Stream()
         {
             var clock = Stopwatch.StartNew();
@@ -362,9 +365,18 @@ namespace DirectShowLib.StandIn
             {
                 using (var sample = CreateSample(position))
                 {
-                    foreach (var pin in Pins.Where(p => p.Direction == PinDirection.Output))
+                    try
                     {
-                        pin.Deliver(sample);
+                        foreach (var pin in Pins.Where(p => p.Direction == PinDirection.Output))
+                        {
+                            pin.Deliver(sample);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        StreamError = ex;
+                        Trace.TraceError("{0}: streaming aborted: {1}", Name, ex);
+                        return;
                     }
 
                     position = sample.End;

@@ -195,7 +195,7 @@ namespace DirectShowLib
 
         protected internal override AMMediaType GetMediaType(Pin output)
         {
-            return input.MediaType == null ? null : MediaTypes.Copy(input.MediaType);
+            return input.MediaType == null ? null : MediaTypeBuilder.Copy(input.MediaType);
         }
 
         protected internal override void OnConnected(Pin pin)

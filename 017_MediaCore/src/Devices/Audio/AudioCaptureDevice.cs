@@ -10,6 +10,7 @@ using MediaCore;
 using MediaCore.Filters.Custom;
 using MediaCommon.Audio;
 using SolbeVex.Common.Logging;
+using Logger = SolbeVex.Common.Logging.Logger;
 using LogMessageType = SolbeVex.Common.Logging.LogMessageType;
 
 namespace MediaCore.Devices.Audio

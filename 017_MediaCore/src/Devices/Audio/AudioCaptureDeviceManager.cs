@@ -7,7 +7,6 @@ using DirectShowLib;
 using MediaCommon.Audio;
 using MediaCore;
 using MediaCore.Filters.Custom;
-using SolbeVex.Common.Extensions;
 using SolbeVex.Common.Logging;
 
 namespace MediaCore.Devices.Audio
@@ -101,8 +100,15 @@ namespace MediaCore.Devices.Audio
 			var directSoundList = DirectSoundHelper.GetSoundCaptureList();
 
 			var devs = DsDevice.GetDevicesOfCat(FilterCategory.AudioInputDevice);
-			IBindCtx bnd;
-			CreateBindCtx(0, out bnd);
+			IBindCtx bnd = null;
+			try
+			{
+				CreateBindCtx(0, out bnd);
+			}
+			catch (DllNotFoundException)
+			{
+				// No ole32 on this system: display names are read without a bind context.
+			}
 
 			foreach (var device in devs)
 			{

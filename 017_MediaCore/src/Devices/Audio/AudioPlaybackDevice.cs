@@ -5,6 +5,7 @@ using MediaCommon;
 using MediaCore;
 using MediaCore.Graphs;
 using SolbeVex.Common.Logging;
+using Logger = SolbeVex.Common.Logging.Logger;
 
 namespace MediaCore.Devices.Audio
 {

@@ -66,7 +66,14 @@ namespace MediaCore.Devices.Audio
             lock (captureSyncRoot)
             {
                 captureContext = new EnumContext();
-                DirectSoundCaptureEnumerate(DirectSoundEnumerateCaptureCallback, IntPtr.Zero);
+                try
+                {
+                    DirectSoundCaptureEnumerate(DirectSoundEnumerateCaptureCallback, IntPtr.Zero);
+                }
+                catch (DllNotFoundException)
+                {
+                    // No DirectSound on this system: the list stays empty.
+                }
 
                 return captureContext.Devices;
             }
@@ -78,7 +85,14 @@ namespace MediaCore.Devices.Audio
             {
                 // Replaced on each call, so every caller gets its own freshly built list.
                 playbackContext = new EnumContext();
-                DirectSoundEnumerate(DirectSoundEnumeratePlaybackCallback, IntPtr.Zero);
+                try
+                {
+                    DirectSoundEnumerate(DirectSoundEnumeratePlaybackCallback, IntPtr.Zero);
+                }
+                catch (DllNotFoundException)
+                {
+                    // No DirectSound on this system: the list stays empty.
+                }
 
                 return playbackContext.Devices;
             }

@@ -8,6 +8,7 @@ using MediaCommon;
 using MediaCore.Filters.Custom;
 using MediaCommon.Video;
 using SolbeVex.Common.Logging;
+using Logger = SolbeVex.Common.Logging.Logger;
 
 namespace MediaCore.Devices.Video
 {

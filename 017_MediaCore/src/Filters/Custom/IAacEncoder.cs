@@ -9,12 +9,12 @@ namespace MediaCore.Filters.Custom
     /// </summary>
     public enum AacMode
     {
-        LC,
-        SBR,
-        PS,
-        MPS,
-        MPS_SBR,
-        MPS_SXPRO
+        AAC_LC,
+        HE_AAC_V1,
+        HE_AAC_V2,
+        AAC_MPS,
+        AAC_MPS_SBR,
+        AAC_MPS_SXPRO
     }
 
     [Guid("5A67E25C-90C3-4825-8A71-F3B24057D57E"),

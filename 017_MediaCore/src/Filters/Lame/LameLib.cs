@@ -54,6 +54,13 @@ namespace MediaCore.Filters.Lame
         /// </summary>
         private static uint RegisterClassObject(Type t)
         {
+            // Only a COM class comes from a native class factory; the DirectShow stand-in's
+            // classes are managed and need no registration.
+            if (!t.IsImport)
+            {
+                return 0;
+            }
+
             object classObject;
             LibGetClassObject(t.GUID, typeof(IClassFactory).GUID, out classObject);
             uint regId;

@@ -41,8 +41,9 @@ namespace MediaCore.Filters.Lead
             }
 
             // Copies DSKernel2.dll from the application folder into the system folder and
-            // registers it, which needs write access there. Skipped when it is already registered.
-            if (!ComServerHelper.IsRegistered(typeof(DSKernel2).GUID))
+            // registers it, which needs write access there. Skipped when it is already registered,
+            // or when the kernel is no COM class (the DirectShow stand-in's is managed).
+            if (typeof(DSKernel2).IsImport && !ComServerHelper.IsRegistered(typeof(DSKernel2).GUID))
             {
                 string source = Path.Combine(AssemblyHelper.GetCurrentDirectory(), "DSKernel2.dll");
                 string target = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),
@@ -73,6 +74,13 @@ namespace MediaCore.Filters.Lead
         /// </summary>
         private static uint RegisterClassObject(Type t)
         {
+            // Only a COM class comes from a native class factory; the DirectShow stand-in's
+            // classes are managed and need no registration.
+            if (!t.IsImport)
+            {
+                return 0;
+            }
+
             object classObject;
             LibGetClassObject(t.GUID, typeof(IClassFactory).GUID, out classObject);
             uint regId;

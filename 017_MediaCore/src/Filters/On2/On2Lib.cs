@@ -30,7 +30,11 @@ namespace MediaCore.Filters.On2
                 return;
             }
 
-            InitializeOn2();
+            // Readies the native VP6 filters; the DirectShow stand-in's are managed classes.
+            if (typeof(FlvEncVP6).IsImport)
+            {
+                InitializeOn2();
+            }
 
             initialized = true;
         }

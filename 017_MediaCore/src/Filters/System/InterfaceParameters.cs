@@ -4,7 +4,7 @@ using DirectShowLib;
 using DirectShowLib.DES;
 using System.Runtime.InteropServices;
 
-namespace MediaCore.Filters.System
+namespace MediaCore.Filters.SystemFilters
 {
 	#region Structure
 	/// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
@@ -39,6 +40,9 @@ namespace SolbeVex.Common.Wcf.Attributes
 
         public bool HandleError(Exception error)
         {
+            // Mono hands over the operation's exception still wrapped by the reflection call.
+            if (error is TargetInvocationException && error.InnerException != null)
+                error = error.InnerException;
             ErrorHandlerHelper.RaiseError(serviceType, error);
             return false;
         }

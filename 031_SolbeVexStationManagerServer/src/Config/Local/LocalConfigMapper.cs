@@ -126,6 +126,7 @@ namespace SolbeVex.StationManagerServer.Config.Local
     protected override void RegisterConfigChanges(StationManagerConfig newConfig)
     {
       if (newConfig == null) return;
+      configChangeListener.Register(newConfig);
       using (ReaderLock r = new ReaderLock(newConfig.SyncRoot))
       {
         // Stations added or removed later are hooked up through OnStationsCollectionChanged.
@@ -140,6 +141,7 @@ namespace SolbeVex.StationManagerServer.Config.Local
     protected override void UnregisterConfigChanges(StationManagerConfig oldConfig)
     {
       if (oldConfig == null) return;
+      configChangeListener.Unregister();
       using (new ReaderLock(oldConfig.SyncRoot))
       {
         oldConfig.Stations.CollectionChanged -= OnStationsCollectionChanged;

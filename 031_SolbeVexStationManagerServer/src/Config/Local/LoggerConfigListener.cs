@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 
-using SolbeVex.Common.Logging.Events;
 using SolbeVex.Common.Logging.Sentry;
 using SolbeVex.Common.Logging;
 

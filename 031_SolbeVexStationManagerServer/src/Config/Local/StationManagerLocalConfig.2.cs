@@ -8,9 +8,7 @@ namespace SolbeVex.StationManagerServer.Config.Local
     /// Root element name matches StationManagerApplianceConfig, so the same file can be read as
     /// either type; each type picks up only the elements it maps.
     /// </summary>
-    [Serializable]
-    [XmlRoot("stationmanager-config", Namespace = "")]
-    public class StationManagerLocalConfig
+    public partial class StationManagerLocalConfig
     {
         /// <summary>
         /// Lists start empty so that a file without services or stations yields empty lists rather
@@ -144,14 +142,6 @@ namespace SolbeVex.StationManagerServer.Config.Local
 
         [XmlIgnore]
         public bool ConnectionLimitSpecified { get; set; }
-
-        [XmlArray("services")]
-        [XmlArrayItem("service")]
-        public List<ServiceConfig> Services { get; set; }
-
-        [XmlArray("stations")]
-        [XmlArrayItem("station")]
-        public List<StationConfig> Stations { get; set; }
 
         [Serializable]
         public class ServiceConfig

@@ -33,9 +33,9 @@ namespace MediaCore.Multiplexer.Flv.Audio
             PopulateFlvTagHeaderStruct(ref aacAudioHeaderStruct.FlvAudioDataTagHeader.FlvTagHeader, context);
             // The rate, size and channel flags are fixed no matter what the stream actually uses.
             aacAudioHeaderStruct.FlvAudioDataTagHeader.AudioFlags = (byte)FlvAudioFormat.AAC |
-                                                                    (byte)FlvSampleRate.SR44KhZ |
-                                                                    (byte)FlvSampleSize.SS16Bit |
-                                                                    (byte)FlvAudioType.Stereo;
+                                                                    (byte)FlvAudioSampleRate.Rate44100Hz |
+                                                                    (byte)FlvAudioSampleSize.Size16Bits |
+                                                                    (byte)FlvAudioChannelCount.Stereo;
             // Type 1 marks raw AAC frames; the sequence header tag carries the configuration
             // separately.
             aacAudioHeaderStruct.AACPacketType = 1;

@@ -46,21 +46,21 @@ namespace MediaCore.Multiplexer.Flv.MetaData
         {
             if (metaDataObject == null)
             {
-                writer.Write((byte)FlvMetaDataType.Null);
+                writer.Write((byte)FlvMetaDataMarker.Null);
                 return;
             }
 
             // Every numeric type is widened to a double, because AMF0 has a single number type.
             if (Utilities.IsNumeric(metaDataObject))
             {
-                writer.Write((byte)FlvMetaDataType.Number);
+                writer.Write((byte)FlvMetaDataMarker.Number);
                 writer.Write(Convert.ToDouble(metaDataObject));
                 return;
             }
 
             if (metaDataObject is bool)
             {
-                writer.Write((byte)FlvMetaDataType.Boolean);
+                writer.Write((byte)FlvMetaDataMarker.Boolean);
                 writer.Write((bool) metaDataObject);
                 return;
             }
@@ -76,12 +76,12 @@ namespace MediaCore.Multiplexer.Flv.MetaData
                 // with a 32-bit length.
                 if (stringValueBuffer.Length <= ushort.MaxValue)
                 {
-                    writer.Write((byte)FlvMetaDataType.String);
+                    writer.Write((byte)FlvMetaDataMarker.String);
                     writer.Write((ushort) stringValueBuffer.Length);
                 }
                 else
                 {
-                    writer.Write((byte)FlvMetaDataType.LongString);
+                    writer.Write((byte)FlvMetaDataMarker.LongString);
                     writer.Write((uint) stringValueBuffer.Length);
                 }
 
@@ -91,7 +91,7 @@ namespace MediaCore.Multiplexer.Flv.MetaData
 
             if (metaDataObject is DateTime)
             {
-                writer.Write((byte)FlvMetaDataType.DateTime);
+                writer.Write((byte)FlvMetaDataMarker.Date);
                 // AMF0 dates are milliseconds since the Unix epoch as a double.
                 writer.Write(UnixDateTime.Convert((DateTime) metaDataObject).TotalMilliseconds);
                 // This is the 16-bit time-zone field that follows the date, always written as
@@ -107,14 +107,14 @@ namespace MediaCore.Multiplexer.Flv.MetaData
                 int referenceIndex = FindReference(metaDataObject);
                 if (referenceIndex >= 0)
                 {
-                    writer.Write((byte)FlvMetaDataType.Reference);
+                    writer.Write((byte)FlvMetaDataMarker.Reference);
                     // Reference indexes are cast to 16 bits; an index above 65535 wraps around.
                     writer.Write((ushort)referenceIndex);
                     return;
                 }
 
                 FlvAnonymousObject anonymousObject = (FlvAnonymousObject) metaDataObject;
-                writer.Write((byte)FlvMetaDataType.Object);
+                writer.Write((byte)FlvMetaDataMarker.Object);
                 SerializeObjectProperties(anonymousObject.Properties, writer);
                 return;
             }
@@ -126,13 +126,13 @@ namespace MediaCore.Multiplexer.Flv.MetaData
                 int referenceIndex = FindReference(metaDataObject);
                 if (referenceIndex >= 0)
                 {
-                    writer.Write((byte)FlvMetaDataType.Reference);
+                    writer.Write((byte)FlvMetaDataMarker.Reference);
                     writer.Write((ushort)referenceIndex);
                     return;
                 }
 
                 FlvTypedObject typedObject = (FlvTypedObject) metaDataObject;
-                writer.Write((byte)FlvMetaDataType.TypedObject);
+                writer.Write((byte)FlvMetaDataMarker.TypedObject);
                 // The name length counts characters, while the writer's own string write may
                 // encode a length and bytes differently, so non-ASCII names can disagree.
                 writer.Write((ushort) typedObject.Name.Length);
@@ -146,13 +146,13 @@ namespace MediaCore.Multiplexer.Flv.MetaData
                 int referenceIndex = FindReference(metaDataObject);
                 if (referenceIndex >= 0)
                 {
-                    writer.Write((byte)FlvMetaDataType.Reference);
+                    writer.Write((byte)FlvMetaDataMarker.Reference);
                     writer.Write((ushort)referenceIndex);
                     return;
                 }
 
                 FlvAssociativeArray associativeArray = (FlvAssociativeArray) metaDataObject;
-                writer.Write((byte)FlvMetaDataType.EcmaArray);
+                writer.Write((byte)FlvMetaDataMarker.EcmaArray);
                 // The count comes from the queue, and the same properties are then written with an
                 // end marker.
                 writer.Write((uint) associativeArray.Properties.Count);
@@ -165,13 +165,13 @@ namespace MediaCore.Multiplexer.Flv.MetaData
                 int referenceIndex = FindReference(metaDataObject);
                 if (referenceIndex >= 0)
                 {
-                    writer.Write((byte)FlvMetaDataType.Reference);
+                    writer.Write((byte)FlvMetaDataMarker.Reference);
                     writer.Write((ushort)referenceIndex);
                     return;
                 }
 
                 ArrayList list = (ArrayList) metaDataObject;
-                writer.Write((byte)FlvMetaDataType.StrictArray);
+                writer.Write((byte)FlvMetaDataMarker.StrictArray);
                 // Strict arrays carry a 32-bit count and no end marker.
                 writer.Write((uint) list.Count);
                 foreach (object metaObject in list)
@@ -183,7 +183,7 @@ namespace MediaCore.Multiplexer.Flv.MetaData
             {
                 // XML is neither a reference candidate nor length-prefixed here beyond what the
                 // writer's string write produces.
-                writer.Write((byte)FlvMetaDataType.XmlDocument);
+                writer.Write((byte)FlvMetaDataMarker.XmlDocument);
                 XmlDocument document = (XmlDocument) metaDataObject;
                 writer.Write(document.OuterXml);
             }
@@ -228,7 +228,7 @@ namespace MediaCore.Multiplexer.Flv.MetaData
 
             // The empty key followed by the end-marker byte closes the object.
             writer.Write((ushort)0);
-            writer.Write((byte)FlvMetaDataType.ObjectEndMarker);
+            writer.Write((byte)FlvMetaDataMarker.ObjectEnd);
         }
         #endregion
 

@@ -173,7 +173,7 @@ namespace SolbeVex.Server.HostBase
                     return;
                 }
 
-                performanceMonitor.Dispose();
+                performanceMonitor?.Dispose();
 
                 try
                 {

@@ -39,14 +39,16 @@ namespace SolbeVex.Common.Wcf.Services.ServiceFinder
     }
 
     /// <summary>
-    /// Notifies clients when a service of a given type appears at, or leaves, a path.
+    /// Notifies clients when a service of a given type appears at, or leaves, a path. One-way, so
+    /// the finder never waits on a client's reply (under Mono such a reply, outside a service call,
+    /// is taken for a new request and the call fails).
     /// </summary>
     public interface IWcfServiceFinderCallback
     {
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void AddService(string type, string path);
 
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void RemoveService(string type, string path);
     }
 }

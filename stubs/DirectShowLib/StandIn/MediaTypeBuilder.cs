@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 
 namespace DirectShowLib.StandIn
 {
-    public static class MediaTypes
+    public static class MediaTypeBuilder
     {
         /// <summary>A subtype from a four character code, e.g. "FLV4".</summary>
         public static Guid FourCC(string code)

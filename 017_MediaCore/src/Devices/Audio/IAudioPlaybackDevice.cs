@@ -1,0 +1,7 @@
+namespace MediaCore.Devices.Audio
+{
+    /// <summary>A sound output; its Id is the lower-cased DirectSound GUID.</summary>
+    public interface IAudioPlaybackDevice : IDevice
+    {
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using MediaCommon.Audio;
+using MediaCommon.Video;
+
+namespace MediaCore.Multiplexer
+{
+    /// <summary>
+    /// One unit of a multiplexed stream: its payload, the stream it belongs to and its
+    /// presentation and decode times.
+    /// </summary>
+    public class Packet
+    {
+        public TimeSpan PresentationStartTimestamp { get; set; }
+
+        public TimeSpan PresentationEndTimestamp { get; set; }
+
+        public TimeSpan DecodeStartTimestamp { get; set; }
+
+        public TimeSpan DecodeEndTimestamp { get; set; }
+
+        public TimeSpan DecodeDuration
+        {
+            get { return DecodeEndTimestamp - DecodeStartTimestamp; }
+        }
+
+        public byte[] Payload { get; set; }
+
+        public int StreamId { get; set; }
+    }
+
+    public class AudioPacket : Packet
+    {
+        public AudioFormat AudioStreamFormat { get; set; }
+    }
+
+    public class VideoPacket : Packet
+    {
+        public VideoFormat VideoStreamFormat { get; set; }
+
+        public VideoFrameType VideoFrameType { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace StationManagerCommonLibs.WcfServices
+{
+    public enum ConnectionState
+    {
+        Unknown,
+        Disconnected,
+        Connecting,
+        Connected,
+        Disconnecting
+    }
+}
