@@ -4,7 +4,6 @@ using System.Windows;
 using System.AddIn.Contract;
 using SolbeVex.Component.Client.AddIn.Contracts.Data;
 using SolbeVex.Component.Client.AddIn.Contracts;
-using System.AddIn.Contract.Collections;
 using System.Collections.Generic;
 
 namespace SolbeVex.Component.Client.AddIn.AddInSideAdapters

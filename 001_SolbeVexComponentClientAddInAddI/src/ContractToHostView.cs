@@ -6,7 +6,6 @@ using System.Windows;
 using SolbeVex.Component.Client.AddIn.AddInViews.V1300;
 using SolbeVex.Component.Client.AddIn.Contracts;
 using SolbeVex.Component.Client.AddIn.Contracts.Data;
-using System.AddIn.Contract.Collections;
 
 namespace SolbeVex.Component.Client.AddIn.AddInSideAdapters
 {
@@ -101,7 +100,7 @@ namespace SolbeVex.Component.Client.AddIn.AddInSideAdapters
         {
             // The cast requires the context to be a Dictionary or null. Any other dictionary type
             // throws an InvalidCastException.
-            LogMessageEventArgs args = new LogMessageEventArgs(e.Message,e.Type,e.Exception,e.TimeStamp,(Dictionary<string, object>)e.Context);
+            LogMessageEventArgs args = new LogMessageEventArgs(e.Message,(LogMessageType)e.Type,e.Exception,e.TimeStamp,(Dictionary<string, object>)e.Context);
 
 
             contract.FireLogMessage(args);

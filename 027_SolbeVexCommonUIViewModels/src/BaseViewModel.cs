@@ -159,6 +159,14 @@ namespace SolbeVex.Common.UI.ViewModels
             base.RaisePropertyChanged(propertyName);
         }
 
+        /// <summary>
+        /// For handlers of a source's property changes that meet a name they don't know.
+        /// </summary>
+        protected static Exception CreateUnrecognizedPropertyException(object sender, string propertyName)
+        {
+            return new ArgumentException(string.Format("Unrecognized property {0} changed on {1}", propertyName, sender), "propertyName");
+        }
+
         #endregion
     }
 }

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Common.Logging.Logger;
+using SolbeVex.Common.Threading;
 using SolbeVex.StationManagerServer.Config;
 using StationManagerCommonLibs.Services;
 
@@ -26,8 +28,12 @@ namespace SolbeVex.StationManagerServer
         public void SendLogs(string stationName, DateTime startDate, DateTime endDate)
         {
             LoggingConfig stationConfig;
-            // Stations without a logging configuration are skipped without any error.
-            if (!Config.GetLoggingConfigs().TryGetValue(stationName, out stationConfig))
+            using (new ReaderLock(Config.SyncRoot))
+            {
+                stationConfig = Config.Stations.Where(s => s.Name == stationName).Select(s => s.Logging).FirstOrDefault();
+            }
+            // Unknown stations are skipped without any error.
+            if (stationConfig == null)
             {
                 return;
             }

@@ -127,9 +127,7 @@ namespace SolbeVex.Common.Tests
                 Assert.Equal("two", Next(changes));
 
                 store.Update(Bytes("three"));
-                for (var i = 0; i < 100 && File.ReadAllText(path) != "three"; i++)
-                    Thread.Sleep(50);
-                Assert.Equal("three", File.ReadAllText(path));
+                TestHttpSite.WaitFor(() => TestHttpSite.ReadOrNull(path) == "three");
                 Assert.Null(Next(changes, 500));
             }
             finally
@@ -159,14 +157,11 @@ namespace SolbeVex.Common.Tests
 
                     store.Url = new Uri(site.Root + "prov");
                     Assert.Equal("<p>1</p>", Next(changes));
-                    for (var i = 0; i < 100 && File.ReadAllText(path) != "<p>1</p>"; i++)
-                        Thread.Sleep(50);
-                    Assert.Equal("<p>1</p>", File.ReadAllText(path));
+                    TestHttpSite.WaitFor(() => TestHttpSite.ReadOrNull(path) == "<p>1</p>");
 
                     var requests = site.Requests;
                     store.Url = new Uri(site.Root + "prov");
-                    for (var i = 0; i < 100 && site.Requests == requests; i++)
-                        Thread.Sleep(50);
+                    TestHttpSite.WaitFor(() => site.Requests > requests);
                     Assert.Null(Next(changes, 500));
                 }
                 finally

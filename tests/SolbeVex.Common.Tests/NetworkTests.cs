@@ -50,6 +50,32 @@ namespace SolbeVex.Common.Tests
             listener.Close();
         }
 
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                if (condition())
+                    return;
+                Thread.Sleep(50);
+            }
+            Assert.True(false, "Condition not met within 5 s");
+        }
+
+        /// <summary>
+        /// The file's text, or null while it is missing or held open by a writer.
+        /// </summary>
+        public static string ReadOrNull(string path)
+        {
+            try
+            {
+                return File.Exists(path) ? File.ReadAllText(path) : null;
+            }
+            catch (IOException)
+            {
+                return null;
+            }
+        }
+
         private void Serve()
         {
             while (listener.IsListening)
@@ -92,12 +118,6 @@ namespace SolbeVex.Common.Tests
                 Directory.Delete(folder, true);
         }
 
-        private static void WaitFor(Func<bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++)
-                Thread.Sleep(50);
-            Assert.True(condition());
-        }
 
         [Fact]
         public void FileUpdaterCopiesTheUrlIntoTheFileAndFetchesAgainOnUpdate()
@@ -110,11 +130,11 @@ namespace SolbeVex.Common.Tests
             updater.Start();
             try
             {
-                WaitFor(() => ReadOrNull(path) == "<a>1</a>");
+                TestHttpSite.WaitFor(() => TestHttpSite.ReadOrNull(path) == "<a>1</a>");
 
                 site.Set("config.xml", "<a>2</a>");
                 updater.Update();
-                WaitFor(() => ReadOrNull(path) == "<a>2</a>");
+                TestHttpSite.WaitFor(() => TestHttpSite.ReadOrNull(path) == "<a>2</a>");
             }
             finally
             {
@@ -138,25 +158,13 @@ namespace SolbeVex.Common.Tests
             handler.Add("one", new Uri(site.Root + "pkg/1.0"), goodPath);
             handler.Add("missing", new Uri(site.Root + "pkg/9.9"), Path.Combine(folder, "missing.bin"));
 
-            WaitFor(() => downloaded.Count + failed.Count == 2);
+            TestHttpSite.WaitFor(() => downloaded.Count + failed.Count == 2);
             Assert.Equal(new[] { "one", "missing" }, started);
             Assert.Equal("package one", File.ReadAllText(downloaded["one"].LocalPath));
             Assert.Equal(goodPath, downloaded["one"].LocalPath);
             Assert.IsType<WebException>(failed["missing"].Exception);
             Assert.False(File.Exists(Path.Combine(folder, "missing.bin")));
-            WaitFor(() => !handler.IsDownloading("one") && !handler.IsDownloading("missing"));
-        }
-
-        private static string ReadOrNull(string path)
-        {
-            try
-            {
-                return File.Exists(path) ? File.ReadAllText(path) : null;
-            }
-            catch (IOException)
-            {
-                return null;
-            }
+            TestHttpSite.WaitFor(() => !handler.IsDownloading("one") && !handler.IsDownloading("missing"));
         }
     }
 }

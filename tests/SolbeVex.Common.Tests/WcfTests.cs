@@ -22,6 +22,7 @@ namespace SolbeVex.Common.Tests
     /// The services listen where the code puts them, net.tcp port 31312 under a fresh instance id;
     /// the tests of this class run one after another, each host closed before the next opens.
     /// </summary>
+    [Collection("net.tcp port 31312")]
     public class WcfTests
     {
         private class Collector : ILogHandler

@@ -205,6 +205,56 @@ namespace SolbeVex.MediaProxy.Tests
             Assert.Equal(TimeSpan.FromMilliseconds(40), frames[9].Duration);
         }
 
+        [Fact]
+        public void FlvPacketizerWritesHeadersTagsAndCachedCuePoints()
+        {
+            var packets = new List<StreamPacket>();
+            var written = new ManualResetEvent(false);
+            var packetizer = new FlvStreamPacketizer { Logger = new NullLogger(), HasAudio = true, IsAdaptive = true, StopTimeout = TimeSpan.FromSeconds(5) };
+            packetizer.OnStreamPacketReady += p => { lock (packets) { packets.Add(p); if (packets.Count == 4) written.Set(); } };
+            packetizer.SetAudioHeader(new AudioSpecificConfig(AudioObjectType.AacLc, 44100, 2));
+            packetizer.Start();
+            try
+            {
+                packetizer.MediaFrameArrived(0, new FlvAudioFrame(Concat(new byte[] { 0xAF, 0x01 }, Filled(20, 1)), TimeSpan.FromMilliseconds(23), 0, 2));
+                packetizer.MediaFrameArrived(0, new FlvCuePoint("track", new Hashtable { { "cue_title", "Song" }, { "alredor_cached", "true" } }, TimeSpan.FromMilliseconds(10)));
+                packetizer.MediaFrameArrived(0, new FlvAudioFrame(Concat(new byte[] { 0xAF, 0x01 }, Filled(21, 2)), TimeSpan.FromMilliseconds(23), 23, 2));
+                // Frames leave once a later one has arrived.
+                packetizer.MediaFrameArrived(0, new FlvAudioFrame(new byte[] { 0xAF, 0x01, 3 }, TimeSpan.FromMilliseconds(23), 46, 2));
+                Assert.True(written.WaitOne(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                packetizer.Stop();
+            }
+
+            byte[] output;
+            lock (packets)
+                output = packets.SelectMany(p => p.Data).ToArray();
+            Assert.Equal(new byte[] { 0x46, 0x4C, 0x56, 0x01, 0x04, 0, 0, 0, 9, 0, 0, 0, 0 }, output.Take(13));
+            var tags = new List<byte[]>();
+            for (int offset = 13; offset < output.Length; )
+            {
+                int size = (output[offset + 1] << 16) | (output[offset + 2] << 8) | output[offset + 3];
+                Assert.Equal(11 + size, (output[offset + 11 + size] << 24) | (output[offset + 12 + size] << 16) | (output[offset + 13 + size] << 8) | output[offset + 14 + size]);
+                tags.Add(output.Skip(offset).Take(11 + size).ToArray());
+                offset += 15 + size;
+            }
+
+            Assert.Equal(new byte[] { 18, 8, 8, 68, 8 }, tags.Select(t => t[0]));
+            var metaData = new ActionMessageFormat().GetValueTypes(tags[0].Skip(11).ToArray());
+            Assert.Equal("MediaProxy 4.4.12.1", ((AssociativeArray)metaData[1]).Properties["source"]);
+            Assert.Equal(new byte[] { 0xAF, 0x00, 0x12, 0x10 }, tags[1].Skip(11));
+            // Timestamp, then the adaptive stream id field: duration in ms and the stream id.
+            Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 23, 2 }, tags[2].Skip(4).Take(7));
+            Assert.Equal(Concat(new byte[] { 0xAF, 0x01 }, Filled(20, 1)), tags[2].Skip(11));
+            Assert.Equal(new byte[] { 0, 0, 10, 0 }, tags[3].Skip(4).Take(4));
+            var cue = new ActionMessageFormat().GetValueTypes(tags[3].Skip(11).ToArray());
+            Assert.Equal("track", cue[0]);
+            Assert.Equal("Song", ((AssociativeArray)cue[1]).Properties["cue_title"]);
+            Assert.Equal(new byte[] { 0, 0, 23, 0 }, tags[4].Skip(4).Take(4));
+        }
+
         private static byte[] Mms(char type, byte[] extension, byte[] payload)
         {
             int length = extension.Length + payload.Length;

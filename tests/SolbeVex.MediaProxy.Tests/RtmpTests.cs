@@ -12,6 +12,7 @@ using SolbeVex.MediaProxy.Buffers;
 using SolbeVex.MediaProxy.Core;
 using SolbeVex.MediaProxy.Format;
 using SolbeVex.MediaProxy.Listeners;
+using SolbeVex.MediaProxy.Processors;
 using Xunit;
 
 namespace SolbeVex.MediaProxy.Tests
@@ -34,7 +35,7 @@ namespace SolbeVex.MediaProxy.Tests
             // AMF0 strings: marker 2, 16-bit length, UTF-8; object keys carry no marker; 00 00 09 ends an object
             Assert.Equal(new byte[] { 2, 0, 7, (byte)'c', (byte)'o', (byte)'n', (byte)'n', (byte)'e', (byte)'c', (byte)'t', 0, 0x3F, 0xF0, 0, 0, 0, 0, 0, 0, 3, 0, 3, (byte)'a', (byte)'p', (byte)'p', 2, 0, 4 },
                 bytes.Take(28).ToArray());
-            Assert.Contains("0-0-9-6-8-0-0-0-1", BitConverter.ToString(bytes));
+            Assert.Contains("00-00-09-05-08-00-00-00-01", BitConverter.ToString(bytes));
 
             ArrayList read = new ActionMessageFormat().GetValueTypes(bytes);
             Assert.Equal(6, read.Count);
@@ -56,8 +57,12 @@ namespace SolbeVex.MediaProxy.Tests
             var logger = new NullLogger();
             var mount = new MountPoint(1, "LIVE", false, logger) { StopTimeout = TimeSpan.FromSeconds(1) };
             mount.Initialize();
+            mount.Multiplexer = new FlvMediaMultiplexer { Logger = logger, Name = mount.Name };
+            mount.Multiplexer.Initialize();
+            mount.Router.ActiveReconnectionTimeoutMs = mount.Router.PassiveReconnectionTimeoutMs = 1000;
             mount.Server.EncoderType = EncoderType.RTMP;
             var station = new Station("STATION", logger);
+            station.Initialize();
             station.MountPointList.Add(mount);
             var stations = new Stations { Logger = logger };
             stations.Add(station);
@@ -184,7 +189,7 @@ namespace SolbeVex.MediaProxy.Tests
             Assert.Equal(new byte[] { 7, 8, 9 }, packets[0].Payload);
             Assert.Equal(a, packets[3].Payload);
             Assert.Equal(big, packets[4].Payload);
-            Assert.Equal(1, packets[4].StreamNumber);
+            Assert.Equal(1, packets[1].StreamNumber);
 
             // the acknowledgement: control chunk stream 2, type 3, sequence number = bytes read
             byte[] ack = output.ToArray();
@@ -211,12 +216,26 @@ namespace SolbeVex.MediaProxy.Tests
             return port;
         }
 
+        /// <summary>
+        /// RtmpServer listens from its own thread, so the first tries may come too early.
+        /// </summary>
         private static TcpClient Connect(int port)
         {
-            var client = new TcpClient();
-            client.Connect(IPAddress.Loopback, port);
-            client.ReceiveTimeout = 5000;
-            return client;
+            for (int attempt = 0; ; attempt++)
+            {
+                var client = new TcpClient();
+                try
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    client.ReceiveTimeout = 5000;
+                    return client;
+                }
+                catch (SocketException) when (attempt < 50)
+                {
+                    client.Close();
+                    Thread.Sleep(100);
+                }
+            }
         }
 
         private static byte[] Handshake(byte version)

@@ -195,7 +195,7 @@ namespace SolbeVex.Component.Client.AddIn.AddInSideAdapters.V1000
         /// </summary>
         public override void FireLogMessage(Guid instanceId, AddInViews.LogMessageEventArgs e)
         {
-            var parameters = new Contracts.Data.LogMessageEventArgs(e.Message, e.Type, null, e.TimeStamp, 
+            var parameters = new Contracts.Data.LogMessageEventArgs(e.Message, (Contracts.Data.LogMessageType)e.Type, null, e.TimeStamp, 
                 new System.Collections.Generic.Dictionary<string,object>()); 
 
             contract.FireLogMessage(parameters);

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Windows;
 using SolbeVex.Component.Client.AddIn.AddInViews.V1200;
 using SolbeVex.Component.Client.AddIn.Contracts;
-using System.AddIn.Contract.Collections;
 
 namespace SolbeVex.Component.Client.AddIn.AddInSideAdapters.V1200
 {
@@ -99,7 +98,7 @@ namespace SolbeVex.Component.Client.AddIn.AddInSideAdapters.V1200
         {
             // The older log arguments carry no exception or context, so null and an empty
             // dictionary are sent in their place.
-            SolbeVex.Component.Client.AddIn.Contracts.Data.LogMessageEventArgs args = new SolbeVex.Component.Client.AddIn.Contracts.Data.LogMessageEventArgs(e.Message, e.Type, null, e.TimeStamp, new Dictionary<string, object>());
+            SolbeVex.Component.Client.AddIn.Contracts.Data.LogMessageEventArgs args = new SolbeVex.Component.Client.AddIn.Contracts.Data.LogMessageEventArgs(e.Message, (SolbeVex.Component.Client.AddIn.Contracts.Data.LogMessageType)e.Type, null, e.TimeStamp, new Dictionary<string, object>());
 
             contract.FireLogMessage(args);
         }

@@ -217,6 +217,7 @@ namespace MediaCore.Streamer
                     {
                         if (!IsRunning)
                         {
+                            Disconnect();
                             return;
                         }
 

@@ -240,9 +240,9 @@ namespace SolbeVex.Client.HostBase.Core
         {
             var fullFolder = Path.GetFullPath(folder);
 
-            if (!fullFolder.EndsWith(@"\"))
+            if (!fullFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                fullFolder += @"\";
+                fullFolder += Path.DirectorySeparatorChar;
             }
 
             var fullPath = Path.GetFullPath(path);

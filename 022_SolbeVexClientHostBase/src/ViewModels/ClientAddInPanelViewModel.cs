@@ -14,6 +14,7 @@ using SolbeVex.Common.UI.Utils;
 using SolbeVex.Common.UI.ViewModels;
 using SolbeVex.Component.Client.AddIn.HostViews.Data;
 using MessageBox = SolbeVex.Common.UI.UserControls.MessageBox;
+using LogMessageType = SolbeVex.Common.Logging.LogMessageType;
 
 namespace SolbeVex.Client.HostBase.ViewModels
 {

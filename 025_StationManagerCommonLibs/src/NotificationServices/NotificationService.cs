@@ -7,10 +7,10 @@ namespace StationManagerCommonLibs.NotificationServices
     /// sendNotification call per notification, serialized with the XmlSerializer types of Types.cs.
     /// </summary>
     [ServiceContract(Namespace = "http://www.solbevex.com/streaming/provisioning/services/1.0/notificationManager")]
-    [XmlSerializerFormat]
     public interface NotificationService
     {
         [OperationContract(Action = "", ReplyAction = "*")]
+        [XmlSerializerFormat]
         void sendNotification(notificationServiceRequest request);
     }
 

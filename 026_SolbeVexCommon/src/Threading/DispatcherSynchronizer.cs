@@ -9,13 +9,17 @@ namespace SolbeVex.Common.Threading {
 
     /// <summary>
     /// Owns one thread running a WPF Dispatcher; in STA mode it also creates a window whose
-    /// messages are raised as OnMessage.
+    /// messages are raised as OnMessage. Off Windows (Mono) there is no such window, and Mono's
+    /// Dispatcher runs only one Dispatcher.Run per process and does not end it on InvokeShutdown:
+    /// there the thread only waits for Stop, Dispatcher stays null, Handle zero and OnMessage is
+    /// never raised.
     /// </summary>
     public class DispatcherSynchronizer {
         private string name;
         private Thread dispatcherThread;
         private AutoResetEvent dispatcherReady;
         private ApartmentState apartmentState;
+        private AutoResetEvent stopRequested;
 
         public DispatcherSynchronizer(Type ownerType, ApartmentState apartment = ApartmentState.STA) {
             // Example: an owner of Dictionary<string,int> gives the name "Dictionary<String,Int32>
@@ -44,6 +48,14 @@ namespace SolbeVex.Common.Threading {
         }
 
         public void Stop() {
+            if (!IsWindows) {
+                if (dispatcherThread != null) {
+                    stopRequested.Set();
+                    dispatcherThread.Join();
+                    dispatcherThread = null;
+                }
+                return;
+            }
             // Stop before Start, or a second Stop, does nothing.
             if (Dispatcher == null) {
                 return;
@@ -67,12 +79,17 @@ namespace SolbeVex.Common.Threading {
         }
 
         public void DispatcherThread() {
+            if (!IsWindows) {
+                dispatcherReady.Set();
+                stopRequested.WaitOne();
+                return;
+            }
+
             Dispatcher = Dispatcher.CurrentDispatcher;
 
-            if (apartmentState == ApartmentState.STA && Environment.OSVersion.Platform == PlatformID.Win32NT) {
+            if (apartmentState == ApartmentState.STA) {
                 // HwndSource needs an STA thread, so the window exists only in that mode; Handle
-                // stays zero otherwise. Without Windows (Mono) there is no HwndSource: the
-                // dispatcher runs without the window and OnMessage is never raised.
+                // stays zero otherwise.
                 RunWithMessageWindow();
             } else {
                 dispatcherReady.Set();
@@ -81,7 +98,7 @@ namespace SolbeVex.Common.Threading {
         }
 
         /// <summary>
-        /// Kept apart from DispatcherThread so that only Windows loads PresentationCore's HwndSource.
+        /// Kept out of DispatcherThread so that only Windows loads PresentationCore (HwndSource).
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private void RunWithMessageWindow() {
@@ -101,8 +118,13 @@ namespace SolbeVex.Common.Threading {
 
         private void Initialize(string name, ApartmentState apartment) {
             dispatcherReady = new AutoResetEvent(false);
+            stopRequested = new AutoResetEvent(false);
             this.name = name;
             apartmentState = apartment;
+        }
+
+        private static bool IsWindows {
+            get { return Environment.OSVersion.Platform == PlatformID.Win32NT; }
         }
 
         private string GetTypeDefinition(Type type) {

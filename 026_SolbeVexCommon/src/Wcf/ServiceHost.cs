@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.ServiceModel;
 using System.ServiceModel.Description;
+using NetTcpPortSharing;
 
 namespace SolbeVex.Common.Wcf
 {
@@ -9,6 +11,9 @@ namespace SolbeVex.Common.Wcf
     /// </summary>
     public class ServiceHost<T> : ServiceHost
     {
+        // Endpoint address -> private listen address, for the port sharing stand-in.
+        private readonly Dictionary<Uri, Uri> sharedAddresses = new Dictionary<Uri, Uri>();
+
         public ServiceHost(T singleton, params Uri[] baseAddresses)
             : base(singleton, baseAddresses)
         {
@@ -41,6 +46,36 @@ namespace SolbeVex.Common.Wcf
                 }
                 debug.IncludeExceptionDetailInFaults = value;
             }
+        }
+
+        /// <summary>
+        /// Away from Windows, where Mono ignores port sharing, endpoints that share their port
+        /// listen on a private port behind the PortSharing stand-in.
+        /// </summary>
+        protected override void OnOpening()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                foreach (ServiceEndpoint endpoint in Description.Endpoints)
+                {
+                    var binding = endpoint.Binding as NetTcpBinding;
+                    if (binding == null || !binding.PortSharingEnabled)
+                        continue;
+                    Uri listenUri;
+                    if (!sharedAddresses.TryGetValue(endpoint.Address.Uri, out listenUri))
+                        sharedAddresses.Add(endpoint.Address.Uri, listenUri = PortSharing.Register(endpoint.Address.Uri));
+                    endpoint.ListenUri = listenUri;
+                }
+            }
+            base.OnOpening();
+        }
+
+        protected override void OnClosed()
+        {
+            foreach (KeyValuePair<Uri, Uri> shared in sharedAddresses)
+                PortSharing.Unregister(shared.Key, shared.Value);
+            sharedAddresses.Clear();
+            base.OnClosed();
         }
     }
 }

@@ -186,7 +186,7 @@ namespace SolbeVex.MediaProxy.Format
       private void WriteValueType(object obj, EndianBinaryWriter writer)
       {
          if (obj == null)
-            writer.Write((byte)Marker.Undefined);
+            writer.Write((byte)Marker.Null);
          else if (Utilities.IsNumeric(obj))
          {
             writer.Write((byte)Marker.Number);

@@ -352,6 +352,7 @@ namespace MediaCore.Filters.Custom
         private readonly object muxLock = new object();
         private readonly Pin output;
         private IMuxer muxer;
+        private bool muxing;
         private bool discard;
         private int inputs;
 
@@ -387,7 +388,7 @@ namespace MediaCore.Filters.Custom
 
         public override void Run()
         {
-            if (!IsRunning && muxer != null)
+            if (!muxing && muxer != null)
             {
                 var connected = ConnectedInputs();
                 for (var index = 0; index < connected.Length; index++)
@@ -397,6 +398,7 @@ namespace MediaCore.Filters.Custom
 
                 DsError.ThrowExceptionForHR(muxer.AddOutputStream(new OutputStream(output)));
                 DsError.ThrowExceptionForHR(muxer.Start());
+                muxing = true;
             }
 
             base.Run();
@@ -404,9 +406,10 @@ namespace MediaCore.Filters.Custom
 
         public override void Stop()
         {
-            if (IsRunning && muxer != null)
+            if (muxing)
             {
                 muxer.Stop();
+                muxing = false;
             }
 
             base.Stop();

@@ -25,6 +25,7 @@ namespace DirectShowLib.StandIn
 
         public FilterGraph Graph { get; internal set; }
 
+        /// <summary>Whether the filter takes samples: it is paused or running.</summary>
         public bool IsRunning { get; private set; }
 
         public IList<Pin> Pins
@@ -57,6 +58,12 @@ namespace DirectShowLib.StandIn
         protected Pin AddPin(PinDirection direction, string name)
         {
             return AddPin(new Pin(this, direction, name));
+        }
+
+        /// <summary>Takes samples from now on, before any source of the graph runs.</summary>
+        public void Pause()
+        {
+            IsRunning = true;
         }
 
         public virtual void Run()

@@ -62,10 +62,19 @@ namespace DirectShowLib
             return output.Connect(input);
         }
 
-        /// <summary>Starts every filter; sources last, so what they push finds its way open.</summary>
+        /// <summary>
+        /// Pauses every filter, so that all take samples, then runs them; sources last, so what
+        /// they push finds its way open.
+        /// </summary>
         public int Run()
         {
-            foreach (var filter in Snapshot().OrderBy(f => f is SourceFilter))
+            var all = Snapshot();
+            foreach (var filter in all)
+            {
+                filter.Pause();
+            }
+
+            foreach (var filter in all.OrderBy(f => f is SourceFilter))
             {
                 filter.Run();
             }

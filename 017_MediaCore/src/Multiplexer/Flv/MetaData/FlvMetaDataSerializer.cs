@@ -93,7 +93,7 @@ namespace MediaCore.Multiplexer.Flv.MetaData
             {
                 writer.Write((byte)FlvMetaDataMarker.Date);
                 // AMF0 dates are milliseconds since the Unix epoch as a double.
-                writer.Write(UnixDateTime.Convert((DateTime) metaDataObject).TotalMilliseconds);
+                writer.Write((double)UnixDateTime.Convert((DateTime) metaDataObject).TotalMilliseconds);
                 // This is the 16-bit time-zone field that follows the date, always written as
                 // zero.
                 writer.Write((ushort) 0);

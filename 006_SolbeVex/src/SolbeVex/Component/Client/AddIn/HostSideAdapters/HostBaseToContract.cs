@@ -108,7 +108,7 @@ namespace SolbeVex.Component.Client.AddIn.HostSideAdapters
         {
             // The cast requires Context to be a Dictionary<string, object> at runtime; any other
             // type, including another IDictionary, throws InvalidCastException.
-            var eventArgs = new HostViews.Data.LogMessageEventArgs(e.Message, e.Type, e.Exception, e.TimeStamp, (Dictionary<string, object>)e.Context);
+            var eventArgs = new HostViews.Data.LogMessageEventArgs(e.Message, (HostViews.Data.LogMessageType)e.Type, e.Exception, e.TimeStamp, (Dictionary<string, object>)e.Context);
             hostBase.FireLogMessage(eventArgs);
         }
     }

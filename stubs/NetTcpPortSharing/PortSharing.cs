@@ -1,0 +1,175 @@
+// Stand-in for Windows' Net.Tcp Port Sharing service (SMSvcHost), which lets several WCF hosts
+// listen on one net.tcp port, each under its own path; Mono ignores PortSharingEnabled. Here each
+// shared endpoint listens on a private loopback port and registers "public port + path prefix ->
+// private port" in files under <temp>/NetTcpPortSharing/<process id>-<public port>/, so the
+// AppDomains of one process see each other's registrations. The first domain that registers binds
+// the public port (a later registration binds it again once that domain has let it go); it reads
+// each connection's net.tcp preamble up to the Via record, connects to the private port of the
+// longest matching path prefix, replays the bytes read and pipes both ways until a side closes.
+// A Via that matches no registration closes the connection.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace NetTcpPortSharing
+{
+    public static class PortSharing
+    {
+        private static readonly Dictionary<int, TcpListener> listeners = new Dictionary<int, TcpListener>();
+
+        static PortSharing()
+        {
+            AppDomain.CurrentDomain.DomainUnload += (s, e) =>
+            {
+                lock (listeners)
+                    foreach (TcpListener listener in listeners.Values)
+                        listener.Stop();
+            };
+        }
+
+        private static string Folder(int publicPort)
+        {
+            return Path.Combine(Path.GetTempPath(), "NetTcpPortSharing", Process.GetCurrentProcess().Id + "-" + publicPort);
+        }
+
+        /// <summary>
+        /// Registers the address' port and path and returns the private loopback address to listen on.
+        /// </summary>
+        public static Uri Register(Uri address)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int privatePort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            string folder = Folder(address.Port);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, privatePort.ToString()), address.AbsolutePath);
+            lock (listeners)
+            {
+                if (!listeners.ContainsKey(address.Port))
+                {
+                    var listener = new TcpListener(IPAddress.Any, address.Port);
+                    listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    try
+                    {
+                        listener.Start();
+                        listeners.Add(address.Port, listener);
+                        new Thread(() => Accept(listener, folder)) { IsBackground = true }.Start();
+                    }
+                    catch (SocketException)
+                    {
+                        // Another domain of this process has the port.
+                    }
+                }
+            }
+            return new UriBuilder(address) { Host = "127.0.0.1", Port = privatePort }.Uri;
+        }
+
+        /// <summary>
+        /// Removes the registration of a private address that Register returned.
+        /// </summary>
+        public static void Unregister(Uri address, Uri listenUri)
+        {
+            string folder = Folder(address.Port);
+            File.Delete(Path.Combine(folder, listenUri.Port.ToString()));
+            lock (listeners)
+            {
+                TcpListener listener;
+                if (listeners.TryGetValue(address.Port, out listener) && !Directory.EnumerateFiles(folder).Any())
+                {
+                    listener.Stop();
+                    listeners.Remove(address.Port);
+                }
+            }
+        }
+
+        private static void Accept(TcpListener from, string folder)
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = from.AcceptTcpClient();
+                    Task.Run(() => Route(client, folder));
+                }
+            }
+            catch (SocketException)
+            {
+                // Stopped.
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+
+        private static async Task Route(TcpClient client, string folder)
+        {
+            TcpClient target = null;
+            try
+            {
+                NetworkStream stream = client.GetStream();
+                var read = new MemoryStream();
+                Func<int> next = () =>
+                {
+                    int b = stream.ReadByte();
+                    if (b < 0)
+                        throw new EndOfStreamException();
+                    read.WriteByte((byte)b);
+                    return b;
+                };
+                // Version record 0x00 major minor, mode record 0x01 mode, via record 0x02 length bytes.
+                if (next() != 0x00 || next() != 1 || next() != 0 || next() != 0x01)
+                    throw new InvalidDataException();
+                next();
+                if (next() != 0x02)
+                    throw new InvalidDataException();
+                int length = 0;
+                for (int shift = 0, b = 0x80; (b & 0x80) != 0; shift += 7)
+                    length |= ((b = next()) & 0x7F) << shift;
+                var via = new byte[length];
+                for (int i = 0; i < length; i++)
+                    via[i] = (byte)next();
+                string path = new Uri(Encoding.UTF8.GetString(via)).AbsolutePath;
+
+                int privatePort = 0, matched = 0;
+                foreach (string file in Directory.GetFiles(folder))
+                {
+                    string prefix;
+                    try { prefix = File.ReadAllText(file); }
+                    catch (IOException) { continue; }
+                    if (prefix.Length > matched && path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                    {
+                        matched = prefix.Length;
+                        privatePort = int.Parse(Path.GetFileName(file));
+                    }
+                }
+                if (privatePort == 0)
+                    throw new InvalidDataException();
+
+                target = new TcpClient();
+                target.Connect(IPAddress.Loopback, privatePort);
+                NetworkStream targetStream = target.GetStream();
+                targetStream.Write(read.GetBuffer(), 0, (int)read.Length);
+                await Task.WhenAny(stream.CopyToAsync(targetStream), targetStream.CopyToAsync(stream));
+            }
+            catch (Exception)
+            {
+                // A broken preamble, an unknown via or a side gone: the connection is closed.
+            }
+            finally
+            {
+                client.Close();
+                if (target != null)
+                    target.Close();
+            }
+        }
+    }
+}
