@@ -14,6 +14,7 @@ namespace SolbeVex.MediaEncoder
     using SolbeVex.Common;
     using SolbeVex.Common.Events;
     using SolbeVex.Common.IOC;
+    using SolbeVex.Common.Logging;
     using SolbeVex.Common.Logging.Logger;
     using SolbeVex.Common.Network;
     using SolbeVex.Common.Wcf.Helpers;
@@ -101,6 +102,8 @@ namespace SolbeVex.MediaEncoder
                 Stations = StationList,
                 AudioCaptureDeviceManager = audioCaptureManager,
                 VideoCaptureDeviceManager = videoCaptureManager,
+                // Hosts the AudioPlaybackDeviceService that the Media Encoder UI listens for.
+                AudioPlaybackDeviceManager = new AudioPlaybackDeviceManager(),
                 ServiceFinder = new WcfServiceFinder(),
             };
         }
@@ -166,6 +169,7 @@ namespace SolbeVex.MediaEncoder
 
             audioCaptureManager.Initialize();
             videoCaptureManager.Initialize();
+            ServicesManager.AudioPlaybackDeviceManager.Initialize();
 
             ServicesManager.Logger = Logger.GetLogger(ServicesManager);
             ServicesManager.AudioDeviceChanged += OnAudioDeviceChanged;
@@ -376,6 +380,7 @@ namespace SolbeVex.MediaEncoder
 
             audioCaptureManager.Dispose();
             videoCaptureManager.Dispose();
+            ServicesManager.AudioPlaybackDeviceManager.Dispose();
 
             ServicesManager.AudioDeviceChanged -= OnAudioDeviceChanged;
             ServicesManager.VideoDeviceChanged -= OnVideoDeviceChanged;

@@ -101,12 +101,9 @@ namespace NetTcpPortSharing
                     Task.Run(() => Route(client, folder));
                 }
             }
-            catch (SocketException)
+            catch (Exception)
             {
                 // Stopped.
-            }
-            catch (ObjectDisposedException)
-            {
             }
         }
 

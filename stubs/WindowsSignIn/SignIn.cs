@@ -75,8 +75,33 @@ namespace WindowsSignIn
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class EnforcePrincipalPermissionsAttribute : Attribute, IServiceBehavior
     {
+        /// <summary>
+        /// Gives each operation the role check of its implementing method, before the dispatch
+        /// operations are built.
+        /// </summary>
         public void Validate(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
         {
+            if (!SignIn.AppliesHere)
+            {
+                return;
+            }
+            foreach (OperationDescription operation in serviceDescription.Endpoints.SelectMany(e => e.Contract.Operations))
+            {
+                MethodInfo method = operation.SyncMethod;
+                // Callback operations (their interface is the client's) and operations checked already.
+                if (!method.DeclaringType.IsAssignableFrom(serviceDescription.ServiceType) || operation.Behaviors.Find<RoleCheck>() != null)
+                {
+                    continue;
+                }
+                InterfaceMapping map = serviceDescription.ServiceType.GetInterfaceMap(method.DeclaringType);
+                string[] roles = map.TargetMethods[Array.IndexOf(map.InterfaceMethods, method)]
+                    .GetCustomAttributes(typeof(PrincipalPermissionAttribute), true)
+                    .Cast<PrincipalPermissionAttribute>()
+                    .Where(p => p.Action == SecurityAction.Demand && p.Role != null)
+                    .Select(p => p.Role)
+                    .ToArray();
+                operation.Behaviors.Add(new RoleCheck(roles));
+            }
         }
 
         public void AddBindingParameters(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase, Collection<ServiceEndpoint> endpoints, BindingParameterCollection bindingParameters)
@@ -85,34 +110,33 @@ namespace WindowsSignIn
 
         public void ApplyDispatchBehavior(ServiceDescription serviceDescription, ServiceHostBase serviceHostBase)
         {
-            if (!SignIn.AppliesHere)
-            {
-                return;
-            }
-            foreach (ChannelDispatcher channelDispatcher in serviceHostBase.ChannelDispatchers.OfType<ChannelDispatcher>())
-            {
-                foreach (EndpointDispatcher endpointDispatcher in channelDispatcher.Endpoints)
-                {
-                    ContractDescription contract = serviceDescription.Endpoints.Select(e => e.Contract)
-                        .FirstOrDefault(c => c.Name == endpointDispatcher.ContractName && c.Namespace == endpointDispatcher.ContractNamespace);
-                    if (contract == null)
-                    {
-                        continue;
-                    }
-                    foreach (DispatchOperation operation in endpointDispatcher.DispatchRuntime.Operations)
-                    {
-                        MethodInfo method = contract.Operations.Find(operation.Name).SyncMethod;
-                        InterfaceMapping map = serviceDescription.ServiceType.GetInterfaceMap(method.DeclaringType);
-                        string[] roles = map.TargetMethods[Array.IndexOf(map.InterfaceMethods, method)]
-                            .GetCustomAttributes(typeof(PrincipalPermissionAttribute), true)
-                            .Cast<PrincipalPermissionAttribute>()
-                            .Where(p => p.Action == SecurityAction.Demand && p.Role != null)
-                            .Select(p => p.Role)
-                            .ToArray();
-                        operation.Invoker = new RoleCheckInvoker(operation.Invoker, roles);
-                    }
-                }
-            }
+        }
+    }
+
+    internal class RoleCheck : IOperationBehavior
+    {
+        private readonly string[] roles;
+
+        public RoleCheck(string[] roles)
+        {
+            this.roles = roles;
+        }
+
+        public void ApplyDispatchBehavior(OperationDescription operationDescription, DispatchOperation dispatchOperation)
+        {
+            dispatchOperation.Invoker = new RoleCheckInvoker(dispatchOperation.Invoker, roles);
+        }
+
+        public void Validate(OperationDescription operationDescription)
+        {
+        }
+
+        public void AddBindingParameters(OperationDescription operationDescription, BindingParameterCollection bindingParameters)
+        {
+        }
+
+        public void ApplyClientBehavior(OperationDescription operationDescription, ClientOperation clientOperation)
+        {
         }
     }
 

@@ -11,6 +11,8 @@ using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Common.Logging.Logger;
 using SolbeVex.StationManagerServer.Config;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SolbeVex.StationManager.Core.Tests
 {
     /// <summary>

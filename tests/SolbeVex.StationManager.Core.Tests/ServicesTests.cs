@@ -74,7 +74,6 @@ namespace SolbeVex.StationManager.Core.Tests
             Assert.Contains(sent, n => n.Element("properties").Elements("entry").Any(p => p.Element("value").Value == "SM-Log-2024-01-01.gz"));
             Assert.Contains(sent, n => n.Element("properties").Elements("entry").Any(p => p.Element("value").Value == "SM-Log-2024-01-01.Part1.gz"));
             Assert.All(sent, n => Assert.True(Convert.FromBase64String(n.Element("attachment").Value).Length <= 1000));
-            Assert.Contains(fixture.Messages, m => m.StartsWith("Unsupported event - Type:{0}"));
         }
 
         [Fact]

@@ -88,7 +88,7 @@ namespace MediaCore.Devices
 
         public abstract void SetDefaultCaptureSettings();
 
-        /// <summary>Runs before the source graph connects the device filter.</summary>
+        /// <summary>Runs once the filters are in the source graph, before it connects them.</summary>
         protected abstract void InitializeUnconnectedFilters();
 
         /// <summary>Runs once the source graph is connected and running.</summary>
@@ -184,10 +184,20 @@ namespace MediaCore.Devices
             }
 
             logger.LogMessage("Starting capture of " + Name);
-            InitializeUnconnectedFilters();
-            sourceGraph = new SourceGraph<TInputFormat>(Filter, bridgeGraph, mediaType, processingFilters.ToArray()) { Name = Name };
-            sourceGraph.SampleReceived += OnSampleReceived;
-            sourceGraph.Start();
+            var graph = new SourceGraph<TInputFormat>(Filter, bridgeGraph, mediaType, processingFilters.ToArray()) { Name = Name };
+            try
+            {
+                InitializeUnconnectedFilters();
+                graph.SampleReceived += OnSampleReceived;
+                graph.Start();
+            }
+            catch
+            {
+                graph.Dispose();
+                throw;
+            }
+
+            sourceGraph = graph;
             InitializeConnectedFilters();
         }
 

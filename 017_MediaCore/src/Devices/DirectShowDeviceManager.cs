@@ -11,19 +11,21 @@ namespace MediaCore.Devices
 {
     /// <summary>
     /// Keeps the list of a kind of DirectShow device. Initialize enumerates the devices, then the
-    /// enumeration is repeated every UpdateInterval, so devices plugged in or out are reported
-    /// through DeviceAdded and DeviceRemoved. The first device listed is the default one.
+    /// enumeration is repeated every UpdateInterval (30 s unless set before Initialize), so devices
+    /// plugged in or out are reported through DeviceAdded and DeviceRemoved. The first device
+    /// listed is the default one.
     /// </summary>
     public abstract class DirectShowDeviceManager<T> : IDeviceManager<T> where T : class, IDevice
     {
         protected readonly List<T> devices = new List<T>();
         protected readonly TimeoutLock timeoutLock = new TimeoutLock();
         private readonly Timer updateTimer;
+        private bool disposed;
 
         protected DirectShowDeviceManager()
         {
             Logger = new NullLogger();
-            UpdateInterval = TimeSpan.FromSeconds(5);
+            UpdateInterval = TimeSpan.FromSeconds(30);
             updateTimer = new Timer(o => Update());
         }
 
@@ -71,6 +73,7 @@ namespace MediaCore.Devices
             updateTimer.Dispose();
             using (timeoutLock.Lock())
             {
+                disposed = true;
                 devices.OfType<IDisposable>().ToList().ForEach(d => d.Dispose());
                 devices.Clear();
             }
@@ -109,7 +112,15 @@ namespace MediaCore.Devices
         {
             try
             {
-                UpdateDeviceList();
+                using (timeoutLock.Lock())
+                {
+                    if (disposed)
+                    {
+                        return;
+                    }
+
+                    UpdateDeviceList();
+                }
             }
             catch (Exception ex)
             {

@@ -8,7 +8,6 @@ using MediaCommon.Audio;
 using MediaCommon.Streamer;
 using MediaCore.Devices.Audio;
 using MediaCore.Devices.Video;
-using MediaCore.Wrappers.Native.Enums;
 using StationManagerCommonLibs;
 using StationManagerCommonLibs.Services;
 using SolbeVex.Common.Events;

@@ -7,6 +7,7 @@ using SolbeVex.Common;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Logger;
 using SolbeVex.Component.Server.AddIn.AddInViews.V2000.Data;
+using LogMessageType = SolbeVex.Common.Logging.LogMessageType;
 
 namespace SolbeVex.MediaEncoder.Core
 {
@@ -61,7 +62,7 @@ namespace SolbeVex.MediaEncoder.Core
                         if (mount.IsUpdating) continue;
 
                         problemsOccured |= mount.ErrorOccured;
-                        warningsOccurred |= mount.ConnectionStatus == ConnectionStatus.CONNECTING;
+                        warningsOccurred |= mount.ConnectionStatus == ConnectionStatus.Connecting;
 
                         if (problemsOccured) break;
                     }

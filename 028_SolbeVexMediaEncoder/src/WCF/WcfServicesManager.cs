@@ -80,7 +80,7 @@ namespace SolbeVex.MediaEncoder.WCF
             // Locking here together with the re-entrant lock inside OnStationAdded keeps the
             // initial sweep atomic with respect to concurrent add or remove events.
             lock (stationServicesLock)
-                foreach (var station in Stations)
+                foreach (Station station in Stations)
                     OnStationAdded(station);
         }
 

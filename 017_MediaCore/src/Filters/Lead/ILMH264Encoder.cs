@@ -189,7 +189,10 @@ namespace MediaCore.Filters.Lead {
 
         H264THREAD_15,
 
-        H264THREAD_16
+        H264THREAD_16,
+
+        // The names the Media Encoder (028) uses.
+        H264ENCODINGTHREADS_NO = H264THREAD_1
     }
 
     /// <summary>
@@ -198,7 +201,10 @@ namespace MediaCore.Filters.Lead {
     public enum H264FRAMEINTERVALUNIT {
         H264INTERVALUNIT_PFRAME,
 
-        H264INTERVALUNIT_FRAME
+        H264INTERVALUNIT_FRAME,
+
+        // The Media Encoder (028) counts the I frame interval in milliseconds.
+        H264FRAMEINTERVALUNIT_MILLISECONDS
     }
 
     /// <summary>
@@ -224,19 +230,30 @@ namespace MediaCore.Filters.Lead {
 
         H264FORMAT_BASELINE_RTP,
 
-        H264FORMAT_MAIN_RTP
+        H264FORMAT_MAIN_RTP,
+
+        // The names the Media Encoder (028) uses.
+        H264OUTPUTFORMAT_BASELINE = H264FORMAT_BASELINE_AVC1,
+
+        H264OUTPUTFORMAT_MAIN = H264FORMAT_STANDARD_AVC1
     }
 
     public enum H264RESTRICTFORMATS {
         H264FRESTRICTFORMATS_NONE,
 
-        H264RESTRICTFORMATS_AVC1
+        H264RESTRICTFORMATS_AVC1,
+
+        H264RESTRICTFORMATS_RESTRICT = H264RESTRICTFORMATS_AVC1
     }
 
     public enum H264SYMBOLMODE {
         H264SYMBOL_CAVLC,
 
-        H264SYMBOL_CABAC
+        H264SYMBOL_CABAC,
+
+        H264SYMBOLMODE_VLC = H264SYMBOL_CAVLC,
+
+        H264SYMBOLMODE_CABAC = H264SYMBOL_CABAC
     }
 
     /// <summary>

@@ -16,7 +16,6 @@ using SolbeVex.MediaEncoder.Config.Local.Video;
 using System.Xml.Serialization;
 using System.Xml;
 using SolbeVex.MediaEncoder.Config.Local;
-using SolbeVex.MediaEncoder.Common.Config.Local;
 
 namespace SolbeVex.MediaEncoder.Config.Local
 {

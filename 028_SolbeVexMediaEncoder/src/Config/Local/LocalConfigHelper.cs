@@ -9,7 +9,6 @@ using SolbeVex.MediaEncoder.Config.Local.Audio;
 using SolbeVex.MediaEncoder.Config.Local.Video;
 using SolbeVex.Common.Collections;
 using SolbeVex.MediaEncoder.Config.Local;
-using SolbeVex.MediaEncoder.Common.Config.Local;
 using System.Xml.Serialization;
 using System.Xml;
 

@@ -1,7 +1,6 @@
 namespace SolbeVex.MediaEncoder.Graphs.EncoderTrack
 {
     using DirectShowLib;
-    using global::MediaCommon.Graphs;
     using global::MediaCore;
     using SolbeVex.MediaEncoder.Config.Provisioning;
 

@@ -19,14 +19,14 @@ namespace SolbeVex.MediaEncoder.Graphs.EncoderTrack
 				var video = encoderFilter as IVP62Flash8E3;
 
 				// Profile
-				ProfileType profile = (Config.Codec == "VP6E") ? ProfileType.Realtime : ProfileType.Baseline;
+				ProfileType profile = (Config.Codec == "VP6E") ? ProfileType.ProfileVP6E : ProfileType.ProfileVP6S;
 				video.set_Profile(profile);
 
 				// Mode
 				// Mode can only be product quality as the speed values in our application
 				// VBR can be ignored as we'll always use CBR
 				ModeType mode = ModeType.ProductQuality;
-				video.set_Mode(mode);
+				video.set_Mode((int)mode);
 
 				// Bitrate is in bits per second and the encoder takes kbps, so integer division
 				// drops the remainder; 128500 becomes 128.

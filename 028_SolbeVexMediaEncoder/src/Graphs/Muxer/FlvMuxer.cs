@@ -8,7 +8,6 @@ namespace SolbeVex.MediaEncoder.Graphs.Muxer
     using System;
     using System.Collections.Generic;
     using DirectShowLib;
-    using global::MediaCommon.Graphs;
     using global::MediaCore;
     using global::MediaCore.Filters.Custom;
     using global::MediaCore.Multiplexer.Flv;

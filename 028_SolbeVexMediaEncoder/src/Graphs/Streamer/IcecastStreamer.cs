@@ -5,6 +5,7 @@ namespace SolbeVex.MediaEncoder.Graphs.Streamer
     using System.IO;
     using DirectShowLib;
     using global::MediaCommon.Streamer;
+    using global::MediaCore;
     using SolbeVex.Common;
     using SolbeVex.Common.IO.Streams;
     using SolbeVex.Common.Logging.Logger;

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using SolbeVex.MediaEncoder.Common.Config.Local;
 using System.Xml;
 
 namespace SolbeVex.MediaEncoder.Config.Local.Audio

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using SolbeVex.MediaEncoder.Common.Config.Local;
 
 namespace SolbeVex.MediaEncoder.Config.Local.Video
 {
