@@ -12,14 +12,15 @@ using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using Mono.Cecil;
 using System.Reflection;
-using System.Security.Permissions;
 using System.Security.Principal;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.Threading;
+using PrincipalPermissionAttribute = System.Security.Permissions.PrincipalPermissionAttribute;
 
 namespace WindowsSignIn
 {
@@ -94,13 +95,26 @@ namespace WindowsSignIn
                     continue;
                 }
                 InterfaceMapping map = serviceDescription.ServiceType.GetInterfaceMap(method.DeclaringType);
-                string[] roles = map.TargetMethods[Array.IndexOf(map.InterfaceMethods, method)]
-                    .GetCustomAttributes(typeof(PrincipalPermissionAttribute), true)
-                    .Cast<PrincipalPermissionAttribute>()
-                    .Where(p => p.Action == SecurityAction.Demand && p.Role != null)
-                    .Select(p => p.Role)
+                operation.Behaviors.Add(new RoleCheck(DemandedRoles(map.TargetMethods[Array.IndexOf(map.InterfaceMethods, method)])));
+            }
+        }
+
+        /// <summary>
+        /// The roles of the method's [PrincipalPermission(SecurityAction.Demand)] attributes. These
+        /// are declarative security, kept in the metadata rather than as custom attributes, so they
+        /// are read with Mono.Cecil.
+        /// </summary>
+        private static string[] DemandedRoles(MethodInfo method)
+        {
+            using (ModuleDefinition module = ModuleDefinition.ReadModule(method.Module.FullyQualifiedName))
+            {
+                var definition = (MethodDefinition)module.LookupToken(method.MetadataToken);
+                return definition.SecurityDeclarations
+                    .Where(d => d.Action == Mono.Cecil.SecurityAction.Demand)
+                    .SelectMany(d => d.SecurityAttributes)
+                    .Where(a => a.AttributeType.FullName == typeof(PrincipalPermissionAttribute).FullName)
+                    .SelectMany(a => a.Properties.Where(p => p.Name == "Role").Select(p => (string)p.Argument.Value))
                     .ToArray();
-                operation.Behaviors.Add(new RoleCheck(roles));
             }
         }
 
