@@ -1,6 +1,11 @@
 #!/bin/sh
-# Starts the Station Manager service in the foreground under mono-service (Ctrl+C ends it).
+# Starts the provisioning stand-in (stubs/ProvisioningServer) on http://127.0.0.1:31380/ in the
+# background and the Station Manager service in the foreground under mono-service (Ctrl+C ends
+# both). The service's bin/StationManagerLocal.xml points it at the stand-in.
 # Build first with ./test.sh (or dotnet build SolbeVex.sln).
 cd "$(dirname "$0")/bin"
 export MONO_IOMAP=all
-exec mono-service --no-daemon -l:/tmp/SolbeVex.StationManager.lock SolbeVex.StationManager.WinService.exe
+mono ProvisioningServer.exe 31380 &
+standin=$!
+trap 'kill $standin 2>/dev/null' EXIT INT TERM
+mono-service --no-daemon -l:/tmp/SolbeVex.StationManager.lock SolbeVex.StationManager.WinService.exe

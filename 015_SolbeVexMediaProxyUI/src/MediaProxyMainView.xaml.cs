@@ -15,5 +15,14 @@ namespace SolbeVex.MediaProxy.UI
 			// Must run before any element from the XAML is touched.
 			this.InitializeComponent();
 		}
+
+		/// <summary>
+		/// Dragging the bar above the advanced tabs resizes them; the height goes to the view
+		/// model through its binding, and from there to the host.
+		/// </summary>
+		private void OnAdvancedTabsPanelResize(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+		{
+			this.advancedTabsHost.Height = System.Math.Max(0, this.advancedTabsHost.Height - e.VerticalChange);
+		}
 	}
 }

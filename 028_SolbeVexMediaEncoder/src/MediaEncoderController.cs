@@ -424,7 +424,9 @@ namespace SolbeVex.MediaEncoder
                                  OpenTimeout = TimeSpan.FromMinutes(1),
                                  CloseTimeout = TimeSpan.FromMinutes(1),
                                  ReceiveTimeout = TimeSpan.FromMinutes(1),
-                                 SendTimeout = TimeSpan.MaxValue,
+                                 // The longest that Mono's HTTP channel takes (it hands it on as int
+                                 // milliseconds); TimeSpan.MaxValue fails every send there.
+                                 SendTimeout = TimeSpan.FromMilliseconds(int.MaxValue),
                                  AllowCookies = false,
                                  BypassProxyOnLocal = false,
                                  HostNameComparisonMode = HostNameComparisonMode.StrongWildcard,

@@ -6,7 +6,6 @@ using SolbeVex.Common.UI.WindowControl;
 using SolbeVex.MediaEncoder.UI.Factories;
 using SolbeVex.MediaEncoder.UI.Mediators;
 using SolbeVex.MediaEncoder.UI.ViewModels;
-using SolbeVex.MediaEncoder.UI.Wcf;
 using SolbeVex.MediaEncoder.WCF;
 using MediaUI.Mediators;
 using MediaUI.ViewModels;

@@ -19,5 +19,14 @@ namespace SolbeVex.MediaEncoder.UI
         }
 
         #endregion 
+
+        /// <summary>
+        /// Dragging the bar above the advanced tabs resizes them; the height goes to the view
+        /// model through its binding, and from there to the host.
+        /// </summary>
+        private void OnAdvancedTabsPanelResize(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
+        {
+            advancedTabsHost.Height = System.Math.Max(0, advancedTabsHost.Height - e.VerticalChange);
+        }
     }
 }

@@ -10,7 +10,8 @@ using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Common.Logging.Logger;
 using SolbeVex.Common.UI.ApplicationControl;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Resolution;
 using Microsoft.Practices.Unity.Configuration;
 
 namespace SolbeVex.MediaEncoder.UI

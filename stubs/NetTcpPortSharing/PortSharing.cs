@@ -3,10 +3,11 @@
 // shared endpoint listens on a private loopback port and registers "public port + path prefix ->
 // private port" in files under <temp>/NetTcpPortSharing/<process id>-<public port>/, so the
 // AppDomains of one process see each other's registrations. The first domain that registers binds
-// the public port (a later registration binds it again once that domain has let it go); it reads
-// each connection's net.tcp preamble up to the Via record, connects to the private port of the
-// longest matching path prefix, replays the bytes read and pipes both ways until a side closes.
-// A Via that matches no registration closes the connection.
+// the public port and lets it go when the registrations are all gone or the domain unloads; the
+// next registration binds it again. A port held by another process fails the registration, as
+// Mono's own listener would. For each connection it reads the net.tcp preamble up to the Via
+// record, connects to the private port of the longest matching path prefix, replays the bytes read
+// and pipes both ways until a side closes. A Via that matches no registration closes the connection.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -14,6 +15,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.ServiceModel;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -29,8 +31,8 @@ namespace NetTcpPortSharing
             AppDomain.CurrentDomain.DomainUnload += (s, e) =>
             {
                 lock (listeners)
-                    foreach (TcpListener listener in listeners.Values)
-                        listener.Stop();
+                    foreach (int port in listeners.Keys.ToList())
+                        Stop(port);
             };
         }
 
@@ -50,8 +52,9 @@ namespace NetTcpPortSharing
             probe.Stop();
 
             string folder = Folder(address.Port);
+            string registration = Path.Combine(folder, privatePort.ToString());
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, privatePort.ToString()), address.AbsolutePath);
+            File.WriteAllText(registration, address.AbsolutePath);
             lock (listeners)
             {
                 if (!listeners.ContainsKey(address.Port))
@@ -62,11 +65,17 @@ namespace NetTcpPortSharing
                     {
                         listener.Start();
                         listeners.Add(address.Port, listener);
+                        File.WriteAllText(folder + ".listening", "");
                         new Thread(() => Accept(listener, folder)) { IsBackground = true }.Start();
                     }
-                    catch (SocketException)
+                    catch (SocketException e)
                     {
-                        // Another domain of this process has the port.
+                        // Fine if another domain of this process listens there; not so another process.
+                        if (!File.Exists(folder + ".listening"))
+                        {
+                            File.Delete(registration);
+                            throw new AddressAlreadyInUseException(e.Message, e);
+                        }
                     }
                 }
             }
@@ -82,13 +91,16 @@ namespace NetTcpPortSharing
             File.Delete(Path.Combine(folder, listenUri.Port.ToString()));
             lock (listeners)
             {
-                TcpListener listener;
-                if (listeners.TryGetValue(address.Port, out listener) && !Directory.EnumerateFiles(folder).Any())
-                {
-                    listener.Stop();
-                    listeners.Remove(address.Port);
-                }
+                if (listeners.ContainsKey(address.Port) && !Directory.EnumerateFiles(folder).Any())
+                    Stop(address.Port);
             }
+        }
+
+        private static void Stop(int publicPort)
+        {
+            listeners[publicPort].Stop();
+            listeners.Remove(publicPort);
+            File.Delete(Folder(publicPort) + ".listening");
         }
 
         private static void Accept(TcpListener from, string folder)

@@ -206,8 +206,10 @@ namespace WindowsSignIn
             IPrincipal caller = SignIn.GetPrincipal(SignIn.CallerIdentity);
             if (roles.Length > 0 && !roles.Any(caller.IsInRole))
             {
-                throw new FaultException(new FaultReason("Access is denied."),
-                    FaultCode.CreateSenderFaultCode("AccessDenied", "http://schemas.microsoft.com/net/2005/12/windowscommunicationfoundation/dispatcher"));
+                // Mono's dispatcher answers with a fault only for a TargetInvocationException (what
+                // its own invoker throws for a failing operation); anything else gets no reply.
+                throw new TargetInvocationException(new FaultException(new FaultReason("Access is denied."),
+                    FaultCode.CreateSenderFaultCode("AccessDenied", "http://schemas.microsoft.com/net/2005/12/windowscommunicationfoundation/dispatcher")));
             }
             return caller;
         }

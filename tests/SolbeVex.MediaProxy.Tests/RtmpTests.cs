@@ -245,7 +245,7 @@ namespace SolbeVex.MediaProxy.Tests
             return c0c1;
         }
 
-        private static byte[] ReadBytes(Stream stream, int count)
+        internal static byte[] ReadBytes(Stream stream, int count)
         {
             var buffer = new byte[count];
             for (int read = 0, n; read < count; read += n)
@@ -254,12 +254,12 @@ namespace SolbeVex.MediaProxy.Tests
             return buffer;
         }
 
-        private static byte[] Amf(params object[] values)
+        internal static byte[] Amf(params object[] values)
         {
             return new ActionMessageFormat().WriteValueTypes(new ArrayList(values));
         }
 
-        private static ArrayList Amf(RtmpPacket packet)
+        internal static ArrayList Amf(RtmpPacket packet)
         {
             Assert.Equal(20, packet.PacketType);
             return new ActionMessageFormat().GetValueTypes(packet.Payload);
@@ -268,7 +268,7 @@ namespace SolbeVex.MediaProxy.Tests
         /// <summary>
         /// Writes one message as a type 0 chunk and type 3 chunks of chunkSize.
         /// </summary>
-        private static void Send(Stream stream, uint timeStamp, int chunkStream, int type, int streamId, byte[] payload, int chunkSize)
+        internal static void Send(Stream stream, uint timeStamp, int chunkStream, int type, int streamId, byte[] payload, int chunkSize)
         {
             var chunks = new MemoryStream();
             chunks.Write(new byte[] { (byte)chunkStream, (byte)(timeStamp >> 16), (byte)(timeStamp >> 8), (byte)timeStamp,

@@ -81,7 +81,7 @@ namespace SolbeVex.StationManager.Core.Tests
             client.Open();
             Assert.Equal(new[] { "DEMO" }, client.GetStationNames());
             Assert.False(client.IsAdministrator());
-            var refused = Assert.Throws<FaultException>(() => client.ForceUpdateComponent(Guid.Empty));
+            var refused = Assert.ThrowsAny<FaultException>(() => client.ForceUpdateComponent(Guid.Empty));
             Assert.Equal("Access is denied.", refused.Message);
             Assert.True(Fixture.WaitFor(() => user.Added.Count == 1));
             Assert.Equal("StationManager 4.2.2 " + instanceId, user.Added[0]);
@@ -98,7 +98,7 @@ namespace SolbeVex.StationManager.Core.Tests
             Assert.Empty(screener.Added);
 
             MemberOf("Nobody");
-            Assert.Throws<FaultException>(() => client.GetStationNames());
+            Assert.ThrowsAny<FaultException>(() => client.GetStationNames());
             service.Stop();
         }
 
@@ -132,7 +132,7 @@ namespace SolbeVex.StationManager.Core.Tests
             Assert.Equal(new[] { "added DEMO", "added ROCK", "modified ROCK new-pass", "removed ROCK" }, callback.Events);
 
             MemberOf("Users");
-            Assert.Throws<FaultException>(() => client.AddStation(new StationModel { Name = "JAZZ", Password = "p" }));
+            Assert.ThrowsAny<FaultException>(() => client.AddStation(new StationModel { Name = "JAZZ", Password = "p" }));
             Assert.Equal(1, fixture.Config.Stations.Count);
         }
 

@@ -4,8 +4,6 @@ using MediaCommon.Wcf;
 using MediaUI.ViewModels;
 using MediaUI.Wcf;
 using SolbeVex.Common.Events;
-using SolbeVex.Common.Extensions;
-using SolbeVex.Common.MVVM;
 using SolbeVex.Common.UI.WindowControl;
 using SolbeVex.Common.Wcf.Proxies;
 using System;

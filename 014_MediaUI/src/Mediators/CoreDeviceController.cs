@@ -1,12 +1,10 @@
 namespace MediaUI.Mediators
 {
-    using MediaUI.Ioc;
     using MediaUI.ViewModels;
     using MediaUI.Wcf;
     using MediaCommon.Wcf;
     using SolbeVex.Common.Collections;
     using SolbeVex.Common.Logging;
-    using SolbeVex.Common.Wcf.Utils;
     using System;
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
@@ -289,7 +287,7 @@ namespace MediaUI.Mediators
             }
 
             // An unknown id, such as a device that failed to bind, is ignored without error.
-            var mediator = mediators.Find(m => string.Equals(m.Id, deviceId, StringComparison.Ordinal));
+            var mediator = mediators.FirstOrDefault(m => string.Equals(m.Id, deviceId, StringComparison.Ordinal));
             if (mediator == null)
             {
                 return;

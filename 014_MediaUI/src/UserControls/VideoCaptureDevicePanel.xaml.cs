@@ -11,3 +11,17 @@ namespace MediaUI.UserControls
     {
     }
 }
+
+namespace MediaUI.UserControls
+{
+    /// <summary>
+    /// Interaction logic for VideoCaptureDevicePanel.xaml
+    /// </summary>
+    public partial class VideoCaptureDevicePanel
+    {
+        public VideoCaptureDevicePanel()
+        {
+            InitializeComponent();
+        }
+    }
+}

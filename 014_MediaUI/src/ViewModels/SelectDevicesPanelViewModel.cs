@@ -5,7 +5,6 @@ using System.Windows.Input;
 using SolbeVex.Common.UI.Commands;
 using SolbeVex.Common.UI.WindowControl;
 using MediaUI.Mediators;
-using SolbeVex.Common.Utils;
 
 namespace MediaUI.ViewModels
 {   
@@ -90,7 +89,7 @@ namespace MediaUI.ViewModels
                 YesEnabled = IsAdmin ? true : false;
                 selectedVideoDeviceIndex = value;
                 RaisePropertyChanged("SelectedVideoDeviceIndex");
-                RaisePropertyChanged("OKButtonEnabled");
+                RaisePropertyChanged("OkButtonEnabled");
             }
         }
 

@@ -3,7 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using MediaCommon.Video;
 using SolbeVex.Common.Events;
-using SolbeVex.Common.UI;
+using ApplicationControl = SolbeVex.Common.UI.ApplicationControl;
 using SolbeVex.Common.UI.ViewModels;
 
 namespace MediaUI.ViewModels

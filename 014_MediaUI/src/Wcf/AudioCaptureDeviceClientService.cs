@@ -1,13 +1,10 @@
 using System;
 using MediaCommon.Audio;
 using MediaCommon.Events;
-using MediaCommon.Processing.Interfaces;
 using MediaCommon.Wcf;
 using MediaUI.Wcf.SafeWrappers;
-using SolbeVex.Common.Utility;
 using SolbeVex.Common.Wcf.Proxies;
 using SolbeVex.Common.Wcf.Settings;
-using SolbeVex.Common.Logging.Interfaces;
 using SolbeVex.Common.Logging;
 using System.Web;
 using System.Collections.Generic;

@@ -1,10 +1,8 @@
 using System;
 using MediaCommon.Wcf;
 using MediaUI.Wcf.SafeWrappers;
-using SolbeVex.Common.Utility;
 using SolbeVex.Common.Wcf.Proxies;
 using SolbeVex.Common.Wcf.Settings;
-using SolbeVex.Common.Logging.Interfaces;
 using SolbeVex.Common.Logging;
 using System.Web;
 

@@ -197,7 +197,8 @@ namespace SolbeVex.MediaProxy.UI.ViewModels
 				case "OutputType":
 					this.RaisePropertyChanged("MultiplexerOutputType");
 					break;
-				case "CuePointType":
+				case "CuepointType":
+				case "AdLookupUrl":
 				case "MediaDriftTime":
 				case "InternalTime":
 				case "MachineDriftTime":

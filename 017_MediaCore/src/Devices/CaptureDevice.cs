@@ -139,7 +139,12 @@ namespace MediaCore.Devices
         {
             lock (graphLock)
             {
-                bridgeGraph.Start();
+                // An encoder graph starts the bridges of its mount's devices, also of a device
+                // that none of its tracks added (no bridge yet).
+                if (bridgeGraph != null)
+                {
+                    bridgeGraph.Start();
+                }
             }
         }
 

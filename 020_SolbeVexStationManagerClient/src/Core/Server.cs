@@ -500,7 +500,7 @@ namespace SolbeVex.StationManagerClient.Core
                     if (isRunning != null)
                     {
                         ServiceState = isRunning.Value
-                                            ? ServiceState.Running
+                                            ? ServiceState.Started
                                             : ServiceState.Stopped;
                     }
                     else

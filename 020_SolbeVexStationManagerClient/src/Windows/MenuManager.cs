@@ -7,6 +7,7 @@ namespace SolbeVex.StationManagerClient.Windows
 	using StationManagerCommonLibs.StationManagerClient;
 	using StationManagerCommonLibs.WcfServices;
 	using SolbeVex.Common.AppFramework;
+	using SolbeVex.Common.Logging;
 	using SolbeVex.Common.Logging.Logger;
 	using SolbeVex.Common.UI.UserControls;
 	using SolbeVex.Common.UI.ViewModels;

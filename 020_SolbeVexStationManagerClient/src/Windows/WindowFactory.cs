@@ -5,10 +5,7 @@ namespace SolbeVex.StationManagerClient.Windows
 	using SolbeVex.Common.AppFramework;
 	using SolbeVex.Common.UI.ViewModels;
 	using SolbeVex.Common.UI.UserControls;
-	using PanelViewModels = SolbeVex.StationManagerClient.Windows.PanelViewModels;
-	using WindowViewModels = SolbeVex.StationManagerClient.Windows.WindowViewModels;
 	using SolbeVex.StationManagerClient.Core;
-	using UserControls = SolbeVex.StationManagerClient.Windows.UserControls;
 
 	/// <summary>
 	/// Builds modal windows by pairing a window view model, a child panel view model and its

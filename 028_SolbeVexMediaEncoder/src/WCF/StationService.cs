@@ -9,6 +9,7 @@ using SolbeVex.Common.Wcf.Proxies;
 using SolbeVex.MediaEncoder.Models.Station;
 using MediaCore.Wcf;
 using SolbeVex.MediaEncoder.Core;
+using WindowsSignIn;
 
 namespace SolbeVex.MediaEncoder.WCF
 {
@@ -17,6 +18,7 @@ namespace SolbeVex.MediaEncoder.WCF
     /// </summary>
     [ErrorHandlerBehavior]
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+    [EnforcePrincipalPermissions]
     public class StationService : DuplexWcfServerProxy<IStationService, IStationServiceCallback>, IStationService
     {
         /// <summary>

@@ -7,7 +7,7 @@ namespace SolbeVex.MediaEncoder.UI.Factories
     using SolbeVex.MediaEncoder.UI.Mediators;
     using SolbeVex.MediaEncoder.UI.ViewModels;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
     #endregion
 
     /// <summary>

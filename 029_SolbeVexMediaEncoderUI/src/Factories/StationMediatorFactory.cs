@@ -8,7 +8,7 @@ namespace SolbeVex.MediaEncoder.UI.Factories
     using SolbeVex.MediaEncoder.UI.ViewModels;
     using SolbeVex.MediaEncoder.UI.WcfServices;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
     #endregion
 
     /// <summary>

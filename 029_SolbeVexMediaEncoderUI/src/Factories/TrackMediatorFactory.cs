@@ -12,7 +12,7 @@ namespace SolbeVex.MediaEncoder.UI.Factories
     using SolbeVex.MediaEncoder.UI.ViewModels.Tracks;
     using System;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
     #endregion
 
     /// <summary>

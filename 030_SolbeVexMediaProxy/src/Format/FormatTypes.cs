@@ -15,6 +15,7 @@ namespace SolbeVex.MediaProxy.Format
 
     /// <summary>
     /// Source a mount accepts; None (a mount never configured) takes Icecast SOURCE connections.
+    /// The Media Encoder streams as an Icecast source, so MediaEncoder is the same value.
     /// </summary>
     public enum EncoderType
     {
@@ -23,8 +24,8 @@ namespace SolbeVex.MediaProxy.Format
         Icecast,
         SHOUTCast,
         WindowsMediaEncoder,
-        MediaEncoder,
-        RTMP
+        RTMP,
+        MediaEncoder = Icecast
     }
 
     /// <summary>

@@ -31,7 +31,7 @@ namespace SolbeVex.MediaProxy.Format
         {
             // Builds an HTTP-like SOURCE request ending in a blank line and a zero byte, with the
             // password as Basic credentials for user source.
-            string eol = Environment.NewLine;
+            string eol = "\r\n";
             string metadata =
                 string.Format("SOURCE /{0} HTTP/1.1{1}", mountName, eol) +
                 string.Format("bufferFirstID: {0}{1}", firstID, eol) +

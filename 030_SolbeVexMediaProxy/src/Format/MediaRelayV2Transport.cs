@@ -15,7 +15,7 @@ namespace SolbeVex.MediaProxy.Format
       public override ConnectionResult Connect(string mountName, string mountPassword, string contentType,
          uint firstID, uint lastID, string userAgent)
       {
-         string newLine = Environment.NewLine;
+         string newLine = "\r\n";
 
          // Create HTTP request
          string request =

@@ -23,7 +23,7 @@ namespace SolbeVex.StationManagerServer.WCF
     public class ComponentService : IComponentService
     {
         private readonly AddInsController addInsController;
-        private readonly Dictionary<IComponentServiceCallback, WindowsIdentity> callbacks = new Dictionary<IComponentServiceCallback, WindowsIdentity>();
+        private readonly Dictionary<IComponentServiceCallback, WindowsIdentity> callbacks = new Dictionary<IComponentServiceCallback, WindowsIdentity>(new CallbackChannelComparer<IComponentServiceCallback>());
         private readonly object syncRoot = new object();
         private readonly DispatcherSynchronizer dispatcher = new DispatcherSynchronizer("ComponentService Dispatcher", ApartmentState.STA);
 

@@ -102,9 +102,9 @@ namespace SolbeVex.StationManagerClient.Windows.PanelViewModels
             {
                 // Transitional states only: connecting or disconnecting first, then starting,
                 // stopping or restarting, joined by ", " and ending in "...", for example
-                // "Conecting, Starting...". Stable states give an empty string.
+                // "Connecting, Starting...". Stable states give an empty string.
                 string statusText = "";
-                if (server.ConnectionState == ConnectionState.Conecting || server.ConnectionState == ConnectionState.Disconnecting)
+                if (server.ConnectionState == ConnectionState.Connecting || server.ConnectionState == ConnectionState.Disconnecting)
                     statusText += server.ConnectionState.ToString();
 
                 if (server.ServiceState == ServiceState.Stopping || server.ServiceState == ServiceState.Starting || server.ServiceState == ServiceState.Restarting)
@@ -128,7 +128,7 @@ namespace SolbeVex.StationManagerClient.Windows.PanelViewModels
             {
                 // Uses the same conditions as StatusText, so the label is visible exactly when
                 // that text is not empty.
-                if (server.ConnectionState == ConnectionState.Conecting || server.ConnectionState == ConnectionState.Disconnecting)
+                if (server.ConnectionState == ConnectionState.Connecting || server.ConnectionState == ConnectionState.Disconnecting)
                     return Visibility.Visible;
 
                 if (server.ServiceState == ServiceState.Stopping || server.ServiceState == ServiceState.Starting || server.ServiceState == ServiceState.Restarting)
@@ -166,7 +166,7 @@ namespace SolbeVex.StationManagerClient.Windows.PanelViewModels
         {
             get
             {
-                if (server.ServiceState == ServiceState.Uninstals)
+                if (server.ServiceState == ServiceState.Disconnected)
                     return Visibility.Collapsed;
 
                 return Visibility.Visible;
@@ -204,7 +204,7 @@ namespace SolbeVex.StationManagerClient.Windows.PanelViewModels
 
         public bool IsDisconnectEnabled
         {
-            get { return !server.IsExecutingTask && (server.ConnectionState == ConnectionState.Conecting || server.ConnectionState == ConnectionState.Connected); }
+            get { return !server.IsExecutingTask && (server.ConnectionState == ConnectionState.Connecting || server.ConnectionState == ConnectionState.Connected); }
         }
 
         public bool IsStartEnabled
@@ -337,7 +337,7 @@ namespace SolbeVex.StationManagerClient.Windows.PanelViewModels
 
         private void ExecuteToggleConnect(object parameter)
         {
-            // Only a fully Disconnected server is connected; any other state, including Conecting,
+            // Only a fully Disconnected server is connected; any other state, including Connecting,
             // goes down the disconnect path.
             if (server.ConnectionState == ConnectionState.Disconnected)
             {

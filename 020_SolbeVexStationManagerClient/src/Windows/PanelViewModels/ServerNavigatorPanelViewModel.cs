@@ -368,7 +368,7 @@ namespace SolbeVex.StationManagerClient.Windows.PanelViewModels
             serverManager.SaveServers();
 
             // If the connection is not established with the Server, attempt to connect.
-            if (SelectedServer.ConnectionState == ConnectionState.NotConnected &&
+            if (SelectedServer.ConnectionState == ConnectionState.Disconnected &&
                 SelectedServer.ServerData.IsAutoConnect)
             {
                 viewModelHelper.ConnectToServer(SelectedServer);

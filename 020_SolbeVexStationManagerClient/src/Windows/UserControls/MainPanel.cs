@@ -1,4 +1,6 @@
 using System.Windows.Controls;
+using System.Windows.Input;
+using SolbeVex.StationManagerClient.Windows.PanelViewModels;
 
 namespace SolbeVex.StationManagerClient.Windows.UserControls
    {
@@ -10,6 +12,13 @@ namespace SolbeVex.StationManagerClient.Windows.UserControls
          {
          // Loads the XAML-defined content of this control.
          InitializeComponent();
+         }
+
+      /// <summary>   The find box shows its hint text while it hasn't the keyboard focus.   </summary>
+      private void OnFindStationByNameFocusChanged( object sender, KeyboardFocusChangedEventArgs e )
+         {
+         var textBox = (TextBox)sender;
+         ( (ServerNavigatorPanelViewModel)textBox.DataContext ).IsFindStationByNameFocused = e.NewFocus == textBox;
          }
       }
    }

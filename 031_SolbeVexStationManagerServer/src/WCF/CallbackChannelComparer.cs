@@ -1,0 +1,24 @@
+using System.Collections.Generic;
+using System.ServiceModel;
+
+namespace SolbeVex.StationManagerServer.WCF
+{
+    /// <summary>
+    /// Tells callback channels apart by their session: each session has one callback. Mono hands
+    /// out a new callback channel object for every call of a session, and its channels answer
+    /// Equals with false even for themselves, so a dictionary of them needs this comparer to find
+    /// a client's callback again.
+    /// </summary>
+    internal class CallbackChannelComparer<T> : IEqualityComparer<T> where T : class
+    {
+        public bool Equals(T x, T y)
+        {
+            return ((IContextChannel)x).SessionId == ((IContextChannel)y).SessionId;
+        }
+
+        public int GetHashCode(T obj)
+        {
+            return ((IContextChannel)obj).SessionId.GetHashCode();
+        }
+    }
+}

@@ -1,0 +1,284 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using SolbeVex.Common.Collections;
+using SolbeVex.MediaProxy.Format;
+using Xunit;
+
+namespace SolbeVex.MediaProxy.Tests
+{
+    /// <summary>
+    /// Sources reaching the provisioned mounts the ways the proxy takes them, relayed to a V2 relay.
+    /// </summary>
+    [Collection("Proxy")]
+    public class IngestTests
+    {
+        [Fact]
+        public void MediaEncoderSourceIsRelayedAsFlvWithTheMountPassword()
+        {
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_AAC", 1001, "FLV", "mediaencoder", "", relay)));
+                run.WaitForMount("DEMO_AAC");
+                using (var source = ProxyRun.Connect(run.StreamPort))
+                {
+                    var stream = source.GetStream();
+                    ProxyRun.Send(stream, "SOURCE /DEMO_AAC HTTP/1.1\r\nUser-Agent: ME[4.4.9.1]\r\nContent-Type: application/flv\r\nAuthorization: Basic c291cmNlOng=\r\n\r\n");
+                    Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(stream));
+                    byte[] flv = Flv.Aac(0, 60);
+                    stream.Write(flv, 0, flv.Length);
+                    ProxyRun.WaitFor(() => Flv.Tags(relay.Payload).Count(t => t.Item1 == 8) > 10, "relayed audio");
+                }
+
+                string request = relay.Requests[0];
+                Assert.StartsWith("SOURCE /DEMO_AAC MR/2.0\r\nBufferFirstID: ", request);
+                Assert.Contains("User-Agent: MP[4.4.12.1] ME[4.4.9.1]\r\nContent-Type: application/flv\r\n", request);
+                Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("source:demo_aac-secret")), request);
+                Assert.Equal(Enumerable.Range(1, relay.Packets.Count).Select(i => (uint)i), relay.Packets.Select(p => p.Key));
+                byte[] output = relay.Payload;
+                Assert.Equal(Flv.Header.Take(3), output.Take(3));
+                var tags = Flv.Tags(output);
+                Assert.Equal(new byte[] { 0xAF, 0x00, 0x12, 0x10 }, tags.First(t => t.Item1 == 8).Item3);
+                Assert.Equal(new byte[] { 0xAF, 0x01, 3 }, tags.Where(t => t.Item1 == 8).ElementAt(4).Item3.Take(3));
+            }
+        }
+
+        [Fact]
+        public void CuePointPostsAndMetadataUpdatesReachTheStream()
+        {
+            const string categorizer = "<AndoXmlCategorizer defaultCategoryName=\"unknown\"><Category name=\"NowPlaying\"><Type>SONG</Type></Category>" +
+                                       "<Category name=\"Ads\"><Type>COMMERCIAL</Type></Category></AndoXmlCategorizer>";
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_AAC", 1001, "FLV", "mediaencoder", "", relay) + categorizer));
+                run.WaitForMount("DEMO_AAC");
+                using (var source = ProxyRun.Connect(run.StreamPort))
+                {
+                    var stream = source.GetStream();
+                    ProxyRun.Send(stream, "SOURCE /DEMO_AAC HTTP/1.1\r\nContent-Type: application/flv\r\n\r\n");
+                    ProxyRun.ReadLine(stream);
+                    byte[] flv = Flv.Aac(0, 60);
+                    stream.Write(flv, 0, flv.Length);
+                    ProxyRun.WaitFor(() => relay.Packets.Count > 0, "the stream");
+
+                    Post(run, "SOURCE /STDXML HTTP/1.0\r\n\r\n<stdxml><int_Station>DEMO</int_Station><int_Type>NowPlaying</int_Type><int_MetaType>Meta</int_MetaType><Title>One</Title></stdxml>");
+                    Post(run, "SOURCE /ANDOXML HTTP/1.0\r\n\r\n<nowplaying><station>DEMO</station><title>Two</title><artist>Band</artist><type>song</type></nowplaying>");
+                    Post(run, "SOURCE /CUEPOINTXML HTTP/1.0\r\n\r\n<NowPlaying><Station>DEMO</Station><Title>Three</Title><Type>COMMERCIAL</Type></NowPlaying>");
+                    Post(run, "GET /admin/metadata?mode=updinfo&mount=DEMO_AAC&song=Artist-Four HTTP/1.0\r\n\r\n");
+                    Thread.Sleep(200);
+                    flv = Flv.Aac(60, 60);
+                    stream.Write(flv, 0, flv.Length);
+                    ProxyRun.WaitFor(() => Flv.CuePoints(relay.Payload).Length == 4, "four cue points");
+                }
+
+                // Ando cue points go out in the Ando shape, the others as they came.
+                string[] cues = Flv.CuePoints(relay.Payload);
+                Assert.StartsWith("track ", cues[0]);
+                Assert.Contains("Title=One", cues[0]);
+                Assert.StartsWith("NowPlaying ", cues[1]);
+                Assert.Contains("Artist=Band", cues[1]);
+                Assert.Contains("Title=Two", cues[1]);
+                Assert.StartsWith("Ads ", cues[2]);
+                Assert.Contains("Title=Three", cues[2]);
+                Assert.StartsWith("track ", cues[3]);
+                Assert.Contains("cue_title=Four", cues[3]);
+                Assert.Contains("track_artist_name=Artist", cues[3]);
+            }
+        }
+
+        [Fact]
+        public void IcecastSourceHeartbeatAndListenersShareTheStreamPort()
+        {
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_MP3", 1002, "MP3", "icecast", "", relay)));
+                run.WaitForMount("DEMO_MP3");
+                using (var source = ProxyRun.Connect(run.StreamPort))
+                {
+                    var stream = source.GetStream();
+                    ProxyRun.Send(stream, "SOURCE /DEMO_MP3 HTTP/1.0\r\nContent-Type: audio/mpeg\r\n\r\n");
+                    Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(stream));
+                    byte[] mp3 = ProxyRun.Mp3(60);
+                    stream.Write(mp3, 0, mp3.Length);
+                    ProxyRun.WaitFor(() => relay.Packets.Count > 5, "relayed frames");
+                    Assert.Equal(mp3.Take(417), relay.Packets[0].Value);
+
+                    using (var listener = ProxyRun.Connect(run.StreamPort))
+                    {
+                        var listening = listener.GetStream();
+                        ProxyRun.Send(listening, "GET /demo_mp3 HTTP/1.0\r\n\r\n");
+                        Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(listening));
+                        while (ProxyRun.ReadLine(listening).Length > 0)
+                        {
+                        }
+                        stream.Write(mp3, 0, mp3.Length);
+                        var heard = new byte[4];
+                        Assert.Equal(4, listening.Read(heard, 0, 4));
+                        Assert.Equal(mp3.Take(4), heard);
+                    }
+                }
+
+                using (var client = ProxyRun.Connect(run.StreamPort))
+                {
+                    ProxyRun.Send(client.GetStream(), "GET /HEARTBEAT DEMO seq:7\r\n\r\n");
+                    string reply = ProxyRun.ReadLine(client.GetStream());
+                    Assert.Contains("<sequence-number>7</sequence-number><mountpoint><name>DEMO_MP3</name><heartbeat>", reply);
+                    Assert.DoesNotContain("<heartbeat>0<", reply);
+                }
+            }
+        }
+
+        [Fact]
+        public void ShoutcastSourceAndMetadataUseTheMountsEncoderPorts()
+        {
+            int port = FreePortPair();
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_SC", 1003, "FLV", "shoutcast", "EncoderPort=\"" + port + "\"", relay)));
+                run.WaitForMount("DEMO_SC");
+                using (var source = ProxyRun.Connect(port + 1))
+                {
+                    var stream = source.GetStream();
+                    ProxyRun.Send(stream, "password\r\n");
+                    Assert.Equal("OK2", ProxyRun.ReadLine(stream));
+                    ProxyRun.Send(stream, "content-type:audio/mpeg\r\nicy-name:test\r\n\r\n");
+                    byte[] mp3 = ProxyRun.Mp3(60);
+                    stream.Write(mp3, 0, mp3.Length);
+                    ProxyRun.WaitFor(() => relay.Packets.Count > 0, "the stream");
+
+                    using (var metadata = ProxyRun.Connect(port))
+                    {
+                        ProxyRun.Send(metadata.GetStream(), "GET /admin.cgi?pass=password&mode=updinfo&song=Artist-Song HTTP/1.0\r\n\r\n");
+                        Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(metadata.GetStream()));
+                    }
+                    Thread.Sleep(200);
+                    stream.Write(mp3, 0, mp3.Length);
+                    ProxyRun.WaitFor(() => Flv.CuePoints(relay.Payload).Length == 1, "the cue point");
+                }
+                var audio = Flv.Tags(relay.Payload).First(t => t.Item1 == 8);
+                Assert.Equal(2, audio.Item3[0] >> 4);
+                Assert.Contains("track_artist_name=Artist", Flv.CuePoints(relay.Payload)[0]);
+            }
+        }
+
+        [Fact]
+        public void RtmpEncoderPublishesThroughTheController()
+        {
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_RTMP", 1004, "FLV", "rtmp", "", relay)));
+                run.WaitForMount("DEMO_RTMP");
+                Assert.True(run.Controller.RtmpEnabled);
+                using (var client = ProxyRun.Connect(run.RtmpPort))
+                {
+                    var stream = client.GetStream();
+                    stream.Write(new byte[1537].Select((b, i) => i == 0 ? (byte)3 : b).ToArray(), 0, 1537);
+                    byte[] s0s1s2 = RtmpTests.ReadBytes(stream, 1 + 2 * 1536);
+                    stream.Write(s0s1s2, 1, 1536);
+                    var command = new KeyValueQueue<object>();
+                    command.Add("app", "demo_rtmp");
+                    RtmpTests.Send(stream, 0, 3, 20, 0, RtmpTests.Amf("connect", 1.0, new AnonymousObject(command)), 128);
+                    var reader = new RtmpProtocol(new RtmpRawTransport(stream));
+                    Assert.Equal("_result", RtmpTests.Amf(reader.Read())[0]);
+                    RtmpTests.Send(stream, 0, 2, 1, 0, new byte[] { 0, 0, 16, 0 }, 128);
+                    RtmpTests.Send(stream, 0, 3, 20, 0, RtmpTests.Amf("createStream", 2.0, null), 4096);
+                    reader.Read();
+                    RtmpTests.Send(stream, 0, 8, 20, 1, RtmpTests.Amf("publish", 3.0, null, "demo_rtmp", "live"), 4096);
+                    Assert.Equal("onStatus", RtmpTests.Amf(reader.Read())[0]);
+                    byte[] frame = new byte[] { 0x2F }.Concat(ProxyRun.Mp3(1)).ToArray();
+                    for (uint i = 0; i < 80; i++)
+                        RtmpTests.Send(stream, i * 26, 6, 8, 1, frame, 4096);
+                    ProxyRun.WaitFor(() => Flv.Tags(relay.Payload).Count(t => t.Item1 == 8) > 5, "relayed audio");
+                }
+                Assert.Contains("Content-Type: application/flv", relay.Requests[0]);
+                Assert.Equal(new byte[] { 0x2F, 0xFF, 0xFB, 0x90 }, Flv.Tags(relay.Payload).First(t => t.Item1 == 8).Item3.Take(4));
+            }
+        }
+
+        [Fact]
+        public void WindowsMediaEncoderIsPulledFromItsPort()
+        {
+            var encoder = new TcpListener(IPAddress.Loopback, 0);
+            encoder.Start();
+            string request = null;
+            var extension = new byte[] { 1, 0, 0, 0, 0, 0x0C, 0x00, 0x20 };
+            byte[] header = Mms('H', extension, Enumerable.Repeat((byte)9, 50).ToArray());
+            Task served = Task.Run(() =>
+            {
+                using (var client = encoder.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    var lines = new StringBuilder();
+                    for (string line; (line = ProxyRun.ReadLine(stream)).Length > 0;)
+                        lines.AppendLine(line);
+                    request = lines.ToString();
+                    ProxyRun.Send(stream, "HTTP/1.0 200 OK\r\nContent-Type: application/x-mms-framed\r\n\r\n");
+                    stream.Write(header, 0, header.Length);
+                    for (uint i = 0; i < 30; i++)
+                    {
+                        byte[] data = Mms('D', extension, new byte[] { 0x82, 0, 0, 0, 0x5D }.Concat(BitConverter.GetBytes(i * 100)).Concat(BitConverter.GetBytes((ushort)100))
+                            .Concat(Enumerable.Repeat((byte)i, 40)).ToArray());
+                        stream.Write(data, 0, data.Length);
+                    }
+                    Thread.Sleep(3000);
+                }
+            });
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                int port = ((IPEndPoint)encoder.LocalEndpoint).Port;
+                run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_WMA", 1005, "WMA9", "mediaencoder", "EncoderPort=\"" + port + "\"", relay)));
+                ProxyRun.WaitFor(() => relay.Packets.Count > 3, "relayed packets");
+                Assert.StartsWith("GET / HTTP/1.0", request);
+                Assert.Contains("User-Agent: NSPlayer", request);
+                Assert.Contains("Content-Type: application/x-mms-framed", relay.Requests[0]);
+                Assert.Equal(header, relay.Packets[0].Value);
+            }
+            encoder.Stop();
+        }
+
+        private static void Post(ProxyRun run, string request)
+        {
+            using (var client = ProxyRun.Connect(run.StreamPort))
+            {
+                ProxyRun.Send(client.GetStream(), request);
+                Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(client.GetStream()));
+            }
+        }
+
+        private static byte[] Mms(char type, byte[] extension, byte[] payload)
+        {
+            int length = extension.Length + payload.Length;
+            return new[] { (byte)'$', (byte)type, (byte)length, (byte)(length >> 8) }.Concat(extension).Concat(payload).ToArray();
+        }
+
+        private static int FreePortPair()
+        {
+            while (true)
+            {
+                int port = ProxyRun.FreePort();
+                var next = new TcpListener(IPAddress.Any, port + 1);
+                try
+                {
+                    next.Start();
+                    next.Stop();
+                    return port;
+                }
+                catch (SocketException)
+                {
+                }
+            }
+        }
+    }
+}
