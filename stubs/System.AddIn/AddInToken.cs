@@ -87,9 +87,16 @@ namespace System.AddIn.Hosting
 
         private T Connect<T>(IContract addInContract, AddInProcess process, AppDomain domain)
         {
-            PipelineResolver.AddFolders(HostSideFolders());
-            var hostAdapterType = Assembly.LoadFrom(hostAdapter.AssemblyPath).GetType(hostAdapter.FullName, true);
-            var view = (T)PipelineResolver.Construct(hostAdapterType, contract.FullName, addInContract);
+            T view;
+            // Add-ins may be activated on several threads at once; Mono can fail to load the same
+            // host adapter file from two of them at the same time.
+            lock (PipelineResolver.LoadLock)
+            {
+                PipelineResolver.AddFolders(HostSideFolders());
+                var hostAdapterType = Assembly.LoadFrom(hostAdapter.AssemblyPath).GetType(hostAdapter.FullName, true);
+                view = (T)PipelineResolver.Construct(hostAdapterType, contract.FullName, addInContract);
+            }
+
             AddInController.Register(view, new AddInController(process, new ContractHandle(addInContract), domain));
             return view;
         }
@@ -120,6 +127,8 @@ namespace System.AddIn.Hosting
     internal static class PipelineResolver
     {
         private static readonly List<string> folders = new List<string>();
+
+        public static readonly object LoadLock = new object();
 
         public static void AddFolders(IEnumerable<string> newFolders)
         {

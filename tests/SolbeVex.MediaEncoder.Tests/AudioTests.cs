@@ -48,10 +48,11 @@ namespace SolbeVex.MediaEncoder.Tests
             using (var controller = new Controller(fixture.NewHost(new StationInfo("DEMO", "demo-pass")), fixture, Controller.LocalConfig(Fixture.FreePort())))
             {
                 Assert.True(Fixture.WaitFor(() => controller.Mount("DEMO_AAC") != null && controller.Mount("DEMO_AAC").AudioStatus == AudioLevelStatus.Clipping));
-                Assert.True(Fixture.WaitFor(() => fixture.Received("notification").Any(n => n.Contains("DEMO_AAC") && n.Contains("clipping"))));
-                var notification = fixture.Received("notification").First(n => n.Contains("DEMO_AAC"));
+                var hostId = controller.Encoder.ServerHostView.HostId.ToString();
+                Assert.True(Fixture.WaitFor(() => fixture.Received("notification").Any(n => n.Contains(hostId) && n.Contains(">clipping<"))));
+                var notification = fixture.Received("notification").First(n => n.Contains(hostId) && n.Contains(">clipping<"));
                 Assert.Contains(">mountstatus<", notification);
-                Assert.Contains(controller.Encoder.ServerHostView.HostId.ToString(), notification);
+                Assert.Contains(">DEMO_AAC<", notification);
             }
         }
 

@@ -92,6 +92,11 @@ namespace SolbeVex.MediaEncoder.Tests
                     station.Close();
                 }
             }
+            catch
+            {
+                File.WriteAllLines("/tmp/me-debug.txt", fixture.Messages);
+                throw;
+            }
             finally
             {
                 SignIn.GroupFile = "/etc/group";

@@ -234,11 +234,12 @@ namespace SolbeVex.MediaProxy.Tests
         }
 
         /// <summary>
-        /// The cue points (script tags other than onMetaData) as "type name=value,...".
+        /// The cue points (script tags other than onMetaData; cached ones have type 68) as
+        /// "type name=value,...".
         /// </summary>
         public static string[] CuePoints(byte[] flv)
         {
-            return Tags(flv).Where(t => t.Item1 == 18).Select(t => new Format.ActionMessageFormat().GetValueTypes(t.Item3))
+            return Tags(flv).Where(t => t.Item1 == 18 || t.Item1 == 68).Select(t => new Format.ActionMessageFormat().GetValueTypes(t.Item3))
                 .Where(v => (string)v[0] != "onMetaData")
                 .Select(v => v[0] + " " + string.Join(",", ((Format.AssociativeArray)v[1]).Properties.OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value))).ToArray();
         }

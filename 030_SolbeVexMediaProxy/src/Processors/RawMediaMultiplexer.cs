@@ -230,7 +230,7 @@ namespace SolbeVex.MediaProxy.Processors
             }
             else
             {
-                audioPacket.Reset();
+                audioPacket = new StreamPacket();
             }
 
             StreamPacket videoPacket = null;
@@ -241,7 +241,7 @@ namespace SolbeVex.MediaProxy.Processors
             }
             else
             {
-                videoPacket.Reset();
+                videoPacket = new StreamPacket();
             }
 
 

@@ -8,6 +8,7 @@ using System.Threading;
 using SolbeVex.Component.Server.AddIn.HostViews.Data;
 using SolbeVex.Common.Collections;
 using SolbeVex.Common.Threading;
+using SolbeVex.Common.Wcf;
 using SolbeVex.Common.Wcf.Attributes;
 using SolbeVex.Server.HostBase;
 using SolbeVex.StationManagerServer.Config;

@@ -23,6 +23,8 @@ namespace SolbeVex.Common.Wcf.Proxies
 		/// </summary>
 		private readonly List<TCallback> callbacks;
 
+		private readonly CallbackChannelComparer<TCallback> comparer = new CallbackChannelComparer<TCallback>();
+
 		/// <summary>
 		/// The synchronization object guarding the list of callbacks
 		/// </summary>
@@ -93,7 +95,8 @@ namespace SolbeVex.Common.Wcf.Proxies
 			lock (this.syncRoot)
 			{
 				// If the caller's channel is not in the list, nothing is removed.
-				this.callbacks.Remove(OperationContext.Current.GetCallbackChannel<TCallback>());
+				var callback = OperationContext.Current.GetCallbackChannel<TCallback>();
+				this.callbacks.RemoveAll(c => comparer.Equals(c, callback));
 			}
 		}
 

@@ -119,14 +119,14 @@ namespace SolbeVex.StationManager.StationManagerAdminHelper
                     }
 
                     StartStationManagerClient(mainFolder);
-                    return true;
+                    return false;
                 }
                 catch (Exception)
                 {
                     tries++;
                 }
             } while (tries < 10);
-            return false;
+            return true;
         }
 
         private static void UpdateStationManagerClient(string mainFolder)
@@ -142,7 +142,7 @@ namespace SolbeVex.StationManager.StationManagerAdminHelper
 
         private static void StartStationManagerClient(string mainFolder)
         {
-            var startInfo = new ProcessStartInfo { FileName = STATION_MANAGER_APP, WorkingDirectory = mainFolder };
+            var startInfo = new ProcessStartInfo { FileName = Path.Combine(mainFolder, STATION_MANAGER_APP), WorkingDirectory = mainFolder };
             var process = new Process { StartInfo = startInfo };
             process.Start();
         }

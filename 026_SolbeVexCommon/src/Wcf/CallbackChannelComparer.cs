@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ServiceModel;
 
-namespace SolbeVex.StationManagerServer.WCF
+namespace SolbeVex.Common.Wcf
 {
     /// <summary>
     /// Tells callback channels apart by their session: each session has one callback. Mono hands
@@ -9,7 +9,7 @@ namespace SolbeVex.StationManagerServer.WCF
     /// Equals with false even for themselves, so a dictionary of them needs this comparer to find
     /// a client's callback again.
     /// </summary>
-    internal class CallbackChannelComparer<T> : IEqualityComparer<T> where T : class
+    public class CallbackChannelComparer<T> : IEqualityComparer<T>
     {
         public bool Equals(T x, T y)
         {
