@@ -15,16 +15,21 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 
 namespace NetTcpPortSharing
 {
     public static class PortSharing
     {
+        private const int SOL_SOCKET = 1, SO_REUSEADDR = 2; // Linux
+
         private static readonly Dictionary<int, TcpListener> listeners = new Dictionary<int, TcpListener>();
+
+        [DllImport("libc")]
+        private static extern int setsockopt(IntPtr socket, int level, int name, ref int value, int length);
 
         static PortSharing()
         {
@@ -60,7 +65,10 @@ namespace NetTcpPortSharing
                 if (!listeners.ContainsKey(address.Port))
                 {
                     var listener = new TcpListener(IPAddress.Any, address.Port);
-                    listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                    // Bindable again over connections closed a moment ago. Not ReuseAddress: Mono adds
+                    // SO_REUSEPORT to it, and other processes could then bind the port as well.
+                    int on = 1;
+                    setsockopt(listener.Server.Handle, SOL_SOCKET, SO_REUSEADDR, ref on, sizeof(int));
                     try
                     {
                         listener.Start();
@@ -110,7 +118,7 @@ namespace NetTcpPortSharing
                 while (true)
                 {
                     TcpClient client = from.AcceptTcpClient();
-                    Task.Run(() => Route(client, folder));
+                    new Thread(() => Route(client, folder)) { IsBackground = true }.Start();
                 }
             }
             catch (Exception)
@@ -119,9 +127,9 @@ namespace NetTcpPortSharing
             }
         }
 
-        private static async Task Route(TcpClient client, string folder)
+        private static void Route(TcpClient client, string folder)
         {
-            TcpClient target = null;
+            var target = new TcpClient();
             try
             {
                 NetworkStream stream = client.GetStream();
@@ -163,11 +171,19 @@ namespace NetTcpPortSharing
                 if (privatePort == 0)
                     throw new InvalidDataException();
 
-                target = new TcpClient();
                 target.Connect(IPAddress.Loopback, privatePort);
                 NetworkStream targetStream = target.GetStream();
                 targetStream.Write(read.GetBuffer(), 0, (int)read.Length);
-                await Task.WhenAny(stream.CopyToAsync(targetStream), targetStream.CopyToAsync(stream));
+                // One thread each way (none from the pool); when a side closes, both are closed.
+                Action<Stream, Stream> pipe = (from, to) =>
+                {
+                    try { from.CopyTo(to); }
+                    catch (Exception) { }
+                    client.Close();
+                    target.Close();
+                };
+                new Thread(() => pipe(targetStream, stream)) { IsBackground = true }.Start();
+                pipe(stream, targetStream);
             }
             catch (Exception)
             {
@@ -176,8 +192,7 @@ namespace NetTcpPortSharing
             finally
             {
                 client.Close();
-                if (target != null)
-                    target.Close();
+                target.Close();
             }
         }
     }

@@ -70,6 +70,21 @@ namespace SolbeVex.Common.Wcf
             base.OnOpening();
         }
 
+        // Mono's ServiceHostBase.OnBeginClose (sealed) always throws NullReferenceException: the
+        // asynchronous close runs Close on a delegate instead.
+        private Action closing;
+
+        public new IAsyncResult BeginClose(AsyncCallback callback, object state)
+        {
+            closing = Close;
+            return closing.BeginInvoke(callback, state);
+        }
+
+        public new void EndClose(IAsyncResult result)
+        {
+            closing.EndInvoke(result);
+        }
+
         protected override void OnClosed()
         {
             foreach (KeyValuePair<Uri, Uri> shared in sharedAddresses)
