@@ -70,6 +70,7 @@ namespace SolbeVex.MediaEncoder.Tests
             {
                 manager.RemoveServerAddIn("MediaEncoder");
                 icecast.Stop();
+                File.Delete(Path.Combine(Fixture.Bin, "MediaEncoder.xml"));
             }
         }
 

@@ -40,6 +40,7 @@ namespace SolbeVex.MediaEncoder.Tests
         {
             Encoder.Stop();
             Encoder.ServicesManager.ServiceFinder.Dispose();
+            File.Delete(Path.Combine(Fixture.Bin, "MediaEncoder.xml"));
         }
 
         public static string LocalConfig(int streamingPort, string stations = "")

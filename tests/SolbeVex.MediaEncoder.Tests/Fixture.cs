@@ -68,6 +68,23 @@ namespace SolbeVex.MediaEncoder.Tests
 
         public Fixture()
         {
+            // The encoder's WCF services take net.tcp port 31312 (WcfCommonSettings); held by another
+            // process, the add-in's start would fail, and its failure ends the process.
+            var probe = new TcpListener(IPAddress.Any, 31312);
+            try
+            {
+                probe.Start();
+            }
+            catch (SocketException e)
+            {
+                Directory.Delete(temp, true);
+                throw new InvalidOperationException("Port 31312 is held by another process", e);
+            }
+            finally
+            {
+                probe.Stop();
+            }
+
             Temp = temp;
             Directory.CreateDirectory(Path.Combine(Temp, "received"));
             Directory.CreateDirectory(Path.Combine(Temp, "data"));

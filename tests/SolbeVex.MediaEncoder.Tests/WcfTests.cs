@@ -65,8 +65,9 @@ namespace SolbeVex.MediaEncoder.Tests
                     Assert.Equal("Stand-in Speakers", playback.CreateChannel().Name);
                     playback.Abort();
 
+                    // The service's own address: under Mono the clients' trailing "/" does not match it.
                     stationFactory = new DuplexChannelFactory<IStationService>(new InstanceContext(callback), WcfCommonSettings.NetTcpBinding(),
-                        WcfCommonSettings.ClientBaseUrl("127.0.0.1", settings.InstanceId) + "StationService/DEMO/");
+                        WcfCommonSettings.ClientBaseUrl("127.0.0.1", settings.InstanceId) + "StationService/DEMO");
                     var station = stationFactory.CreateChannel();
                     station.Open();
                     Assert.Equal("DEMO", station.Name);
@@ -76,7 +77,7 @@ namespace SolbeVex.MediaEncoder.Tests
 
                     SignIn.GroupFile = groups;
                     File.WriteAllText(groups, "ALREDOR-Client-Users:x:1001:" + user + "\n");
-                    var refused = Assert.Throws<FaultException>(() => station.SetAudioDevice("DEMO_AAC", new List<int> { 1 }, lineIn.Id.ToString()));
+                    var refused = Assert.ThrowsAny<FaultException>(() => station.SetAudioDevice("DEMO_AAC", new List<int> { 1 }, lineIn.Id.ToString()));
                     Assert.Equal("Access is denied.", refused.Message);
 
                     File.WriteAllText(groups, "ALREDOR-Client-Administrators:x:1000:" + user + "\n");
@@ -91,11 +92,6 @@ namespace SolbeVex.MediaEncoder.Tests
                     Assert.Contains(lineIn.Id.ToString(), File.ReadAllText(Path.Combine(host.Storage, "MediaEncoderConfig.xml")));
                     station.Close();
                 }
-            }
-            catch
-            {
-                File.WriteAllLines("/tmp/me-debug.txt", fixture.Messages);
-                throw;
             }
             finally
             {
