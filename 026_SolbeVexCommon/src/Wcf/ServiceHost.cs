@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
 using NetTcpPortSharing;
 
 namespace SolbeVex.Common.Wcf
@@ -68,6 +70,49 @@ namespace SolbeVex.Common.Wcf
                 }
             }
             base.OnOpening();
+        }
+
+        /// <summary>
+        /// .NET matches a message's To address to an endpoint ignoring a trailing slash (clients
+        /// call ".../StationService/name/"); Mono's filter doesn't, so away from Windows the
+        /// endpoints get a filter that does.
+        /// </summary>
+        protected override void OnOpened()
+        {
+            base.OnOpened();
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                return;
+            foreach (ChannelDispatcher channelDispatcher in ChannelDispatchers)
+            {
+                foreach (EndpointDispatcher endpointDispatcher in channelDispatcher.Endpoints)
+                    endpointDispatcher.AddressFilter = new PathFilter(endpointDispatcher.EndpointAddress.Uri);
+            }
+        }
+
+        private class PathFilter : MessageFilter
+        {
+            private readonly string path;
+
+            public PathFilter(Uri address)
+            {
+                path = PathOf(address);
+            }
+
+            public override bool Match(Message message)
+            {
+                return message.Headers.To != null && string.Equals(PathOf(message.Headers.To), path, StringComparison.OrdinalIgnoreCase);
+            }
+
+            public override bool Match(MessageBuffer buffer)
+            {
+                using (var message = buffer.CreateMessage())
+                    return Match(message);
+            }
+
+            private static string PathOf(Uri address)
+            {
+                return address.GetComponents(UriComponents.Path, UriFormat.Unescaped).TrimEnd('/');
+            }
         }
 
         // Mono's ServiceHostBase.OnBeginClose (sealed) always throws NullReferenceException: the
