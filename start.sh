@@ -5,6 +5,11 @@
 # Build first with ./test.sh (or dotnet build SolbeVex.sln).
 cd "$(dirname "$0")/bin"
 export MONO_IOMAP=all
+# The Media Proxy's InternetProbe asks the local config's public servers: point them at the stand-in.
+if [ ! -f AddInsData/MediaProxy/config.xml ]; then
+    mkdir -p AddInsData/MediaProxy
+    printf '<GlobalConfig><PublicHttpServers><Host>127.0.0.1:31380</Host></PublicHttpServers></GlobalConfig>\n' > AddInsData/MediaProxy/config.xml
+fi
 mono ProvisioningServer.exe 31380 &
 standin=$!
 trap 'kill $standin 2>/dev/null' EXIT INT TERM

@@ -5,7 +5,6 @@ using System.ServiceModel.Security;
 using System.Threading;
 
 using StationManagerCommonLibs.WcfServices;
-using StationManagerCommonLibs.WcfServices.EndpointBehaviors;
 using StationManagerCommonLibs.WcfServices.Events;
 
 using SolbeVex.Common.AppFramework;

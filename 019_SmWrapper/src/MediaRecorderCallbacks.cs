@@ -57,6 +57,21 @@ namespace SmWrapper
 
         private ILogger logger;
 
+        public SmWrapperCallbacks(ILogger logger)
+        {
+            this.logger = logger;
+            smStationsLock = new object();
+            mpStationsLock = new object();
+            smConnectedEvent = new AutoResetEvent(false);
+            smStationAddedEvent = new AutoResetEvent(false);
+            smStationModifiedEvent = new AutoResetEvent(false);
+            smStationRemovedEvent = new AutoResetEvent(false);
+            mediaEncoderServiceEvent = new AutoResetEvent(false);
+            mediaProxyServiceEvent = new AutoResetEvent(false);
+            stationsList = new Dictionary<string, StationModel>();
+            mpStationsList = new Dictionary<string, bool>();
+        }
+
         public void Log(string message, params object[] args)
         {
             if (logger != null)

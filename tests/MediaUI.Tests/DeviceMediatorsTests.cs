@@ -33,7 +33,7 @@ namespace MediaUI.Tests
             BaseMediator.UiDispatcher = StartDispatcher();
             var controller = new CoreDeviceController
             {
-                Logger = Debug(),
+                Logger = new InheritedContextLogger(),
                 Settings = new WcfClientSettings { Host = "127.0.0.1", InstanceId = instanceId }
             };
             try
@@ -45,19 +45,27 @@ namespace MediaUI.Tests
                 var viewModel = mediator.ViewModel;
                 Assert.Equal(new[] { device.Id, "Stand-in Sound Card" }, new[] { mediator.Id, viewModel.Name });
 
-                // Formats are loaded when sampling starts: 16-bit PCM, mono or stereo, at four rates;
-                // the device's current format (44.1 kHz stereo) is preselected.
+                // Formats are loaded when sampling starts: 16-bit PCM, mono or stereo, at four rates.
+                // The device has no format of its own until one is set, so nothing is selected.
                 mediator.RegisterSampleGathering();
                 Assert.Equal(new[] { 1, 2 }, viewModel.Channels);
                 Assert.Equal(new[] { 11025, 22050, 44100, 48000 }, viewModel.SampleRates);
-                Assert.Equal(new[] { 2, 44100 }, new[] { viewModel.SelectedChannels, viewModel.SelectedSampleRate });
+                Assert.Equal(new[] { 0, 0 }, new[] { viewModel.SelectedChannels, viewModel.SelectedSampleRate });
                 Assert.True(WaitFor(() => viewModel.OutputSample != null && viewModel.OutputSample.Count == 2), "no peak sample");
 
-                // The user's choice of channels, then of rate, goes to the device as the matching format.
+                // A rate alone selects no format; with the channels it goes to the device, and so does
+                // each later choice.
+                BaseMediator.UiDispatcher.Dispatch(() => viewModel.SelectedSampleRate = 48000);
                 BaseMediator.UiDispatcher.Dispatch(() => viewModel.SelectedChannels = 1);
-                Assert.True(WaitFor(() => device.SelectedInputFormat.Channels == 1 && device.SelectedInputFormat.Sampling == 44100), "mono not applied");
+                Assert.True(WaitFor(() => Format(device) == "1/48000"), "mono 48 kHz not applied");
                 BaseMediator.UiDispatcher.Dispatch(() => viewModel.SelectedSampleRate = 22050);
-                Assert.True(WaitFor(() => device.SelectedInputFormat.Channels == 1 && device.SelectedInputFormat.Sampling == 22050), "rate not applied");
+                Assert.True(WaitFor(() => Format(device) == "1/22050"), "22 kHz not applied");
+
+                // Sampling again reloads the formats with the device's own preselected.
+                mediator.UnRegisterSampleGathering();
+                BaseMediator.UiDispatcher.Dispatch(() => { viewModel.SetSelectedChannels(0); viewModel.SetSelectedSampleRate(0); });
+                mediator.RegisterSampleGathering();
+                Assert.Equal(new[] { 1, 22050 }, new[] { viewModel.SelectedChannels, viewModel.SelectedSampleRate });
                 mediator.UnRegisterSampleGathering();
 
                 // The mixer lines are synced both ways: the user's change wins over the device's.
@@ -75,7 +83,11 @@ namespace MediaUI.Tests
             }
         }
 
-        private static ILogger Debug() { var l = new InheritedContextLogger(); l.AddLogHandler(new SolbeVex.Common.Logging.Appender.ConsoleAppender()); return l; }
+        private static string Format(IAudioCaptureDevice device)
+        {
+            var format = device.SelectedInputFormat;
+            return format == null ? null : format.Channels + "/" + format.Sampling;
+        }
 
         private static Dispatcher StartDispatcher()
         {
@@ -101,4 +113,3 @@ namespace MediaUI.Tests
         }
     }
 }
-namespace MediaUI.Tests { static class DebugLog { } }

@@ -98,7 +98,7 @@ namespace SolbeVex.MediaEncoder.UI.Tests
             }
             finally
             {
-                SignIn.GroupFile = "/etc/group"; System.IO.File.WriteAllLines("/tmp/me-ui-log.txt", fixture.Messages);
+                SignIn.GroupFile = "/etc/group";
                 client.Dispose();
                 if (controller != null)
                     controller.Dispose();

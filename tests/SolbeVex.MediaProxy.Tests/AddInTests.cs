@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using SolbeVex.Common;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Wcf.Services.Logging;
@@ -50,13 +52,17 @@ namespace SolbeVex.MediaProxy.Tests
                         added.Select(a => a.Name + " " + a.Version + " " + string.Join(",", a.UserGroups) + " " + a.PackageUri));
                     ProxyRun.WaitFor(() => { lock (beats) return beats.Count > 0; }, "a heartbeat");
 
-                    // The log service of the announced endpoint passes the add-in's log on.
+                    // The log service of the announced endpoint passes the add-in's log on. It is
+                    // reached at its own listening address, as 31312 may belong to another process.
                     var events = new List<string>();
-                    var factory = new DuplexChannelFactory<ILoggerService>(new InstanceContext(new LogCallback(events)), WcfCommonSettings.NetTcpBinding(),
-                        WcfCommonSettings.ClientBaseUrl("localhost", added[0].Id) + "LoggerService");
+                    var logService = (LoggerService)typeof(MediaProxyCore).GetField("logService", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(core);
+                    ServiceEndpoint endpoint = logService.ServiceHost.Description.Endpoints
+                        .Single(e => e.Address.Uri.ToString() == WcfCommonSettings.ServerBaseUrl(added[0].Id) + "LoggerService");
+                    var factory = new DuplexChannelFactory<ILoggerService>(new InstanceContext(new LogCallback(events)), WcfCommonSettings.NetTcpBinding(), endpoint.Address);
+                    ILoggerService client = factory.CreateChannel(endpoint.Address, endpoint.ListenUri);
+                    client.Open();
                     try
                     {
-                        factory.CreateChannel().Open();
                         run.Provisioning = ProxyRun.Config(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_MP3", 1002, "MP3", "icecast", "", relay)));
                         run.Host.RaiseStationsChanged();
                         ProxyRun.WaitFor(() => { lock (states) return states.Contains("0/1"); }, "the mounts state");
@@ -64,7 +70,8 @@ namespace SolbeVex.MediaProxy.Tests
                     }
                     finally
                     {
-                        factory.Abort();
+                        client.Close();
+                        factory.Close();
                     }
                     Assert.Equal("http://localhost:" + run.HttpPort + "/status/", run.Host.Settings["statusService"]);
                     Assert.Equal("http://localhost:" + run.HttpPort + "/stwcue/metadata/", run.Host.Settings["stwcueService"]);

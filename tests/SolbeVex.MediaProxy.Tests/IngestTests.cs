@@ -27,21 +27,15 @@ namespace SolbeVex.MediaProxy.Tests
             {
                 run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_AAC", 1001, "FLV", "mediaencoder", "", relay)));
                 run.WaitForMount("DEMO_AAC");
-                using (var source = ProxyRun.Connect(run.StreamPort))
-                {
-                    var stream = source.GetStream();
-                    ProxyRun.Send(stream, "SOURCE /DEMO_AAC HTTP/1.1\r\nUser-Agent: ME[4.4.9.1]\r\nContent-Type: application/flv\r\nAuthorization: Basic c291cmNlOng=\r\n\r\n");
-                    Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(stream));
-                    byte[] flv = Flv.Aac(0, 60);
-                    stream.Write(flv, 0, flv.Length);
-                    ProxyRun.WaitFor(() => Flv.Tags(relay.Payload).Count(t => t.Item1 == 8) > 10, "relayed audio");
-                }
+                using (Source source = run.Source("DEMO_AAC", "application/flv"))
+                    source.Until(() => Flv.Tags(relay.Payload).Count(t => t.Item1 == 8) > 10, "relayed audio");
 
                 string request = relay.Requests[0];
                 Assert.StartsWith("SOURCE /DEMO_AAC MR/2.0\r\nBufferFirstID: ", request);
                 Assert.Contains("User-Agent: MP[4.4.12.1] ME[4.4.9.1]\r\nContent-Type: application/flv\r\n", request);
                 Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("source:demo_aac-secret")), request);
-                Assert.Equal(Enumerable.Range(1, relay.Packets.Count).Select(i => (uint)i), relay.Packets.Select(p => p.Key));
+                var ids = relay.Packets.Select(p => p.Key).ToList();
+                Assert.Equal(Enumerable.Range(1, ids.Count).Select(i => (uint)i), ids);
                 byte[] output = relay.Payload;
                 Assert.Equal(Flv.Header.Take(3), output.Take(3));
                 var tags = Flv.Tags(output);
@@ -60,37 +54,23 @@ namespace SolbeVex.MediaProxy.Tests
             {
                 run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_AAC", 1001, "FLV", "mediaencoder", "", relay) + categorizer));
                 run.WaitForMount("DEMO_AAC");
-                using (var source = ProxyRun.Connect(run.StreamPort))
+                using (Source source = run.Source("DEMO_AAC", "application/flv"))
                 {
-                    var stream = source.GetStream();
-                    ProxyRun.Send(stream, "SOURCE /DEMO_AAC HTTP/1.1\r\nContent-Type: application/flv\r\n\r\n");
-                    ProxyRun.ReadLine(stream);
-                    byte[] flv = Flv.Aac(0, 60);
-                    stream.Write(flv, 0, flv.Length);
-                    ProxyRun.WaitFor(() => relay.Packets.Count > 0, "the stream");
+                    source.Until(() => relay.Packets.Count > 0, "the stream");
 
                     Post(run, "SOURCE /STDXML HTTP/1.0\r\n\r\n<stdxml><int_Station>DEMO</int_Station><int_Type>NowPlaying</int_Type><int_MetaType>Meta</int_MetaType><Title>One</Title></stdxml>");
                     Post(run, "SOURCE /ANDOXML HTTP/1.0\r\n\r\n<nowplaying><station>DEMO</station><title>Two</title><artist>Band</artist><type>song</type></nowplaying>");
                     Post(run, "SOURCE /CUEPOINTXML HTTP/1.0\r\n\r\n<NowPlaying><Station>DEMO</Station><Title>Three</Title><Type>COMMERCIAL</Type></NowPlaying>");
                     Post(run, "GET /admin/metadata?mode=updinfo&mount=DEMO_AAC&song=Artist-Four HTTP/1.0\r\n\r\n");
-                    Thread.Sleep(200);
-                    flv = Flv.Aac(60, 60);
-                    stream.Write(flv, 0, flv.Length);
-                    ProxyRun.WaitFor(() => Flv.CuePoints(relay.Payload).Length == 4, "four cue points");
+                    source.Until(() => Flv.CuePoints(relay.Payload).Length == 4, "four cue points");
                 }
 
                 // Ando cue points go out in the Ando shape, the others as they came.
                 string[] cues = Flv.CuePoints(relay.Payload);
-                Assert.StartsWith("track ", cues[0]);
-                Assert.Contains("Title=One", cues[0]);
-                Assert.StartsWith("NowPlaying ", cues[1]);
-                Assert.Contains("Artist=Band", cues[1]);
-                Assert.Contains("Title=Two", cues[1]);
-                Assert.StartsWith("Ads ", cues[2]);
-                Assert.Contains("Title=Three", cues[2]);
-                Assert.StartsWith("track ", cues[3]);
-                Assert.Contains("cue_title=Four", cues[3]);
-                Assert.Contains("track_artist_name=Artist", cues[3]);
+                Assert.Single(cues, c => c.StartsWith("track ") && c.Contains("Title=One"));
+                Assert.Single(cues, c => c.StartsWith("NowPlaying ") && c.Contains("Artist=Band") && c.Contains("Title=Two"));
+                Assert.Single(cues, c => c.StartsWith("Ads ") && c.Contains("Title=Three") && c.Contains("Type=COMMERCIAL"));
+                Assert.Single(cues, c => c.StartsWith("track ") && c.Contains("cue_title=Four") && c.Contains("track_artist_name=Artist"));
             }
         }
 
@@ -102,15 +82,10 @@ namespace SolbeVex.MediaProxy.Tests
             {
                 run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_MP3", 1002, "MP3", "icecast", "", relay)));
                 run.WaitForMount("DEMO_MP3");
-                using (var source = ProxyRun.Connect(run.StreamPort))
+                using (Source source = run.Source("DEMO_MP3", "audio/mpeg"))
                 {
-                    var stream = source.GetStream();
-                    ProxyRun.Send(stream, "SOURCE /DEMO_MP3 HTTP/1.0\r\nContent-Type: audio/mpeg\r\n\r\n");
-                    Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(stream));
-                    byte[] mp3 = ProxyRun.Mp3(60);
-                    stream.Write(mp3, 0, mp3.Length);
-                    ProxyRun.WaitFor(() => relay.Packets.Count > 5, "relayed frames");
-                    Assert.Equal(mp3.Take(417), relay.Packets[0].Value);
+                    source.Until(() => relay.Packets.Count > 5, "relayed frames");
+                    Assert.Equal(ProxyRun.Mp3(1), relay.Packets[0].Value);
 
                     using (var listener = ProxyRun.Connect(run.StreamPort))
                     {
@@ -120,10 +95,10 @@ namespace SolbeVex.MediaProxy.Tests
                         while (ProxyRun.ReadLine(listening).Length > 0)
                         {
                         }
-                        stream.Write(mp3, 0, mp3.Length);
+                        source.Until(() => listener.Available >= 4, "the listener");
                         var heard = new byte[4];
                         Assert.Equal(4, listening.Read(heard, 0, 4));
-                        Assert.Equal(mp3.Take(4), heard);
+                        Assert.Equal(ProxyRun.Mp3(1).Take(4), heard);
                     }
                 }
 
@@ -146,27 +121,24 @@ namespace SolbeVex.MediaProxy.Tests
             {
                 run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_SC", 1003, "FLV", "shoutcast", "EncoderPort=\"" + port + "\"", relay)));
                 run.WaitForMount("DEMO_SC");
-                using (var source = ProxyRun.Connect(port + 1))
+                using (var source = new Source(ProxyRun.Connect(port + 1), false))
                 {
-                    var stream = source.GetStream();
-                    ProxyRun.Send(stream, "password\r\n");
-                    Assert.Equal("OK2", ProxyRun.ReadLine(stream));
-                    ProxyRun.Send(stream, "content-type:audio/mpeg\r\nicy-name:test\r\n\r\n");
-                    byte[] mp3 = ProxyRun.Mp3(60);
-                    stream.Write(mp3, 0, mp3.Length);
-                    ProxyRun.WaitFor(() => relay.Packets.Count > 0, "the stream");
+                    ProxyRun.Send(source.Stream, "password\r\n");
+                    Assert.Equal("OK2", ProxyRun.ReadLine(source.Stream));
+                    ProxyRun.Send(source.Stream, "content-type:audio/mpeg\r\nicy-name:test\r\n\r\n");
+                    source.Until(() => relay.Packets.Count > 0, "the stream");
 
                     using (var metadata = ProxyRun.Connect(port))
                     {
                         ProxyRun.Send(metadata.GetStream(), "GET /admin.cgi?pass=password&mode=updinfo&song=Artist-Song HTTP/1.0\r\n\r\n");
                         Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(metadata.GetStream()));
                     }
-                    Thread.Sleep(200);
-                    stream.Write(mp3, 0, mp3.Length);
-                    ProxyRun.WaitFor(() => Flv.CuePoints(relay.Payload).Length == 1, "the cue point");
+                    source.Until(() => Flv.CuePoints(relay.Payload).Length == 1, "the cue point");
                 }
+                // MP3 frames are grouped into tags of more than 1400 bytes.
                 var audio = Flv.Tags(relay.Payload).First(t => t.Item1 == 8);
                 Assert.Equal(2, audio.Item3[0] >> 4);
+                Assert.Equal(1 + 4 * 417, audio.Item3.Length);
                 Assert.Contains("track_artist_name=Artist", Flv.CuePoints(relay.Payload)[0]);
             }
         }

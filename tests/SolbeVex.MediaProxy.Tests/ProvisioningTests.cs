@@ -66,7 +66,7 @@ namespace SolbeVex.MediaProxy.Tests
                 Assert.NotNull(run.Controller.Stations.Find("DEMO"));
 
                 // A mount without relays is skipped, and so is a station whose mounts all are.
-                string noRelays = ProxyRun.Mount("DEMO_AAC", 1001, "FLV", "mediaencoder", "").Replace("<MediaRelays></MediaRelays>", "");
+                string noRelays = ProxyRun.Mount("DEMO_AAC", 1001, "FLV", "mediaencoder", "", new int[0]).Replace("<MediaRelays></MediaRelays>", "");
                 run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_MP3", 1002, "MP3", "icecast", "", relay) + noRelays),
                               ProxyRun.Station("ROCK", 102, noRelays.Replace("DEMO_AAC", "ROCK_AAC")));
                 run.Log.WaitFor("Skipping mount DEMO_AAC. It has invalid config");

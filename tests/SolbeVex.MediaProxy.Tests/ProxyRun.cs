@@ -68,7 +68,7 @@ namespace SolbeVex.MediaProxy.Tests
         }
 
         /// <summary>
-        /// Serves the stations and waits until the controller has applied them.
+        /// Serves the stations and has the controller fetch them (starting it the first time).
         /// </summary>
         public void Provision(params string[] stations)
         {
@@ -91,11 +91,39 @@ namespace SolbeVex.MediaProxy.Tests
 
         public static string Mount(string name, int id, string format, string encoderType, string attributes, params Relay[] relays)
         {
+            return Mount(name, id, format, encoderType, attributes, relays.Select(r => r.Port).ToArray());
+        }
+
+        public static string Mount(string name, int id, string format, string encoderType, string attributes, params int[] relayPorts)
+        {
             string password = attributes.Contains("Password=") ? "" : "Password=\"" + name.ToLower() + "-secret\" ";
             return "<Mount Name=\"" + name + "\" id=\"" + id + "\" " + password + "Enable=\"true\" Online=\"true\" Format=\"" + format +
                    "\" EncoderType=\"" + encoderType + "\" SafetySec=\"5\" " + attributes + "><MediaRelays>" +
-                   string.Concat(relays.Select((r, i) => "<MediaRelay id=\"" + (i + 1) + "\" host=\"127.0.0.1\" port=\"" + r.Port + "\" order=\"" + (i + 1) + "\" />")) +
+                   string.Concat(relayPorts.Select((port, i) => "<MediaRelay id=\"" + (i + 1) + "\" host=\"127.0.0.1\" port=\"" + port + "\" order=\"" + (i + 1) + "\" />")) +
                    "</MediaRelays></Mount>";
+        }
+
+        /// <summary>
+        /// An Icecast source (as the Media Encoder connects) on the stream port.
+        /// </summary>
+        public Source Source(string mount, string contentType)
+        {
+            TcpClient client = Connect(StreamPort);
+            Send(client.GetStream(), "SOURCE /" + mount + " HTTP/1.1\r\nUser-Agent: ME[4.4.9.1]\r\nContent-Type: " + contentType + "\r\n\r\n");
+            Assert.Equal("HTTP/1.0 200 OK", ReadLine(client.GetStream()));
+            return new Source(client, contentType != "audio/mpeg");
+        }
+
+        /// <summary>
+        /// Posts a stwcue cue point (attributes given as "name=value") to the cue listener.
+        /// </summary>
+        public void Cue(string mount, string type, params string[] attributes)
+        {
+            new WebClient().UploadString("http://127.0.0.1:" + HttpPort + "/stwcue/metadata/",
+                "<stwcue version=\"1\" xmlns=\"http://www.solbevex.com/metadata/stwcue-1.0\"><mount>" + mount + "</mount><cuepoint type=\"" + type +
+                "\" timestamp=\"" + (ulong)UnixDateTime.Now.TotalMilliseconds + "\"><attributes>" +
+                string.Concat(attributes.Select(a => a.Split(new[] { '=' }, 2)).Select(a => "<attribute name=\"" + a[0] + "\">" + a[1] + "</attribute>")) +
+                "</attributes></cuepoint></stwcue>");
         }
 
         public Core.MountPoint WaitForMount(string name)
@@ -110,9 +138,6 @@ namespace SolbeVex.MediaProxy.Tests
             if (Controller != null)
                 Controller.Stop();
             Web.Dispose();
-            if (Environment.GetEnvironmentVariable("MPTESTS_LOG") != null) // DEBUG
-                File.WriteAllLines(Path.Combine(Environment.GetEnvironmentVariable("MPTESTS_LOG"), new System.Diagnostics.StackTrace().GetFrame(1).GetMethod().Name + ".log"),
-                    Log.Events.Select(e => e.TimeStamp.ToString("HH:mm:ss.fff") + " " + e.MessageType + " " + string.Join(",", e.Context.Values) + " " + e.Message + " " + e.ExceptionText));
             try
             {
                 Directory.Delete(Storage, true);
@@ -242,6 +267,58 @@ namespace SolbeVex.MediaProxy.Tests
             return Tags(flv).Where(t => t.Item1 == 18 || t.Item1 == 68).Select(t => new Format.ActionMessageFormat().GetValueTypes(t.Item3))
                 .Where(v => (string)v[0] != "onMetaData")
                 .Select(v => v[0] + " " + string.Join(",", ((Format.AssociativeArray)v[1]).Properties.OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value))).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// A connected source sending MP3 frames or FLV AAC frames, ten at a time.
+    /// </summary>
+    public sealed class Source : IDisposable
+    {
+        private readonly TcpClient client;
+        private readonly bool flv;
+        private int sent;
+
+        public Source(TcpClient client, bool flv)
+        {
+            this.client = client;
+            this.flv = flv;
+        }
+
+        public NetworkStream Stream
+        {
+            get { return client.GetStream(); }
+        }
+
+        /// <summary>
+        /// Sends frames until the condition holds.
+        /// </summary>
+        public void Until(Func<bool> condition, string what)
+        {
+            ProxyRun.WaitFor(() =>
+            {
+                byte[] frames = flv ? Flv.Aac(sent, 10) : ProxyRun.Mp3(10);
+                Stream.Write(frames, 0, frames.Length);
+                sent += 10;
+                return condition();
+            }, what, 20);
+        }
+
+        public void Dispose()
+        {
+            client.Close();
+        }
+    }
+
+    public static class Cues
+    {
+        /// <summary>
+        /// Whether a cue point of Flv.CuePoints has the type and all the "name=value" pairs.
+        /// </summary>
+        public static bool Is(this string cue, string type, params string[] pairs)
+        {
+            string[] parts = cue.Split(new[] { ' ' }, 2);
+            return parts[0] == type && pairs.All(parts[1].Split(',').Contains);
         }
     }
 
@@ -391,23 +468,22 @@ namespace SolbeVex.MediaProxy.Tests
     }
 
     /// <summary>
-    /// A loopback media relay: answers a SOURCE request the V1 way (the last packet id it holds) or
-    /// the V2 way (MR/2.0 200 OK with BufferStartID), over TLS when given a certificate, and keeps
-    /// the requests and the packets (id, payload) it reads.
+    /// A loopback media relay holding nothing yet: answers a SOURCE request the V1 way (the last
+    /// packet id it holds, 0) or the V2 way (MR/2.0 200 OK with BufferStartID 0), over TLS when given
+    /// a certificate, and keeps the requests and the packets (id, payload) it reads.
     /// </summary>
     public sealed class Relay : IDisposable
     {
-        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly TcpListener listener;
         private readonly bool v2;
         private readonly X509Certificate2 certificate;
         private readonly List<TcpClient> clients = new List<TcpClient>();
         public readonly List<string> Requests = new List<string>();
-        public readonly List<KeyValuePair<uint, byte[]>> Packets = new List<KeyValuePair<uint, byte[]>>();
-        public volatile string Refusal;
-        public uint HeldId;
+        private readonly List<KeyValuePair<uint, byte[]>> packets = new List<KeyValuePair<uint, byte[]>>();
 
-        public Relay(bool v2, X509Certificate2 certificate = null)
+        public Relay(bool v2, X509Certificate2 certificate = null, int port = 0)
         {
+            listener = new TcpListener(IPAddress.Loopback, port);
             this.v2 = v2;
             this.certificate = certificate;
             listener.Start();
@@ -439,9 +515,17 @@ namespace SolbeVex.MediaProxy.Tests
             get { lock (Requests) return Requests.Count; }
         }
 
+        /// <summary>
+        /// The packets read so far (id, payload).
+        /// </summary>
+        public List<KeyValuePair<uint, byte[]>> Packets
+        {
+            get { lock (packets) return packets.ToList(); }
+        }
+
         public byte[] Payload
         {
-            get { lock (Packets) return Packets.SelectMany(p => p.Value).ToArray(); }
+            get { lock (packets) return packets.SelectMany(p => p.Value).ToArray(); }
         }
 
         private void Serve(TcpClient client)
@@ -460,13 +544,7 @@ namespace SolbeVex.MediaProxy.Tests
                     request.WriteByte((byte)b);
                 lock (Requests)
                     Requests.Add(Encoding.UTF8.GetString(request.ToArray()));
-                string refusal = Refusal;
-                ProxyRun.Send(stream, refusal ?? (v2 ? "MR/2.0 200 OK\r\nBufferStartID: " + HeldId + "\r\nMaxPacketSize: 65535\r\n\r\n" : HeldId + "\r\n"));
-                if (refusal != null)
-                {
-                    client.Close();
-                    return;
-                }
+                ProxyRun.Send(stream, v2 ? "MR/2.0 200 OK\r\nBufferStartID: 0\r\nMaxPacketSize: 65535\r\n\r\n" : "0\r\n");
                 while (true)
                 {
                     // V2: id, length (32 bits), duration, flags, big-endian; V1: id, length (16
@@ -475,8 +553,8 @@ namespace SolbeVex.MediaProxy.Tests
                     uint id = v2 ? (uint)(header[0] << 24 | header[1] << 16 | header[2] << 8 | header[3]) : BitConverter.ToUInt32(header, 0);
                     int length = v2 ? header[4] << 24 | header[5] << 16 | header[6] << 8 | header[7] : BitConverter.ToUInt16(header, 4);
                     byte[] data = Read(stream, length);
-                    lock (Packets)
-                        Packets.Add(new KeyValuePair<uint, byte[]>(id, data));
+                    lock (packets)
+                        packets.Add(new KeyValuePair<uint, byte[]>(id, data));
                     stream.WriteByte(1);
                 }
             }

@@ -16,7 +16,7 @@ namespace SmConnect.ServiceWrappers
     public class MpServiceWrapper : BaseServiceWrapper
     {
         private WcfClientSettings clientSettings;
-        private MpStationService mpStationService;
+        private StationClientService mpStationService;
 
         public MpServiceWrapper(Version version)
         {
@@ -49,7 +49,7 @@ namespace SmConnect.ServiceWrappers
             base.Initialize(wcfSettingsFactory, instanceId);
 
             this.Logger.LogMessage("Connecting Media Proxy Client");
-            this.mpStationService = new MpStationService();
+            this.mpStationService = new StationClientService();
             this.mpStationService.Logger = Logger.GetLogger(mpStationService);
 
             clientSettings = wcfSettingsFactory.Create(instanceId);
@@ -123,26 +123,26 @@ namespace SmConnect.ServiceWrappers
         /// <summary>
         /// Null events are logged and ignored so subscribers always receive a name.
         /// </summary>
-        private void OnMpStationRemoved(object sender, EventArgs<StationModel> e)
+        private void OnMpStationRemoved(object sender, StationModel station)
         {
-            if (e == null || e.EventData == null)
+            if (station == null)
             {
                 Logger.LogMessage("OnMpStationRemoved - empty event", LogMessageType.Warning);
                 return;
             }
-            this.StationRemoved(e.EventData.Name); 
+            this.StationRemoved(station.Name); 
         }
 
         public event Action<string> StationRemoved = e => { };
-        private void OnMpStationAdded(object sender, EventArgs<StationModel> e)
+        private void OnMpStationAdded(object sender, StationModel station)
         {
-            if (e == null || e.EventData == null)
+            if (station == null)
             {
                 Logger.LogMessage("OnMpStationAdded - empty event", LogMessageType.Warning);
                 return;
             }
 
-            this.StationAdded(e.EventData.Name);
+            this.StationAdded(station.Name);
         }
     }
 }

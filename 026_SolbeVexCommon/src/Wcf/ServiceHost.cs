@@ -115,6 +115,26 @@ namespace SolbeVex.Common.Wcf
             }
         }
 
+        /// <summary>
+        /// Away from Windows, Mono's Abort can end the process from a listener thread with an
+        /// accept pending, so the host closes instead, and aborts only if closing fails.
+        /// </summary>
+        public new void Abort()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                try
+                {
+                    Close(TimeSpan.FromSeconds(5));
+                    return;
+                }
+                catch (Exception)
+                {
+                }
+            }
+            base.Abort();
+        }
+
         // Mono's ServiceHostBase.OnBeginClose (sealed) always throws NullReferenceException: the
         // asynchronous close runs Close on a delegate instead.
         private Action closing;

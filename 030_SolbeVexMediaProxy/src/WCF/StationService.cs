@@ -7,8 +7,10 @@ using SolbeVex.MediaProxy.Config;
 using System;
 using SolbeVex.Common;
 using System.Linq;
+using System.Net;
 using System.Security.Permissions;
 using System.ServiceModel;
+using WindowsSignIn;
 
 namespace SolbeVex.MediaProxy.WCF
 {
@@ -18,6 +20,7 @@ namespace SolbeVex.MediaProxy.WCF
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     [ErrorHandlerBehavior()]
+    [EnforcePrincipalPermissions]
     public class StationService : WcfServerProxy<IStationService>, IStationService
     {
         private readonly Stations stations;
@@ -157,7 +160,9 @@ namespace SolbeVex.MediaProxy.WCF
                 Source =
                 {
                     ServerType = SolbeVex.Common.Utilities.ToString(mount.Server.EncoderType),
-                    ServerEndpoint = mount.Server.SourceServerEndpoint,
+                    // A plain copy: under Mono IPAddress.Any and Loopback are of a read-only
+                    // subclass that the WCF serializer refuses.
+                    ServerEndpoint = new IPEndPoint(new IPAddress(mount.Server.SourceServerEndpoint.Address.GetAddressBytes()), mount.Server.SourceServerEndpoint.Port),
                     EncoderVersion = mount.Server.EncoderVersion,
                     StartTime = mount.Server.StartTime,
                     ContentType = SolbeVex.Common.Utilities.ToString(mount.Processor.ContentType),

@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Security.Principal;
+using System.Threading;
+using DirectShowLib;
+using DirectShowLib.StandIn;
+using SmConnect.ServiceWrappers;
+using SolbeVex.MediaEncoder;
+using SolbeVex.MediaEncoder.Tests;
+using WindowsSignIn;
+using Xunit;
+
+namespace SmConnect.Tests
+{
+    /// <summary>
+    /// The Media Encoder's controller as its add-in runs it, with the MediaEncoder tests' fixture
+    /// (provisioning stand-in with the station DEMO, mount DEMO_AAC on "Stand-in Sound Card"),
+    /// its WCF services on port 31312 under its endpoint id; SmConnect's MeServiceWrapper finds
+    /// them through the encoder's service finder.
+    /// </summary>
+    public class MeServiceWrapperTests : IClassFixture<Fixture>
+    {
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+        private readonly Fixture fixture;
+
+        public MeServiceWrapperTests(Fixture fixture)
+        {
+            this.fixture = fixture;
+        }
+
+        /// <summary>
+        /// The station's sound card, or null while its mounts are not known yet.
+        /// </summary>
+        private static string SoundCardOf(IMeServiceWrapper me, string station)
+        {
+            try
+            {
+                return me.GetSoundCard(station);
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
+        }
+
+        [Fact]
+        public void TheFactoryPicksTheWrapperOfTheEncodersVersion()
+        {
+            var factory = new MeServiceWrapperFactory { Logger = fixture.Logger };
+            Assert.IsType<MeServiceWrapper423>(factory.Create(new Version(4, 2, 3)));
+            Assert.IsType<MeServiceWrapper430>(factory.Create(new Version(4, 3, 0)));
+            Assert.IsType<MeServiceWrapper430>(factory.Create(new Version(4, 4, 0, 9)));
+            Assert.IsType<MeServiceWrapper441>(factory.Create(new Version(4, 4, 1)));
+            Assert.IsType<MeServiceWrapper441>(factory.Create(new Version(4, 4, 9)));
+            Assert.Throws<Exception>(() => factory.Create(null));
+        }
+
+        [Fact]
+        public void MeServiceWrapperFindsTheStationsAndSoundCardsAndSetsThem()
+        {
+            var lineIn = StandInDevices.Add(FilterCategory.AudioInputDevice, "Stand-in Line In");
+            string user = WindowsIdentity.GetCurrent().Name.Split('\\').Last();
+            var host = fixture.NewHost(new SolbeVex.Component.Server.AddIn.AddInViews.V2000.Data.StationInfo("DEMO", "demo-pass"));
+            File.WriteAllText(Path.Combine(host.Storage, "MediaEncoderConfig.xml"),
+                "<VideoEncoderConfig><Stations /><StreamingIp>127.0.0.1</StreamingIp><StreamingPort>" + Fixture.FreePort() + "</StreamingPort></VideoEncoderConfig>");
+            File.Delete(Path.Combine(Fixture.Bin, "MediaEncoder.xml"));
+            SignIn.GroupFile = Path.Combine(fixture.Temp, "group");
+            File.WriteAllText(SignIn.GroupFile, "ALREDOR-Client-Administrators:x:1000:" + user + "\n");
+            var encoder = new MediaEncoderController
+            {
+                StationManagerSettings = new StationManagerSettings { ServerHostView = host },
+                EndpointId = Guid.NewGuid(),
+                ServerHostView = host,
+                Logger = fixture.Logger
+            };
+            IMeServiceWrapper me = new MeServiceWrapperFactory { Logger = fixture.Logger }.Create(new Version(4, 4, 9));
+            me.Logger = fixture.Logger;
+            var stations = new BlockingCollection<string>();
+            me.StationAdded += stations.Add;
+            try
+            {
+                encoder.Start();
+                me.Initialize(new WcfSettingsFactory("127.0.0.1", user, "secret", null), encoder.EndpointId);
+                me.Connect();
+                string station;
+                Assert.True(stations.TryTake(out station, Wait));
+                Assert.Equal("DEMO", station);
+                SoundCardInfo card = null, line = null;
+                Assert.True(SpinWait.SpinUntil(() => (card = me.GetSoundCards().FirstOrDefault(c => c.Name == "Stand-in Sound Card")) != null
+                                                     && (line = me.GetSoundCards().FirstOrDefault(c => c.Name == "Stand-in Line In")) != null, Wait));
+                Assert.True(SpinWait.SpinUntil(() => SoundCardOf(me, "DEMO") == card.Id, Wait));
+                Assert.Throws<InvalidOperationException>(() => me.GetSoundCard("ROCK"));
+
+                me.SetSoundCard("DEMO", line.Id);
+                Assert.True(SpinWait.SpinUntil(() => SoundCardOf(me, "DEMO") == line.Id, Wait));
+
+                me.SetMasterVolume(line.Id, 0.25);
+                Assert.Equal(0.25, me.GetMasterVolume(line.Id));
+            }
+            finally
+            {
+                SignIn.GroupFile = "/etc/group";
+                me.Dispose();
+                encoder.Stop();
+                encoder.ServicesManager.ServiceFinder.Dispose();
+                StandInDevices.Remove(lineIn);
+            }
+        }
+    }
+}
