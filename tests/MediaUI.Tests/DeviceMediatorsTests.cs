@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Windows.Threading;
+using DirectShowLib;
+using DirectShowLib.StandIn;
 using MediaCore.Devices.Audio;
 using MediaCore.Wcf;
 using MediaUI.Mediators;
@@ -25,7 +27,7 @@ namespace MediaUI.Tests
         public void TheAnnouncedCaptureDeviceIsBoundAndItsFormatsAreGroupedByChannels()
         {
             var instanceId = Guid.NewGuid();
-            var audio = new AudioCaptureDeviceManager();
+            var audio = new AudioCaptureDeviceManager { UpdateInterval = TimeSpan.FromMilliseconds(200) };
             audio.Initialize();
             var device = audio.GetDefaultDevice();
             var server = new MediaWcfServerManager { ServiceFinder = new WcfServiceFinder(), AudioCaptureDeviceManager = audio };
@@ -74,6 +76,13 @@ namespace MediaUI.Tests
                 BaseMediator.UiDispatcher.Dispatch(() => viewModel.MasterMixerControlViewModel.Volume = 0.25);
                 Assert.True(WaitFor(() => device.CaptureSettings.Master.Volume == 0.25), "volume not applied");
                 mediator.StopDeviceSync();
+
+                // A device plugged in gets its mediator; unplugged, it loses it.
+                var lineIn = StandInDevices.Add(FilterCategory.AudioInputDevice, "Stand-in Line In");
+                Assert.True(WaitFor(() => controller.AudioCaptureMediators.Any(m => m.ViewModel.Name == "Stand-in Line In")), "no mediator for the new device");
+                StandInDevices.Remove(lineIn);
+                Assert.True(WaitFor(() => controller.AudioCaptureMediators.Count == 1), "the mediator of the unplugged device stays");
+                Assert.Same(mediator, controller.AudioCaptureMediators[0]);
             }
             finally
             {

@@ -60,6 +60,7 @@ namespace SmConnect.Tests
         [Fact]
         public void MeServiceWrapperFindsTheStationsAndSoundCardsAndSetsThem()
         {
+            fixture.Logger.AddLogHandler(new SolbeVex.Common.Logging.Appender.ConsoleAppender()); //DEBUG
             var lineIn = StandInDevices.Add(FilterCategory.AudioInputDevice, "Stand-in Line In");
             string user = WindowsIdentity.GetCurrent().Name.Split('\\').Last();
             var host = fixture.NewHost(new SolbeVex.Component.Server.AddIn.AddInViews.V2000.Data.StationInfo("DEMO", "demo-pass"));

@@ -1,4 +1,6 @@
 using System;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Windows.Threading;
 
 namespace SolbeVex.Common.UI.Utils
@@ -21,7 +23,30 @@ namespace SolbeVex.Common.UI.Utils
                 return;
             }
 
-            dispatcher.Invoke(DispatcherPriority.Normal, action);
+            // BeginInvoke and a wait rather than Invoke: Mono's cross-thread Invoke never returns.
+            Exception error = null;
+            using (var done = new ManualResetEvent(false))
+            {
+                dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                {
+                    try
+                    {
+                        action();
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                    finally
+                    {
+                        done.Set();
+                    }
+                }));
+                done.WaitOne();
+            }
+
+            if (error != null)
+                ExceptionDispatchInfo.Capture(error).Throw();
         }
 
         /// <summary>
