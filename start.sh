@@ -10,7 +10,10 @@ if [ ! -f AddInsData/MediaProxy/config.xml ]; then
     mkdir -p AddInsData/MediaProxy
     printf '<GlobalConfig><PublicHttpServers><Host>127.0.0.1:31380</Host></PublicHttpServers></GlobalConfig>\n' > AddInsData/MediaProxy/config.xml
 fi
+# A lock file left by a service that didn't stop cleanly would keep mono-service from starting.
+lock=/tmp/SolbeVex.StationManager.lock
+if [ -f "$lock" ] && ! kill -0 "$(cat "$lock")" 2>/dev/null; then rm -f "$lock"; fi
 mono ProvisioningServer.exe 31380 &
 standin=$!
 trap 'kill $standin 2>/dev/null' EXIT INT TERM
-mono-service --no-daemon -l:/tmp/SolbeVex.StationManager.lock SolbeVex.StationManager.WinService.exe
+mono-service --no-daemon -l:$lock SolbeVex.StationManager.WinService.exe
