@@ -87,6 +87,8 @@ namespace SmConnect
         private WcfClientSettings settings;
 
         private string path;
+
+        private bool creatingChannel;
         #endregion
 
         #region Property
@@ -392,9 +394,31 @@ namespace SmConnect
         }
 
         /// <summary>
-        /// Opens the channel, then asks for the server's contract version.
+        /// Reading Service while no channel could be made calls CreateChannel again; that call
+        /// returns at once instead of recursing until the server answers.
         /// </summary>
         protected override void CreateChannel()
+        {
+            if (creatingChannel)
+            {
+                return;
+            }
+
+            creatingChannel = true;
+            try
+            {
+                OpenChannel();
+            }
+            finally
+            {
+                creatingChannel = false;
+            }
+        }
+
+        /// <summary>
+        /// Opens the channel, then asks for the server's contract version.
+        /// </summary>
+        private void OpenChannel()
         {
             base.CreateChannel();
 

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Security.Principal;
-using System.Threading;
 using DirectShowLib;
 using DirectShowLib.StandIn;
 using SmConnect.ServiceWrappers;
@@ -30,19 +29,11 @@ namespace SmConnect.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>
-        /// The station's sound card, or null while its mounts are not known yet.
-        /// </summary>
-        private static string SoundCardOf(IMeServiceWrapper me, string station)
+        private static T Next<T>(BlockingCollection<T> items)
         {
-            try
-            {
-                return me.GetSoundCard(station);
-            }
-            catch (InvalidOperationException)
-            {
-                return null;
-            }
+            T item;
+            Assert.True(items.TryTake(out item, Wait), "nothing came");
+            return item;
         }
 
         [Fact]
@@ -60,7 +51,6 @@ namespace SmConnect.Tests
         [Fact]
         public void MeServiceWrapperFindsTheStationsAndSoundCardsAndSetsThem()
         {
-            fixture.Logger.AddLogHandler(new SolbeVex.Common.Logging.Appender.ConsoleAppender()); //DEBUG
             var lineIn = StandInDevices.Add(FilterCategory.AudioInputDevice, "Stand-in Line In");
             string user = WindowsIdentity.GetCurrent().Name.Split('\\').Last();
             var host = fixture.NewHost(new SolbeVex.Component.Server.AddIn.AddInViews.V2000.Data.StationInfo("DEMO", "demo-pass"));
@@ -76,29 +66,39 @@ namespace SmConnect.Tests
                 ServerHostView = host,
                 Logger = fixture.Logger
             };
+            // The sound card of the mount DEMO_AAC, as the encoder itself has it.
+            Func<string> device = () =>
+            {
+                var mount = encoder.StationList.FindMount("DEMO_AAC");
+                return mount == null || mount.AudioDevice == null ? null : mount.AudioDevice.Id;
+            };
             IMeServiceWrapper me = new MeServiceWrapperFactory { Logger = fixture.Logger }.Create(new Version(4, 4, 9));
             me.Logger = fixture.Logger;
             var stations = new BlockingCollection<string>();
+            var cards = new BlockingCollection<string>();
             me.StationAdded += stations.Add;
+            me.SoundCardAdded += cards.Add;
             try
             {
                 encoder.Start();
                 me.Initialize(new WcfSettingsFactory("127.0.0.1", user, "secret", null), encoder.EndpointId);
                 me.Connect();
-                string station;
-                Assert.True(stations.TryTake(out station, Wait));
-                Assert.Equal("DEMO", station);
-                SoundCardInfo card = null, line = null;
-                Assert.True(SpinWait.SpinUntil(() => (card = me.GetSoundCards().FirstOrDefault(c => c.Name == "Stand-in Sound Card")) != null
-                                                     && (line = me.GetSoundCards().FirstOrDefault(c => c.Name == "Stand-in Line In")) != null, Wait));
-                Assert.True(SpinWait.SpinUntil(() => SoundCardOf(me, "DEMO") == card.Id, Wait));
+                Assert.Equal("DEMO", Next(stations));
+                Next(cards);
+                Next(cards);
+                var soundCards = me.GetSoundCards();
+                string card = soundCards.Single(c => c.Name == "Stand-in Sound Card").Id;
+                string line = soundCards.Single(c => c.Name == "Stand-in Line In").Id;
+                Assert.True(Fixture.WaitFor(() => device() == card));
+                Assert.Equal(card, me.GetSoundCard("DEMO"));
                 Assert.Throws<InvalidOperationException>(() => me.GetSoundCard("ROCK"));
 
-                me.SetSoundCard("DEMO", line.Id);
-                Assert.True(SpinWait.SpinUntil(() => SoundCardOf(me, "DEMO") == line.Id, Wait));
+                me.SetSoundCard("DEMO", line);
+                Assert.True(Fixture.WaitFor(() => device() == line));
+                Assert.Equal(line, me.GetSoundCard("DEMO"));
 
-                me.SetMasterVolume(line.Id, 0.25);
-                Assert.Equal(0.25, me.GetMasterVolume(line.Id));
+                me.SetMasterVolume(line, 0.25);
+                Assert.Equal(0.25, me.GetMasterVolume(line));
             }
             finally
             {

@@ -53,7 +53,7 @@ namespace SmConnect.Tests
 
         public SmConnectTests()
         {
-            Directory.CreateDirectory(temp); logger.AddLogHandler(new ConsoleAppender());
+            Directory.CreateDirectory(temp);
             SignIn.GroupFile = Path.Combine(temp, "group");
             File.WriteAllText(SignIn.GroupFile, "ALREDOR-Client-Administrators:x:1002:nobody," + user.Split('\\').Last() + "\n");
             config = new StationManagerConfig(logger.GetLogger());

@@ -48,6 +48,7 @@ namespace StationManagerCommonLibs.WcfServices
         /// Lock to prevent concurrent calls on server
         /// </summary>
         private readonly object serviceLock = new object();
+        private bool creatingChannel;
 
         /// <summary>
         /// Contract version reported by the service
@@ -356,7 +357,27 @@ namespace StationManagerCommonLibs.WcfServices
 
         #endregion TimerimplMethods
 
+        /// <summary>
+        /// Reading Service while no channel could be made calls CreateChannel again; that call
+        /// returns at once instead of recursing until the server answers.
+        /// </summary>
         protected override void CreateChannel()
+        {
+            if (creatingChannel)
+                return;
+
+            creatingChannel = true;
+            try
+            {
+                OpenChannel();
+            }
+            finally
+            {
+                creatingChannel = false;
+            }
+        }
+
+        private void OpenChannel()
         {
             base.CreateChannel();
 
