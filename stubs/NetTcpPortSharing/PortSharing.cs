@@ -28,6 +28,8 @@ namespace NetTcpPortSharing
 
         private static readonly Dictionary<int, TcpListener> listeners = new Dictionary<int, TcpListener>();
 
+        private static readonly List<string> registrations = new List<string>();
+
         [DllImport("libc")]
         private static extern int setsockopt(IntPtr socket, int level, int name, ref int value, int length);
 
@@ -36,8 +38,13 @@ namespace NetTcpPortSharing
             AppDomain.CurrentDomain.DomainUnload += (s, e) =>
             {
                 lock (listeners)
+                {
+                    // The registrations of hosts this domain never closed go with it.
+                    foreach (string registration in registrations)
+                        File.Delete(registration);
                     foreach (int port in listeners.Keys.ToList())
                         Stop(port);
+                }
             };
         }
 
@@ -62,6 +69,7 @@ namespace NetTcpPortSharing
             File.WriteAllText(registration, address.AbsolutePath);
             lock (listeners)
             {
+                registrations.Add(registration);
                 if (!listeners.ContainsKey(address.Port))
                 {
                     var listener = new TcpListener(IPAddress.Any, address.Port);
@@ -82,6 +90,7 @@ namespace NetTcpPortSharing
                         if (!File.Exists(folder + ".listening"))
                         {
                             File.Delete(registration);
+                            registrations.Remove(registration);
                             throw new AddressAlreadyInUseException(e.Message, e);
                         }
                     }
@@ -96,9 +105,11 @@ namespace NetTcpPortSharing
         public static void Unregister(Uri address, Uri listenUri)
         {
             string folder = Folder(address.Port);
-            File.Delete(Path.Combine(folder, listenUri.Port.ToString()));
+            string registration = Path.Combine(folder, listenUri.Port.ToString());
+            File.Delete(registration);
             lock (listeners)
             {
+                registrations.Remove(registration);
                 if (listeners.ContainsKey(address.Port) && !Directory.EnumerateFiles(folder).Any())
                     Stop(address.Port);
             }
