@@ -10,10 +10,7 @@ namespace MediaUI.UserControls
     public class InnerVideoCaptureDevicePanel : UserControlWithTypedViewModel<VideoCaptureDeviceViewModel>
     {
     }
-}
 
-namespace MediaUI.UserControls
-{
     /// <summary>
     /// Interaction logic for VideoCaptureDevicePanel.xaml
     /// </summary>

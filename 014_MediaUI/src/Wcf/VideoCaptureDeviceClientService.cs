@@ -35,11 +35,6 @@ namespace MediaUI.Wcf
             StartService<IVideoDeviceServiceCallback>(settings, "VideoCaptureDeviceService/" + HttpUtility.UrlEncode(deviceId) + "/", this);
         }
 
-        public bool IsInitialized
-        {
-            get { return safeService != null; }
-        }
-
         public string Id { get { return safeService.Id; } }
 
         public string Name { get { return safeService.Name; } }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using MediaCommon.Video;
 using MediaCommon.Wcf;
-using SolbeVex.Common.Wcf.Proxies;
 using SolbeVex.Common.Wcf.Services;
 
 namespace MediaUI.Wcf.SafeWrappers
@@ -66,9 +65,5 @@ namespace MediaUI.Wcf.SafeWrappers
         {
             TryExecuteAction(Service.SetDefaultCaptureSettings);
         }
-
-        void IWcfService.Open() { Open(); }
-        void IWcfService.Close() { Close(); }
-        void IWcfService.CheckPulse() { CheckPulse(); }
     }
 }
