@@ -128,14 +128,6 @@ namespace SolbeVex.MediaProxy.Tests
             }
         }
 
-        private static byte[] Tag(byte type, uint timestamp, byte[] data)
-        {
-            int size = data.Length;
-            var header = new byte[] { type, (byte)(size >> 16), (byte)(size >> 8), (byte)size, (byte)(timestamp >> 16), (byte)(timestamp >> 8), (byte)timestamp, (byte)(timestamp >> 24), 0, 0, 0 };
-            int tagSize = size + 11;
-            return Concat(header, data, new[] { (byte)(tagSize >> 24), (byte)(tagSize >> 16), (byte)(tagSize >> 8), (byte)tagSize });
-        }
-
         /// <summary>
         /// onMetaData, AAC config and three AAC frames, AVC config and a key, P, B and P frame.
         /// </summary>
@@ -146,17 +138,17 @@ namespace SolbeVex.MediaProxy.Tests
             metaData.Add("audiosamplerate", 44100.0);
             return Concat(
                 new byte[] { 0x46, 0x4C, 0x56, 0x01, 0x05, 0, 0, 0, 9, 0, 0, 0, 0 },
-                Tag(18, 0, new ActionMessageFormat().WriteValueTypes(new ArrayList { "onMetaData", new AssociativeArray(metaData) })),
-                Tag(8, 0, new byte[] { 0xAF, 0x00, 0x12, 0x10 }),
-                Tag(9, 0, new byte[] { 0x17, 0x00, 0, 0, 0, 0x01, 0x42 }),
-                Tag(8, 0, Concat(new byte[] { 0xAF, 0x01 }, Filled(20, 1))),
-                Tag(9, 0, Concat(new byte[] { 0x17, 0x01, 0, 0, 0 }, Filled(30, 2))),
-                Tag(8, 23, Concat(new byte[] { 0xAF, 0x01 }, Filled(21, 3))),
-                Tag(9, 40, Concat(new byte[] { 0x27, 0x01, 0, 0, 80 }, Filled(10, 4))),
-                Tag(8, 46, Concat(new byte[] { 0xAF, 0x01 }, Filled(22, 5))),
-                Tag(9, 80, Concat(new byte[] { 0x27, 0x01, 0, 0, 0 }, Filled(11, 6))),
-                Tag(8, 69, Concat(new byte[] { 0xAF, 0x01 }, Filled(23, 7))),
-                Tag(9, 120, Concat(new byte[] { 0x27, 0x01, 0, 0, 80 }, Filled(12, 8))));
+                Flv.Tag(18, 0, new ActionMessageFormat().WriteValueTypes(new ArrayList { "onMetaData", new AssociativeArray(metaData) })),
+                Flv.Tag(8, 0, new byte[] { 0xAF, 0x00, 0x12, 0x10 }),
+                Flv.Tag(9, 0, new byte[] { 0x17, 0x00, 0, 0, 0, 0x01, 0x42 }),
+                Flv.Tag(8, 0, Concat(new byte[] { 0xAF, 0x01 }, Filled(20, 1))),
+                Flv.Tag(9, 0, Concat(new byte[] { 0x17, 0x01, 0, 0, 0 }, Filled(30, 2))),
+                Flv.Tag(8, 23, Concat(new byte[] { 0xAF, 0x01 }, Filled(21, 3))),
+                Flv.Tag(9, 40, Concat(new byte[] { 0x27, 0x01, 0, 0, 80 }, Filled(10, 4))),
+                Flv.Tag(8, 46, Concat(new byte[] { 0xAF, 0x01 }, Filled(22, 5))),
+                Flv.Tag(9, 80, Concat(new byte[] { 0x27, 0x01, 0, 0, 0 }, Filled(11, 6))),
+                Flv.Tag(8, 69, Concat(new byte[] { 0xAF, 0x01 }, Filled(23, 7))),
+                Flv.Tag(9, 120, Concat(new byte[] { 0x27, 0x01, 0, 0, 80 }, Filled(12, 8))));
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -39,11 +38,7 @@ namespace SolbeVex.MediaProxy.Tests
                     {
                         Assert.Equal("application/flv", response.ContentType);
                         source.Until(() => true, "frames");
-                        byte[] header = new byte[13];
-                        Stream previewed = response.GetResponseStream();
-                        for (int read = 0; read < 13; read += previewed.Read(header, read, 13 - read))
-                        {
-                        }
+                        byte[] header = ProxyRun.ReadBytes(response.GetResponseStream(), 13);
                         Assert.Equal(Encoding.ASCII.GetBytes("FLV"), header.Take(3));
                     }
                     source.Until(() => Flv.CuePoints(relay.Payload).Length == 1, "the audio cue point");

@@ -156,7 +156,7 @@ namespace SolbeVex.MediaProxy.Tests
                 {
                     var stream = client.GetStream();
                     stream.Write(new byte[1537].Select((b, i) => i == 0 ? (byte)3 : b).ToArray(), 0, 1537);
-                    byte[] s0s1s2 = RtmpTests.ReadBytes(stream, 1 + 2 * 1536);
+                    byte[] s0s1s2 = ProxyRun.ReadBytes(stream, 1 + 2 * 1536);
                     stream.Write(s0s1s2, 1, 1536);
                     var command = new KeyValueQueue<object>();
                     command.Add("app", "demo_rtmp");

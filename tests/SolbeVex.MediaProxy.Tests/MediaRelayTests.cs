@@ -162,9 +162,7 @@ namespace SolbeVex.MediaProxy.Tests
                             request.WriteByte((byte)b);
                         byte[] replyBytes = Encoding.UTF8.GetBytes(reply);
                         stream.Write(replyBytes, 0, replyBytes.Length);
-                        var packet = new byte[packetBytes];
-                        for (int read = 0; read < packetBytes; )
-                            read += stream.Read(packet, read, packetBytes - read);
+                        byte[] packet = ProxyRun.ReadBytes(stream, packetBytes);
                         done(Encoding.UTF8.GetString(request.ToArray()), packet);
                     }
                 });

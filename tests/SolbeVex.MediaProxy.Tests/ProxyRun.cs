@@ -206,6 +206,15 @@ namespace SolbeVex.MediaProxy.Tests
             return line.ToString();
         }
 
+        public static byte[] ReadBytes(Stream stream, int count)
+        {
+            var buffer = new byte[count];
+            for (int read = 0, n; read < count; read += n)
+                if ((n = stream.Read(buffer, read, count - read)) == 0)
+                    throw new EndOfStreamException();
+            return buffer;
+        }
+
         /// <summary>
         /// MPEG-1 layer III frames, 128 kbit/s at 44.1 kHz (417 bytes, 26 ms each).
         /// </summary>
@@ -549,10 +558,10 @@ namespace SolbeVex.MediaProxy.Tests
                 {
                     // V2: id, length (32 bits), duration, flags, big-endian; V1: id, length (16
                     // bits), duration, 0xBB, little-endian.
-                    byte[] header = Read(stream, v2 ? 13 : 11);
+                    byte[] header = ProxyRun.ReadBytes(stream, v2 ? 13 : 11);
                     uint id = v2 ? (uint)(header[0] << 24 | header[1] << 16 | header[2] << 8 | header[3]) : BitConverter.ToUInt32(header, 0);
                     int length = v2 ? header[4] << 24 | header[5] << 16 | header[6] << 8 | header[7] : BitConverter.ToUInt16(header, 4);
-                    byte[] data = Read(stream, length);
+                    byte[] data = ProxyRun.ReadBytes(stream, length);
                     lock (packets)
                         packets.Add(new KeyValuePair<uint, byte[]>(id, data));
                     stream.WriteByte(1);
@@ -571,15 +580,6 @@ namespace SolbeVex.MediaProxy.Tests
                 clients.ForEach(c => c.Close());
                 clients.Clear();
             }
-        }
-
-        private static byte[] Read(Stream stream, int count)
-        {
-            var buffer = new byte[count];
-            for (int read = 0, n; read < count; read += n)
-                if ((n = stream.Read(buffer, read, count - read)) == 0)
-                    throw new EndOfStreamException();
-            return buffer;
         }
 
         public void Dispose()

@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using SolbeVex.Common.Collections;
 using SolbeVex.Common.Logging.Logger;
@@ -53,7 +51,7 @@ namespace SolbeVex.MediaProxy.Tests
         [Fact]
         public void EncoderPublishesToMountOverRtmp()
         {
-            int port = FreePort();
+            int port = ProxyRun.FreePort();
             var logger = new NullLogger();
             var mount = new MountPoint(1, "LIVE", false, logger) { StopTimeout = TimeSpan.FromSeconds(1) };
             mount.Initialize();
@@ -78,14 +76,14 @@ namespace SolbeVex.MediaProxy.Tests
             server.Start();
             try
             {
-                using (var client = Connect(port))
+                using (var client = ProxyRun.Connect(port))
                 {
                     var stream = client.GetStream();
                     var c1 = new byte[1536];
                     new Random().NextBytes(c1);
                     stream.Write(new byte[] { 3 }, 0, 1);
                     stream.Write(c1, 0, c1.Length);
-                    byte[] s0s1s2 = ReadBytes(stream, 1 + 2 * 1536);
+                    byte[] s0s1s2 = ProxyRun.ReadBytes(stream, 1 + 2 * 1536);
                     Assert.Equal(3, s0s1s2[0]);
                     Assert.Equal(c1, s0s1s2.Skip(1 + 1536).ToArray());
                     stream.Write(s0s1s2, 1, 1536);
@@ -134,11 +132,11 @@ namespace SolbeVex.MediaProxy.Tests
                 }
 
                 // a connect to a mount that does not exist is closed
-                using (var client = Connect(port))
+                using (var client = ProxyRun.Connect(port))
                 {
                     var stream = client.GetStream();
                     stream.Write(Handshake(3), 0, 1537);
-                    ReadBytes(stream, 1 + 2 * 1536);
+                    ProxyRun.ReadBytes(stream, 1 + 2 * 1536);
                     stream.Write(new byte[1536], 0, 1536);
                     var command = new KeyValueQueue<object>();
                     command.Add("app", "NOPE");
@@ -207,51 +205,11 @@ namespace SolbeVex.MediaProxy.Tests
             Assert.Throws<IOException>(() => wrongVersion.InitServer());
         }
 
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        /// <summary>
-        /// RtmpServer listens from its own thread, so the first tries may come too early.
-        /// </summary>
-        private static TcpClient Connect(int port)
-        {
-            for (int attempt = 0; ; attempt++)
-            {
-                var client = new TcpClient();
-                try
-                {
-                    client.Connect(IPAddress.Loopback, port);
-                    client.ReceiveTimeout = 5000;
-                    return client;
-                }
-                catch (SocketException) when (attempt < 50)
-                {
-                    client.Close();
-                    Thread.Sleep(100);
-                }
-            }
-        }
-
         private static byte[] Handshake(byte version)
         {
             var c0c1 = new byte[1 + 1536];
             c0c1[0] = version;
             return c0c1;
-        }
-
-        internal static byte[] ReadBytes(Stream stream, int count)
-        {
-            var buffer = new byte[count];
-            for (int read = 0, n; read < count; read += n)
-                if ((n = stream.Read(buffer, read, count - read)) == 0)
-                    throw new EndOfStreamException();
-            return buffer;
         }
 
         internal static byte[] Amf(params object[] values)

@@ -6,19 +6,13 @@ namespace SolbeVex.MediaProxy.Format
     /// The data of an FLV audio tag: the flags byte (codec, rate, size, channels), for AAC the
     /// packet type byte (0 = AudioSpecificConfig), then the codec payload.
     /// </summary>
-    public class FlvAudioFrame : IAudioFrame
+    public class FlvAudioFrame : FlvFrame, IAudioFrame
     {
         private static readonly int[] Rates = { 5512, 11025, 22050, 44100 };
 
-        private byte[] data;
-
         public FlvAudioFrame(byte[] data, TimeSpan duration, uint timestamp, uint streamId)
+            : base(data, duration, timestamp, streamId)
         {
-            this.data = data;
-            Duration = duration;
-            DecodeTimestamp = TimeSpan.FromMilliseconds(timestamp);
-            PresentationTimestamp = DecodeTimestamp;
-            StreamId = (int)streamId;
         }
 
         /// <summary>
@@ -71,7 +65,7 @@ namespace SolbeVex.MediaProxy.Format
             get { return (data[0] & 0x01) + 1; }
         }
 
-        public bool IsHeader
+        public override bool IsHeader
         {
             get { return AudioFormat == AudioFormat.AAC && data[1] == 0; }
         }
@@ -97,51 +91,9 @@ namespace SolbeVex.MediaProxy.Format
             Elapsed += frame.Elapsed;
         }
 
-        public int HeaderLength
+        public override int HeaderLength
         {
             get { return AudioFormat == AudioFormat.AAC ? 2 : 1; }
-        }
-
-        public byte[] Header
-        {
-            get { return Copy(0, HeaderLength); }
-        }
-
-        public int PayloadLength
-        {
-            get { return data.Length - HeaderLength; }
-        }
-
-        public byte[] Payload
-        {
-            get { return Copy(HeaderLength, PayloadLength); }
-        }
-
-        public int FrameLength
-        {
-            get { return data.Length; }
-        }
-
-        public byte[] Frame
-        {
-            get { return Copy(0, data.Length); }
-        }
-
-        public TimeSpan Elapsed { get; set; }
-
-        public TimeSpan Duration { get; set; }
-
-        public TimeSpan DecodeTimestamp { get; set; }
-
-        public TimeSpan PresentationTimestamp { get; set; }
-
-        public int StreamId { get; set; }
-
-        private byte[] Copy(int offset, int count)
-        {
-            var result = new byte[count];
-            Buffer.BlockCopy(data, offset, result, 0, count);
-            return result;
         }
     }
 }
