@@ -21,19 +21,11 @@ namespace SmConnect.Tests
     /// </summary>
     public class MeServiceWrapperTests : IClassFixture<Fixture>
     {
-        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
         private readonly Fixture fixture;
 
         public MeServiceWrapperTests(Fixture fixture)
         {
             this.fixture = fixture;
-        }
-
-        private static T Next<T>(BlockingCollection<T> items)
-        {
-            T item;
-            Assert.True(items.TryTake(out item, Wait), "nothing came");
-            return item;
         }
 
         [Fact]
@@ -83,9 +75,9 @@ namespace SmConnect.Tests
                 encoder.Start();
                 me.Initialize(new WcfSettingsFactory("127.0.0.1", user, "secret", null), encoder.EndpointId);
                 me.Connect();
-                Assert.Equal("DEMO", Next(stations));
-                Next(cards);
-                Next(cards);
+                Assert.Equal("DEMO", SmConnectTests.Next(stations));
+                SmConnectTests.Next(cards);
+                SmConnectTests.Next(cards);
                 var soundCards = me.GetSoundCards();
                 string card = soundCards.Single(c => c.Name == "Stand-in Sound Card").Id;
                 string line = soundCards.Single(c => c.Name == "Stand-in Line In").Id;

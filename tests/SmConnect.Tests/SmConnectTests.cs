@@ -3,8 +3,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Principal;
 using System.Threading;
 using SmConnect;
@@ -97,7 +95,7 @@ namespace SmConnect.Tests
         /// </summary>
         private void HostStationService()
         {
-            int port = FreePort();
+            int port = SolbeVex.MediaEncoder.Tests.Fixture.FreePort();
             standIn = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ProvisioningServer.exe") + " " + port + " --received " + temp)
                 { UseShellExecute = false, RedirectStandardOutput = true });
             standIn.StandardOutput.ReadLine();
@@ -111,16 +109,7 @@ namespace SmConnect.Tests
             stationService.StartServiceHost();
         }
 
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        private static T Next<T>(BlockingCollection<T> items)
+        internal static T Next<T>(BlockingCollection<T> items)
         {
             T item;
             Assert.True(items.TryTake(out item, Wait), "nothing came");

@@ -79,10 +79,7 @@ namespace SolbeVex.StationManagerClient.Core
             }
             try
             {
-                foreach (var serverData in ReadServerDataList(serversFile))
-                {
-                    AddServer(CreateServer(serverData), refreshViews: true);
-                }
+                AddServers(ReadServerDataList(serversFile).Select(CreateServer).ToList());
             }
             catch (Exception e)
             {
@@ -101,6 +98,24 @@ namespace SolbeVex.StationManagerClient.Core
             }
             SaveServers();
             if (refreshViews)
+            {
+                ServerAdded(this, new ServerEventArgs(server));
+            }
+        }
+
+        /// <summary>
+        /// Adds the servers, saves the list once and announces each through ServerAdded.
+        /// </summary>
+        private void AddServers(List<Server> newServers)
+        {
+            if (newServers.Count == 0)
+                return;
+            lock (servers)
+            {
+                servers.AddRange(newServers);
+            }
+            SaveServers();
+            foreach (var server in newServers)
             {
                 ServerAdded(this, new ServerEventArgs(server));
             }
@@ -154,10 +169,7 @@ namespace SolbeVex.StationManagerClient.Core
             {
                 RemoveServer(server, refreshViews: true);
             }
-            foreach (var serverData in imported)
-            {
-                AddServer(CreateServer(serverData), refreshViews: true);
-            }
+            AddServers(imported.Select(CreateServer).ToList());
             return true;
         }
 
