@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using SolbeVex.Common.Config;
-using SolbeVex.Common.IO;
-using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Component.Server.AddIn.HostViews.Data;
 using SolbeVex.StationManagerServer;
 using SolbeVex.StationManagerServer.Config;
@@ -25,9 +22,7 @@ namespace SolbeVex.StationManager.Core.Tests
 
         public AddInsTests()
         {
-            var host = new StationManagerController(fixture.Config, Guid.NewGuid(),
-                new WebConfigStore("ProvisioningConfigStore", new FileWriterWatcher { FilePath = Path.Combine(fixture.Temp, "prov.xml") }, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10), fixture.Logger),
-                new SentryAppender("StationManager"));
+            var host = fixture.NewHost();
             controller = new AddInsController(fixture.Config, Guid.NewGuid(), Guid.NewGuid(), host, fixture.Logger);
             controller.ClientAddInAdded += (s, e) => { lock (announced) announced.Add("added " + e.ClientAddIn.Name); };
             controller.ClientAddInRemoved += (s, e) => { lock (announced) announced.Add("removed " + e.ClientAddIn.Name); };

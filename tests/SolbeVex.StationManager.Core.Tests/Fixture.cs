@@ -6,9 +6,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using SolbeVex.Common.Config;
+using SolbeVex.Common.IO;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Common.Logging.Logger;
+using SolbeVex.StationManagerServer;
 using SolbeVex.StationManagerServer.Config;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -61,14 +64,19 @@ namespace SolbeVex.StationManager.Core.Tests
             standIn.StandardOutput.ReadLine();
             StandInUrl = "http://127.0.0.1:" + port + "/";
             Config.DistFilesUri = new Uri(StandInUrl);
-            var paths = new Dictionary<string, string>
-            {
-                {"stationmanager", "api/stationmanager"}, {"sysinfo-server", "api/stationmanager-system-info"},
-                {"station-auth", "api/stationmanager-station-auth"}, {"events", "api/stationmanager-events"},
-                {"notification", "services/1.0/notificationManager"}
-            };
+            // The stand-in serves each service on the path of the config's default URI.
             foreach (ServiceConfig service in Config.Services)
-                service.ServiceUri = new Uri(StandInUrl + paths[service.Name]);
+                service.ServiceUri = new Uri(Config.DistFilesUri, service.ServiceUri.AbsolutePath);
+        }
+
+        /// <summary>
+        /// The core's controller on this config, its provisioning store in the temp folder.
+        /// </summary>
+        public StationManagerController NewHost()
+        {
+            return new StationManagerController(Config, Guid.NewGuid(),
+                new WebConfigStore("ProvisioningConfigStore", new FileWriterWatcher { FilePath = Path.Combine(Temp, "prov.xml") }, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10), Logger),
+                new SentryAppender("StationManager"));
         }
 
         public StationConfig AddStation(string name, string password, int id = 0)

@@ -3,8 +3,6 @@ using System.IO;
 using System.Linq;
 using System.ServiceModel;
 using System.Xml.Linq;
-using SolbeVex.Common.Config;
-using SolbeVex.Common.IO;
 using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Common.SysInfo;
 using SolbeVex.Common.Wcf.Proxies;
@@ -40,9 +38,7 @@ namespace SolbeVex.StationManager.Core.Tests
             var logs = new LogFileAppender { PrefixFilename = "SM", LogFolder = Path.Combine(fixture.Temp, "logfiles") };
             Directory.CreateDirectory(logs.LogFolder);
             File.WriteAllLines(Path.Combine(logs.LogFolder, "SM-Log-2024-01-01.txt"), Enumerable.Range(1, 500).Select(i => "line " + i + " " + Guid.NewGuid()));
-            var host = new StationManagerController(fixture.Config, Guid.NewGuid(),
-                new WebConfigStore("ProvisioningConfigStore", new FileWriterWatcher { FilePath = Path.Combine(fixture.Temp, "prov.xml") }, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10), fixture.Logger),
-                new SentryAppender("StationManager"));
+            var host = fixture.NewHost();
             var hostId = Guid.NewGuid();
             var notifications = new WcfProxyFactory<NotificationServiceChannel>
             {

@@ -4,9 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.ServiceModel;
-using SolbeVex.Common.Config;
-using SolbeVex.Common.IO;
-using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Common.Wcf;
 using SolbeVex.Common.Wcf.Settings;
 using SolbeVex.Common.WCF.StationManager;
@@ -67,9 +64,7 @@ namespace SolbeVex.StationManager.Core.Tests
         public void ComponentServiceChecksTheCallersRolesAndAnnouncesOnlyItsClientAddIns()
         {
             fixture.AddStation("DEMO", "demo-pass");
-            var host = new StationManagerController(fixture.Config, Guid.NewGuid(),
-                new WebConfigStore("ProvisioningConfigStore", new FileWriterWatcher { FilePath = Path.Combine(fixture.Temp, "prov.xml") }, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(10), fixture.Logger),
-                new SentryAppender("StationManager"));
+            var host = fixture.NewHost();
             var instanceId = Guid.NewGuid();
             var service = new ComponentService(new AddInsController(fixture.Config, instanceId, Guid.NewGuid(), host, fixture.Logger), fixture.Config, host, instanceId);
             service.Start();
