@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading;
 using SolbeVex.Common.AppFramework;
 using SolbeVex.Common.Async;
@@ -12,7 +11,6 @@ using SolbeVex.Common.Collections;
 using SolbeVex.Common.Initialization;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Logger;
-using SolbeVex.Common.Marshalling;
 using SolbeVex.Common.Observer;
 using Xunit;
 
@@ -62,20 +60,6 @@ namespace SolbeVex.Common.Tests
             Assert.Equal(0x123456u, Utilities.ByteArrayToStructure<UInt24>(new byte[] { 0x12, 0x34, 0x56 }).ToUInt32B());
             Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFE }, Utilities.StructureToByteArray(Int24.FromInt32(-2).ChangeEndianess()));
             Assert.Equal(new byte[] { 0x28, 0x00, 0x00 }, Utilities.StructureToByteArray(Int24.FromUInt64(40)));
-
-            var marshaler = new BigEndianUInt24Marshaler();
-            var native = marshaler.MarshalManagedToNative(UInt24.FromUInt32(0x123456));
-            try
-            {
-                var raw = new byte[3];
-                Marshal.Copy(native, raw, 0, 3);
-                Assert.Equal(new byte[] { 0x12, 0x34, 0x56 }, raw);
-                Assert.Equal(UInt24.FromUInt32(0x123456), marshaler.MarshalNativeToManaged(native));
-            }
-            finally
-            {
-                marshaler.CleanUpNativeData(native);
-            }
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Appender;
@@ -100,11 +99,7 @@ namespace SolbeVex.Common.Tests
         [Fact]
         public void SentryAppenderPostsOnlyFilteredEventsToTheProvisionedSentryUrl()
         {
-            int port;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = TestHttpSite.FreePort();
 
             var posts = new List<string>();
             var auth = new List<string>();

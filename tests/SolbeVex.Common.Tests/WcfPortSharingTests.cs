@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using SolbeVex.Common.Logging;
-using SolbeVex.Common.Logging.Appender;
 using SolbeVex.Common.Wcf.Services;
 using SolbeVex.Common.Wcf.Services.Logging;
 using SolbeVex.Common.Wcf.Services.ServiceFinder;
-using SolbeVex.Common.Wcf.Settings;
 using Xunit;
 
 namespace SolbeVex.Common.Tests
@@ -19,24 +17,14 @@ namespace SolbeVex.Common.Tests
     [Collection("net.tcp port 31312")]
     public class WcfPortSharingTests
     {
-        private class Collector : ILogHandler
-        {
-            public readonly BlockingCollection<LogEvent> Events = new BlockingCollection<LogEvent>();
-
-            public void HandleLogEvent(LogEvent e)
-            {
-                Events.Add(e);
-            }
-        }
-
         [Fact]
         public void TwoServiceHostsShareTheNetTcpPort()
         {
             var instanceId = Guid.NewGuid();
-            var settings = new WcfClientSettings { Host = "127.0.0.1", InstanceId = instanceId };
+            var settings = WcfTests.Settings(instanceId);
             var service = new LoggerService();
             var finder = new WcfServiceFinder();
-            var collector = new Collector();
+            var collector = new WcfTests.Collector();
             var loggerClient = new LoggerClientService { LogHandler = collector };
             var finderClient = new ClientWcfServiceFinder();
             var notices = new BlockingCollection<string>();

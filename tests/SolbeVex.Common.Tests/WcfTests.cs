@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using SolbeVex.Common.Logging;
@@ -25,7 +23,7 @@ namespace SolbeVex.Common.Tests
     [Collection("net.tcp port 31312")]
     public class WcfTests
     {
-        private class Collector : ILogHandler
+        internal class Collector : ILogHandler
         {
             public readonly BlockingCollection<LogEvent> Events = new BlockingCollection<LogEvent>();
 
@@ -73,7 +71,7 @@ namespace SolbeVex.Common.Tests
             }
         }
 
-        private static WcfClientSettings Settings(Guid instanceId)
+        internal static WcfClientSettings Settings(Guid instanceId)
         {
             return new WcfClientSettings { Host = "127.0.0.1", InstanceId = instanceId };
         }
@@ -87,10 +85,7 @@ namespace SolbeVex.Common.Tests
         [Fact]
         public void ServiceErrorsReachErrorHandlerHelperAndTheClientGetsTheirDetail()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var address = "net.tcp://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/Failing";
-            probe.Stop();
+            var address = "net.tcp://127.0.0.1:" + TestHttpSite.FreePort() + "/Failing";
 
             var errors = new BlockingCollection<string>();
             EventHandler<Events.EventArgs<Exception>> onError = (s, e) => errors.Add(s + ": " + e.EventData.Message);
