@@ -398,49 +398,39 @@ namespace DirectShowLib.StandIn
         }
     }
 
-    internal class PinEnumerator : IEnumPins
+    internal class PinEnumerator : ArrayEnumerator<IPin>, IEnumPins
     {
-        private readonly IPin[] pins;
-        private int index;
-
         public PinEnumerator(IPin[] pins)
+            : base(pins)
         {
-            this.pins = pins;
-        }
-
-        public int Next(int cPins, IPin[] ppPins, IntPtr pcFetched)
-        {
-            var fetched = 0;
-            while (fetched < cPins && index < pins.Length)
-            {
-                ppPins[fetched++] = pins[index++];
-            }
-
-            if (pcFetched != IntPtr.Zero)
-            {
-                Marshal.WriteInt32(pcFetched, fetched);
-            }
-
-            return fetched == cPins ? HResults.S_OK : HResults.S_FALSE;
         }
     }
 
-    internal class MediaTypeEnumerator : IEnumMediaTypes
+    internal class MediaTypeEnumerator : ArrayEnumerator<AMMediaType>, IEnumMediaTypes
     {
-        private readonly AMMediaType[] mediaTypes;
+        public MediaTypeEnumerator(AMMediaType[] mediaTypes)
+            : base(mediaTypes)
+        {
+        }
+    }
+
+    /// <summary>The Next of the DirectShow enumerators, over a fixed array.</summary>
+    internal abstract class ArrayEnumerator<T>
+    {
+        private readonly T[] items;
         private int index;
 
-        public MediaTypeEnumerator(AMMediaType[] mediaTypes)
+        protected ArrayEnumerator(T[] items)
         {
-            this.mediaTypes = mediaTypes;
+            this.items = items;
         }
 
-        public int Next(int cMediaTypes, AMMediaType[] ppMediaTypes, IntPtr pcFetched)
+        public int Next(int count, T[] fetchedItems, IntPtr pcFetched)
         {
             var fetched = 0;
-            while (fetched < cMediaTypes && index < mediaTypes.Length)
+            while (fetched < count && index < items.Length)
             {
-                ppMediaTypes[fetched++] = mediaTypes[index++];
+                fetchedItems[fetched++] = items[index++];
             }
 
             if (pcFetched != IntPtr.Zero)
@@ -448,7 +438,7 @@ namespace DirectShowLib.StandIn
                 Marshal.WriteInt32(pcFetched, fetched);
             }
 
-            return fetched == cMediaTypes ? HResults.S_OK : HResults.S_FALSE;
+            return fetched == count ? HResults.S_OK : HResults.S_FALSE;
         }
     }
 }
