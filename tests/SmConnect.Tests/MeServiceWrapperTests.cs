@@ -99,6 +99,7 @@ namespace SmConnect.Tests
                 encoder.Stop();
                 encoder.ServicesManager.ServiceFinder.Dispose();
                 StandInDevices.Remove(lineIn);
+                File.Delete(Path.Combine(Fixture.Bin, "MediaEncoder.xml"));
             }
         }
     }

@@ -138,6 +138,7 @@ namespace SolbeVex.MediaProxy.Tests
             if (Controller != null)
                 Controller.Stop();
             Web.Dispose();
+            File.Delete(Path.Combine(AssemblyHelper.GetBaseDirectory(), "MediaProxy.xml"));
             try
             {
                 Directory.Delete(Storage, true);

@@ -66,13 +66,15 @@ namespace StationManager.Client.Tests
 
                 server.Connect();
                 Assert.True(SpinWait.SpinUntil(() => server.ConnectionState == ConnectionState.Connected, 15000));
-                Assert.True(server.IsComponentServiceConnected);
+                // The connected handler sets these after ConnectionState has turned Connected.
+                Assert.True(SpinWait.SpinUntil(() => server.IsComponentServiceConnected && server.StationNames.Length > 0, 5000));
                 Assert.Equal(instanceId, server.HostId);
                 Assert.False(server.IsAdministrator);
                 Assert.Equal(new[] { "DEMO" }, server.StationNames);
                 Assert.Same(server, Assert.Single(manager.GetServersWithStationName("DEMO")));
                 Assert.Empty(manager.GetServersWithStationName("ROCK"));
                 // The service's StationManager component becomes the StationManagerUI client add-in.
+                Assert.True(SpinWait.SpinUntil(() => server.ClientAddIns.Length > 0, 5000));
                 Assert.Equal("StationManagerUI", Assert.Single(server.ClientAddIns).Name);
                 Assert.Equal(StreamingState.Unknown, server.StreamingState);
                 Assert.True(SpinWait.SpinUntil(() => fixture.Messages.Any(m => m.StartsWith("Version up to date. Current:4.1.9.1 New:4.0.0")), 10000));
