@@ -2,6 +2,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -37,9 +38,14 @@ namespace SolbeVex.MediaProxy.Tests
                     using (WebResponse response = preview.GetResponse())
                     {
                         Assert.Equal("application/flv", response.ContentType);
-                        source.Until(() => true, "frames");
-                        byte[] header = ProxyRun.ReadBytes(response.GetResponseStream(), 13);
-                        Assert.Equal(Encoding.ASCII.GetBytes("FLV"), header.Take(3));
+                        // The header, the metadata and the AAC config, then the frames.
+                        var read = Task.Run(() => ProxyRun.ReadBytes(response.GetResponseStream(), 2000));
+                        source.Until(() => read.IsCompleted, "the preview");
+                        Assert.Equal(Encoding.ASCII.GetBytes("FLV"), read.Result.Take(3));
+                        var tags = Flv.Tags(read.Result);
+                        Assert.Equal(new byte[] { 18, 8, 8 }, tags.Take(3).Select(t => t.Item1));
+                        Assert.Equal(new byte[] { 0xAF, 0x00, 0x12, 0x10 }, tags[1].Item3);
+                        Assert.Equal(new byte[] { 0xAF, 0x01 }, tags[2].Item3.Take(2));
                     }
                     source.Until(() => Flv.CuePoints(relay.Payload).Length == 1, "the audio cue point");
                 }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using SolbeVex.Common.Collections;
@@ -41,6 +42,35 @@ namespace SolbeVex.MediaProxy.Tests
                 var tags = Flv.Tags(output);
                 Assert.Equal(new byte[] { 0xAF, 0x00, 0x12, 0x10 }, tags.First(t => t.Item1 == 8).Item3);
                 Assert.Equal(new byte[] { 0xAF, 0x01, 3 }, tags.Where(t => t.Item1 == 8).ElementAt(4).Item3.Take(3));
+            }
+        }
+
+        [Fact]
+        public void RelayThatConnectsAfterTheMountStartedGetsTheHeadersFirst()
+        {
+            int port = ProxyRun.FreePort();
+            using (var run = new ProxyRun())
+            {
+                // A one-second buffer: the relay is down until the router has dropped packets.
+                run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_AAC", 1001, "FLV", "mediaencoder", "", port).Replace("SafetySec=\"5\"", "SafetySec=\"1\"")));
+                run.WaitForMount("DEMO_AAC");
+                using (Source source = run.Source("DEMO_AAC", "application/flv"))
+                {
+                    var dropped = new Regex(@"Media Relay 127\.0\.0\.1:" + port + @" \(([2-9]|\d\d+)/");
+                    source.Until(() => run.Log.Events.Any(e => e.Message != null && dropped.IsMatch(e.Message)), "dropped packets");
+                    using (var relay = new Relay(true, port: port))
+                    {
+                        source.Until(() => Flv.Tags(relay.Payload).Count(t => t.Item1 == 8) > 3, "relayed audio");
+                        byte[] output = relay.Payload;
+                        Assert.Equal(Flv.Header.Take(3), output.Take(3));
+                        var tags = Flv.Tags(output);
+                        Assert.Equal("onMetaData", new ActionMessageFormat().GetValueTypes(tags[0].Item3)[0]);
+                        Assert.Equal(new byte[] { 0xAF, 0x00, 0x12, 0x10 }, tags[1].Item3);
+                        // Then the frames the buffer still held, the first ones long gone.
+                        Assert.Equal(new byte[] { 0xAF, 0x01 }, tags[2].Item3.Take(2));
+                        Assert.NotEqual(0, tags[2].Item3[2]);
+                    }
+                }
             }
         }
 

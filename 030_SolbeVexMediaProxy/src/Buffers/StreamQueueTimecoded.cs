@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 namespace SolbeVex.MediaProxy.Buffers
@@ -168,12 +169,20 @@ namespace SolbeVex.MediaProxy.Buffers
         /// <summary>
         /// Drops the oldest packets while the rest still cover ServerBufferDuration.
         /// </summary>
+        /// <summary>
+        /// The stream's header packets stay first: each drop takes the oldest packet after them and
+        /// moves their ids up by one, so the ids stay in sequence and a relay that joins late still
+        /// gets the headers before the frames.
+        /// </summary>
         private void DropExcess()
         {
-            while (items.Count > 1 && duration - items[0].Value.Duration >= ServerBufferDuration)
+            int headers = items.TakeWhile(item => item.Value.IsHeader).Count();
+            while (items.Count > headers + 1 && duration - items[headers].Value.Duration >= ServerBufferDuration)
             {
-                duration -= items[0].Value.Duration;
-                items.RemoveAt(0);
+                duration -= items[headers].Value.Duration;
+                for (int i = 0; i < headers; i++)
+                    items[i].TimeKey++;
+                items.RemoveAt(headers);
             }
         }
     }
