@@ -171,16 +171,20 @@ namespace MediaRelay
         private static string ReadRequest(NetworkStream stream)
         {
             var request = new StringBuilder();
-            while (!request.ToString().EndsWith("\r\n\r\n\0", StringComparison.Ordinal))
+            while (true)
             {
                 int b = stream.ReadByte();
                 if (b < 0 || request.Length > 16384)
                 {
                     throw new InvalidDataException("No complete request");
                 }
+                // Only the zero byte can end the request, so the text is looked at only then.
+                if (b == 0 && request.ToString().EndsWith("\r\n\r\n", StringComparison.Ordinal))
+                {
+                    return request.ToString(0, request.Length - 4);
+                }
                 request.Append((char)b);
             }
-            return request.ToString(0, request.Length - 5);
         }
 
         private static string Header(string[] request, string name)

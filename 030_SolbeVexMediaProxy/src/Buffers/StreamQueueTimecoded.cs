@@ -167,10 +167,8 @@ namespace SolbeVex.MediaProxy.Buffers
         }
 
         /// <summary>
-        /// Drops the oldest packets while the rest still cover ServerBufferDuration.
-        /// </summary>
-        /// <summary>
-        /// The stream's header packets stay first: each drop takes the oldest packet after them and
+        /// Drops the oldest packets while the rest still cover ServerBufferDuration. The stream's
+        /// header packets stay first: each drop takes the oldest packet after them and
         /// moves their ids up by one, so the ids stay in sequence and a relay that joins late still
         /// gets the headers before the frames.
         /// </summary>
