@@ -18,14 +18,15 @@ namespace SolbeVex.Component.Client.AddIn.AddInViews.V1100
         public abstract string Name { get; }
         /// <summary>
         /// Taken from the first AddInAttribute on the concrete type. Returns null when that
-        /// attribute is absent, and new Version throws when its text is not a valid version.
+        /// attribute is absent or sets no version, and new Version throws when its text is not a
+        /// valid version.
         /// </summary>
         public virtual System.Version Version
         {
             get
             {
                 object[] customAttributes = this.GetType().GetCustomAttributes(typeof(System.AddIn.AddInAttribute), true);
-                if (customAttributes.Length > 0)
+                if (customAttributes.Length > 0 && ((System.AddIn.AddInAttribute)customAttributes[0]).Version != null)
                 {
                     System.AddIn.AddInAttribute aia = (System.AddIn.AddInAttribute)customAttributes[0];
                     return new System.Version(aia.Version);

@@ -17,14 +17,15 @@ namespace SolbeVex.Component.Client.AddIn.AddInViews.V1200
         public abstract string Name { get; }
 
         /// <summary>
-        /// Taken from the first AddInAttribute on the concrete type; null without one.
+        /// Taken from the first AddInAttribute on the concrete type; null without one or without
+        /// its version.
         /// </summary>
         public virtual Version Version
         {
             get
             {
                 object[] customAttributes = GetType().GetCustomAttributes(typeof(System.AddIn.AddInAttribute), true);
-                if (customAttributes.Length > 0)
+                if (customAttributes.Length > 0 && ((System.AddIn.AddInAttribute)customAttributes[0]).Version != null)
                 {
                     return new Version(((System.AddIn.AddInAttribute)customAttributes[0]).Version);
                 }

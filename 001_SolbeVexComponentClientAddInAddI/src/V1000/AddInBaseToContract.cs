@@ -84,7 +84,7 @@ namespace SolbeVex.Component.Client.AddIn.AddInSideAdapters.V1000
                 var attribs = addInBase.GetType().GetCustomAttributes(
                     typeof(AddInAttribute), true);
 
-                if (attribs.Length > 0) 
+                if (attribs.Length > 0 && ((AddInAttribute)attribs[0]).Version != null) 
                 {
                     var attrib = (AddInAttribute)attribs[0];
                     return new Version(attrib.Version);
