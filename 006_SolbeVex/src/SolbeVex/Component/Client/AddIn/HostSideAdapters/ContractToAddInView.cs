@@ -39,6 +39,15 @@ namespace SolbeVex.Component.Client.AddIn.HostSideAdapters
         public override void Dispose()
         {
             contract.Dispose();
+            if (addInAdapterContext != null)
+            {
+                addInAdapterContext.Dispose();
+                addInAdapterContext = null;
+            }
+            else
+            {
+                contractHandle.Dispose();
+            }
         }
 
         public override Guid InstanceId
