@@ -12,7 +12,20 @@ namespace SolbeVex.MediaProxy.Common.WCF
     {
         public String ServerType { get; set; }
 
+        [XmlIgnore]
         public IPEndPoint ServerEndpoint { get; set; }
+
+        [XmlElement("ServerEndpoint")]
+        public String ServerEndpointText
+        {
+            get { return ServerEndpoint == null ? null : ServerEndpoint.ToString(); }
+            set
+            {
+                if (String.IsNullOrEmpty(value)) { ServerEndpoint = null; return; }
+                int colon = value.LastIndexOf(':');
+                ServerEndpoint = new IPEndPoint(IPAddress.Parse(value.Substring(0, colon).Trim('[', ']')), Int32.Parse(value.Substring(colon + 1)));
+            }
+        }
 
         /// <summary>
         /// Runtime statistics below are excluded from XML serialization.
