@@ -109,6 +109,7 @@ namespace SolbeVex.StationManager.WinService
                             // in refDir survive in it after the copy.
                             DeleteDir(dst);
                         }
+                        Directory.CreateDirectory(dst);
                         CopyRefFiles(d, src, dst);
                     }
                 }
