@@ -181,9 +181,9 @@ namespace SolbeVex.StationManager.WinService
 
         bool IsWindowsXp
         {
-            // True for version 6.0 and later, so the first command of each pair (netsh firewall)
-            // runs on newer systems and netsh advfirewall on older ones.
-            get { return Environment.OSVersion.Version >= new Version(6, 0); }
+            // True for versions before 6.0, so the first command of each pair (netsh firewall)
+            // runs on older systems and netsh advfirewall on newer ones.
+            get { return Environment.OSVersion.Version < new Version(6, 0); }
         }
 
         private void CreateGroups(string userPath, bool addUser, bool addAdmin, bool addScreener)
@@ -270,7 +270,7 @@ namespace SolbeVex.StationManager.WinService
                 p1.StartInfo.FileName = "netsh";
                 p1.StartInfo.Arguments = IsWindowsXp ? 
                     "firewall delete portopening protocol=TCP port=31312 profile=ALL" : 
-                    "advfirewall firewall delete rule name=\"SolbeVex WCF\" protocol=TCP localport =31312";
+                    "advfirewall firewall delete rule name=\"SolbeVex WCF\" protocol=TCP localport=31312";
                 p1.Start();
                 p1.WaitForExit();
             }
