@@ -22,8 +22,7 @@ namespace SolbeVex.StationManager.WinService
 
         #region structs
         /// <summary>
-        /// Mirrors the native SERVICE_FAILURE_ACTIONS layout; lpsaActions holds a pointer stored as
-        /// int.
+        /// Mirrors the native SERVICE_FAILURE_ACTIONS layout; lpsaActions holds a pointer.
         /// </summary>
         private struct SERVICE_FAILURE_ACTIONS
         {
@@ -31,7 +30,7 @@ namespace SolbeVex.StationManager.WinService
             public string lpRebootMsg;
             public string lpCommand;
             public int cActions;
-            public int lpsaActions;
+            public IntPtr lpsaActions;
         }
         #endregion
 
@@ -224,19 +223,19 @@ namespace SolbeVex.StationManager.WinService
                 sc_handle = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
                 // A failed open returns a zero handle, and the method returns without error; only
                 // access denied on the change call throws.
-                if (sc_handle.ToInt32() <= 0)
+                if (sc_handle == IntPtr.Zero)
                 {
                     return;
                 }
 
                 ptrAction = LockServiceDatabase(sc_handle);
-                if (ptrAction.ToInt32() <= 0)
+                if (ptrAction == IntPtr.Zero)
                 {
                     return;
                 }
                 
                 sv_handle = OpenService(sc_handle, serviceName, SERVICE_ALL_ACCESS);
-                if (sv_handle.ToInt32() <= 0)
+                if (sv_handle == IntPtr.Zero)
                 {
                     return;
                 }
@@ -255,7 +254,7 @@ namespace SolbeVex.StationManager.WinService
                 fa.lpCommand = null;
                 fa.lpRebootMsg = String.Empty;
                 fa.cActions = 1;        //Helper array size
-                fa.lpsaActions = (int) ptr;
+                fa.lpsaActions = ptr;
  
                 if (!ChangeServiceFailureActions(sv_handle, SERVICE_CONFIG_FAILURE_ACTIONS, ref fa) && GetLastError() == ERROR_ACCESS_DENIED)
                 {
