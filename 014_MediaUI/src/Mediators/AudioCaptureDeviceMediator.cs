@@ -341,8 +341,8 @@ namespace MediaUI.Mediators
             viewModel.Id = serviceModel.Id;
             viewModel.AudioLineName = serviceModel.Name;
 
-            // Balance support follows the service's bass flag.
-            viewModel.BalanceSupported = serviceModel.BassSupported;
+            // Balance support follows the service's pan flag.
+            viewModel.BalanceSupported = serviceModel.PanSupported;
             viewModel.VolumeSupported = serviceModel.VolumeSupported;
             viewModel.TrebleMinimum = 0;
             viewModel.TrebleMaximum = 1;
