@@ -135,13 +135,23 @@ namespace MediaUI.Mediators
         protected override void ClearServices()
         {
             // The collections are bound to the UI, so they are cleared on the UI thread and the
-            // call waits for that to finish. Mediators are cleared without being disposed.
+            // call waits for that to finish. Mediators and their services are disposed afterwards.
+            List<AudioCaptureDeviceMediator> audioCapture = null;
+            List<AudioPlaybackDeviceMediator> audioPlayback = null;
+            List<VideoCaptureDeviceMediator> videoCapture = null;
             this.DispatchOnUiThreadSync(() =>
             {
+                audioCapture = AudioCaptureMediators.ToList();
+                audioPlayback = AudioPlaybackMediators.ToList();
+                videoCapture = VideoCaptureMediators.ToList();
                 AudioCaptureMediators.Clear();
                 AudioPlaybackMediators.Clear();
                 VideoCaptureMediators.Clear();
             });
+
+            audioCapture.ForEach(m => { m.Service.Dispose(); m.Dispose(); });
+            audioPlayback.ForEach(m => { m.Service.Dispose(); m.Dispose(); });
+            videoCapture.ForEach(m => { m.Service.Dispose(); m.Dispose(); });
         }
 
         protected void FailIfDisposed()
