@@ -54,10 +54,10 @@ namespace MediaUI.ViewModels
             Gain.ValueChanged += (s, e) => VideoCaptureSettings.Gain = e.EventData;
             // No range here; SetSelectedFormatIndex sets the bounds from the chosen format.
             FrameRate = new SliderControlViewModel { Enabled = false, SmallChange = 1, LargeChange = 5 };
-            // Assumes a format is selected; a frame rate change before one is chosen dereferences
-            // a null selectedFormat.
+            // Ignored until a format is selected.
             FrameRate.ValueChanged += (s, e) =>
             {
+                if (selectedFormat == null) return;
                 selectedFormat.FrameRate = e.EventData;
                 FormatChanged(this, new EventArgs<VideoFormat>(selectedFormat));
             };
