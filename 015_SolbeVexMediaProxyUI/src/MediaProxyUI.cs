@@ -89,6 +89,12 @@ namespace SolbeVex.MediaProxy.UI
 			{
 				this.logger.LogMessage("Shutting down AddIn");
 				
+				if (this.loggerService != null)
+				{
+					this.loggerService.LogHandler = null;
+					this.loggerService.Shutdown();
+				}
+				
 				this.ShutdownWcfServices();
 
 				// Removing data context allows message system to clean up resources otherwise UI unloading hangs
