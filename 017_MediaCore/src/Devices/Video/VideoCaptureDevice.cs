@@ -185,6 +185,7 @@ namespace MediaCore.Devices.Video
 						// as an HRESULT.
 						Marshal.WriteInt64(mediaType.formatPtr, (int)cvtOptr, previousAvgTimePerFrame);
 						DsError.ThrowExceptionForHR(videoStreamConfig.SetFormat(mediaType));
+						return;
 					}
 				}
 			}
