@@ -131,7 +131,7 @@ namespace MediaCore
                         hr = inputPin.ConnectedTo(out inPin);
                         if (hr == VFW_E_NOT_CONNECTED)
                         {
-                            hr = graphBuilder.Connect(inputPin, outputPin);
+                            hr = graphBuilder.Connect(outputPin, inputPin);
                             if (hr >= 0)
                                 return hr;
                         }
