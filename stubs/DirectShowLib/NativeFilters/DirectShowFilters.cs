@@ -272,7 +272,7 @@ namespace MediaCore.Filters.Custom
         {
         }
 
-        public int GetConfig(ref AacEncoderConfig config)
+        public int GetConfig(AacEncoderConfig config)
         {
             config.BitRate = this.config.BitRate;
             config.SampleRate = this.config.SampleRate;
@@ -317,7 +317,7 @@ namespace MediaCore.Filters.Custom
         {
         }
 
-        public int GetConfig(ref EncoderConfig config)
+        public int GetConfig(EncoderConfig config)
         {
             config.BitRate = this.config.BitRate;
             config.SampleRate = this.config.SampleRate;

@@ -26,8 +26,8 @@ namespace MediaCore.Filters.Custom
         /// </summary>
         [PreserveSig]
         int GetConfig(
-            [MarshalAs(UnmanagedType.LPStruct)]
-            ref AacEncoderConfig config);
+            [In, Out, MarshalAs(UnmanagedType.LPStruct)]
+            AacEncoderConfig config);
 
         [PreserveSig]
         int SetConfig(

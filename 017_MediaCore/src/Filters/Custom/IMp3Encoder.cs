@@ -13,8 +13,8 @@ namespace MediaCore.Filters.Custom
         /// </summary>
         [PreserveSig]
         int GetConfig(
-            [MarshalAs(UnmanagedType.LPStruct)]
-            ref EncoderConfig config);
+            [In, Out, MarshalAs(UnmanagedType.LPStruct)]
+            EncoderConfig config);
 
         [PreserveSig]
         int SetConfig(
