@@ -166,10 +166,11 @@ namespace MediaCore.Filters.Lame {
         int get_ParameterBlockSize(byte[] pcBlock, ref int pdwSize);
 
         /// <summary>
-        /// This member has no PreserveSig, so a failing HRESULT surfaces as a thrown COMException
-        /// instead of a return value. Its slot position still has to stay between the
+        /// Like the other members, this returns the HRESULT directly as its return value.
+        /// Its slot position has to stay between the
         /// get_ParameterBlockSize and DefaultAudioEncoderProperties slots.
         /// </summary>
+        [PreserveSig]
         int set_ParameterBlockSize(byte[] pcBlock, int dwSize);
 
         [PreserveSig]
