@@ -31,11 +31,11 @@ namespace MediaCore.Interop
         /// dataLength is passed by reference, so the native side may write a length back.
         /// </summary>
         [PreserveSig]
-        int ValidateData(string sourceFilename, Byte[] data, ref int dataLength);
+        int ValidateData(string sourceFilename, [MarshalAs(UnmanagedType.LPArray)] Byte[] data, ref int dataLength);
         [PreserveSig]
         int OpenFromFile(string filename, [MarshalAs(UnmanagedType.Interface)]out IWMXList list);
         [PreserveSig]
-        int OpenFromMemory(string sourceFilename, Byte[] data, int dataLength, [MarshalAs(UnmanagedType.Interface)]out IWMXList list);
+        int OpenFromMemory(string sourceFilename, [MarshalAs(UnmanagedType.LPArray)] Byte[] data, int dataLength, [MarshalAs(UnmanagedType.Interface)]out IWMXList list);
         [PreserveSig]
         int CreateList([MarshalAs(UnmanagedType.Interface)]out IWMXList list, WMX_LIST_TYPE listType);
     }

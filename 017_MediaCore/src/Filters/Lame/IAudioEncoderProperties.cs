@@ -163,7 +163,7 @@ namespace MediaCore.Filters.Lame {
         /// pcBlock is passed as a byte array together with its size by reference.
         /// </summary>
         [PreserveSig]
-        int get_ParameterBlockSize(byte[] pcBlock, ref int pdwSize);
+        int get_ParameterBlockSize([In, Out, MarshalAs(UnmanagedType.LPArray)] byte[] pcBlock, ref int pdwSize);
 
         /// <summary>
         /// Like the other members, this returns the HRESULT directly as its return value.
@@ -171,7 +171,7 @@ namespace MediaCore.Filters.Lame {
         /// get_ParameterBlockSize and DefaultAudioEncoderProperties slots.
         /// </summary>
         [PreserveSig]
-        int set_ParameterBlockSize(byte[] pcBlock, int dwSize);
+        int set_ParameterBlockSize([MarshalAs(UnmanagedType.LPArray)] byte[] pcBlock, int dwSize);
 
         [PreserveSig]
         int DefaultAudioEncoderProperties();
