@@ -178,9 +178,8 @@ namespace MediaCore
 
             var format = DsToString.MediaSubTypeToString(mediaType.subType);
 
-            // If formatSize is smaller than the header, this is negative and the array allocation
-            // throws.
-            var dwExtra = mediaType.formatSize - dwFormatOffset;
+            // If formatSize is smaller than the header, there is no extra data.
+            var dwExtra = Math.Max(0, mediaType.formatSize - dwFormatOffset);
             var extra = new byte[dwExtra];
             if (dwExtra > 0)
             {
