@@ -369,7 +369,16 @@ namespace SmConnect
                 // Close is only attempted on a live channel; a faulted or missing one is left to
                 // base.Shutdown.
                 if (oldConnectionState == ConnectionState.Connected)
-                    Service.Close();
+                {
+                    try
+                    {
+                        Service.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogError("Close", ex);
+                    }
+                }
 
                 ConnectionState = ConnectionState.Disconnected;
 

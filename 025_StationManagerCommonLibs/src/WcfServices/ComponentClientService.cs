@@ -155,7 +155,14 @@ namespace StationManagerCommonLibs.WcfServices
                 keepAliveTimer.Change(TimeSpan.FromMilliseconds(-1), TimeSpan.FromMilliseconds(-1));
                 if (connectionStateBackup == ConnectionState.Connected)
                 {
-                    Service.Close();
+                    try
+                    {
+                        Service.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogError("Close", ex);
+                    }
                 }
                 ConnectionState = ConnectionState.Disconnected;
 

@@ -142,7 +142,14 @@ namespace StationManagerCommonLibs.WcfServices
 
                 if(prevConnectionState == ConnectionState.Connected)
                 {
-                    Service.Close();
+                    try
+                    {
+                        Service.Close();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogError("Close", ex);
+                    }
                 }
 
                 ConnectionState = ConnectionState.Disconnected;
