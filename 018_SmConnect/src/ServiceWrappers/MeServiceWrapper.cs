@@ -185,8 +185,7 @@ namespace SmConnect.ServiceWrappers
         }
 
         /// <summary>
-        /// Unlike the station methods, this does not take the lock, so the card can be removed
-        /// between lookup and read.
+        /// Only the lookup runs under the lock, so the card can be removed between lookup and read.
         /// </summary>
         public double GetMasterVolume(string soundCardId)
         {
@@ -195,7 +194,9 @@ namespace SmConnect.ServiceWrappers
                 throw new ArgumentNullException("soundCardId");
             }
 
-            AudioCaptureDeviceClientServiceWrapper audioDevice = this.GetAudioService(soundCardId);
+            AudioCaptureDeviceClientServiceWrapper audioDevice;
+            using (this.sync.Lock(Constants.LockTimeout))
+                audioDevice = this.GetAudioService(soundCardId);
             return audioDevice.CaptureSettings.Master.Volume;
         }
         public void SetMasterVolume(string soundCardId, double volume)
@@ -205,7 +206,9 @@ namespace SmConnect.ServiceWrappers
                 throw new ArgumentNullException("soundCardId");
             }
 
-            AudioCaptureDeviceClientServiceWrapper audioDevice = this.GetAudioService(soundCardId);
+            AudioCaptureDeviceClientServiceWrapper audioDevice;
+            using (this.sync.Lock(Constants.LockTimeout))
+                audioDevice = this.GetAudioService(soundCardId);
 
             // The settings are read, changed and written back whole, because changing the returned
             // object alone is not assumed to reach the device.

@@ -201,14 +201,16 @@ namespace SmConnect.ServiceWrappers
         }
 
         /// <summary>
-        /// Runs without the lock. A card removed concurrently can still be returned, or can throw
+        /// Only the lookup runs under the lock. A card removed concurrently can still be returned, or can throw
         /// "cannot find".
         /// </summary>
         public double GetMasterVolume(string soundCardId)
         {
             if (soundCardId == null) throw new ArgumentNullException("soundCardId");
 
-            var service = GetAudioService(soundCardId);
+            AudioCaptureDeviceClientServiceWrapper service;
+            using (sync.Lock(Constants.LockTimeout))
+                service = GetAudioService(soundCardId);
             // Unlike SetMasterVolume, a null CaptureSettings or Master is not checked here.
             return service.CaptureSettings.Master.Volume;
         }
@@ -217,7 +219,9 @@ namespace SmConnect.ServiceWrappers
         {
             if (soundCardId == null) throw new ArgumentNullException("soundCardId");
 
-            var service = GetAudioService(soundCardId);
+            AudioCaptureDeviceClientServiceWrapper service;
+            using (sync.Lock(Constants.LockTimeout))
+                service = GetAudioService(soundCardId);
 
             // Read and modified locally, then written back through the property setter, so the
             // change is applied as a whole settings object. For example, changing 0.5 to 0.8 sends
