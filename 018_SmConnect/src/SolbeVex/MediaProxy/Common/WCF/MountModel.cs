@@ -45,7 +45,25 @@ namespace SolbeVex.MediaProxy.Common.WCF
     public class MediaSourceModel
     {
         public string ServerType { get; set; }
+        [XmlIgnore]
         public IPEndPoint ServerEndpoint { get; set; }
+
+        [XmlElement("ServerEndpoint")]
+        public string ServerEndpointText
+        {
+            get { return this.ServerEndpoint == null ? null : this.ServerEndpoint.ToString(); }
+            set { this.ServerEndpoint = ParseEndpoint(value); }
+        }
+
+        private static IPEndPoint ParseEndpoint(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+                return null;
+            int colon = value.LastIndexOf(':');
+            string host = value.Substring(0, colon).Trim('[', ']');
+            int port = int.Parse(value.Substring(colon + 1), System.Globalization.CultureInfo.InvariantCulture);
+            return new IPEndPoint(IPAddress.Parse(host), port);
+        }
 
         /// <summary>
         /// These source fields are runtime readings; XmlSerializer skips them, so they reset to
