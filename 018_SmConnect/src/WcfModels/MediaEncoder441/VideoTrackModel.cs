@@ -68,7 +68,14 @@ namespace SmConnect.WcfModels.MediaEncoder441
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + Width;
+                hash = hash * 31 + Height;
+                hash = hash * 31 + KeyFrameInterval;
+                return hash;
+            }
         }
 
         public override string ToString()
