@@ -32,6 +32,7 @@ namespace SolbeVex.MediaEncoder.UI.WcfServices
         #region Members
 
         private int? lastUpdateId;
+        private readonly object updateLock = new object();
         private StationClientServiceSafe safeService;
 
         #endregion
@@ -86,11 +87,15 @@ namespace SolbeVex.MediaEncoder.UI.WcfServices
         public void OnMountUpdated(int updateId, MountModel mount)
         {
             // Updates older than the last one seen are dropped as stale; an equal id still passes.
-            // After update 7, update 5 is ignored.
-            if (lastUpdateId.HasValue && lastUpdateId > updateId)
-                return;
-            lastUpdateId = updateId;
-            MountUpdated(this, new EventArgs<MountModel>(mount));
+            // After update 7, update 5 is ignored. The check, the assignment and the raise are
+            // done under a lock, since callbacks run concurrently.
+            lock (updateLock)
+            {
+                if (lastUpdateId.HasValue && lastUpdateId > updateId)
+                    return;
+                lastUpdateId = updateId;
+                MountUpdated(this, new EventArgs<MountModel>(mount));
+            }
         }
 
         public void OnMountDeleted(MountModel mount)

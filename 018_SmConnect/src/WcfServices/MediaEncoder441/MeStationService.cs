@@ -16,6 +16,7 @@ namespace SmConnect.WcfServices.MediaEncoder441
     {
         // Track last update id to discard old updates...
         private int? lastUpdateId;
+        private readonly object updateLock = new object();
         /// <summary>
         /// Replaced on every new channel; null until the first channel exists.
         /// </summary>
@@ -75,19 +76,22 @@ namespace SmConnect.WcfServices.MediaEncoder441
         }
 
         /// <summary>
-        /// With ConcurrencyMode.Multiple two updates can run at once, and the check and the
-        /// assignment are not atomic.
+        /// With ConcurrencyMode.Multiple two updates can run at once, so the check, the
+        /// assignment and the raise are done under a lock.
         /// </summary>
         public void OnMountUpdated(int updateId, MountModel mount)
         {
-            // Discard update from Server that has arrived late...
-            if (lastUpdateId != null && updateId < lastUpdateId)
-                return;
+            lock (updateLock)
+            {
+                // Discard update from Server that has arrived late...
+                if (lastUpdateId != null && updateId < lastUpdateId)
+                    return;
 
-            // Recorded before raising, so later callbacks compare against this id even if a
-            // handler throws.
-            lastUpdateId = updateId;
-            MountUpdated(this, new EventArgs<MountModel>(mount));
+                // Recorded before raising, so later callbacks compare against this id even if a
+                // handler throws.
+                lastUpdateId = updateId;
+                MountUpdated(this, new EventArgs<MountModel>(mount));
+            }
         }
 
         public void OnMountDeleted(MountModel mount)
