@@ -257,14 +257,14 @@ namespace SolbeVex.StationManagerClient.Windows
 		}
 
 		/// <summary>
-		/// Only ServiceState and IsExecutingTask trigger a refresh, so a change to ConnectionState
-		/// alone does not update the Connect and Disconnect items here.
+		/// Only ServiceState, ConnectionState and IsExecutingTask trigger a refresh.
 		/// </summary>
 		void OnSelectedServerPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs eventArgs)
 		{
 			switch (eventArgs.PropertyName)
 			{
 				case "ServiceState":
+				case "ConnectionState":
 				case "IsExecutingTask":
 					this.UpdateMenuItemEnabledStates();
 					break;
