@@ -279,6 +279,9 @@ namespace SolbeVex.StationManagerClient.Windows.PanelViewModels
                 }
                 if (SelectedServer != null)
                 {
+                    selectedServerListItemViewModel = serverListItemViewModels.FirstOrDefault(
+                        serverListItemViewModel => serverListItemViewModel.GetServer() == SelectedServer);
+                    RaisePropertyChanged("SelectedServerListItemViewModel");
                     return;
                 }
                 selectedServerListItemViewModel = null;
