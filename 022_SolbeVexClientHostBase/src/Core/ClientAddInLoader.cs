@@ -191,7 +191,7 @@ namespace SolbeVex.Client.HostBase.Core
 
             CheckAbort();
 
-            var clientAddInTokens = addInTokens.Where(t => t.Name == name && new Version(t.Version) == version).ToArray();
+            var clientAddInTokens = addInTokens.Where(t => t.Name == name && t.Version != null && new Version(t.Version) == version).ToArray();
 
             for (var index = 0; index < clientAddInTokens.Length;)
             {

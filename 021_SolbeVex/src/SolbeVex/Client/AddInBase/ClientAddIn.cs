@@ -242,7 +242,7 @@ namespace SolbeVex.Client.AddInBase
                 AddInAttribute aia = (AddInAttribute)attributes[0];
 
                 // new Version throws if the attribute's version string cannot be parsed.
-                return new Version(aia.Version);
+                return aia.Version == null ? null : new Version(aia.Version);
             }
 
             return null;

@@ -100,7 +100,7 @@ namespace SolbeVex.Server.HostBase
             var addInToken =
                 addInTokens.FirstOrDefault(t =>
                                            t.Name.Equals(name, StringComparison.OrdinalIgnoreCase) &&
-                                           new Version(t.Version) == version);
+                                           t.Version != null && new Version(t.Version) == version);
 
             if (addInToken == null)
             {
