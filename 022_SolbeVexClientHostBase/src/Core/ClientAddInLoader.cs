@@ -49,17 +49,29 @@ namespace SolbeVex.Client.HostBase.Core
             {
                 CheckAbort();
                 var clientAddInView = LoadAddIn();
-                CheckAbort();
-                var addInContext = BuildAddInContext(serverSettings);
-                InitializeAddIn(clientAddInView, addInContext, hostView);
+                try
+                {
+                    CheckAbort();
+                    var addInContext = BuildAddInContext(serverSettings);
+                    InitializeAddIn(clientAddInView, addInContext, hostView);
+                }
+                catch
+                {
+                    DisposeClientAddInView(clientAddInView, this.addInSettings.AddInName, this.addInSettings.AddInVersion);
+                    ShutdownAddInController(clientAddInView, this.addInSettings.AddInName, this.addInSettings.AddInVersion);
+                    throw;
+                }
 
                 return clientAddInView;
             }
             finally
             {
-                this.State = ClientAddInLoaderState.Idle;
-                this.taskCompleteEvent.Set();
-                this.taskCompleteEvent = null;
+                lock (this.stateLock)
+                {
+                    this.State = ClientAddInLoaderState.Idle;
+                    this.taskCompleteEvent.Set();
+                    this.taskCompleteEvent = null;
+                }
             }
         }
 
@@ -85,9 +97,12 @@ namespace SolbeVex.Client.HostBase.Core
             }
             finally
             {
-                this.State = ClientAddInLoaderState.Idle;
-                this.taskCompleteEvent.Set();
-                this.taskCompleteEvent = null;
+                lock (this.stateLock)
+                {
+                    this.State = ClientAddInLoaderState.Idle;
+                    this.taskCompleteEvent.Set();
+                    this.taskCompleteEvent = null;
+                }
             }
         }
 
