@@ -148,11 +148,13 @@ namespace SolbeVex.Client.HostBase.ViewModels
 				this.RootContextMenuItemViewModel.Dispose();
 			}
 
-			// CloseDialog always takes the last entry, and each closed modal removes itself once
-			// its ShowDialog returns, so this loop empties the stack innermost first.
-			while (this.modalDialogs.Count > 0)
+			// Each closed modal removes itself only once its ShowDialog returns, which may be after
+			// this method, so a copy is closed once per window, innermost first.
+			var dialogs = new List<EmptyWindow>(this.modalDialogs);
+			for (int i = dialogs.Count - 1; i >= 0; i--)
 			{
-				this.CloseDialog(null);
+				EmptyWindow dialog = dialogs[i];
+				this.Dispatcher.Dispatch(() => dialog.Close());
 			}
 
 			// Copied first because closing a window raises Closed, which removes the entry from
