@@ -168,7 +168,7 @@ namespace SolbeVex.Common.CuePoints.AlredorCue
 
         public cuepoint Clone()
         {
-            return new cuepoint { attributes = attributes.Clone(), type = type, timestamp = timestamp, cache = cache, cacheSpecified = cacheSpecified };
+            return new cuepoint { attributes = attributes.Clone(), type = type, timestamp = timestamp, timestampSpecified = timestampSpecified, cache = cache, cacheSpecified = cacheSpecified };
         }
     }
 
