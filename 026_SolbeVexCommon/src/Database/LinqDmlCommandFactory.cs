@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Data.Common;
 using System.Linq;
 using System.Linq.Expressions;
@@ -41,7 +42,7 @@ namespace SolbeVex.Common.Database
 
                 var assignment = (MemberAssignment)item;
                 var rightHand = BuildExpressionTree(assignment.Expression, command);
-                sets.Add(String.Concat(updatedPropertyName, '=', rightHand));
+                sets.Add(String.Concat(info.FieldMap[updatedPropertyName], '=', rightHand));
             }
 
             if (command.Parameters.Count == 0)
@@ -51,7 +52,7 @@ namespace SolbeVex.Common.Database
                 "UPDATE {0} SET {1} WHERE {2} IN ({3})",
                 info.TableName,
                 String.Join(",", sets.ToArray()),
-                context.Keys.First(),
+                info.FieldMap[context.Keys.First()],
                 info.RestrictingSQL
                 );
 
@@ -72,7 +73,7 @@ namespace SolbeVex.Common.Database
             {
                 var convert = (UnaryExpression)expression;
                 var paramName = GetParamName(command);
-                command.AddParameter(paramName, convert.Method.Invoke(null, null));
+                command.AddParameter(paramName, Expression.Lambda(convert).Compile().DynamicInvoke());
                 return paramName;
             }
 
@@ -86,7 +87,11 @@ namespace SolbeVex.Common.Database
             if (expression.NodeType == ExpressionType.MemberAccess)
             {
                 var member = (MemberExpression)expression;
-                return member.Member.Name;
+                if (member.Expression != null && member.Expression.NodeType == ExpressionType.Parameter)
+                    return member.Member.Name;
+                var paramName = GetParamName(command);
+                command.AddParameter(paramName, Expression.Lambda(member).Compile().DynamicInvoke());
+                return paramName;
             }
 
             throw new InvalidOperationException("Expression not supported: " + expression.NodeType);
@@ -132,7 +137,8 @@ namespace SolbeVex.Common.Database
 
         private void EnsureOpenConnection()
         {
-            context.StoreConnection.Open();
+            if (context.StoreConnection.State != ConnectionState.Open)
+                context.StoreConnection.Open();
         }
 
         private readonly ObjectQuery<T> query;
