@@ -40,13 +40,13 @@ namespace SolbeVex.Common.IO
                 string extenstion = Path.GetExtension(fileNameWithExtension);
 
                 // Create if not exist ;-)
-                if (!Directory.Exists(directoryName))
+                if (!string.IsNullOrEmpty(directoryName) && !Directory.Exists(directoryName))
                 {
                     Directory.CreateDirectory(directoryName);
                 }
 
                 // Create stream
-                string p_fileNameAndPath = directoryName + "\\" + fileNameWithExtension;
+                string p_fileNameAndPath = string.IsNullOrEmpty(directoryName) ? fileNameWithExtension : directoryName + "\\" + fileNameWithExtension;
                 // The name gets "-" plus the current DateTime.Ticks before the extension, e.g.
                 // "data.bin" becomes "data-<ticks>.bin". With no extension, the ticks go at the
                 // end.
@@ -166,6 +166,7 @@ namespace SolbeVex.Common.IO
                 // Closing the BinaryWriter also closes the underlying stream, and the later Close
                 // on fileStream has no further effect.
                 this.writer.Close();
+                this.writer = null;
             }
             if (this.fileStream != null)
             {
