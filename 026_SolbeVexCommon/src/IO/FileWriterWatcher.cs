@@ -208,7 +208,7 @@ namespace SolbeVex.Common.IO
                 this.reloadTimer.Change(TimeSpan.FromMilliseconds(-1), TimeSpan.FromMilliseconds(-1));
                 this.fileWatcher.EnableRaisingEvents = false;
 
-                // Wakes a retry loop sleeping in WaitOne so that it rechecks IsRunning without
+                // Wakes a read retry loop sleeping in WaitOne so that it rechecks IsRunning without
                 // waiting out RETRY_DELAY. AutoResetEvent releases only one waiter.
                 this.stopEvent.Set();
 
@@ -258,9 +258,9 @@ namespace SolbeVex.Common.IO
                 Stopwatch operationTimmer = new Stopwatch();
                 operationTimmer.Start();
                 // Retries roughly once per RETRY_DELAY for up to MAX_RETRY_PERIOD, which with the
-                // current values is about 60 attempts over one minute. The loop ends early once
-                // Stop clears IsRunning.
-                while (operationTimmer.Elapsed < MAX_RETRY_PERIOD && this.IsRunning)
+                // current values is about 60 attempts over one minute. A pending save is still
+                // written after Stop or when the watcher is not running.
+                while (operationTimmer.Elapsed < MAX_RETRY_PERIOD)
                 {
                     // OpenWrite returns null while the file is locked. A using block accepts a
                     // null resource.
@@ -276,8 +276,7 @@ namespace SolbeVex.Common.IO
                 }
             }
 
-            // Reached only when the retry period ran out or the watcher was stopped before the
-            // file could be opened.
+            // Reached only when the retry period ran out before the file could be opened.
             this.Logger.LogMessage("File {0} could not be saved", LogMessageType.Error, this.FilePath);
         }
 
