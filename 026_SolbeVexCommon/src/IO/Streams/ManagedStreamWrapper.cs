@@ -70,7 +70,7 @@ namespace SolbeVex.Common.IO.Streams {
 			long totalBytesRead = 0;
 
 			while (totalBytesRead < cb) {
-				var bytesRead = this.baseStream.Read(buffer, 0, buffer.Length);
+				var bytesRead = this.baseStream.Read(buffer, 0, (int)Math.Min(buffer.Length, cb - totalBytesRead));
 
 				if (bytesRead == 0) {
 					break;
