@@ -20,8 +20,8 @@ namespace SolbeVex.Common.IO.Streams {
 
         public static String ReadString(this StreamReader reader, int length) {
             char[] buffer = new char[length];
-            reader.Read(buffer, 0, length);
-            return new String(buffer);
+            int read = reader.ReadBlock(buffer, 0, length);
+            return new String(buffer, 0, read);
         }
 
         public static void CopyTo(this Stream input, Stream output) {
