@@ -170,11 +170,11 @@ namespace SolbeVex.Common.Network
                         queuedItems.RemoveAt(0);
 
                         StartDownloading(first);
+                        continue;
                     }
 
-                    // Wait is reached even after starting a download. The loop moves on only when
-                    // a pulse comes from Add or RemoveItem, so each pulse starts at most one
-                    // download.
+                    // Wait is reached only when the limit is full. The loop moves on only when
+                    // a pulse comes from Add or RemoveItem.
                     Monitor.Wait(jobLock);
                     // wait until something changes
                     //    (a new item is added to queue or an item is downloaded)
