@@ -53,7 +53,7 @@ namespace SolbeVex.Common.Security
             int dwLogonProvider,
             ref IntPtr phToken);
 
-        [DllImport("advapi32.dll", SetLastError = true)]
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int LogonUser(string lpszUserName,
             string lpszDomain,
             IntPtr lpszPassword,
