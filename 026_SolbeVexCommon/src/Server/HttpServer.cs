@@ -42,10 +42,10 @@ namespace SolbeVex.Common.Server
 
         protected override void OnStop()
         {
-            // Closing the listener makes the blocked GetContext on the listener thread throw,
+            // Stopping the listener makes the blocked GetContext on the listener thread throw,
             // which lets that thread exit.
             if( httpListener.IsListening )
-                httpListener.Close();
+                httpListener.Stop();
         }
 
         #endregion
