@@ -26,7 +26,9 @@ namespace SolbeVex.Common.Threading {
             }
 
             disposed = true;
-            actions.Clear();
+            lock (actions) {
+                actions.Clear();
+            }
             Stop();
             syncTimer.Dispose();
         }
@@ -63,17 +65,25 @@ namespace SolbeVex.Common.Threading {
         #endregion
 
         public void AddAction(Action action) {
-            actions.Add(action);
+            lock (actions) {
+                actions.Add(action);
+            }
         }
 
         public void RemoveAction(Action action) {
-            actions.Remove(action);
+            lock (actions) {
+                actions.Remove(action);
+            }
         }
 
         private void OnTimer(object state) {
-            // Runs on a pool thread with no lock; if the actions take longer than the interval,
-            // ticks can overlap.
-            actions.ForEach(a => a());
+            // Runs on a pool thread over a snapshot taken under the lock; if the actions take longer
+            // than the interval, ticks can overlap.
+            Action[] snapshot;
+            lock (actions) {
+                snapshot = actions.ToArray();
+            }
+            Array.ForEach(snapshot, a => a());
         }
     }
 }
