@@ -67,7 +67,21 @@ namespace SolbeVex.Common.Threading {
 
         public bool Remove(TimerTask<T> item) {
             lock (syncRoot) {
-                return timerQueue.Remove(item);
+                var removed = timerQueue.Remove(item);
+                if (removed) {
+                    // Rearms the timer for the new earliest task, or disarms it when none is left.
+                    var head = timerQueue.Peek();
+                    if (head == null) {
+                        timer.Change(-1, -1);
+                    } else {
+                        var interval = head.TaskTime - DateTime.Now;
+                        if (interval < TimeSpan.Zero) {
+                            interval = TimeSpan.Zero;
+                        }
+                        timer.Change(interval, TimeoutValue.Infinite);
+                    }
+                }
+                return removed;
             }
         }
 
