@@ -55,9 +55,9 @@ namespace SolbeVex.Common.Wcf.Helpers
 
             ServiceContractAttribute serviceContractAttr = attributes[0] as ServiceContractAttribute;
             // A null Namespace falls back to WCF's default contract namespace. A null Name falls
-            // back to the type's ToString().
+            // back to the type's bare name.
             contractNamespace = serviceContractAttr.Namespace ?? "http://tempuri.org/";
-            contractName = serviceContractAttr.Name ?? contractType.ToString();
+            contractName = serviceContractAttr.Name ?? contractType.Name;
         }
 
         static void CheckContractInfo(string contractNamespace, string contractName)
@@ -238,11 +238,14 @@ namespace SolbeVex.Common.Wcf.Helpers
         public static string[] GetOperations(string mexAddress, string contractNamespace, string contractName)
         {
             CheckContractInfo(contractNamespace, contractName);
-            return (string[])Common.Collections.Collection.ConvertAll(
-                Common.Collections.Collection.First(MetadataHelper.GetEndpoints(mexAddress), delegate(ServiceEndpoint endpoint)
+            ServiceEndpoint match = Common.Collections.Collection.First(MetadataHelper.GetEndpoints(mexAddress), delegate(ServiceEndpoint endpoint)
                 {
                     return endpoint.Contract.Namespace == contractNamespace && endpoint.Contract.Name == contractName;
-                }).Contract.Operations, delegate(OperationDescription operation)
+                });
+            if (match == null)
+                return new string[] { };
+            return (string[])Common.Collections.Collection.ConvertAll(
+                match.Contract.Operations, delegate(OperationDescription operation)
                 {
                     return operation.Name;
                 });
