@@ -130,11 +130,17 @@ namespace SmConnect.AlredorCommon
 				// The old channel's Faulted handler is detached so that a late fault from it is
 				// not logged against the new channel.
 				if (channel != null)
+				{
 					channel.Faulted -= OnChannelFaulted;
+					channel.Abort();
+				}
 
 				CommunicationFaulted =  false;
 
+				ChannelFactory<TContract> oldChannelFactory = ChannelFactory;
 				CreateChannelFactory();
+				if (oldChannelFactory != null && !ReferenceEquals(oldChannelFactory, ChannelFactory))
+					oldChannelFactory.Abort();
 
 				wcfService           =  ChannelFactory.CreateChannel();
 				channel              =  (ICommunicationObject) wcfService;

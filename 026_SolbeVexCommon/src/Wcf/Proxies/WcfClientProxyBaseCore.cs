@@ -213,12 +213,16 @@ namespace SolbeVex.Common.Wcf.Proxies
                     // Detach from the old channel so its late Faulted events no longer reach this
                     // proxy.
                     channel.Faulted -= OnChannelFaulted;
+                    channel.Abort();
                 }
 
                 // Cleared before building so the new channel is not treated as faulted straight
                 // away.
                 CommunicationFaulted = false;
+                ChannelFactory<TContract> oldChannelFactory = ChannelFactory;
                 CreateChannelFactory();
+                if (oldChannelFactory != null && !ReferenceEquals(oldChannelFactory, ChannelFactory))
+                    oldChannelFactory.Abort();
                 wcfService = ChannelFactory.CreateChannel();
                 channel = (ICommunicationObject)wcfService;
                 channel.Faulted += OnChannelFaulted;
