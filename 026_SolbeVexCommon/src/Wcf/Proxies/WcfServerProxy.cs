@@ -89,8 +89,9 @@ namespace SolbeVex.Common.Wcf.Proxies
 
         public virtual void Stop()
         {
-            // Needs a prior StartServiceHost; ServiceHost is null until then.
-            ServiceHost.Abort();
+            // ServiceHost is null until StartServiceHost has run; nothing to stop then.
+            if (ServiceHost != null)
+                ServiceHost.Abort();
         }
 
         #endregion
