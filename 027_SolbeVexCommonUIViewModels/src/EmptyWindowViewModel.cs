@@ -124,6 +124,7 @@ namespace SolbeVex.Common.UI.ViewModels
                 isRestoreIconVisible = value;
                 RaisePropertyChanged("IsRestoreIconVisible");
                 RaisePropertyChanged("RestoreIconVisibility");
+                RaisePropertyChanged("MaximizeIconVisibility");
             }
         }
 
@@ -334,6 +335,7 @@ namespace SolbeVex.Common.UI.ViewModels
                 rootMenuItemViewModel = value;
                 RaisePropertyChanged("RootMenuItemViewModel");
                 RaisePropertyChanged("IsMenuVisible");
+                RaisePropertyChanged("MenuVisibility");
             }
         }
 
