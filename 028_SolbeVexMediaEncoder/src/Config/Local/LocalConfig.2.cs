@@ -328,10 +328,9 @@ namespace SolbeVex.MediaEncoder.Config.Local
                 mediaEncoderLocalConfig.Stations = new List<StationLocalConfig>();
             }
 
-            // A plain comparison against Ids that Validate upper-cased, so a lower-case stationId
-            // finds no match after a load or save.
+            // A case-insensitive comparison, since Validate upper-cases Ids on load and save.
             StationLocalConfig station = mediaEncoderLocalConfig.Stations.
-                FirstOrDefault(s => s.Id == stationId);
+                FirstOrDefault(s => String.Equals(s.Id, stationId, StringComparison.OrdinalIgnoreCase));
 
             if (station != null)
                 return station;
@@ -360,7 +359,7 @@ namespace SolbeVex.MediaEncoder.Config.Local
                 station.Mounts = new List<MountLocalConfig>();
             }
 
-            MountLocalConfig mount = station.Mounts.FirstOrDefault(m => m.Id == mountId);
+            MountLocalConfig mount = station.Mounts.FirstOrDefault(m => String.Equals(m.Id, mountId, StringComparison.OrdinalIgnoreCase));
 
             if (mount != null)
                 return mount;
