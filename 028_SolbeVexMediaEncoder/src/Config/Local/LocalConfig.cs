@@ -439,13 +439,12 @@ namespace SolbeVex.MediaEncoder.Config.Local
                 }
 
                 // The Id is upper-cased in place before the duplicate scan. Later mounts are
-                // compared in their raw form until their own pass, so a case-only duplicate in
-                // last position is missed.
+                // compared in upper-cased form, so a case-only duplicate is found.
                 mount.Id = mount.Id.ToUpper();
 
                 for (int j = i + 1; j < Mounts.Count; j++)
                 {
-                    if (mount.Id == Mounts[j].Id)
+                    if (Mounts[j].Id != null && mount.Id == Mounts[j].Id.ToUpper())
                     {
                         isValid = false;
                         return isValid;
@@ -477,6 +476,7 @@ namespace SolbeVex.MediaEncoder.Config.Local
             }
 
             return Id == p.Id
+                && AudioDeviceId == p.AudioDeviceId
                 && VolumeNormalization == p.VolumeNormalization 
                 && Collection.Equals(Mounts, p.Mounts);
         }
