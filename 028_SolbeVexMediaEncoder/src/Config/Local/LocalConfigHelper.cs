@@ -109,7 +109,7 @@ namespace SolbeVex.MediaEncoder.Config.Local
                 // Validate uniquness of station ID
                 for (Int32 j = i + 1; j < Stations.Count; j++)
                 {
-                    if (Stations[i].Id == Stations[j].Id)
+                    if (String.Equals(Stations[i].Id, Stations[j].Id, StringComparison.CurrentCultureIgnoreCase))
                     {
                         isValid = false;
                         return isValid;
