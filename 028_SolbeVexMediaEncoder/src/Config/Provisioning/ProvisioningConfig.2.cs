@@ -86,12 +86,11 @@ namespace SolbeVex.MediaEncoder.Config.Provisioning
                 // own pass before it is compared with the ones after it.
                 Stations[i].Name = Stations[i].Name.ToUpper();
 
-                // This compares the upper-cased name against later entries not yet upper-cased. A
-                // duplicate that differs only in case is caught when the later entry takes its own
-                // pass and meets the entries after it. It is missed if that entry is the last one.
+                // This compares the upper-cased name against the upper-cased form of later entries,
+                // so a duplicate that differs only in case is caught.
                 for (int j = i + 1; j < Stations.Count; j++)
                 {
-                    if (Stations[i].Name == Stations[j].Name)
+                    if (Stations[j].Name != null && Stations[i].Name == Stations[j].Name.ToUpper())
                     {
                         isValid = false;
                         return isValid;
@@ -390,7 +389,7 @@ namespace SolbeVex.MediaEncoder.Config.Provisioning
 
                 for (int j = i + 1; j < Mounts.Count; j++)
                 {
-                    if (Mounts[i].Name == Mounts[j].Name)
+                    if (Mounts[j].Name != null && Mounts[i].Name == Mounts[j].Name.ToUpper())
                     {
                         isValid = false;
                         return isValid;
