@@ -287,6 +287,9 @@ namespace SolbeVex.MediaEncoder.Core
 				// Runs on a timer thread while holding the shared lock.
 				Thread.Sleep(100);
 
+				if (disposed)
+					return;
+
 				try
 				{
 					Logger.LogMessage("Disposing existing encoding graph");
@@ -394,10 +397,13 @@ namespace SolbeVex.MediaEncoder.Core
 		/// </param>
 		private void OnEncoderGraphStatusChanged(object sender, EventArgs e)
 		{
-			// Reads the field, not the sender, so a late event from a replaced graph reports on
-			// the current graph, or throws if it is null.
-			ConnectionStatus = encoderGraph.ConnectionStatus;
-			IsStreaming = encoderGraph.IsStreaming;
+			// Reads the sender, and ignores late events from a graph that is no longer current.
+			var graph = sender as EncoderGraph;
+			if (graph == null || graph != encoderGraph)
+				return;
+
+			ConnectionStatus = graph.ConnectionStatus;
+			IsStreaming = graph.IsStreaming;
 			RaiseMountModified();
 		}
 
@@ -728,6 +734,9 @@ namespace SolbeVex.MediaEncoder.Core
 		{
 			// The timer is stopped before the graph is disposed, so a rebuild scheduled for later
 			// does not start during teardown.
+			if (audioDevice != null)
+				audioDevice.SampleReceived -= OnAudioSample;
+
 			VolumeNormalization.Dispose();
 			rebuildGraphTimer.Change(-1, -1);
 			rebuildGraphTimer.Dispose();
