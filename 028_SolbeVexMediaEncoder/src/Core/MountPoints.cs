@@ -71,7 +71,8 @@ namespace SolbeVex.MediaEncoder.Core
 
         public MountPoint Find(string mountName)
         {
-            return this.Cast<MountPoint>().FirstOrDefault(mount => mount.Name.ToLower().Trim() == mountName.ToLower().Trim());
+            using (new ReaderLock(SyncRoot))
+                return List.Cast<MountPoint>().FirstOrDefault(mount => mount.Name.ToLower().Trim() == mountName.ToLower().Trim());
         }
 
         /// <summary>
@@ -91,7 +92,10 @@ namespace SolbeVex.MediaEncoder.Core
 
         public new void Clear()
         {
-            using (new WriterLock(SyncRoot)) base.Clear();
+            using (new WriterLock(SyncRoot))
+            {
+                while (List.Count > 0) List.RemoveAt(List.Count - 1);
+            }
         }
 
         /// <summary>
