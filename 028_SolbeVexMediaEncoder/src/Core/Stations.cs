@@ -74,7 +74,8 @@ namespace SolbeVex.MediaEncoder.Core
 
         public Station Find(string stationName)
         {
-            return (from Station station in this where station.Name.ToLower().Trim() == stationName.ToLower().Trim() select station).FirstOrDefault();
+            using (new ReaderLock(SyncRoot))
+                return List.Cast<Station>().FirstOrDefault(station => station.Name.ToLower().Trim() == stationName.ToLower().Trim());
         }
 
         /// <summary>
@@ -83,16 +84,14 @@ namespace SolbeVex.MediaEncoder.Core
         /// </summary>
         public Station FindByMount(string mountName)
         {
-            return
-                (from Station station in this from MountPoint mount in station.MountPointList
-                 where mount.Name.ToLower().Trim() == mountName.ToLower().Trim() select station).FirstOrDefault();
+            using (new ReaderLock(SyncRoot))
+                return List.Cast<Station>().FirstOrDefault(station => station.MountPointList.Find(mountName) != null);
         }
 
         public MountPoint FindMount(string mountName)
         {
-            return
-                (from Station station in this from MountPoint mount in station.MountPointList
-                 where mount.Name.ToLower().Trim() == mountName.ToLower().Trim() select mount).FirstOrDefault();
+            using (new ReaderLock(SyncRoot))
+                return List.Cast<Station>().Select(station => station.MountPointList.Find(mountName)).FirstOrDefault(mount => mount != null);
         }
 
         public IEnumerator GetEnumerator()
@@ -108,7 +107,10 @@ namespace SolbeVex.MediaEncoder.Core
 
         public new void Clear()
         {
-            using (new WriterLock(SyncRoot)) base.Clear();
+            using (new WriterLock(SyncRoot))
+            {
+                while (List.Count > 0) List.RemoveAt(List.Count - 1);
+            }
         }
 
         /// <summary>
