@@ -59,7 +59,7 @@ namespace SolbeVex.MediaEncoder.UI
             if (disposed)
                 return;
             disposed = true;
-            stationMediatorsLookup.ForEach(v => v.Value.Dispose());
+            stationMediatorsLookup.ForEach(v => { v.Value.Dispose(); v.Value.StationService.Dispose(); });
         }
 
         public AudioCaptureDeviceMediator GetAudioCaptureDeviceMediator(string deviceId)
@@ -144,7 +144,10 @@ namespace SolbeVex.MediaEncoder.UI
         {
             // Unsubscribed so a removed station can no longer open the device dialog.
             mediator.DeviceChangeRequested -= OnDeviceChangeRequested;
-            DispatchOnUiThreadAsync(() => MainViewModel.RemoveStation(mediator.StationViewModel));
+            var stationViewModel = mediator.StationViewModel;
+            DispatchOnUiThreadAsync(() => MainViewModel.RemoveStation(stationViewModel));
+            mediator.Dispose();
+            mediator.StationService.Dispose();
         }
 
         private void OnDeviceChangeRequested(object sender, DeviceChangeRequestEventArgs args)
@@ -154,8 +157,8 @@ namespace SolbeVex.MediaEncoder.UI
             var station = (StationMediator) sender;
             SelectDevicesPanelViewModel result = DisplayCaptureDialog(title, args.HasAudio, args.HasVideo,
                                     args.SelectedAudioDeviceId, args.SelectedVideoDeviceId);
-            // Nothing is sent when the dialog returns no result.
-            if (!result.DialogResult.HasValue)
+            // Nothing is sent unless the dialog is confirmed.
+            if (result.DialogResult != true)
                 return;
             // A null id for a device kind is still passed to the service for that kind's tracks.
             var audioDeviceId = result.SelectedAudioDevice != null ? result.SelectedAudioDevice.Service.Id : null;
