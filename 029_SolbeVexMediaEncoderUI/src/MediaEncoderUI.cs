@@ -102,7 +102,8 @@ namespace SolbeVex.MediaEncoder.UI
         {
             try
             {
-                logger.LogMessage("Shutting down MediaEncoder UI");
+                if (logger != null)
+                    logger.LogMessage("Shutting down MediaEncoder UI");
                 if (controller != null)
                     controller.Dispose();
                 if (mainView != null)
@@ -117,7 +118,8 @@ namespace SolbeVex.MediaEncoder.UI
             }
             catch (Exception e)
             {
-                logger.LogMessage("An Exception Occurred shutting down MediaEncoder UI", LogMessageType.ERROR, e);
+                if (logger != null)
+                    logger.LogMessage("An Exception Occurred shutting down MediaEncoder UI", LogMessageType.ERROR, e);
             }
         }
 
