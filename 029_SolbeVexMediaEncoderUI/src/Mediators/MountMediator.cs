@@ -153,7 +153,7 @@ namespace SolbeVex.MediaEncoder.UI.Mediators
             this.ViewModel.Name = this.Model.Name;
             // Stale tracks are removed before new ones are added, so a track whose type changed
             // under the same number is rebuilt rather than updated.
-            this.trackMediators.ForEach(this.RemoveTrackIfAbsent);
+            this.trackMediators.ToList().ForEach(this.RemoveTrackIfAbsent);
             this.Model.Media.Tracks.ForEach(this.UpdateTrackCollection);
         }
 
