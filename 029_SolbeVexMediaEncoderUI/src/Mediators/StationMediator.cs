@@ -173,9 +173,9 @@ namespace SolbeVex.MediaEncoder.UI.Mediators
 
         private void OnMountUpdated(object sender, Common.Events.EventArgs<MountModel> e)
         {
-            // Handled off the event thread; the update then waits on the lock and on UI-thread
-            // dispatches.
-            System.Threading.ThreadPool.QueueUserWorkItem(o => this.UpdateMount(e.EventData));
+            // Handled on the event thread, in order with deletes; the update waits on the lock and
+            // on UI-thread dispatches.
+            this.UpdateMount(e.EventData);
         }
 
         private void UpdateMount(MountModel mountModel)
@@ -213,14 +213,14 @@ namespace SolbeVex.MediaEncoder.UI.Mediators
 
                 // Removed from the dictionary before disposal so no later lookup returns a
                 // disposed mediator.
-                this.mountMediators.Remove(e.EventData.Name);
-                m.Dispose();
-
+                var name = e.EventData.Name;
                 this.DispatchOnUiThreadSync(
                     () =>
                         {
+                            this.mountMediators.Remove(name);
                             this.StationViewModel.MountViewModels.Remove(m.ViewModel);
                         });
+                m.Dispose();
             }
         }
 
@@ -253,7 +253,7 @@ namespace SolbeVex.MediaEncoder.UI.Mediators
 
         private void OnMountCreated(object sender, Common.Events.EventArgs<MountModel> e)
         {
-            System.Threading.ThreadPool.QueueUserWorkItem(o => this.CreateMount(e.EventData));
+            this.CreateMount(e.EventData);
         }
 
         private void CreateMount(MountModel mountModel)
