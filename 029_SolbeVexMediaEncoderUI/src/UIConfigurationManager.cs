@@ -57,7 +57,7 @@ namespace SolbeVex.MediaEncoder.UI
                     propertyValue = default(T);
                     return false;
                 }
-                propertyValue = (T) Convert.ChangeType(propertyStringvalue, typeof (T));
+                propertyValue = (T) Convert.ChangeType(propertyStringvalue, typeof (T), CultureInfo.InvariantCulture);
                 return true;
             }
             catch
