@@ -160,9 +160,12 @@ namespace SolbeVex.MediaProxy.Buffers
 
         public StreamQueue<TTimeKey, TValue> Clone()
         {
-            // Shallow copy: the clone shares the base queue's internal storage, so changes to one
-            // can show in the other.
-            return (StreamQueue<TTimeKey, TValue>)this.MemberwiseClone();
+            // Shallow copy: the clone has its own queue storage but shares the item objects with
+            // the original.
+            StreamQueue<TTimeKey, TValue> clone = new StreamQueue<TTimeKey, TValue>();
+            foreach (StreamQueueItem<TTimeKey, TValue> item in this)
+                clone.Enqueue(item);
+            return clone;
         }
     }
 
