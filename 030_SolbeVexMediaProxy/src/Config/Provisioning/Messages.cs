@@ -309,8 +309,7 @@ namespace SolbeVex.MediaProxy.Config.Provisioning
 
         /// <summary>
         /// Compares ReconnectionMode, not ReconnectionMethod, so two unknown methods compare equal;
-        /// CuepointBufferMs, AudioGrouperBufferMs and IsAdaptive's scheme are covered only through
-        /// TrackScheme.
+        /// IsAdaptive's scheme is covered only through TrackScheme.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -337,6 +336,8 @@ namespace SolbeVex.MediaProxy.Config.Provisioning
                 this.Enable == other.Enable &&
                 this.NowPlayingType == other.NowPlayingType &&
                 this.NowPlayingURL == other.NowPlayingURL &&
+                this.CuepointBufferMs == other.CuepointBufferMs &&
+                this.AudioGrouperBufferMs == other.AudioGrouperBufferMs &&
                 Collection.ItemsEqual<MediaRelayConfig>(this.MediaRelays, other.MediaRelays) &&
                 this.Recording == other.Recording &&
                 this.ReconnectionMode == other.ReconnectionMode;
