@@ -78,6 +78,11 @@ namespace SolbeVex.MediaProxy.Config
 
             var errors = this.ValidateConfig(config);
 
+            if (errors == null)
+            {
+                return;
+            }
+
             if (errors.HasError)
             {
                 this.Logger.LogMessage("Invalid config.", LogMessageType.Error, errors.ToString());
@@ -90,8 +95,8 @@ namespace SolbeVex.MediaProxy.Config
         }
 
         /// <summary>
-        /// An exception thrown inside Validate is logged but not recorded as an error, so the
-        /// config is then treated as valid unless errors were collected before the throw.
+        /// An exception thrown inside Validate is logged and null is returned, so the config is
+        /// rejected like any other invalid config.
         /// </summary>
         private ErrorCollector ValidateConfig(MediaProxyConfig config)
         {
@@ -105,6 +110,7 @@ namespace SolbeVex.MediaProxy.Config
             {
                 this.Logger.LogMessage("Unexpected error while validating config.", LogMessageType.Error, ex);
                 this.Logger.LogMessage(config.ToXmlString(), LogMessageType.Debug);
+                return null;
             }
 
             return errors;
