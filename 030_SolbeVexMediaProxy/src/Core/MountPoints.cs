@@ -82,13 +82,16 @@ namespace SolbeVex.MediaProxy.Core
 		{
 			// Enumerating goes through GetEnumerator, which holds a reader lock. Calling Remove,
 			// which needs the writer lock, while still iterating may deadlock or throw depending
-			// on ReaderWriterLock upgrade rules.
+			// on ReaderWriterLock upgrade rules, so the match is removed after iteration ends.
+			MountPoint found = null;
 			foreach (MountPoint mount in this)
 				if (mount.Name.ToLower().Trim() == mountName.ToLower().Trim())
 				{
-					this.Remove(mount);
+					found = mount;
 					break;
 				}
+			if (found != null)
+				this.Remove(found);
 		}
 
 		/// <summary>
@@ -156,10 +159,16 @@ namespace SolbeVex.MediaProxy.Core
 		/// </summary>
 		public new void Clear()
 		{
-			// base.Clear raises OnClear and OnClearComplete, not OnRemoveComplete, so cleared
-			// mounts are neither unsubscribed nor disposed, and MountRemoved is not raised.
+			// base.Clear raises OnClear and OnClearComplete, not OnRemoveComplete, so each cleared
+			// mount is passed to OnRemoveComplete afterwards.
 			using (WriterLock wl = new WriterLock(this.SyncRoot))
+			{
+				MountPoint[] mounts = new MountPoint[this.List.Count];
+				this.List.CopyTo(mounts, 0);
 				base.Clear();
+				for (int i = 0; i < mounts.Length; i++)
+					OnRemoveComplete(i, mounts[i]);
+			}
 		}
 		#endregion
 
