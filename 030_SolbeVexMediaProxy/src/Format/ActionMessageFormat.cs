@@ -280,7 +280,9 @@ namespace SolbeVex.MediaProxy.Format
          {
             writer.Write((byte)Marker.XmlDocument);
             XmlDocument document = (XmlDocument)obj;
-            writer.Write(document.OuterXml);
+            byte[] xmlBytes = Encoding.UTF8.GetBytes(document.OuterXml);
+            writer.Write((uint)xmlBytes.Length);
+            writer.Write(xmlBytes);
          }
          else
             writer.Write((byte)Marker.Undefined);

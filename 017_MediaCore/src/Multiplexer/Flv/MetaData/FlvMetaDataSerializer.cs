@@ -181,11 +181,13 @@ namespace MediaCore.Multiplexer.Flv.MetaData
             }
             else if (metaDataObject is XmlDocument)
             {
-                // XML is neither a reference candidate nor length-prefixed here beyond what the
-                // writer's string write produces.
+                // XML is not a reference candidate; like a long string, its UTF-8 text follows a
+                // 32-bit length.
                 writer.Write((byte)FlvMetaDataMarker.XmlDocument);
                 XmlDocument document = (XmlDocument) metaDataObject;
-                writer.Write(document.OuterXml);
+                byte[] xmlBytes = Encoding.UTF8.GetBytes(document.OuterXml);
+                writer.Write((uint)xmlBytes.Length);
+                writer.Write(xmlBytes);
             }
             else
             {
