@@ -48,8 +48,8 @@ namespace SolbeVex.MediaProxy.Format
 
       public MpegVersion Version
       {
-         get { return BitReaderWriter.ReadBits(bytes, 13, 1) == 0 ? MpegVersion.Mpeg4 : MpegVersion.Mpeg2; }
-         set { BitReaderWriter.WriteBits(bytes, value == MpegVersion.Mpeg4 ? 0 : 1, 13, 1); }
+         get { return BitReaderWriter.ReadBits(bytes, 12, 1) == 0 ? MpegVersion.Mpeg4 : MpegVersion.Mpeg2; }
+         set { BitReaderWriter.WriteBits(bytes, value == MpegVersion.Mpeg4 ? 0 : 1, 12, 1); }
       }
 
       public int Layer
