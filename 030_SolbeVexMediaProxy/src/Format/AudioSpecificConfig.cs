@@ -59,13 +59,13 @@ namespace SolbeVex.MediaProxy.Format
             int objType = BitReaderWriter.ReadBits(data, b, 5);
             b += 5;
 
-            // Escape value 31 means the real type is 32 plus a further 6 bits; 31 plus a 6-bit
-            // value 1 gives 32.
+            // Escape value 31 means the real type is 32 plus a further 6 bits; a 6-bit
+            // value 0 gives 32.
             if (objType == 31)
             {
                 // AAC Extended (iso14496-3:4.4.2.1)
                 var i = BitReaderWriter.ReadBits(data, b, 6);
-                objType += i;
+                objType = 32 + i;
                 b += 6;
             }
 
