@@ -124,11 +124,11 @@ namespace SolbeVex.MediaProxy.Format
 
             if (end == -1)
             {
-                // By default scans the whole array, including bytes past Pos.
-                end = Data.Length - arr.Length;
+                // By default scans only the valid data up to Pos.
+                end = Pos - arr.Length;
             }
 
-            if (end - start + 1 < arr.Length)
+            if (end < start)
             {
                 return -1;
             }
