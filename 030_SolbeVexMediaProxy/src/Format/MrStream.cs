@@ -170,7 +170,7 @@ namespace SolbeVex.MediaProxy.Format
         }
 
         /// <summary>
-        /// Counts each read and starts the next; any error, including disposal, ends the loop
+        /// Counts each read and starts the next until the stream ends; any error, including disposal, ends the loop
         /// silently.
         /// </summary>
         private void OnRead(IAsyncResult ar)
@@ -182,6 +182,11 @@ namespace SolbeVex.MediaProxy.Format
                 if (AsyncRead != null)
                 {
                     AsyncRead(read);
+                }
+
+                if (read == 0)
+                {
+                    return;
                 }
 
                 stream.BeginRead(data, 0, data.Length, OnRead, data);
