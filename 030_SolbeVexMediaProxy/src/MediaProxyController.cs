@@ -39,6 +39,8 @@ namespace SolbeVex.MediaProxy
         private CuePointProcessor cuepointProcessor;
         private bool rtmpEnabled;
         private readonly object mountsStateUpdateLock = new object();
+        private readonly object heartbeatLock = new object();
+        private bool heartbeatActive;
         /// <summary>
         /// Both counters start at -1 so the first computed mount state always differs and is
         /// raised, even when it is zero mounts.
@@ -173,7 +175,11 @@ namespace SolbeVex.MediaProxy
             statusTimer.Change(localConfigManager.CurrentConfig.StatusLogInterval, localConfigManager.CurrentConfig.StatusLogInterval);
             // The heartbeat fires once; Monitor re-arms it after each run, so a slow check never
             // overlaps the next one.
-            heartbeatTimer.Change(localConfigManager.CurrentConfig.HeartbeatInterval,Timeout.Infinite);
+            lock (heartbeatLock)
+            {
+                heartbeatActive = true;
+                heartbeatTimer.Change(localConfigManager.CurrentConfig.HeartbeatInterval,Timeout.Infinite);
+            }
         }
 
         private Uri GetConfigurationUrl()
@@ -258,7 +264,11 @@ namespace SolbeVex.MediaProxy
             this.stationList.StationRemoved -= this.OnStationsStateChanged;
             // Both timers are disarmed before the servers stop, so neither callback restarts a
             // server or logs a station during shutdown.
-            heartbeatTimer.Change(Timeout.Infinite,Timeout.Infinite);
+            lock (heartbeatLock)
+            {
+                heartbeatActive = false;
+                heartbeatTimer.Change(Timeout.Infinite,Timeout.Infinite);
+            }
             statusTimer.Change(Timeout.Infinite, Timeout.Infinite);
             stationService.Stop();
             provisioningConfig.Stop();
@@ -345,7 +355,13 @@ namespace SolbeVex.MediaProxy
             }
 
             // This runs on every path, so one failed heartbeat does not end monitoring.
-            heartbeatTimer.Change(localConfigManager.CurrentConfig.HeartbeatInterval,Timeout.Infinite);
+            lock (heartbeatLock)
+            {
+                if (heartbeatActive)
+                {
+                    heartbeatTimer.Change(localConfigManager.CurrentConfig.HeartbeatInterval,Timeout.Infinite);
+                }
+            }
         }
     }
 }
