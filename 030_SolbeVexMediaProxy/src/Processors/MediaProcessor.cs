@@ -158,14 +158,15 @@ namespace SolbeVex.MediaProxy.Processors
 
 					IsRunning = false;
 
-					if (inputBin != null)
-						inputBin.Dispose();
-
 					if (!mediaProcessorThread.Join(StopTimeout))
 					{
 						mediaProcessorThread.Abort();
 						mediaProcessorThread.Join(StopTimeout);
 					}
+
+					if (inputBin != null)
+						inputBin.Dispose();
+					inputBin = null;
 				}
 			}
 			catch (Exception e)
