@@ -190,6 +190,12 @@ namespace SolbeVex.MediaProxy.Processors
                     // frames.
                     started = false;
 
+                    lock (SyncMedia)
+                    {
+                        AudioQueueDuration = TimeSpan.Zero;
+                        VideoQueueDuration = TimeSpan.Zero;
+                    }
+
                     IsRunning = true;
 
                     mediaThrottleThread = new Thread(ThrottleThread) {IsBackground = true, Name = Name + " Throttle"};
