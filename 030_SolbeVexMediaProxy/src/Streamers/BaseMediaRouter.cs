@@ -432,6 +432,8 @@ namespace SolbeVex.MediaProxy.Streamers
                     {
                         CheckNetwork();
                         Logger.LogMessage("Connection error: {0}", LogMessageType.Info, Utilities.GetExceptionMessage(ex));
+                        CloseConnection();
+                        IsConnected = false;
                         continue;
                     }
 
