@@ -322,8 +322,8 @@ namespace SolbeVex.MediaProxy.Streamers
                     context.Response.ContentType = "application/x-mms-framed";
                     break;
                 case ContentType.ApplicationFCS:
-                    // This throws inside the listener loop and is not one of the caught types, so
-                    // it ends the listener thread for every later client.
+                    // This throws inside the listener loop, which rejects this request and keeps
+                    // accepting later clients.
                     throw new Exception("Unsupported content type: application/x-fcs");
                 default:
                     throw new Exception("Unrecognized " + this.contentType.GetType().Name + " value provided: " + this.contentType);
@@ -444,7 +444,21 @@ namespace SolbeVex.MediaProxy.Streamers
                     try
                     {
                         var context = this.httpListener.GetContext();
-                        this.StartNewClient(context);
+                        try
+                        {
+                            this.StartNewClient(context);
+                        }
+                        catch (Exception exception)
+                        {
+                            this.Logger.LogMessage("HttpPreviewServer: {0} Failed to start client: {1}", LogMessageType.EXCEPTION, this.MountPointName, Utilities.GetExceptionMessage(exception));
+                            try
+                            {
+                                context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                                context.Response.StatusDescription = HttpStatusCode.InternalServerError.ToString();
+                                context.Response.Close();
+                            }
+                            catch { }
+                        }
                     }
                     catch (ObjectDisposedException) // The listener has been shutdown
                     {
