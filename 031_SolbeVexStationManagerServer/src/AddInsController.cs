@@ -263,6 +263,27 @@ namespace SolbeVex.StationManagerServer
             // Depending on the action, OldItems or NewItems can be null; an empty array keeps the
             // loops uniform.
             var oldItems = e.OldItems ?? new AddInConfig[] {};
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                // A reset carries no old items, so loaded add-ins no longer configured are removed here.
+                foreach (ServerAddInProxy serverAddIn in new List<ServerAddInProxy>(addInsManager.ServerAddIns))
+                {
+                    bool configured = false;
+                    foreach (AddInConfig configAddIn in config.AddIns)
+                    {
+                        if (serverAddIn.Name.Equals(configAddIn.Name, StringComparison.OrdinalIgnoreCase))
+                        {
+                            configured = true;
+                            break;
+                        }
+                    }
+                    if (!configured)
+                    {
+                        logger.LogMessage("AddInsController: Removing AddIn {0}", LogMessageType.INFO, serverAddIn.Name);
+                        addInsManager.RemoveServerAddIn(serverAddIn.Name);
+                    }
+                }
+            }
             foreach (AddInConfig addInConfig in oldItems)
             {
                 // Removals and additions are queued asynchronously, so a Replace gives no ordering
