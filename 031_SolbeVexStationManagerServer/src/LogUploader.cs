@@ -128,14 +128,19 @@ namespace SolbeVex.StationManagerServer
                             // Scales the chunk by the overshoot with a 10% margin. For example,
                             // 1000 bytes that compress to 500 with a 200 limit become
                             // 1000*0.9/500*200 = 360 bytes.
+                            int previousNbOfByte = nbOfByte;
                             nbOfByte = (int) ((nbOfByte * 0.9 / fileSize) * maxFileSize);
+                            if (nbOfByte <= 0)
+                            {
+                                throw new InvalidDataException("Log data cannot be split under the maximum file size.");
+                            }
                             // The literal 010 is decimal 10 in C#, the line feed byte. The cut is
                             // moved to just after the next newline, which can lengthen the chunk,
                             // so the loop compresses again to check the size.
-                            int linePos = Array.IndexOf(toBeCompressed, (byte) 010, nbOfByte) + 1;
-                            if (linePos > 0)
+                            int linePos = Array.IndexOf(toBeCompressed, (byte) 010, offset + nbOfByte) + 1;
+                            if (linePos > 0 && linePos - offset < previousNbOfByte)
                             {
-                                nbOfByte = linePos;
+                                nbOfByte = linePos - offset;
                             }
                         }
                         else
