@@ -70,11 +70,11 @@ namespace SolbeVex.StationManagerServer
         {
             using (new ReaderLock(config.SyncRoot))
             {
-                // The query is deferred, so it runs when enumerated, after the read lock is
-                // released. The filters and the config access then happen without the lock.
+                // The query is materialized before the read lock is released, so the filters
+                // and the config access happen under the lock.
                 return
                     config.Stations.Where(s => s.Enabled && s.Active).Select(
-                        s => new StationInfo(s.Name, s.Password));
+                        s => new StationInfo(s.Name, s.Password)).ToList();
             }
         }
 
