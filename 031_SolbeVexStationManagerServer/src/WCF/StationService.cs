@@ -65,11 +65,13 @@ namespace SolbeVex.StationManagerServer.WCF
         {
             AddCallback();
 
+            var callback = OperationContext.Current.GetCallbackChannel<IStationServiceCallback>();
+
             using (new ReaderLock(stationManagerConfig.SyncRoot))
             {
                 foreach (StationConfig station in stationManagerConfig.Stations)
                 {
-                    StationAdded(station);
+                    callback.OnStationAdded(CreateModel(station));
                 }
             }
         }
@@ -91,7 +93,7 @@ namespace SolbeVex.StationManagerServer.WCF
         {
             using (new ReaderLock(stationManagerConfig.SyncRoot))
             {
-                return stationManagerConfig.Stations.Cast<StationConfig>().Select(station => CreateModel(station));
+                return stationManagerConfig.Stations.Cast<StationConfig>().Select(station => CreateModel(station)).ToList();
             }
         }
 
