@@ -12,6 +12,7 @@ using SolbeVex.Common.Initialization;
 using SolbeVex.Common.Logging;
 using SolbeVex.Common.Logging.Logger;
 using SolbeVex.Common.Observer;
+using SolbeVex.Common.Threading;
 using Xunit;
 
 namespace SolbeVex.Common.Tests
@@ -183,6 +184,23 @@ namespace SolbeVex.Common.Tests
             queue.Enqueue(() => done.Add(3));
             queue.Dispose();
             Assert.Equal(new[] { 1, 2, 3 }, done);
+        }
+
+        [Fact]
+        public void TimerQueueRemovingTheEarliestTaskLeavesTheNextAtItsOwnTime()
+        {
+            var ran = new List<string>();
+            using (var queue = new TimerQueue<string>())
+            {
+                var early = new TimerTask<string>(DateTime.Now.AddMilliseconds(200), "A", ran.Add);
+                queue.Add(early);
+                queue.AddTask(DateTime.Now.AddMilliseconds(1500), "B", ran.Add);
+                Assert.True(queue.Remove(early));
+                Thread.Sleep(500);
+                Assert.Empty(ran);
+                Thread.Sleep(1500);
+                Assert.Equal(new[] { "B" }, ran);
+            }
         }
 
         [Fact]

@@ -47,6 +47,17 @@ namespace SolbeVex.Common.Tests
                 server.Stop();
             }
             Assert.False(server.IsRunning);
+
+            server.Start();
+            try
+            {
+                using (var client = new WebClient())
+                    Assert.Equal("pong /restarted", client.DownloadString(prefix + "restarted"));
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
 
         [Fact]

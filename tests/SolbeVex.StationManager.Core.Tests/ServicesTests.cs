@@ -73,6 +73,34 @@ namespace SolbeVex.StationManager.Core.Tests
         }
 
         [Fact]
+        public void ALogLineLongerThanTheMaximumSizeIsStillSentInPartsUnderIt()
+        {
+            var demo = fixture.AddStation("DEMO", "demo-pass", 101);
+            demo.Logging.MaxFileSize = 1000;
+            var path = Path.Combine(fixture.Temp, "SM-Log-2024-01-01.txt");
+            File.WriteAllLines(path, new[] { string.Concat(Enumerable.Range(0, 200).Select(i => Guid.NewGuid().ToString("N"))), "short 1", "short 2" });
+            var uploader = new LogUploader
+            {
+                Config = fixture.Config, Logger = fixture.Logger,
+                NotificationDispatcher = new NotificationDispatcher
+                {
+                    NotificationService = new WcfProxyFactory<NotificationServiceChannel>
+                    {
+                        Binding = () => new BasicHttpBinding { TransferMode = TransferMode.StreamedRequest },
+                        Endpoint = () => new Uri(fixture.Config.GetServiceEndpoint("notification"))
+                    },
+                    HostId = Guid.NewGuid()
+                }
+            };
+
+            uploader.SendFile(path, "DEMO", demo.Logging);
+            Assert.True(Fixture.WaitFor(() => fixture.Received("notification").Length >= 2));
+
+            var sent = fixture.Received("notification").Select(XElement.Parse).Select(n => n.Descendants().First(e => e.Name.LocalName == "notification"));
+            Assert.All(sent, n => Assert.True(Convert.FromBase64String(n.Element("attachment").Value).Length <= 1000));
+        }
+
+        [Fact]
         public void SysInfoIsPostedWithTheComponentsAndStations()
         {
             fixture.AddStation("DEMO", "demo-pass", 101);

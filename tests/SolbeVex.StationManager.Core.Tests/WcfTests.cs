@@ -126,6 +126,11 @@ namespace SolbeVex.StationManager.Core.Tests
             Assert.True(Fixture.WaitFor(() => callback.Events.Count == 4));
             Assert.Equal(new[] { "added DEMO", "added ROCK", "modified ROCK new-pass", "removed ROCK" }, callback.Events);
 
+            var second = new StationCallback();
+            Connect<IStationService>(second, "StationService").Open();
+            Assert.True(Fixture.WaitFor(() => second.Events.Count == 1));
+            Assert.False(Fixture.WaitFor(() => callback.Events.Count > 4, 1));
+
             MemberOf("Users");
             Assert.ThrowsAny<FaultException>(() => client.AddStation(new StationModel { Name = "JAZZ", Password = "p" }));
             Assert.Equal(1, fixture.Config.Stations.Count);
