@@ -6,6 +6,7 @@ using DirectShowLib;
 using DirectShowLib.StandIn;
 using MediaCommon.Audio;
 using MediaCommon.Events;
+using MediaCommon.Video;
 using MediaCore.Devices.Audio;
 using MediaCore.Devices.Video;
 using MediaCore.Filters.Custom;
@@ -140,6 +141,28 @@ namespace MediaCore.Tests
                 var frames = tags.Skip(2).ToList();
                 Assert.NotEmpty(frames);
                 Assert.All(frames, t => Assert.Equal(2 + 17640, t.Data.Length));
+            }
+        }
+
+        [Fact]
+        public void ACameraKeepsItsOwnFrameRateWhenTheSelectedOneIsRefused()
+        {
+            using (var manager = new VideoCaptureDeviceManager())
+            {
+                manager.Initialize();
+                var camera = manager.GetDefaultDevice();
+
+                // The camera takes 5 to 30 fps, so 100 fps is refused and its own rate kept.
+                var format = camera.InputFormats.Single(f => f.Width == 640 && f.Height == 480);
+                format.FrameRate = 100;
+                camera.SelectedInputFormat = format;
+                var frames = new BlockingCollection<VideoFormat>();
+                camera.SampleReceived += (s, e) => frames.Add(e.Format);
+
+                VideoFormat frame;
+                Assert.True(frames.TryTake(out frame, wait));
+                Assert.Equal(new[] { 640, 480 }, new[] { frame.Width, frame.Height });
+                Assert.Equal(30, frame.FrameRate, 0);
             }
         }
 

@@ -7,6 +7,7 @@ using System.Text;
 using DirectShowLib;
 using DirectShowLib.StandIn;
 using MediaCore.Filters.Custom;
+using MediaCore.Interop;
 using MediaCore.Multiplexer.Flv;
 using SolbeVex.Common.IO.Streams;
 using Xunit;
@@ -82,6 +83,19 @@ namespace MediaCore.Tests
             Assert.True(mux.CheckInputType(MediaTypeBuilder.Pcm(44100, 2, 16)) < 0);
             Assert.True(mux.CheckInputType(Video("YV12", null)) < 0);
             Assert.Equal(0, mux.CheckInputType(Audio(0xFF, aacConfig)));
+
+            // H.264 in an MPEG-2 video format block without a sequence header (its last 4 bytes).
+            var avc = MediaTypeBuilder.Create(MediaType.Video, MediaTypeBuilder.FourCC("avc1"), FormatType.Mpeg2Video, new MPEG2VideoInfo());
+            avc.formatSize -= 4;
+            try
+            {
+                Assert.Equal(0, mux.CheckInputType(avc));
+                Assert.Empty(MediaTypeHelper.GetVideoFormat(avc).ExtraData);
+            }
+            finally
+            {
+                DsUtils.FreeAMMediaType(avc);
+            }
 
             var output = new MemoryStream();
             mux.AddInputStream(0, Audio(0x55, null));

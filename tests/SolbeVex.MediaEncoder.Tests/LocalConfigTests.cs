@@ -55,6 +55,10 @@ namespace SolbeVex.MediaEncoder.Tests
                 Assert.Equal("card-2", config.GetMountAudioDeviceId("DEMO", "DEMO_AAC"));
                 var format = ((IDeviceConfigProvider<AudioFormat>)config).LoadDeviceConfig("card-2");
                 Assert.Equal(new[] { 16, 2, 48000 }, new[] { format.Bits, format.Channels, format.Sampling });
+
+                // Ids are stored upper-cased, so a lower-case id finds the same station and mount.
+                Assert.Equal("card-1", config.GetDefaultAudioDeviceId("demo"));
+                Assert.Equal("card-2", config.GetMountAudioDeviceId("demo", "demo_aac"));
             }
             finally
             {
