@@ -128,6 +128,19 @@ namespace SolbeVex.MediaProxy.Tests
             }
         }
 
+        [Fact]
+        public void AacHeadersReadTheMpegIdBitAndEscapedObjectTypes()
+        {
+            // ADTS as above with the ID bit set: MPEG-2.
+            Assert.Equal(MpegVersion.Mpeg2, new AdtsHeader(new byte[] { 0xFF, 0xF9, 0x50, 0x80, 0x02, 0x1F, 0xFC }).Version);
+
+            // Object type 31 escapes to 32 plus the next 6 bits (0 here), then 44.1 kHz stereo.
+            var config = new AudioSpecificConfig(new byte[] { 0xF8, 0x08, 0x40 });
+            Assert.Equal(32, (int)config.ObjectType);
+            Assert.Equal(44100, config.SampleRate);
+            Assert.Equal(2, config.Channels);
+        }
+
         /// <summary>
         /// onMetaData, AAC config and three AAC frames, AVC config and a key, P, B and P frame.
         /// </summary>

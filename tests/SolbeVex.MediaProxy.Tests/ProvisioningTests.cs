@@ -39,6 +39,8 @@ namespace SolbeVex.MediaProxy.Tests
                 Assert.Equal("changed", mp3.Router.Password);
 
                 // Sticky reconnection makes another mount of the same id; ROCK goes away.
+                int rockMountsRemoved = 0;
+                run.Controller.Stations.Find("ROCK").MountPointList.MountRemoved += m => rockMountsRemoved++;
                 run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_MP3", 1002, "MP3", "icecast", "ReconnectionMethod=\"sticky\"", relay)));
                 ProxyRun.WaitFor(() => run.Controller.Stations.Count == 1 && run.Controller.Stations.FindMount("DEMO_AAC") == null, "the removals");
                 MountPoint sticky = run.WaitForMount("DEMO_MP3");
@@ -46,6 +48,8 @@ namespace SolbeVex.MediaProxy.Tests
                 Assert.IsType<MultiMrMediaRouter>(sticky.Router);
                 Assert.False(mp3.IsRunning);
                 Assert.True(run.Log.Has("Removing station : ROCK [102]"));
+                // Disposing the removed station clears its mount list, which reports ROCK_MP3 removed.
+                ProxyRun.WaitFor(() => rockMountsRemoved == 1, "ROCK_MP3 to be removed");
             }
         }
 

@@ -46,6 +46,24 @@ namespace SolbeVex.MediaProxy.Tests
         }
 
         [Fact]
+        public void MountIsDownWhileItsRelayIsGone()
+        {
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_MP3", 1002, "MP3", "icecast", "", relay)));
+                MountPoint mount = run.WaitForMount("DEMO_MP3");
+                using (Source source = run.Source("DEMO_MP3", "audio/mpeg"))
+                {
+                    source.Until(() => mount.IsUp && relay.Packets.Count > 0, "DEMO_MP3 to be relayed");
+                    // The relay stops listening and drops the proxy: sending fails and reconnecting too.
+                    relay.Dispose();
+                    source.Until(() => !mount.IsUp, "DEMO_MP3 to go down");
+                }
+            }
+        }
+
+        [Fact]
         public void MainModeGoesBackToThePrimaryRelayWhileStickyModeStays()
         {
             int primaryPort = ProxyRun.FreePort(), stickyPrimaryPort = ProxyRun.FreePort();

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml;
 using SolbeVex.Common.Collections;
 using SolbeVex.Common.Logging.Logger;
 using SolbeVex.MediaProxy.Buffers;
@@ -46,6 +47,13 @@ namespace SolbeVex.MediaProxy.Tests
             Assert.Null(read[3]);
             Assert.Equal("Lavf", ((AssociativeArray)read[4]).Properties["encoder"]);
             Assert.Equal(new object[] { 2.0, "x" }, ((ArrayList)read[5]).ToArray());
+
+            // An XML document carries a 32-bit length, so the value after it is read back too
+            var xml = new XmlDocument();
+            xml.LoadXml("<cue title=\"Song\" />");
+            read = new ActionMessageFormat().GetValueTypes(Amf(xml, "after"));
+            Assert.Equal(xml.OuterXml, ((XmlDocument)read[0]).OuterXml);
+            Assert.Equal("after", read[1]);
         }
 
         [Fact]
