@@ -118,18 +118,18 @@ namespace SmConnect.ServiceWrappers
             {
                 TService stationService = this.GetStationService(stationName);
 
-                string sameMounErrorText = string.Format("The station {0} doesn't have any mounts", stationName);
+                string noMountsErrorText = string.Format("The station {0} doesn't have any mounts", stationName);
                 // GetMounts is called twice, so both calls must return the same mounts for the
                 // null check to hold.
                 if (this.GetMounts(stationService) == null)
                 {
-                    throw new InvalidOperationException(sameMounErrorText);
+                    throw new InvalidOperationException(noMountsErrorText);
                 }
 
                 MountModel firstMount = this.GetMounts(stationService).FirstOrDefault();
                 if (firstMount == null)
                 {
-                    throw new InvalidOperationException(sameMounErrorText);
+                    throw new InvalidOperationException(noMountsErrorText);
                 }
 
                 if (firstMount.Media == null)

@@ -102,7 +102,7 @@ namespace SolbeVex.MediaProxy.Streamers
 
         protected override bool Connect(uint firstId, uint lastId, bool bufferFull)
         {
-            var fistCanReachAll = true;
+            var firstCanReachAll = true;
             bool firstIsPrimary;
 
             var mediaRelays = GetMediaRelaysToTry(bufferFull, out firstIsPrimary);
@@ -118,7 +118,7 @@ namespace SolbeVex.MediaProxy.Streamers
                 {
                     // Connected is logged only when the first relay tried is the primary and no
                     // earlier attempt failed; otherwise it is logged as Switching.
-                    LogConnectionState(fistCanReachAll && firstIsPrimary ? ConnectionState.Connected : ConnectionState.Switching);
+                    LogConnectionState(firstCanReachAll && firstIsPrimary ? ConnectionState.Connected : ConnectionState.Switching);
                     CurrentMediaRelay = mediaRelay;
                     TryHigherMrOnNextConnect = false;
                     OnConnectionSuccess();
@@ -138,7 +138,7 @@ namespace SolbeVex.MediaProxy.Streamers
                 }
 
                 Logger.LogMessage("Connection refused - {0}", LogMessageType.WARNING, connectionResult.ErrorMsg);
-                fistCanReachAll = false;
+                firstCanReachAll = false;
             }
             
             // When every relay fails, the current relay is cleared so the next attempt goes
