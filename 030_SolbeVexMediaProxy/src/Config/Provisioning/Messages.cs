@@ -276,7 +276,7 @@ namespace SolbeVex.MediaProxy.Config.Provisioning
             if (this.Name != null)
                 this.Name = this.Name.ToUpper();
 
-            //Workaround for BSR-8647
+            // Workaround: WMA9 mounts use the Windows Media encoder.
             if (this.Format == "WMA9")
             {
                 EncoderType = "windowsmediaencoder";
