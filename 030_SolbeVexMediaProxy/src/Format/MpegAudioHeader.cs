@@ -29,7 +29,7 @@ namespace SolbeVex.MediaProxy.Format
 
         public MpegAudioHeader(byte[] header)
         {
-            int length = (header[1] & 0x01) == 0 ? 6 : 4;
+            int length = (header[1] & 0x01) == 0 ? MaxHeaderLength : 4;
             bytes = new byte[length];
             Buffer.BlockCopy(header, 0, bytes, 0, length);
         }
@@ -67,7 +67,7 @@ namespace SolbeVex.MediaProxy.Format
 
         public bool Protected
         {
-            get { return bytes.Length == 6; }
+            get { return bytes.Length == MaxHeaderLength; }
         }
 
         /// <summary>
