@@ -268,16 +268,8 @@ namespace SolbeVex.StationManagerServer
                 // A reset carries no old items, so loaded add-ins no longer configured are removed here.
                 foreach (ServerAddInProxy serverAddIn in new List<ServerAddInProxy>(addInsManager.ServerAddIns))
                 {
-                    bool configured = false;
-                    foreach (AddInConfig configAddIn in config.AddIns)
-                    {
-                        if (serverAddIn.Name.Equals(configAddIn.Name, StringComparison.OrdinalIgnoreCase))
-                        {
-                            configured = true;
-                            break;
-                        }
-                    }
-                    if (!configured)
+                    if (!Collection.Exists(config.AddIns,
+                        configAddIn => configAddIn.Name.Equals(serverAddIn.Name, StringComparison.OrdinalIgnoreCase)))
                     {
                         logger.LogMessage("AddInsController: Removing AddIn {0}", LogMessageType.INFO, serverAddIn.Name);
                         addInsManager.RemoveServerAddIn(serverAddIn.Name);
