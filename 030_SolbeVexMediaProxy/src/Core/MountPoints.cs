@@ -159,15 +159,12 @@ namespace SolbeVex.MediaProxy.Core
 		/// </summary>
 		public new void Clear()
 		{
-			// base.Clear raises OnClear and OnClearComplete, not OnRemoveComplete, so each cleared
-			// mount is passed to OnRemoveComplete afterwards.
+			// base.Clear raises OnClear and OnClearComplete, not OnRemoveComplete, so the mounts are
+			// removed one by one, and each is unsubscribed, reported and disposed.
 			using (WriterLock wl = new WriterLock(this.SyncRoot))
 			{
-				MountPoint[] mounts = new MountPoint[this.List.Count];
-				this.List.CopyTo(mounts, 0);
-				base.Clear();
-				for (int i = 0; i < mounts.Length; i++)
-					OnRemoveComplete(i, mounts[i]);
+				while (this.List.Count > 0)
+					this.List.RemoveAt(this.List.Count - 1);
 			}
 		}
 		#endregion
