@@ -30,6 +30,15 @@ namespace SolbeVex.StationManager.Core.Tests
             fixture.Dispose();
         }
 
+        private WcfProxyFactory<NotificationServiceChannel> NotificationProxy()
+        {
+            return new WcfProxyFactory<NotificationServiceChannel>
+            {
+                Binding = () => new BasicHttpBinding { TransferMode = TransferMode.StreamedRequest },
+                Endpoint = () => new Uri(fixture.Config.GetServiceEndpoint("notification"))
+            };
+        }
+
         [Fact]
         public void UploadRawLogFilesEventSendsTheStationsLogsThroughTheNotificationService()
         {
@@ -40,11 +49,7 @@ namespace SolbeVex.StationManager.Core.Tests
             File.WriteAllLines(Path.Combine(logs.LogFolder, "SM-Log-2024-01-01.txt"), Enumerable.Range(1, 500).Select(i => "line " + i + " " + Guid.NewGuid()));
             var host = fixture.NewHost();
             var hostId = Guid.NewGuid();
-            var notifications = new WcfProxyFactory<NotificationServiceChannel>
-            {
-                Binding = () => new BasicHttpBinding { TransferMode = TransferMode.StreamedRequest },
-                Endpoint = () => new Uri(fixture.Config.GetServiceEndpoint("notification"))
-            };
+            var notifications = NotificationProxy();
             var events = new EventService
             {
                 Config = fixture.Config,
@@ -82,15 +87,7 @@ namespace SolbeVex.StationManager.Core.Tests
             var uploader = new LogUploader
             {
                 Config = fixture.Config, Logger = fixture.Logger,
-                NotificationDispatcher = new NotificationDispatcher
-                {
-                    NotificationService = new WcfProxyFactory<NotificationServiceChannel>
-                    {
-                        Binding = () => new BasicHttpBinding { TransferMode = TransferMode.StreamedRequest },
-                        Endpoint = () => new Uri(fixture.Config.GetServiceEndpoint("notification"))
-                    },
-                    HostId = Guid.NewGuid()
-                }
+                NotificationDispatcher = new NotificationDispatcher { NotificationService = NotificationProxy(), HostId = Guid.NewGuid() }
             };
 
             uploader.SendFile(path, "DEMO", demo.Logging);
