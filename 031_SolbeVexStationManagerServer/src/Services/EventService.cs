@@ -19,6 +19,8 @@ namespace SolbeVex.StationManagerServer.Services
 
         private Timer timer;
         private int lastEventId;
+        private readonly object timerLock = new object();
+        private bool polling;
 
         [RequiredProperty]
         public StationManagerConfig Config { get; set; }
@@ -39,18 +41,33 @@ namespace SolbeVex.StationManagerServer.Services
 
         public void Dispose()
         {
-            timer.Dispose();
+            lock (timerLock)
+            {
+                polling = false;
+                timer.Dispose();
+            }
         }
 
         public void Start()
         {
             InitializationCheck.DependenciesSet(this);
-            timer.Change(PollingPeriod, TimeSpan.FromMilliseconds(-1));
+            lock (timerLock)
+            {
+                polling = true;
+                timer.Change(PollingPeriod, TimeSpan.FromMilliseconds(-1));
+            }
         }
 
+        /// <summary>
+        /// A poll already running when this is called does not re-arm the timer when it ends.
+        /// </summary>
         public void Stop()
         {
-            timer.Change(-1, -1);
+            lock (timerLock)
+            {
+                polling = false;
+                timer.Change(-1, -1);
+            }
         }
 
         private void GetEvents(object o)
@@ -88,7 +105,11 @@ namespace SolbeVex.StationManagerServer.Services
             }
             finally
             {
-                timer.Change(PollingPeriod, TimeSpan.FromMilliseconds(-1));
+                lock (timerLock)
+                {
+                    if (polling)
+                        timer.Change(PollingPeriod, TimeSpan.FromMilliseconds(-1));
+                }
             }
         }
 
