@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using SolbeVex.Common.IO.Streams;
 using SolbeVex.Common.Network;
 using Xunit;
 
@@ -165,6 +166,33 @@ namespace SolbeVex.Common.Tests
             Assert.IsType<WebException>(failed["missing"].Exception);
             Assert.False(File.Exists(Path.Combine(folder, "missing.bin")));
             TestHttpSite.WaitFor(() => !handler.IsDownloading("one") && !handler.IsDownloading("missing"));
+        }
+
+        [Fact]
+        public void BufferedNetworkStreamKeepsItsReadDataOnFlushAndBuffersMoreThanOneBlock()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            using (var server = listener.AcceptTcpClient())
+            using (var stream = new BufferedNetworkStream(server.GetStream()) { ReadTimeout = 10000 })
+            {
+                var sent = new byte[3000];
+                new Random(7).NextBytes(sent);
+                client.GetStream().Write(sent, 0, sent.Length);
+                TestHttpSite.WaitFor(() => server.Available == sent.Length);
+
+                var count = 0;
+                while (count < sent.Length)
+                {
+                    count = stream.BufferAllData();
+                }
+                stream.Flush();
+                var read = new byte[sent.Length];
+                Assert.Equal(sent.Length, stream.Read(read, 0, read.Length));
+                Assert.Equal(sent, read);
+            }
+            listener.Stop();
         }
     }
 }

@@ -120,12 +120,13 @@ namespace SolbeVex.Common.IO.Streams {
             this.readTimeoutTimer.Dispose();
             this.isOpen = false;
             this.netStream.Close();
-            this.Flush();
+            // clear buffered data
+            this.bufferedDataCount = 0;
         }
 
         public override void Flush() {
-            // clear buffered data (can cause synchronization problems)
-            this.bufferedDataCount = 0;
+            // writes go straight to the network; buffered read data stays
+            this.netStream.Flush();
         }
 
         public override void SetLength(long len) {
@@ -183,7 +184,8 @@ namespace SolbeVex.Common.IO.Streams {
 
             this.currentRead = 0;
             this.netReadException = null;
-            while (this.netStream.DataAvailable && this.isOpen) {
+            // one block at most: the buffer has room for one more block only
+            while (blockCnt > 0 && this.netStream.DataAvailable && this.isOpen) {
                 // read one chunk of bytes from network
                 this.netStream.BeginRead(
                     this.bufferedData,
@@ -358,8 +360,8 @@ namespace SolbeVex.Common.IO.Streams {
 
             var reqParams = requestParams.Split(new char[] { '&' });
             foreach (var reqParam in reqParams) {
-                var pair = reqParam.Split(new char[] { '=' });
-                result.Add(pair[0].ToLower(), HttpUtility.UrlDecode(pair[1]));
+                var pair = reqParam.Split(new char[] { '=' }, 2);
+                result.Add(pair[0].ToLower(), pair.Length == 2 ? HttpUtility.UrlDecode(pair[1]) : string.Empty);
             }
 
             return result;
