@@ -91,7 +91,10 @@ namespace SolbeVex.MediaProxy.Tests
                     Post(run, "SOURCE /STDXML HTTP/1.0\r\n\r\n<stdxml><int_Station>DEMO</int_Station><int_Type>NowPlaying</int_Type><int_MetaType>Meta</int_MetaType><Title>One</Title></stdxml>");
                     Post(run, "SOURCE /ANDOXML HTTP/1.0\r\n\r\n<nowplaying><station>DEMO</station><title>Two</title><artist>Band</artist><type>song</type></nowplaying>");
                     Post(run, "SOURCE /CUEPOINTXML HTTP/1.0\r\n\r\n<NowPlaying><Station>DEMO</Station><Title>Three</Title><Type>COMMERCIAL</Type></NowPlaying>");
-                    Post(run, "GET /admin/metadata?mode=updinfo&mount=DEMO_AAC&song=Artist-Four HTTP/1.0\r\n\r\n");
+                    Post(run, "GET /admin/metadata?mode=updinfo&mount=DEMO_AAC&song=Artist-Four HTTP/1.0\r\n" + ProxyRun.SourceAuthorization("demo_aac-secret") + "\r\n\r\n");
+                    // Without the mount's password an update is refused.
+                    Post(run, "GET /admin/metadata?mode=updinfo&mount=DEMO_AAC&song=Artist-Five HTTP/1.0\r\n\r\n", "HTTP/1.0 401 Unauthorized");
+                    Post(run, "GET /admin/metadata?mode=updinfo&mount=DEMO_AAC&song=Artist-Six&pass HTTP/1.0\r\n" + ProxyRun.SourceAuthorization("wrong") + "\r\n\r\n", "HTTP/1.0 401 Unauthorized");
                     source.Until(() => Flv.CuePoints(relay.Payload).Length == 4, "four cue points");
                 }
 
@@ -116,6 +119,9 @@ namespace SolbeVex.MediaProxy.Tests
                 {
                     source.Until(() => relay.Packets.Count > 5, "relayed frames");
                     Assert.Equal(ProxyRun.Mp3(1), relay.Packets[0].Value);
+
+                    // A source without the mount's password is refused.
+                    Post(run, "SOURCE /DEMO_MP3 HTTP/1.1\r\nContent-Type: audio/mpeg\r\n" + ProxyRun.SourceAuthorization("wrong") + "\r\n\r\n", "HTTP/1.0 401 Unauthorized");
 
                     using (var listener = ProxyRun.Connect(run.StreamPort))
                     {
@@ -151,16 +157,26 @@ namespace SolbeVex.MediaProxy.Tests
             {
                 run.Provision(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_SC", 1003, "FLV", "shoutcast", "EncoderPort=\"" + port + "\"", relay)));
                 run.WaitForMount("DEMO_SC");
+                using (var refused = ProxyRun.Connect(port + 1))
+                {
+                    ProxyRun.Send(refused.GetStream(), "password\r\n");
+                    Assert.Equal("invalid password", ProxyRun.ReadLine(refused.GetStream()));
+                }
                 using (var source = new Source(ProxyRun.Connect(port + 1), false))
                 {
-                    ProxyRun.Send(source.Stream, "password\r\n");
+                    ProxyRun.Send(source.Stream, "demo_sc-secret\r\n");
                     Assert.Equal("OK2", ProxyRun.ReadLine(source.Stream));
                     ProxyRun.Send(source.Stream, "content-type:audio/mpeg\r\nicy-name:test\r\n\r\n");
                     source.Until(() => relay.Packets.Count > 0, "the stream");
 
                     using (var metadata = ProxyRun.Connect(port))
                     {
-                        ProxyRun.Send(metadata.GetStream(), "GET /admin.cgi?pass=password&mode=updinfo&song=Artist-Song HTTP/1.0\r\n\r\n");
+                        ProxyRun.Send(metadata.GetStream(), "GET /admin.cgi?pass=password&mode=updinfo&song=Artist-Wrong HTTP/1.0\r\n\r\n");
+                        Assert.Equal("HTTP/1.0 401 Unauthorized", ProxyRun.ReadLine(metadata.GetStream()));
+                    }
+                    using (var metadata = ProxyRun.Connect(port))
+                    {
+                        ProxyRun.Send(metadata.GetStream(), "GET /admin.cgi?pass=demo_sc-secret&mode=updinfo&song=Artist-Song HTTP/1.0\r\n\r\n");
                         Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(metadata.GetStream()));
                     }
                     source.Until(() => Flv.CuePoints(relay.Payload).Length == 1, "the cue point");
@@ -250,12 +266,12 @@ namespace SolbeVex.MediaProxy.Tests
             encoder.Stop();
         }
 
-        private static void Post(ProxyRun run, string request)
+        private static void Post(ProxyRun run, string request, string reply = "HTTP/1.0 200 OK")
         {
             using (var client = ProxyRun.Connect(run.StreamPort))
             {
                 ProxyRun.Send(client.GetStream(), request);
-                Assert.Equal("HTTP/1.0 200 OK", ProxyRun.ReadLine(client.GetStream()));
+                Assert.Equal(reply, ProxyRun.ReadLine(client.GetStream()));
             }
         }
 

@@ -89,6 +89,11 @@ namespace SolbeVex.MediaProxy.Tests
             return "<Station Name=\"" + name + "\" Password=\"" + name.ToLower() + "-pass\" id=\"" + id + "\" Enable=\"true\"" + extra + ">" + mounts + "</Station>";
         }
 
+        public static string SourceAuthorization(string password)
+        {
+            return "Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("source:" + password));
+        }
+
         public static string Mount(string name, int id, string format, string encoderType, string attributes, params Relay[] relays)
         {
             return Mount(name, id, format, encoderType, attributes, relays.Select(r => r.Port).ToArray());
@@ -104,12 +109,13 @@ namespace SolbeVex.MediaProxy.Tests
         }
 
         /// <summary>
-        /// An Icecast source (as the Media Encoder connects) on the stream port.
+        /// An Icecast source (as the Media Encoder connects) on the stream port, with the mount's password.
         /// </summary>
         public Source Source(string mount, string contentType)
         {
             TcpClient client = Connect(StreamPort);
-            Send(client.GetStream(), "SOURCE /" + mount + " HTTP/1.1\r\nUser-Agent: ME[4.4.9.1]\r\nContent-Type: " + contentType + "\r\n\r\n");
+            Send(client.GetStream(), "SOURCE /" + mount + " HTTP/1.1\r\nUser-Agent: ME[4.4.9.1]\r\nContent-Type: " + contentType + "\r\n" +
+                                     SourceAuthorization(mount.ToLower() + "-secret") + "\r\n\r\n");
             Assert.Equal("HTTP/1.0 200 OK", ReadLine(client.GetStream()));
             return new Source(client, contentType != "audio/mpeg");
         }

@@ -468,8 +468,9 @@ namespace SolbeVex.MediaProxy.Config
             mount.Name = newConfig.Name;
             mount.Id = newConfig.id;
 
-            // Apply Output password
+            // Apply Output password, which the source gives too
             mount.Router.Password = newConfig.Password;
+            mount.Server.Password = newConfig.Password;
 
             mount.CuepointType = newConfig.CuepointType;
 

@@ -91,6 +91,11 @@ namespace SolbeVex.MediaProxy.Listeners
 
         public CuePointProcessor CuePointProcessor { get; set; }
 
+        /// <summary>
+        /// The mount's password: a source and a metadata update must give it.
+        /// </summary>
+        public string Password { get; set; }
+
         public string EncoderVersion { get; private set; }
 
         public bool IsRunning
@@ -168,6 +173,14 @@ namespace SolbeVex.MediaProxy.Listeners
         {
             KeyValueQueue<String> icecastMap = BufferedNetworkStream.GetHeaderMap(stream.ReadToEmpty());
 
+            if (!IsSourceAuthorized(icecastMap["authorization"]))
+            {
+                Logger.LogMessage("MediaServer: {0} - Source refused: wrong password", LogMessageType.Warning, Name);
+                stream.Write(StreamServer.HttpReply401Unauthorized);
+                stream.Close();
+                return;
+            }
+
             String encoderVersion = String.Empty;
             long timestamp = 0;
 
@@ -235,6 +248,28 @@ namespace SolbeVex.MediaProxy.Listeners
             }
         }
 
+        /// <summary>
+        /// True when an "Authorization: Basic" header value holds the user "source" and the mount's
+        /// password, as a source client sends them.
+        /// </summary>
+        public bool IsSourceAuthorized(string authorization)
+        {
+            const string basic = "Basic ";
+            if (authorization == null || !authorization.StartsWith(basic, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            try
+            {
+                return Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Substring(basic.Length).Trim())) == "source:" + Password;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+        }
+
         #endregion
 
         #region Private Methods
@@ -244,7 +279,14 @@ namespace SolbeVex.MediaProxy.Listeners
             try
             {
                 BufferedNetworkStream stream = data as BufferedNetworkStream;
-                stream.ReadLine();
+                if (stream.ReadLine() != Password)
+                {
+                    Logger.LogMessage("MediaServer: {0} - Source refused: wrong password (SHOUTCast)", LogMessageType.Warning, Name);
+                    stream.Write(StreamServer.ShoutCastReplyInvalidPassword);
+                    stream.Close();
+                    return;
+                }
+
                 stream.Write(StreamServer.ShoutCastReplyOK);
 
                 KeyValueQueue<String> icecastMap = BufferedNetworkStream.GetHeaderMap(stream.ReadToEmpty());
@@ -310,6 +352,13 @@ namespace SolbeVex.MediaProxy.Listeners
                     KeyValueQueue<String> parameters = BufferedNetworkStream.GetRequestMap(requestSplit[1]);
 
                     String password = parameters["pass"];
+                    if (password != Password)
+                    {
+                        stream.Write(StreamServer.HttpReply401Unauthorized);
+                        stream.Close();
+                        return;
+                    }
+
                     String artist = "";
                     String title = "";
 

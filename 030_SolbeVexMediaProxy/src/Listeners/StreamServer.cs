@@ -27,8 +27,14 @@ namespace SolbeVex.MediaProxy.Listeners
         public static readonly byte[] HttpReply200OK =
             Encoding.UTF8.GetBytes("HTTP/1.0 200 OK" + Environment.NewLine + Environment.NewLine);
 
+        public static readonly byte[] HttpReply401Unauthorized =
+            Encoding.UTF8.GetBytes("HTTP/1.0 401 Unauthorized" + Environment.NewLine + Environment.NewLine);
+
         public static readonly byte[] ShoutCastReplyOK =
             Encoding.UTF8.GetBytes(String.Format("OK2{0}icy-caps:11{0}{0}", Environment.NewLine));
+
+        public static readonly byte[] ShoutCastReplyInvalidPassword =
+            Encoding.UTF8.GetBytes("invalid password" + Environment.NewLine);
 
         private readonly int internalPort;
         private readonly object SyncRoot = new object();
@@ -407,6 +413,17 @@ namespace SolbeVex.MediaProxy.Listeners
                     {
                         KeyValueQueue<string> parameters =
                             BufferedNetworkStream.GetRequestMap(parts[1]);
+
+                        // Only the mount's source may update its metadata.
+                        MountPoint metadataMount =
+                            stations.FindMount(parameters["mount"]);
+                        if (metadataMount == null ||
+                            !metadataMount.Server.IsSourceAuthorized(BufferedNetworkStream.GetHeaderMap(stream.ReadToEmpty())["authorization"]))
+                        {
+                            stream.Write(HttpReply401Unauthorized, 0, HttpReply401Unauthorized.Length);
+                            stream.Close();
+                            break;
+                        }
 
                         string song = "";
                         string artist = "";
