@@ -133,6 +133,16 @@ namespace SolbeVex.StationManager.Core.Tests
 
             MemberOf("Users");
             Assert.ThrowsAny<FaultException>(() => client.AddStation(new StationModel { Name = "JAZZ", Password = "p" }));
+
+            // A user is told no station's password; the administrator's session still is.
+            Assert.Null(client.FindStationByName("DEMO").Password);
+            var userCallback = new StationCallback();
+            Connect<IStationService>(userCallback, "StationService").Open();
+            Assert.True(Fixture.WaitFor(() => userCallback.Events.Count == 1));
+            fixture.Config.Stations.Single(s => s.Name == "DEMO").Password = "changed-pass";
+            Assert.True(Fixture.WaitFor(() => userCallback.Events.Count == 2 && callback.Events.Count == 5));
+            Assert.Equal("modified DEMO ", userCallback.Events[1]);
+            Assert.Equal("modified DEMO changed-pass", callback.Events[4]);
             Assert.Equal(1, fixture.Config.Stations.Count);
         }
 

@@ -5,6 +5,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.ServiceModel;
 using System.Security.Permissions;
+using System.Threading;
 using SolbeVex.Common.Logging.Logger;
 using SolbeVex.Common.Wcf.Proxies;
 using SolbeVex.Common.Observer;
@@ -29,6 +30,9 @@ namespace SolbeVex.StationManagerServer.WCF
 
         private PropertyChangedCollectionListener<StationConfig> stationsListener;
         private readonly StationManagerConfig stationManagerConfig;
+
+        // The sessions of administrators: only they are told the stations' passwords.
+        private readonly HashSet<string> administratorSessions = new HashSet<string>();
 
         public ILogger Logger { get; set; }
         public IStationAuthService StationAuthService { get; set; }
@@ -66,12 +70,20 @@ namespace SolbeVex.StationManagerServer.WCF
             AddCallback();
 
             var callback = OperationContext.Current.GetCallbackChannel<IStationServiceCallback>();
+            var administrator = IsAdministrator();
+            if (administrator)
+            {
+                lock (administratorSessions)
+                {
+                    administratorSessions.Add(OperationContext.Current.SessionId);
+                }
+            }
 
             using (new ReaderLock(stationManagerConfig.SyncRoot))
             {
                 foreach (StationConfig station in stationManagerConfig.Stations)
                 {
-                    callback.OnStationAdded(CreateModel(station));
+                    callback.OnStationAdded(CreateModel(station, administrator));
                 }
             }
         }
@@ -81,6 +93,10 @@ namespace SolbeVex.StationManagerServer.WCF
         public void Close()
         {
             RemoveCallback();
+            lock (administratorSessions)
+            {
+                administratorSessions.Remove(OperationContext.Current.SessionId);
+            }
         }
 
         public void CheckPulse()
@@ -93,7 +109,7 @@ namespace SolbeVex.StationManagerServer.WCF
         {
             using (new ReaderLock(stationManagerConfig.SyncRoot))
             {
-                return stationManagerConfig.Stations.Cast<StationConfig>().Select(station => CreateModel(station)).ToList();
+                return stationManagerConfig.Stations.Cast<StationConfig>().Select(station => CreateModel(station, IsAdministrator())).ToList();
             }
         }
 
@@ -103,7 +119,7 @@ namespace SolbeVex.StationManagerServer.WCF
         {
             using (new ReaderLock(stationManagerConfig.SyncRoot))
             {
-                return CreateModel(stationManagerConfig.Stations.FirstOrDefault(i => i.Name == name));
+                return CreateModel(stationManagerConfig.Stations.FirstOrDefault(i => i.Name == name), IsAdministrator());
             }
         }
 
@@ -205,26 +221,33 @@ namespace SolbeVex.StationManagerServer.WCF
 
         private void StationAdded(StationConfig station)
         {
-            var stationModel = CreateModel(station);
-
-            CallbackAction(c => c.OnStationAdded(stationModel));
+            CallbackAction(c => c.OnStationAdded(CreateModel(station, IsAdministrator(c))));
         }
 
         private void StationModified(StationConfig station)
         {
-            var stationModel = CreateModel(station);
-
-            CallbackAction(c => c.OnStationModified(stationModel));
+            CallbackAction(c => c.OnStationModified(CreateModel(station, IsAdministrator(c))));
         }
 
         private void StationRemoved(StationConfig station)
         {
-            var stationModel = CreateModel(station);
-
-            CallbackAction(c => c.OnStationRemoved(stationModel));
+            CallbackAction(c => c.OnStationRemoved(CreateModel(station, IsAdministrator(c))));
         }
 
-        private static StationModel CreateModel(StationConfig station)
+        private static bool IsAdministrator()
+        {
+            return Thread.CurrentPrincipal.IsInRole(ADMINISTRATORS_GROUP);
+        }
+
+        private bool IsAdministrator(IStationServiceCallback callback)
+        {
+            lock (administratorSessions)
+            {
+                return administratorSessions.Contains(((IContextChannel)callback).SessionId);
+            }
+        }
+
+        private static StationModel CreateModel(StationConfig station, bool withPassword)
         {
             if (station == null)
             {
@@ -235,7 +258,7 @@ namespace SolbeVex.StationManagerServer.WCF
             {
                 Id = station.Id,
                 Name = station.Name,
-                Password = station.Password,
+                Password = withPassword ? station.Password : null,
                 Active = station.Active,
                 Enabled = station.Enabled
             };
