@@ -29,6 +29,7 @@ namespace MediaCore.Tests
             var output = new MemoryStream();
             var mux = new DirectShowFlvMux();
             mux.AddMetaData("encoder", "media encoder 4.4.9.1");
+            mux.AddMetaData("título", "sí");
             mux.SetStreamId(0, 7);
             Assert.Equal(0, mux.AddInputStream(0, Audio(0xFF, aacConfig)));
             Assert.Equal(0, mux.AddInputStream(1, Audio(0x55, null)));
@@ -50,6 +51,7 @@ namespace MediaCore.Tests
             Assert.Equal("onMetaData", metaData[0]);
             var properties = (Dictionary<string, object>)metaData[1];
             Assert.Equal("media encoder 4.4.9.1", properties["encoder"]);
+            Assert.Equal("sí", properties["título"]);
             Assert.Equal(10.0, properties["audiocodecid"]);
             Assert.Equal(7.0, properties["videocodecid"]);
             Assert.Equal(true, properties["stereo"]);

@@ -133,9 +133,8 @@ namespace MediaCore.Multiplexer.Flv.MetaData
 
                 FlvTypedObject typedObject = (FlvTypedObject) metaDataObject;
                 writer.Write((byte)FlvMetaDataMarker.TypedObject);
-                // The name length counts characters, while the writer's own string write may
-                // encode a length and bytes differently, so non-ASCII names can disagree.
-                writer.Write((ushort) typedObject.Name.Length);
+                // The name length counts the bytes the writer encodes, so non-ASCII names agree.
+                writer.Write((ushort) writer.Encoding.GetByteCount(typedObject.Name));
                 writer.Write(typedObject.Name);
                 SerializeObjectProperties(typedObject.Properties, writer);
                 return;
@@ -221,9 +220,8 @@ namespace MediaCore.Multiplexer.Flv.MetaData
         {
             foreach (KeyValuePair<string, object> pair in properties)
             {
-                // The key length counts characters, so it equals the byte count only for
-                // single-byte keys.
-                writer.Write((ushort)pair.Key.Length);
+                // The key length counts the bytes the writer encodes, not characters.
+                writer.Write((ushort)writer.Encoding.GetByteCount(pair.Key));
                 writer.Write(pair.Key);
                 Serialize(pair.Value, writer);
             }
