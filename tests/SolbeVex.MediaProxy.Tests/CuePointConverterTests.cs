@@ -35,6 +35,9 @@ namespace SolbeVex.MediaProxy.Tests
             var fallback = converter.Convert("<stdxml><int_Type>Jingle</int_Type><int_MetaType>Meta</int_MetaType></stdxml>", ConnectionTime);
             Assert.Equal("track", fallback.cuepoint.type);
             Assert.False(fallback.cuepoint.cache);
+
+            // XML that doesn't parse gives no cue.
+            Assert.Null(converter.Convert("<stdxml><Title>Cut", ConnectionTime));
         }
 
         [Fact]
@@ -69,6 +72,7 @@ namespace SolbeVex.MediaProxy.Tests
                 Assert.Equal("77", spot.cuepoint.attributes["ad_id"]);
 
                 Assert.Null(converter.Convert("<nowplaying><station>OTHER</station><type>song</type></nowplaying>", ConnectionTime, stations));
+                Assert.Null(converter.Convert("<nowplaying><station>KXYZ", ConnectionTime, stations));
             }
             finally
             {
@@ -103,6 +107,7 @@ namespace SolbeVex.MediaProxy.Tests
             Assert.Equal("Label", cue.cuepoint.attributes["track_album_publisher"]);
             Assert.Equal("http://127.0.0.1/c.jpg", cue.cuepoint.attributes["track_cover_url"]);
             Assert.Equal("http://127.0.0.1/buy", cue.cuepoint.attributes["track_product_url"]);
+            Assert.Null(converter.Convert("<infomusic><Title>Cut", "KXYZ_HI"));
         }
 
         [Fact]

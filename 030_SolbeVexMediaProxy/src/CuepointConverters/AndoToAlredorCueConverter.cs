@@ -82,11 +82,11 @@ namespace SolbeVex.MediaProxy.CuepointConverters
             // are any cases where the numbers could matter and cases must be preserved. So
             // changing things to uppercase should be safer.
             Logger.LogMessage("CuePoint : AndoXML Format Received.", LogMessageType.Information);
-            Logger.LogMessage(GetIndentedXml(cuepointString, withXmlDeclaration: true), LogMessageType.Debug);
 
             Ando ando;
             try
             {
+                Logger.LogMessage(GetIndentedXml(cuepointString, withXmlDeclaration: true), LogMessageType.Debug);
                 // XmlResolver is null so no external entities or DTDs are fetched while parsing.
                 var docNav = new XPathDocument(new XmlTextReader(new StringReader(cuepointString)) {XmlResolver = null});
                 var swUp = new StringWriter();

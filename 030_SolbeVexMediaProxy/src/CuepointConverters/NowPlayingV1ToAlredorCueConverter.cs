@@ -16,11 +16,11 @@ namespace SolbeVex.MediaProxy.CuepointConverters
         public stwcue Convert(string cuepointString, string mountPoint)
         {
             Logger.LogMessage("CuePoint : NowPlayingV1 Format Received.", LogMessageType.Information);
-            Logger.LogMessage(GetIndentedXml(cuepointString, withXmlDeclaration: true), LogMessageType.Debug);
 
             var doc = new XmlDocument {XmlResolver = null};
             try
             {
+                Logger.LogMessage(GetIndentedXml(cuepointString, withXmlDeclaration: true), LogMessageType.Debug);
                 doc.LoadXml(cuepointString);
             }
             catch (Exception ex)

@@ -18,11 +18,11 @@ namespace SolbeVex.MediaProxy.CuepointConverters
         public stwcue Convert(string cuepointString, UnixDateTime connectionTime)
         {
             Logger.LogMessage("CuePoint : StdXml Format Received.", LogMessageType.Information);
-            Logger.LogMessage(GetIndentedXml(cuepointString, withXmlDeclaration: true), LogMessageType.Debug);
 
             var doc = new XmlDocument {XmlResolver = null};
             try
             {
+                Logger.LogMessage(GetIndentedXml(cuepointString, withXmlDeclaration: true), LogMessageType.Debug);
                 doc.LoadXml(cuepointString);
             }
             catch (Exception ex)
