@@ -140,7 +140,11 @@ namespace MediaCore
                 using (timeoutLock.Lock(timeout))
                 {
                     double result = 0;
-                    ebur128_loudness_momentary(handle, ref result);
+                    // No state before the first block or after Reset: the loudness reads 0.
+                    if (handle != IntPtr.Zero)
+                    {
+                        ebur128_loudness_momentary(handle, ref result);
+                    }
                     return result;
                 }
             }
@@ -153,7 +157,10 @@ namespace MediaCore
                 using (timeoutLock.Lock(timeout))
                 {
                     double result = 0;
-                    ebur128_loudness_shortterm(handle, ref result);
+                    if (handle != IntPtr.Zero)
+                    {
+                        ebur128_loudness_shortterm(handle, ref result);
+                    }
                     return result;
                 }
             }
@@ -166,7 +173,10 @@ namespace MediaCore
                 using (timeoutLock.Lock(timeout))
                 {
                     double result = 0;
-                    ebur128_loudness_global(handle, ref result);
+                    if (handle != IntPtr.Zero)
+                    {
+                        ebur128_loudness_global(handle, ref result);
+                    }
                     return result;
                 }
             }

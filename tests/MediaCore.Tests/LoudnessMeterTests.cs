@@ -36,7 +36,9 @@ namespace MediaCore.Tests
                 // One channel of -20 dBFS carries half the power of two: 3 dB less.
                 Assert.InRange(meter.GlobalLoudness, -23.2, -22.8);
 
+                // After Reset, and before the next block, there is nothing to measure.
                 meter.Reset();
+                Assert.Equal(0, meter.MomentaryLoudness);
                 Feed(meter, 44100, 1, -30, 3);
                 Assert.InRange(meter.GlobalLoudness, -33.2, -32.8);
             }
