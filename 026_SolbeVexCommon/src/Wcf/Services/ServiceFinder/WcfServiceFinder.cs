@@ -117,10 +117,14 @@ namespace SolbeVex.Common.Wcf.Services.ServiceFinder
 		/// </summary>
 		public void Open()
 		{
-			// Known services are replayed to the caller before it joins the callback list, so
-			// existing ones arrive from this replay and later ones through AddService.
-			this.AddServicesToClient();
-			this.AddCallback();
+			// Known services are replayed to the caller before it joins the callback list, both
+			// under the lock that AddService and RemoveService take, so existing ones arrive from
+			// this replay and later ones through their callbacks.
+			using (this.timeoutLock.Lock(this.lockTimeout))
+			{
+				this.AddServicesToClient();
+				this.AddCallback();
+			}
 		}
 
 		/// <summary>
