@@ -58,17 +58,18 @@ namespace SolbeVex.MediaEncoder.Graphs.EncoderTrack
             // Send I frame interval counted as time expressed in millisecond.
             leadEncoder.put_IFrameIntervalUnit(H264FRAMEINTERVALUNIT.H264FRAMEINTERVALUNIT_MILLISECONDS);
 
-            // I frame interval (ms)
+            // I frame interval in frames, as the VP6 track reads it
             var keyFrameInterval = Config.KeyFrameInterval;
             // Values outside 1 to 60 become 60. For example, 0, -5 and 90 all become 60, while 1
-            // to 60 pass through unchanged in the unit set above.
+            // to 60 pass through unchanged.
             if (keyFrameInterval <= 0 || keyFrameInterval > 60)
             {
                 keyFrameInterval = 60;
             }
 
-            // Applied after the unit is set, so the value is read as milliseconds.
-            leadEncoder.put_IFrameInterval(keyFrameInterval);
+            // Applied after the unit is set, so the frames are turned into milliseconds; 50 frames
+            // at 25 fps give 2000.
+            leadEncoder.put_IFrameInterval((int)(1000d * keyFrameInterval / frameRateValue));
 
             // Enable rate control
             leadEncoder.put_EnableRateControl(true);
