@@ -27,6 +27,10 @@ namespace MediaUI.Mediators
 
             disposed = true;
 
+            // The updater stops first, so it no longer reads samples from the service released
+            // below.
+            imageUpdater.Dispose();
+
             // Every handler wired in BindDevice is removed, so the service cannot call back into a
             // disposed view model.
             ViewModel.FormatChanged -= OnViewModelFormatChanged;
@@ -40,8 +44,6 @@ namespace MediaUI.Mediators
             // The service-side gathering registration is released before the service is disposed.
             Service.UnRegisterSampleGathering();
             Service.Dispose();
-
-            imageUpdater.Dispose();
         }
 
         public override void BindDevice()
