@@ -12,8 +12,8 @@ using SolbeVex.Common.Wcf.Proxies;
 namespace MediaCore.Wcf
 {
     /// <summary>
-    /// A single instance serves every client, and calls may run concurrently. Registration changes
-    /// to sessionData are made under sampleLock.
+    /// A single instance serves every client, and calls may run concurrently. sessionData is read
+    /// and changed under sampleLock.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class VideoCaptureDeviceService : DuplexWcfServerProxy<IVideoDeviceService, IVideoDeviceServiceCallback>, IVideoDeviceService
@@ -193,12 +193,15 @@ namespace MediaCore.Wcf
 
         private SessionDataReader GetCurrentSesssionDataReader()
         {
-            if(!sessionData.ContainsKey(OperationContext.Current.SessionId))
+            lock (sampleLock)
             {
-                return null;
-            }
+                if(!sessionData.ContainsKey(OperationContext.Current.SessionId))
+                {
+                    return null;
+                }
 
-            return sessionData[OperationContext.Current.SessionId];
+                return sessionData[OperationContext.Current.SessionId];
+            }
         }
         #endregion
 
