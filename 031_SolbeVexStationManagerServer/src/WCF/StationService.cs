@@ -107,9 +107,10 @@ namespace SolbeVex.StationManagerServer.WCF
         [PrincipalPermission(SecurityAction.Demand, Role = USERS_GROUP)]
         public IEnumerable<StationModel> GetStations()
         {
+            var administrator = IsAdministrator();
             using (new ReaderLock(stationManagerConfig.SyncRoot))
             {
-                return stationManagerConfig.Stations.Cast<StationConfig>().Select(station => CreateModel(station, IsAdministrator())).ToList();
+                return stationManagerConfig.Stations.Cast<StationConfig>().Select(station => CreateModel(station, administrator)).ToList();
             }
         }
 
