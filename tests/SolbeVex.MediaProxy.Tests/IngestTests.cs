@@ -60,8 +60,10 @@ namespace SolbeVex.MediaProxy.Tests
                     source.Until(() => run.Log.Events.Any(e => e.Message != null && dropped.IsMatch(e.Message)), "dropped packets");
                     using (var relay = new Relay(true, port: port))
                     {
-                        source.Until(() => Flv.Tags(relay.Payload).Count(t => t.Item1 == 8) > 3, "relayed audio");
-                        byte[] output = relay.Payload;
+                        // A router that falls behind the one-second buffer reconnects, and each connection starts at packet 1.
+                        Func<byte[]> lastConnection = () => { var packets = relay.Packets; return packets.Skip(packets.FindLastIndex(p => p.Key == 1)).SelectMany(p => p.Value).ToArray(); };
+                        byte[] output = null;
+                        source.Until(() => Flv.Tags(output = lastConnection()).Count(t => t.Item1 == 8) > 3, "relayed audio");
                         Assert.Equal(Flv.Header.Take(3), output.Take(3));
                         var tags = Flv.Tags(output);
                         Assert.Equal("onMetaData", new ActionMessageFormat().GetValueTypes(tags[0].Item3)[0]);
