@@ -72,5 +72,33 @@ namespace SolbeVex.MediaProxy.Tests
                 Assert.True(Flv.CuePoints(relay3.Payload)[0].Is("track", "cue_title=Original", "track_album_name=From V3"));
             }
         }
+
+        [Fact]
+        public void V3AnswersThatAreNotCuePointsLeaveTheLaterLookupsWorking()
+        {
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                int answers = 0;
+                run.Web.Routes["/npe3"] = r => System.Threading.Interlocked.Increment(ref answers) <= 2
+                    ? "<infomusic>" + new string(' ', 100000) + "</infomusic>"
+                    : "<stwcue version=\"1\" xmlns=\"http://www.solbevex.com/metadata/stwcue-1.0\"><mount>DEMO_V3</mount><cuepoint type=\"track\">" +
+                      "<attributes><attribute name=\"track_album_name\">From V3</attribute></attributes></cuepoint></stwcue>";
+                run.Provision(ProxyRun.Station("DEMO", 101,
+                    ProxyRun.Mount("DEMO_V3", 1002, "FLV", "mediaencoder", "NowPlayingType=\"nowplaying_v3\" NowPlayingURL=\"" + run.Web.Url + "npe3\"", relay)));
+                run.WaitForMount("DEMO_V3");
+                using (Source v3 = run.Source("DEMO_V3", "application/flv"))
+                {
+                    v3.Until(() => relay.Packets.Count > 0, "the V3 mount");
+                    for (int count = 1; count <= 3; count++)
+                    {
+                        run.Cue("DEMO", "track", "cue_title=Song " + count);
+                        v3.Until(() => Flv.CuePoints(relay.Payload).Length == count, "cue point " + count);
+                    }
+                }
+
+                Assert.True(Flv.CuePoints(relay.Payload)[2].Is("track", "cue_title=Song 3", "track_album_name=From V3"));
+            }
+        }
     }
 }

@@ -150,9 +150,27 @@ namespace MediaCore.Wcf
 
                 var callbackId = new SessionDataReader();
 
-                sessionData.Add(OperationContext.Current.SessionId, callbackId);
+                var sessionId = OperationContext.Current.SessionId;
+
+                sessionData.Add(sessionId, callbackId);
 
                 device.SampleReceived += callbackId.VideoDeviceSample;   
+
+                // A session that ends without UnRegisterSampleGathering releases its reader too.
+                EventHandler sessionEnded = (sender, e) =>
+                {
+                    lock (sampleLock)
+                    {
+                        SessionDataReader reader;
+                        if (sessionData.TryGetValue(sessionId, out reader))
+                        {
+                            device.SampleReceived -= reader.VideoDeviceSample;
+                            sessionData.Remove(sessionId);
+                        }
+                    }
+                };
+                OperationContext.Current.Channel.Closed += sessionEnded;
+                OperationContext.Current.Channel.Faulted += sessionEnded;
             }
         }
 

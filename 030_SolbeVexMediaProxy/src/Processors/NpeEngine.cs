@@ -237,13 +237,10 @@ namespace SolbeVex.MediaProxy.Processors
 					serializer.Serialize(requestStream, cuepoint);
 				}
 
-				var response = wr.GetResponse();
-
-				AlredorCue.stwcue result = (AlredorCue.stwcue)serializer.Deserialize(response.GetResponseStream());
-
-				response.Close();
-
-				return result;
+				using (var response = wr.GetResponse())
+				{
+					return (AlredorCue.stwcue)serializer.Deserialize(response.GetResponseStream());
+				}
 			}
 			catch (Exception ex)
 			{
