@@ -83,9 +83,9 @@ namespace SolbeVex.MediaProxy.Tests
                     view.Stop();
                 }
                 Assert.Equal(added, removed.AsEnumerable().Reverse());
-                string log = File.ReadAllText(logFile);
-                Assert.Contains("<MediaProxy Started (4.4.12.1 Build", log);
-                Assert.Contains("<MediaProxy Terminated (4.4.12.1 Build", log);
+                // The log file is written on the appender's own thread, after Stop returns.
+                ProxyRun.WaitFor(() => File.ReadAllText(logFile).Contains("<MediaProxy Terminated (4.4.12.1 Build"), "the terminated header");
+                Assert.Contains("<MediaProxy Started (4.4.12.1 Build", File.ReadAllText(logFile));
             }
         }
 

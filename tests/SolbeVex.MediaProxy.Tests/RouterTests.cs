@@ -36,7 +36,8 @@ namespace SolbeVex.MediaProxy.Tests
                         relay.DropConnections();
                     return relay.Connections == 2 && relay.Packets.Count > 60;
                 });
-                Assert.StartsWith("SOURCE /DEMO_MP3 HTTP/1.1\r\nbufferFirstID: 1\r\nbufferLastID: 0\r\n", relay.Requests[0]);
+                // The router connects while the source's first packets come in, so the last ID it holds varies.
+                Assert.StartsWith("SOURCE /DEMO_MP3 HTTP/1.1\r\nbufferFirstID: 1\r\nbufferLastID: ", relay.Requests[0]);
                 Assert.Contains("Authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("source:demo_mp3-secret")), relay.Requests[0]);
                 // The relay held nothing, so the router starts again from the first packet it keeps.
                 Assert.Contains("bufferFirstID: 1\r\n", relay.Requests[1]);
