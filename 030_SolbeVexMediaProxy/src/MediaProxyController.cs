@@ -151,12 +151,14 @@ namespace SolbeVex.MediaProxy
             provisioningConfig.InternetProbe = internetProbe;
             provisioningConfig.ProfanityMediaLocalPath = ServerHostView.StorageDirectory + @"\Media\Profanity\";
             provisioningConfig.ProfanityMediaRemoteUrl = ServerHostView.GetServiceEndpoint("profanity-media");
+            // The provisioning file left by the last run is applied within Start, and an rtmp mount
+            // in it starts the RTMP server, so that server is set up first.
+            rtmpServer.Logger = Logger.GetLogger(rtmpServer);
+            rtmpServer.StopTimeout = stopTimeout;
             provisioningConfig.Start();
             streamerServer.Logger = Logger.GetLogger(streamerServer);
             streamerServer.StopTimeout = stopTimeout;
             streamerServer.Start();
-            rtmpServer.Logger = Logger.GetLogger(rtmpServer);
-            rtmpServer.StopTimeout = stopTimeout;
             alredorCueListener.Logger = Logger.GetLogger(alredorCueListener);
             alredorCueListener.StopTimeout = stopTimeout;
             alredorCueListener.Start();

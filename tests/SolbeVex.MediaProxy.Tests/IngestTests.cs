@@ -227,6 +227,22 @@ namespace SolbeVex.MediaProxy.Tests
         }
 
         [Fact]
+        public void RtmpServerStartsFromTheProvisioningFileThatTheLastRunLeft()
+        {
+            using (var relay = new Relay(true))
+            using (var run = new ProxyRun())
+            {
+                // The file next to the assembly is applied as the controller starts, before the
+                // first download.
+                run.Provisioning = ProxyRun.Config(ProxyRun.Station("DEMO", 101, ProxyRun.Mount("DEMO_RTMP", 1004, "FLV", "rtmp", "", relay)));
+                File.WriteAllText(Path.Combine(SolbeVex.Common.AssemblyHelper.GetBaseDirectory(), "MediaProxy.xml"), run.Provisioning);
+                run.Start();
+                run.WaitForMount("DEMO_RTMP");
+                ProxyRun.Connect(run.RtmpPort).Close();
+            }
+        }
+
+        [Fact]
         public void WindowsMediaEncoderIsPulledFromItsPort()
         {
             var encoder = new TcpListener(IPAddress.Loopback, 0);
